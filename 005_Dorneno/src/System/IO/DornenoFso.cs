@@ -82,13 +82,83 @@ namespace System.IO
 		#region kernel32 Dll import
 		#region declares
 		/// <summary>
-		/// No CharSet is given, so the strings marshal as ANSI.
+		/// The kernel32 profile functions in managed code, so that they work where kernel32 is
+		/// missing (Mono): section and key match case-insensitively, the value is trimmed and
+		/// unquoted, and the file is ANSI.
 		/// </summary>
-		[DllImport("kernel32")]
-		static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
+		static int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath)
+		{
+			int iEnd;
+			ArrayList alLines = ReadIniLines(filePath);
+			int iKey = FindIniKey(alLines, section, key, out iEnd);
+			string sValue = def;
+			if (iKey >= 0)
+			{
+				string sLine = (string)alLines[iKey];
+				sValue = sLine.Substring(sLine.IndexOf('=') + 1).Trim();
+				if (sValue.Length > 1 && sValue.StartsWith("\"") && sValue.EndsWith("\""))
+					sValue = sValue.Substring(1, sValue.Length - 2);
+			}
+			if (sValue.Length > size - 1)
+				sValue = sValue.Substring(0, size - 1);
+			retVal.Length = 0;
+			retVal.Append(sValue);
+			return sValue.Length;
+		}
 
-		[DllImport("kernel32")]
-		static extern int WritePrivateProfileString(string section, string key, string value, string filePath);
+		static int WritePrivateProfileString(string section, string key, string value, string filePath)
+		{
+			int iEnd;
+			ArrayList alLines = ReadIniLines(filePath);
+			int iKey = FindIniKey(alLines, section, key, out iEnd);
+			string sLine = key + "=" + value;
+			if (iKey >= 0)
+				alLines[iKey] = sLine;
+			else if (iEnd >= 0)
+				alLines.Insert(iEnd, sLine);
+			else
+			{
+				alLines.Add("[" + section + "]");
+				alLines.Add(sLine);
+			}
+			File.WriteAllLines(filePath, (string[])alLines.ToArray(typeof(string)), Encoding.GetEncoding(1252));
+			return 1;
+		}
+
+		static ArrayList ReadIniLines(string filePath)
+		{
+			return File.Exists(filePath) ? new ArrayList(File.ReadAllLines(filePath, Encoding.GetEncoding(1252))) : new ArrayList();
+		}
+
+		/// <summary>
+		/// Returns the line of the key in the section, or -1. iEnd is the line after the last
+		/// entry of the section, or -1 when there is no such section.
+		/// </summary>
+		static int FindIniKey(ArrayList alLines, string section, string key, out int iEnd)
+		{
+			iEnd = -1;
+			bool bInSection = false;
+			for (int i = 0; i < alLines.Count; i++)
+			{
+				string sLine = ((string)alLines[i]).Trim();
+				if (sLine.StartsWith("[") && sLine.EndsWith("]"))
+				{
+					if (bInSection)
+						break;
+					bInSection = string.Equals(sLine.Substring(1, sLine.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
+					if (bInSection)
+						iEnd = i + 1;
+				}
+				else if (bInSection && sLine.Length > 0)
+				{
+					iEnd = i + 1;
+					int iEquals = sLine.IndexOf('=');
+					if (iEquals > 0 && string.Equals(sLine.Substring(0, iEquals).Trim(), key, StringComparison.OrdinalIgnoreCase))
+						return i;
+				}
+			}
+			return -1;
+		}
 		#endregion
 		#endregion
 
@@ -488,7 +558,7 @@ namespace System.IO
 			}
 			else
 			{
-				return Dorneno.DornenoSec.FileLength( sPath );
+				return Dorneno.DornenoSec.DornenoSecFile.FileLength( sPath );
 			}
 		}
 
@@ -624,33 +694,20 @@ namespace System.IO
 		{
 			if (sDirectory != null)
 			{
-				// Trailing backslashes are trimmed so exactly one precedes the wildcard; "C:\"
-				// becomes "C:\*".
+				// Trailing backslashes are trimmed.
 				sDirectory = sDirectory.TrimEnd( '\\' );
-				if (sDirectory.Length > 0)
+				if (sDirectory.Length > 0 && Directory.Exists( sDirectory ))
 				{
-					sDirectory += "\\*";
-					WIN32_FIND_DATA find_data; 
-					// The find API is used so that enumeration can stop at the first real entry,
-					// without listing the whole folder.
-					IntPtr hFindFile = FindFirstFile (sDirectory, out find_data); 
-					if ( hFindFile != INVALID_HANDLE_VALUE ) 
-					{ 
-						try 
-						{ 
-							bool result = true;
-							do
-							{
-								// The "." and ".." entries do not count as content.
-								if ((find_data.cFileName != ".") && (find_data.cFileName != ".."))
-									result = false;
-							} while (result && FindNextFile (hFindFile, out find_data));
-							return result;
-						} 
-						finally 
-						{ 
-							FindClose (hFindFile); 
-						} 
+					// Enumeration stops at the first real entry, without listing the whole folder
+					// (the find API of kernel32 is missing under Mono).
+					try
+					{
+						foreach (string sEntry in Directory.EnumerateFileSystemEntries( sDirectory ))
+							return false;
+						return true;
+					}
+					catch( UnauthorizedAccessException )
+					{
 					}
 				}
 			}
@@ -737,9 +794,9 @@ namespace System.IO
 				
 				string[] rv = null;
 				if( iConvertBWScan == 0 )
-				    rv = Dorneno.DornenoImage.ImageTransform.SplittTiff( sTiffFile, "", iPage );
+				    rv = Dorneno.DornenoImage.ImageTransform.SplittTiff( sTiffFile, sTargetDir, iPage );
 				else
-					rv = Dorneno.DornenoImage.ImageTransform.SplittTiffEx( sTiffFile, "", iPage, iConvertBWScan );
+					rv = Dorneno.DornenoImage.ImageTransform.SplittTiffEx( sTiffFile, sTargetDir, iPage, iConvertBWScan );
 
 				return rv;
 			}
