@@ -9,8 +9,7 @@ using System.Text;
 using System.Threading;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoDoc.Orm;
-using Dorneno.DornenoDoc.Orm.Mapping;
-using Dorneno.MySql.Data.MySqlClient;
+using MySql.Data.MySqlClient;
 using System.Data.OleDb;
 using System.Data.Odbc;
 using System.Text.RegularExpressions;
@@ -2473,7 +2472,7 @@ namespace Dorneno.DataConn
 							if(sOraHint.Length==0)
 							{
 								// Default Oracle hint when none is given.
-								sOraHint="INDEX(A) Db.Index(B) Db.Index(C)";
+								sOraHint="INDEX(A) INDEX(B) INDEX(C)";
 							}
 							sSql+="/*+ " + sOraHint +" */ ";
 						}				
@@ -3478,8 +3477,8 @@ namespace Dorneno.DataConn
 			                    System.Diagnostics.Trace.WriteLine("Processed sessionmemo for ItemKey " +
 			                                                       sReadLine.Substring(0, iIndexOfSessionMemo) + ".");
 			                }
-			                else if (sReadLine.ToUpper().IndexOf("DROP Db.Index") > -1 
-			                    || sReadLine.ToUpper().IndexOf("CREATE Db.Index") > -1 )
+			                else if (sReadLine.ToUpper().IndexOf("DROP INDEX") > -1 
+			                    || sReadLine.ToUpper().IndexOf("CREATE INDEX") > -1 )
 			                {
 			                    System.Diagnostics.Trace.WriteLine("Invalid SQL : " + sReadLine);
 			                }
@@ -3666,7 +3665,7 @@ namespace Dorneno.DataConn
 		                System.Diagnostics.Trace.WriteLine(string.Format("Set database version to {0} after upgrade.", sSchemaVersion));
 		                // The stored version is that of the last file that processed successfully,
 		                // even if an earlier file failed.
-		                SqlExec("UPDATE GLOBAL_VAR SET SESSION_VALUE=" + SqlEncode(sSchemaVersion) + " WHERE SESSION_VARIABLE='DECOSDB_VERSION'");
+		                SqlExec("UPDATE GLOBAL_VAR SET SESSION_VALUE=" + SqlEncode(sSchemaVersion) + " WHERE SESSION_VARIABLE='DORNENODB_VERSION'");
 		            }
 
 		            m_App.Item.SetProgress(100);
@@ -3913,9 +3912,9 @@ namespace Dorneno.DataConn
 				// DornenoDoc001-003-008-01 to 03-DocMan conversion.sql  //
 				//-----------------------------------------------------//
 
-				if(sFileNameNoExtension.StartsWith("DECOSD5.") || sFileNameNoExtension.StartsWith("DECOSD6."))
-					sVersion = sFileNameNoExtension.Substring("DECOSD".Length); // 001.140
-				else if (sFileNameNoExtension.StartsWith("DECOSDOC001."))
+				if(sFileNameNoExtension.StartsWith("DORNENOD5.") || sFileNameNoExtension.StartsWith("DORNENOD6."))
+					sVersion = sFileNameNoExtension.Substring("DORNENOD".Length); // 001.140
+				else if (sFileNameNoExtension.StartsWith("DORNENODOC001."))
 				{ 
 					// Old-style names take the text after the last '-' as the target version.
 					// Example: "...-06 TO 009" yields "009".
@@ -3984,7 +3983,7 @@ namespace Dorneno.DataConn
 					return string.Empty;
 
 				// Databases with no stored version are treated as 001.005.
-				return m_App.Config.GetGlobalVar("DECOSDB_VERSION", "001.005", null, true);
+				return m_App.Config.GetGlobalVar("DORNENODB_VERSION", "001.005", null, true);
 			}
 		}
 

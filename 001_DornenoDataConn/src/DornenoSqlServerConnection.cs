@@ -8,7 +8,6 @@ using System.Collections.Specialized;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;
-using Dorneno.DornenoDoc.DbObjects;
 
 namespace Dorneno.DataConn
 {
