@@ -243,7 +243,7 @@ namespace Dorneno.DataConn
 			if (sTable.Length == 0)
 				return sSql;
 
-			string sPattern = @"\bFROM\s+(\w+\s*,\s*)*" + Regex.Escape(sTable) + @"\b";
+			string sPattern = @"\bFROM\s+(\w+(\s+(AS\s+)?\w+)?\s*,\s*)*" + Regex.Escape(sTable) + @"\b";
 			if (!string.IsNullOrEmpty(sTableAlias))
 				sPattern += @"\s+(AS\s+)?" + Regex.Escape(sTableAlias) + @"\b";
 			Match match = Regex.Match(sSql, sPattern, RegexOptions.IgnoreCase);

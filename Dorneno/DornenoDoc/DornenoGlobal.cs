@@ -14,11 +14,14 @@ namespace Dorneno.DornenoDoc
 			return oValue == null || oValue is DBNull ? string.Empty : oValue.ToString().Trim();
 		}
 
+		/// <summary>
+		/// Numbers are rounded and kept within the range of Int32; null and other texts are 0.
+		/// </summary>
 		public static int ConvertNullToInt32(object oValue)
 		{
 			int iValue;
 			if (oValue is IConvertible && !(oValue is string) && !(oValue is DBNull))
-				return Convert.ToInt32(oValue);
+				return (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(Convert.ToDecimal(oValue))));
 			return int.TryParse(ConvertNullAndTrim(oValue), out iValue) ? iValue : 0;
 		}
 
