@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Diagnostics;
 using Dorneno.DataConn;
 using Dorneno.DornenoApp.Db;

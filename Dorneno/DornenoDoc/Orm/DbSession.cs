@@ -37,18 +37,18 @@ namespace Dorneno.DornenoDoc.Orm
 	/// </summary>
 	public class DbSession : IDbSession
 	{
+		private readonly string m_sConnectionString;
+		private readonly NhibernateDbProvider m_dbProvider;
+		private readonly DbContext m_dbContext;
+		private readonly NhibernateDialect m_dialect;
+
 		public DbSession(string sConnectionString, NhibernateDbProvider dbProvider, DbContext dbContext, NhibernateDialect dialect)
 		{
-			ConnectionString = sConnectionString;
-			DbProvider = dbProvider;
-			Context = dbContext;
-			Dialect = dialect;
+			m_sConnectionString = sConnectionString;
+			m_dbProvider = dbProvider;
+			m_dbContext = dbContext;
+			m_dialect = dialect;
 		}
-
-		public string ConnectionString { get; private set; }
-		public NhibernateDbProvider DbProvider { get; private set; }
-		public DbContext Context { get; private set; }
-		public NhibernateDialect Dialect { get; private set; }
 
 		public void Dispose()
 		{
