@@ -62,6 +62,7 @@ namespace Dorneno.Tests
 			Db.SqlQuery(ds, "ITEM", new SqlCommandParam { Sql = sSql.Replace("FROM ITEM", "FROM ITEM I"), CmdParams = cmdParams });
 			Assert.Equal("O'Brien \\ 50%", ds.Tables["ITEM"].Rows[0]["TEXT1"]);
 
+			Assert.Equal("@N(5) @DT20240229131415", Db.SqlFirstString("SELECT '@N(5) @DT20240229131415'"));
 			Assert.Equal(1, Db.SqlExec("DELETE" + sWhere));
 			Assert.Equal(-1, Db.SqlExec("DELETE FROM NO_SUCH_TABLE"));
 			Assert.Equal("", Db.SqlFirstString("SELECT TEXT1" + sWhere));
