@@ -9,7 +9,6 @@ using System.IO;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;
-using Dorneno.DornenoDoc.GnrMethGnrProperty;
 using Dorneno.GaltaNia;
 using Dorneno.DornenoDoc.Ztc.CaseTypeRelation;
 using Dorneno.KCS.Client;

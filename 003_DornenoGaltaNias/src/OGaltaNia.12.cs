@@ -2,7 +2,6 @@ using System;
 
 using Dorneno.DornenoApp;
 using Dorneno.GaltaNia;
-using Dorneno.DornenoDB;
 using Dorneno.DornenoDoc;
 
 namespace Dorneno.GaltaNias

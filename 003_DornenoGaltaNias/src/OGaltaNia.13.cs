@@ -9,41 +9,17 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc.Orm;
 using Dorneno.GaltaNia;
-using Dorneno.Script.Context;
-using JoinNow.Actions;
-using JoinNow.Actions.Item;
-using JoinNow.Entities;
-using Dorneno.SigningService.Client.Proxy;
-using Dorneno.Task.Client;
 using System.Web.SessionState;
-using Dorneno.Logging;
 using System.Web.UI.WebControls;
-using Dorneno.DornenoDoc.DornenoApi.Config;
-using Dorneno.DornenoSec.Rules;
-using Dorneno.Signing;
-using Dorneno.Signing.Configuration;
-using Dorneno.Utils;
-using JoinNow.Entities.Exceptions;
-using Dorneno.DornenoSec.CriticalInfrastructure;
-using Dorneno.DornenoDoc.DornenoApi.Security;
-using Dorneno.DornenoDoc.DornenoApi.Database;
-using Dorneno.DornenoDoc.DornenoApi;
-using Dorneno.DornenoApp.Utilities;
-using Dorneno.FileTransport.Client;
 using Dorneno.Search.Entities;
-using Dorneno.SigningService.Client;
-using Dorneno.Caching;
 
 using DataRow = System.Data.DataRow;
-using DornenoArgObject = Dorneno.DornenoDoc.DornenoArgObject;
-using DornenoRequest = Dorneno.DornenoDoc.DornenoRequest;
 using IGaltaNia = Dorneno.GaltaNia.IGaltaNia;
 using GaltaNiaBase = Dorneno.GaltaNia.GaltaNia;
 using Task = System.Threading.Tasks.Task;
 
 namespace Dorneno.GaltaNias
 {
-    using Dorneno.Activation.Entities;
     using System.Threading.Tasks;
 
     /// <summary>

@@ -16,10 +16,8 @@ using Dorneno.DornenoDoc;
 using Dorneno.GaltaNia;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.SigningService.Client.Config;
 using Dorneno.DornenoSec;
 using Dorneno.Search.Entities;
-using JoinNow.Entities;
 using System.Linq;
 
 namespace Dorneno.GaltaNias

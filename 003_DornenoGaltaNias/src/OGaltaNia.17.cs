@@ -1,4 +1,3 @@
-using Dorneno.ADFS;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;

@@ -11,7 +11,7 @@ using Dorneno.DornenoDoc.Orm.Model;
 using Dorneno.GaltaNia;
 using Dorneno.DornenoDoc.PerformanceCounters;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoDoc.Ztc;
 
 namespace Dorneno.GaltaNias

@@ -7,13 +7,9 @@ namespace Dorneno.GaltaNias {
     using System.Web;
     using Dorneno.DornenoApp;
     using Dorneno.DornenoApp.Db;
-    using Dorneno.DornenoApp.Search;
     using Dorneno.DornenoDoc;
     using Dorneno.GaltaNia;
-    using Dorneno.DornenoPackage;
-    using Dorneno.DornenoView;
     using Dorneno.DornenoSec;
-    using Dorneno.PackageBackup;
     using System.Xml.Serialization;
     using System.Drawing.Imaging;
 

@@ -13,8 +13,6 @@ using Dorneno.DornenoDoc.Orm.Model;
 using Dorneno.GaltaNia;
 using Dorneno.KCS.Client;
 using Item = Dorneno.DornenoDoc.Orm.Model.Item;
-using DornenoHtmlParser;
-using Dorneno.DornenoApp.Message;
 
 namespace Dorneno.GaltaNias
 {

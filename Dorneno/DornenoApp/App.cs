@@ -44,6 +44,32 @@ namespace Dorneno.DornenoApp
 			DATETIME = FIELD_TYPE_DATE
 		}
 
+		/// <summary>Properties of a book (the BOOK_PROPERTIES flags of a container).</summary>
+		[Flags]
+		public enum BookProperty
+		{
+			Invalid = -1,
+			None = 0,
+			Hierarchical = 1,
+			ViewBookAsHierarchy = 2,
+			ViewBookBothAsHierarchyAndFlat = 4,
+			HandledItemReadOnlyOn = 8,
+			HandledItemReadOnlyOff = 16,
+			BookServicesDefault = 32,
+			DecisionBook = 64,
+			EmbeddedDocumentBook = 128,
+			TableFieldsFolder = 256,
+			TableFieldsComapny = 512,
+			bkIsNotHierarchicalBook = 1024
+		}
+
+		public enum CheckInOutStatus { Uninitialized, Allowed, CheckedOutByOther, NotAllowed }
+
+		public enum BookListTypes { None, AddressBook, ContactBook, AddressRelatedCases, FormRelatedCases, CompetenceList }
+
+		/// <summary>What an audit row records.</summary>
+		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote }
+
 		public static InitFlags InitializationFlags { get; set; }
 
 		public App(string sAppId)
