@@ -183,7 +183,7 @@ namespace Dorneno.DornenoDoc
 			{
 				if (m_lstFields[i] == "GLOBALFILTER_VALUE")
 					continue;
-				string sCondition = FieldCondition(sAlias + m_lstFields[i], m_lstFields[i], m_lstValues[i]);
+				string sCondition = FieldCondition(sAlias + DornenoGlobal.GetSafeSqlSymbolList(m_lstFields[i]), m_lstFields[i], m_lstValues[i]);
 				if (sCondition.Length > 0)
 					sb.Append(" AND (").Append(sCondition).Append(")");
 			}
@@ -193,7 +193,7 @@ namespace Dorneno.DornenoDoc
 			List<string> lstGlobal = new List<string>();
 			foreach (System.Collections.DictionaryEntry entry in GlobalFilterFields)
 			{
-				string sField = (string)entry.Key;
+				string sField = DornenoGlobal.GetSafeSqlSymbolList((string)entry.Key);
 				string sValue = DornenoGlobal.ConvertNullAndTrim(entry.Value);
 				if (sValue.Length == 0)
 					continue;
