@@ -305,9 +305,9 @@ namespace Dorneno.GaltaNias
         /// <param name="bRecalcMacros">When true the linkitem will have its linked item recalculated (performs CopyLinkFields and calculates document or folder macros (SECL), performs SetRecentItems (unchecked), sets xUpdateHandle(SECL) (unchecked), fieldeventmacrocalls (unchecked))</param>
         public void LinkSelection(string sSelectionKey, bool bLinkAsParents, bool bClearSelection, bool bRecalcMacros, string sRelType, string sItemRelExtra)
         {
-            GaltaNiaSelection selection = new GaltaNiaSelection(sSelectionKey, m_App);
+            OGaltaNiaSelection selection = new OGaltaNiaSelection(sSelectionKey, m_App);
 
-            if (((GaltaNia.GaltaNia)selection).Exists)
+            if (((OGaltaNia)selection).Exists)
             {
                 DataSet ds = selection.SelectedKeys;
                 string sItemKeyOfRelatedItem = string.Empty;
@@ -711,11 +711,11 @@ namespace Dorneno.GaltaNias
 
             // Each reltype in the '|'-separated list is applied to every selected row. A row
             // unlinked under two reltypes counts twice in iSucceededUnlinkedCount.
-            GaltaNiaSelection selection = new GaltaNiaSelection(sSelectionKey, m_App);
+            OGaltaNiaSelection selection = new OGaltaNiaSelection(sSelectionKey, m_App);
             iSucceededUnlinkedCount = 0;
             bool bReversed = false;
 
-            if (((GaltaNia.GaltaNia)selection).Exists)
+            if (((OGaltaNia)selection).Exists)
             {
                 DataSet ds = selection.SelectedKeys;
 

@@ -245,7 +245,7 @@ namespace Dorneno.GaltaNias
                         // Remove current default address, if any
                         if (sCurrentDefaultLink.Length > 0)
                         {
-                            this.UnlinkItemByKey(sCurrentDefaultLink, "CONTACTDEFAULTADDRTYPE");
+                            this.UnlinkItemByKey(sCurrentDefaultLink, "CONTACTDEFAULTADDRTYPE", false);
                         }
                         switch (sDefaultAddressType)
                         {
@@ -257,7 +257,7 @@ namespace Dorneno.GaltaNias
                                 break;
                             default:
                                 this.ItemDataRow["BOL1"] = "1";
-                                this.LinkItemByKey(this.m_App.User.DefaultAddressType, "CONTACTDEFAULTADDRTYPE");
+                                this.LinkItemByKey(this.m_App.User.DefaultAddressType, "CONTACTDEFAULTADDRTYPE", false);
                                 break;
                         }
                         break;

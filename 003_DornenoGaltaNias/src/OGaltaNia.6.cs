@@ -97,7 +97,7 @@ namespace Dorneno.GaltaNias
             try
             {
                 // An empty child type or the "do not copy" setting gives an empty relation type.
-                if(sChildType.Length > 0 && CopyContactType != ContactTypeToCopy.DoNotCopyContacts)
+                if(sChildType.Length > 0 && CopyContactType != ContactTypeToCopy.None)
                 {
                     sRelType = Application.Item.GetRelType(sParentType, sChildType);
                     // Direct contacts replace the relation type found above with the one for a
@@ -499,7 +499,7 @@ namespace Dorneno.GaltaNias
                 }
                 //this stuff is here because main items need their contents from the item form in the linked base content control before save
                 if(IsMainItemType)
-                    UpdateContentControlFromItem(this);
+                    UpdateContentControlFromItem(this, false);
 
                 // Only filled when empty and not suppressed, so an existing creation date is never
                 // overwritten.
@@ -548,7 +548,7 @@ namespace Dorneno.GaltaNias
                 UpdateAfterCommitMacros();
 
 
-                UpdateZtcField();
+                UpdateZtcField(null);
 
                 // Building the statement also stamps ITEM_TIMESTAMP in the row, so ARCHIVED, owner
                 // and SUBJECT1 comparisons above and below still see the original versions until

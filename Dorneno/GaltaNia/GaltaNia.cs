@@ -1,5 +1,9 @@
-using System.Collections.Generic;
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.Web.Caching;
 using Dorneno.DornenoApp;
+using Dorneno.DornenoApp.Db;
 using Dorneno.GaltaNias;
 
 namespace Dorneno.GaltaNia
@@ -10,6 +14,12 @@ namespace Dorneno.GaltaNia
 	/// </summary>
 	public partial class GaltaNia : OGaltaNia
 	{
+		/// <summary>Items in the expiring cache of an App are kept under this prefix and their key.</summary>
+		private const string ITEMCACHEPREFIX = "GALTANIA.";
+
+		/// <summary>How long an unused item stays in the expiring cache.</summary>
+		private static readonly TimeSpan ItemCacheSlidingExpiration = new TimeSpan(0, 0, 15);
+
 		public GaltaNia(string sItemKey, App app) : base(sItemKey, app) { }
 		public GaltaNia(string sItemKey) : base(sItemKey) { }
 		public GaltaNia() { }
@@ -47,14 +57,134 @@ namespace Dorneno.GaltaNia
 			public int Sequence { get; set; }
 			public IGaltaNiaDocument DocumentItem { get; set; }
 		}
-	}
 
-	/// <summary>
-	/// A container item (book, folder).
-	/// </summary>
-	public class GaltaNiaContainer : GaltaNia, IGaltaNiaContainer
-	{
-		public GaltaNiaContainer(string sItemKey, App app) : base(sItemKey, app) { }
-		public GaltaNiaContainer() { }
+		/// <summary>
+		/// A new item object of the class that handles the item type, without key or App. This is
+		/// the one place that maps item types to classes.
+		/// </summary>
+		public static IGaltaNia GetIGaltaNiaFromType(string sItemType)
+		{
+			string sType = (sItemType ?? string.Empty).Trim().ToUpper();
+			OGaltaNia item;
+			switch (sType)
+			{
+				case "CONTAINER":
+				case "ADMINCONTAINER":
+				case "RECENTCONTAINER":
+					item = new GaltaNiaContainer();
+					break;
+				case "DOCUMENT":
+					item = new GaltaNiaDocument();
+					break;
+				case "ACTIVITY":
+					item = new OGaltaNiaActivity();
+					break;
+				case "WORKFLOW":
+					item = new GaltaNiaWorkFlow();
+					break;
+				case "WORKFLOWINSTANCE":
+					item = new GaltaNiaWFInstance();
+					break;
+				case "FOLDERTAB":
+					item = new GaltaNiaFolderTab();
+					break;
+				case "ITEMREL_EXTENSION":
+				case "REL_EXTENSION":
+				case "RELEXTENSION":
+					item = new GaltaNiaRelExtension();
+					break;
+				case "SELECTION":
+					item = new OGaltaNiaSelection();
+					break;
+				default:
+					item = new GaltaNia();
+					break;
+			}
+			// Without a key the object can't read its type, so it is given the one asked for.
+			if (sType.Length > 0)
+				item.ItemType = sType;
+			return item;
+		}
+
+		/// <summary>
+		/// The same as GetIGaltaNiaFromType: a new item object of the class of the item type.
+		/// </summary>
+		public static IGaltaNia GetItemFromType(string sItemType)
+		{
+			return GetIGaltaNiaFromType(sItemType);
+		}
+
+		/// <summary>
+		/// A new item object for the item with key sItemKey. Its class follows sItemType, or the
+		/// item type stored in ITEM when none is given.
+		/// </summary>
+		public static IGaltaNia GetIGaltaNiaFromKey(string sItemKey, App app, string sItemType = null)
+		{
+			if (string.IsNullOrEmpty(sItemType) && !string.IsNullOrEmpty(sItemKey) && app != null)
+				sItemType = app.Item.GetItemType(sItemKey);
+			IGaltaNia item = GetIGaltaNiaFromType(sItemType);
+			item.ItemKey = sItemKey;
+			item.Application = app;
+			return item;
+		}
+
+		/// <summary>
+		/// The same as GetIGaltaNiaFromKey: a new item object for the item with key sItemKey.
+		/// </summary>
+		public static IGaltaNia GetItemFromKey(string sItemKey, App app, string sItemType = null)
+		{
+			return GetIGaltaNiaFromKey(sItemKey, app, sItemType);
+		}
+
+		/// <summary>
+		/// The item object for sItemKey from the expiring cache of the App, created and cached when
+		/// it is not there (or is there as another item type). A cached item carries "cached" in
+		/// its display context: changing its key afterwards is traced as unsafe.
+		/// </summary>
+		public static IGaltaNia GetIGaltaNiaFromExpiringCache(string sItemKey, App app, string sItemType = null)
+		{
+			if (string.IsNullOrEmpty(sItemKey) || app == null || app.Cache.ExpiringCache == null)
+				return GetIGaltaNiaFromKey(sItemKey, app, sItemType);
+
+			string sCacheKey = ITEMCACHEPREFIX + sItemKey;
+			IGaltaNia item = app.Cache.ExpiringCache[sCacheKey] as IGaltaNia;
+			if (item != null && string.Compare(item.ItemKey, sItemKey, true) == 0
+				&& (string.IsNullOrEmpty(sItemType) || string.Compare(item.ItemType, sItemType, true) == 0))
+			{
+				return item;
+			}
+
+			item = GetIGaltaNiaFromKey(sItemKey, app, sItemType);
+			item.DisplayContext["cached"] = true;
+			try
+			{
+				app.Cache.ExpiringCache.Insert(sCacheKey, item, null, Cache.NoAbsoluteExpiration, ItemCacheSlidingExpiration);
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine(ex);
+			}
+			return item;
+		}
+
+		/// <summary>
+		/// A command for sSql in which {0} stands for the parameter that holds the key sKey.
+		/// </summary>
+		protected static IDbCommand KeyCommand(IElsaRio db, string sSql, string sKey)
+		{
+			return db.CreateCommand(string.Format(sSql, db.FormatParam("Key")),
+				new CommandParameter { ParameterName = "Key", Value = sKey, DataType = DbDataType.String });
+		}
+
+		/// <summary>
+		/// Drops the item object of sItemKey from the expiring cache of the App, so the next
+		/// GetIGaltaNiaFromExpiringCache reads the item again.
+		/// </summary>
+		public static void RemoveIGaltaNiaFromExpiringCache(string sItemKey, App app)
+		{
+			if (string.IsNullOrEmpty(sItemKey) || app == null || app.Cache.ExpiringCache == null)
+				return;
+			app.Cache.ExpiringCache.Remove(ITEMCACHEPREFIX + sItemKey);
+		}
 	}
 }

@@ -10,9 +10,14 @@ namespace Dorneno.GaltaNia
 	public enum CanArchiveStatusCode { Cannot, Can, CanArchive = Can, CanArchive_IsArchived, CanButLinkedDocuments }
 
 	/// <summary>
-	/// An item that is in the cache of another App, and can't be used with this one.
+	/// An item from the item cache whose key or data set is changed: what is traced (not thrown)
+	/// when a cached item is reused for something else.
 	/// </summary>
 	public class UnsafeCachedItemException : System.Exception
 	{
+		public UnsafeCachedItemException(object oItem)
+			: base("Item " + ((oItem as IGaltaNia)?.ItemKey ?? string.Empty) + " from the item cache is changed; other users of the cached item see the change.")
+		{
+		}
 	}
 }

@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using Dorneno.DornenoDoc.Ztc.CaseTypeRelation;
+
+namespace Dorneno.DornenoDoc.Ztc
+{
+	/// <summary>
+	/// A case type of the case type catalogue (ZTC): its version, the handlers outside the
+	/// program that work on its cases, and how it relates to other case types.
+	/// </summary>
+	public class CaseType
+	{
+		public string VersionId { get; set; } = string.Empty;
+
+		public List<string> ExternalHandlers { get; } = new List<string>();
+
+		/// <summary>The relation to other case types, by their version id.</summary>
+		public Dictionary<string, CaseTypeRelationType> RelatedCaseTypes { get; } = new Dictionary<string, CaseTypeRelationType>();
+
+		public bool HasExternalHandlers()
+		{
+			return ExternalHandlers.Count > 0;
+		}
+
+		/// <summary>
+		/// How the case type sVersionId relates to this one; None when it doesn't. The second
+		/// argument (whether a relation given the other way round counts) changes nothing here:
+		/// a case type knows only its own relations.
+		/// </summary>
+		public CaseTypeRelationType GetCaseTypeRelationType(string sVersionId, bool bBothDirections)
+		{
+			CaseTypeRelationType ctrType;
+			if (sVersionId != null && RelatedCaseTypes.TryGetValue(sVersionId, out ctrType))
+				return ctrType;
+			return CaseTypeRelationType.None;
+		}
+	}
+}
