@@ -13,8 +13,6 @@ namespace Dorneno.GaltaNia
 	[XmlRoot("ItemNotes")]
 	public class ItemNotes
 	{
-		private static readonly XmlSerializer s_Serializer = new XmlSerializer(typeof(ItemNotes));
-
 		[XmlElement("Note")]
 		public Note[] Notes { get; set; }
 
@@ -23,7 +21,7 @@ namespace Dorneno.GaltaNia
 		{
 			using (StringReader reader = new StringReader(sXml))
 			{
-				return (ItemNotes)s_Serializer.Deserialize(reader);
+				return (ItemNotes)new XmlSerializer(typeof(ItemNotes)).Deserialize(reader);
 			}
 		}
 
@@ -35,7 +33,7 @@ namespace Dorneno.GaltaNia
 			ns.Add(string.Empty, string.Empty);
 			using (XmlWriter writer = XmlWriter.Create(sbXml, new XmlWriterSettings { OmitXmlDeclaration = true }))
 			{
-				s_Serializer.Serialize(writer, this, ns);
+				new XmlSerializer(typeof(ItemNotes)).Serialize(writer, this, ns);
 			}
 			return sbXml.ToString();
 		}
