@@ -8,6 +8,7 @@ using Dorneno.DornenoDoc;
 using Dorneno.DornenoDoc.Orm.Model;
 using Dorneno.DornenoDoc.PerformanceCounters;
 using Dorneno.GaltaNia;
+using Item = Dorneno.DornenoDoc.Orm.Model.Item;
 
 namespace Dorneno.GaltaNias
 {

@@ -91,5 +91,6 @@ namespace Dorneno.DornenoApp
 		IDbCommand CreateCommand(SqlCommandParam sqlCmd);
 		string FormatParam(string sParamName);
 		bool ItemColumnExists(string sColumnName);
+		string GetItemFields();
 	}
 }

@@ -1,0 +1,87 @@
+using System;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Xml;
+using Dorneno.GaltaNia;
+
+namespace Dorneno.DornenoApp
+{
+	/// <summary>
+	/// The role an item has in a link (an address linked to a case as applicant, ...). The role
+	/// is kept in an extension item of type ITEMRELEXT: its parent is the related item, TEXT1 is
+	/// the role key, and the ITEMREL row points to it with ITEMREL_EXTENSION_KEY.
+	/// </summary>
+	public static class ItemRole
+	{
+		public const string ExtensionItemType = "ITEMRELEXT";
+
+		/// <summary>
+		/// Writes a LINKROLE element with the given attributes (mainitemkey, ismainitemparent,
+		/// reltypekey, relatedkey, rolekey) as the document.
+		/// </summary>
+		public static void GenerateLinkRoleXML(StringDictionary attributeValues, ref XmlDocument xmlDoc)
+		{
+			if (xmlDoc == null)
+				xmlDoc = new XmlDocument();
+			XmlElement xeRole = xmlDoc.CreateElement("LINKROLE");
+			foreach (DictionaryEntry de in attributeValues)
+				xeRole.SetAttribute((string)de.Key, (string)de.Value ?? string.Empty);
+			xmlDoc.RemoveAll();
+			xmlDoc.AppendChild(xeRole);
+		}
+
+		/// <summary>
+		/// Links the main item and the related item of a LINKROLE element (when they are not
+		/// linked yet) and gives the link the role. False when the element lacks a key.
+		/// </summary>
+		public static bool LinkRoleFromXML(IGaltaNia item, string sXml)
+		{
+			App app = item.Application;
+			IElsaRio db = app.DataConn;
+			XmlDocument xmlDoc = new XmlDocument();
+			xmlDoc.LoadXml(sXml);
+			XmlElement xeRole = xmlDoc.DocumentElement;
+			string sMainKey = xeRole.GetAttribute("mainitemkey");
+			string sRelatedKey = xeRole.GetAttribute("relatedkey");
+			string sRelType = xeRole.GetAttribute("reltypekey");
+			string sRoleKey = xeRole.GetAttribute("rolekey");
+			if (sMainKey.Length == 0 || sRelatedKey.Length == 0 || sRoleKey.Length == 0)
+				return false;
+
+			bool bMainIsParent = xeRole.GetAttribute("ismainitemparent") == "1";
+			string sParentKey = bMainIsParent ? sMainKey : sRelatedKey;
+			string sChildKey = bMainIsParent ? sRelatedKey : sMainKey;
+
+			string sRelWhere = " WHERE PARENT_KEY = " + db.SqlEncode(sParentKey) + " AND CHILD_KEY = " + db.SqlEncode(sChildKey) +
+				(sRelType.Length > 0 ? " AND RELTYPE_KEY = " + db.SqlEncode(sRelType) : string.Empty) + " AND ITEMREL_DELETED IS NULL";
+			string sItemRelKey = db.SqlFirstString("SELECT ITEMREL_KEY FROM ITEMREL" + sRelWhere);
+			if (sItemRelKey.Length == 0)
+			{
+				sItemRelKey = NewKey();
+				db.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, CHILD_KEY, PARENT_TYPE, CHILD_TYPE, RELTYPE_KEY) VALUES (" +
+					db.SqlEncode(sItemRelKey) + ", " + db.SqlEncode(sParentKey) + ", " + db.SqlEncode(sChildKey) + ", " +
+					db.SqlEncode(app.Item.GetItemType(sParentKey)) + ", " + db.SqlEncode(app.Item.GetItemType(sChildKey)) + ", " + db.SqlEncode(sRelType) + ")");
+			}
+
+			string sExtKey = db.SqlFirstString("SELECT ITEMREL_EXTENSION_KEY FROM ITEMREL WHERE ITEMREL_KEY = " + db.SqlEncode(sItemRelKey));
+			if (sExtKey.Length == 0)
+			{
+				sExtKey = NewKey();
+				db.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, TEXT1, ITEM_CREATED) VALUES (" + db.SqlEncode(sExtKey) + ", " +
+					db.SqlEncode(ExtensionItemType) + ", " + db.SqlEncode(sRelatedKey) + ", " + db.SqlEncode(sRoleKey) + ", " + db.DateToSql(DateTime.Now, true) + ")");
+				db.SqlExec("UPDATE ITEMREL SET ITEMREL_EXTENSION_KEY = " + db.SqlEncode(sExtKey) + " WHERE ITEMREL_KEY = " + db.SqlEncode(sItemRelKey));
+			}
+			else
+			{
+				db.SqlExec("UPDATE ITEM SET TEXT1 = " + db.SqlEncode(sRoleKey) + " WHERE ITEM_KEY = " + db.SqlEncode(sExtKey));
+			}
+			app.Item.SetItemTimeStamp(sMainKey);
+			return true;
+		}
+
+		private static string NewKey()
+		{
+			return Guid.NewGuid().ToString("N").ToUpper();
+		}
+	}
+}
