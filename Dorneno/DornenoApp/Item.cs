@@ -119,10 +119,14 @@ namespace Dorneno.DornenoApp
 			get { return m_App.DataConn.GetItemFields(); }
 		}
 
-		/// <summary>The number of ITEM columns a fully loaded item row has (MEMO included).</summary>
+		/// <summary>The number of columns in ItemFields: a fully loaded item row has at least these.</summary>
 		public int ItemFieldsCount
 		{
-			get { return ItemDataSchema.Columns.Count; }
+			get
+			{
+				string sFields = ItemFields;
+				return sFields.Length == 0 ? 0 : sFields.Split(',').Length;
+			}
 		}
 
 		/// <summary>

@@ -1,7 +1,7 @@
 -- Item types, relation types and the columns that the item functions (App.Item) read.
 -- Statements end with ';' at the end of a line; indexes are declared inside CREATE TABLE.
 
--- ROOT_TYPE: items of the type are listed in books; CUSTOM: a type the site defined;
+-- ROOT_TYPE: items of the type are listed in books; CUSTOM: a type the site defined,
 -- ROLE_LINK: links to items of the type may carry a role; MATH_MACROS: the math macros of the type.
 CREATE TABLE IF NOT EXISTS ITEMTYPE (
 	ITEMTYPE_KEY VARCHAR(32) NOT NULL PRIMARY KEY,
@@ -24,7 +24,7 @@ INSERT IGNORE INTO ITEMTYPE (ITEMTYPE_KEY, DESCRIPTION, ROOT_TYPE, CUSTOM, ROLE_
 INSERT IGNORE INTO ITEMTYPE (ITEMTYPE_KEY, DESCRIPTION, ROOT_TYPE, CUSTOM, ROLE_LINK) VALUES ('USER', 'User', '0', '0', '0');
 INSERT IGNORE INTO ITEMTYPE (ITEMTYPE_KEY, DESCRIPTION, ROOT_TYPE, CUSTOM, ROLE_LINK) VALUES ('ITEMRELEXT', 'Link role', '0', '0', '0');
 
--- QUANTITY: 1 one to one, 2 one to many, 3 many to one, 4 many to many (Item.RelTypeQuantity);
+-- QUANTITY: 1 one to one, 2 one to many, 3 many to one, 4 many to many (Item.RelTypeQuantity),
 -- AS_ADDRESS: a contact linked with this type stands in the place of an address.
 CREATE TABLE IF NOT EXISTS RELTYPE (
 	RELTYPE_KEY VARCHAR(32) NOT NULL PRIMARY KEY,
