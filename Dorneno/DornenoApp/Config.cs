@@ -16,10 +16,17 @@ namespace Dorneno.DornenoApp
 		private readonly App m_App;
 		private readonly Hashtable m_htGlobalVars = Hashtable.Synchronized(new Hashtable());
 
+		private ConfigLicense m_License;
+		private ReferenceCopy m_ReferenceCopy;
+		private bool? m_bItemRelExtensionExist;
+		private bool? m_bExternalIdColumnExists;
+
 		public Config(App app)
 		{
 			m_App = app;
 			DisableSqlParameterParsing = GetBool("DISABLESQLPARAMETERPARSING");
+			DisableAutomaticWorkflow = GetBool("DISABLEAUTOMATICWORKFLOW");
+			DisableItemEvents = GetBool("DISABLEITEMEVENTS");
 		}
 
 		/// <summary>
@@ -34,11 +41,22 @@ namespace Dorneno.DornenoApp
 			return setting != null ? setting.Value : sDefault;
 		}
 
-		private static bool GetBool(string sKey)
+		private static bool GetBool(string sKey, bool bDefault = false)
 		{
 			string sValue = Get(sKey);
+			if (sValue.Length == 0)
+				return bDefault;
 			return sValue == "1" || string.Compare(sValue, "true", true) == 0;
 		}
+
+		private static int GetInt(string sKey, int iDefault)
+		{
+			string sValue = Get(sKey);
+			return sValue.Length == 0 ? iDefault : DornenoDoc.DornenoGlobal.ConvertNullToInt32(sValue);
+		}
+
+		/// <summary>The program runs as the JoinNow site (JOINNOW setting).</summary>
+		public static bool IsJoinNow { get { return GetBool("JOINNOW"); } }
 
 		/// <summary>The database, in the Admin.ini form (e.g. DRIVER={MySQL};SERVER=..;DATABASE=..;USER=..;PASSWORD=..;).</summary>
 		public string ConnectString { get { return Get("CONNECTSTRING"); } }
@@ -61,6 +79,150 @@ namespace Dorneno.DornenoApp
 		public bool IndexByUserProfile { get { return GetBool("INDEXBYUSERPROFILE"); } }
 		public bool EnableUnicodeSupport { get { return GetBool("ENABLEUNICODESUPPORT"); } }
 		public bool UseOracleDataClient { get { return GetBool("USEORACLEDATACLIENT"); } }
+
+		public bool AllowInvisibleWorkflow { get { return GetBool("ALLOWINVISIBLEWORKFLOW"); } }
+		/// <summary>A contact may stand in more than one contact book.</summary>
+		public bool AllowMultiConBook { get { return GetBool("ALLOWMULTICONBOOK"); } }
+		public bool AllowToRenameFiles { get { return GetBool("ALLOWTORENAMEFILES"); } }
+		public bool AlwaysCopyLinkedFields { get { return GetBool("ALWAYSCOPYLINKEDFIELDS"); } }
+		public bool AutoLinkFolderContacts { get { return GetBool("AUTOLINKFOLDERCONTACTS"); } }
+		public bool CanSetRightOnNewTemplate { get { return GetBool("CANSETRIGHTONNEWTEMPLATE"); } }
+		public bool CopyAddressOnFolderLink { get { return GetBool("COPYADDRESSONFOLDERLINK"); } }
+		public bool DatabaseFileStorageEnabled { get { return GetBool("DATABASEFILESTORAGEENABLED"); } }
+		public bool DecisionMakingEnabled { get { return GetBool("DECISIONMAKINGENABLED"); } }
+		public bool DeleteExclusiveLinkedDocuments { get { return GetBool("DELETEEXCLUSIVELINKEDDOCUMENTS"); } }
+		public bool DisableWriteFTIndex { get { return GetBool("DISABLEWRITEFTINDEX"); } }
+		public bool DoNotLinkAddressToMailingCodeIfSingle { get { return GetBool("DONOTLINKADDRESSTOMAILINGCODEIFSINGLE"); } }
+		public bool EnableNotifications { get { return GetBool("ENABLENOTIFICATIONS"); } }
+		public bool EnableUnicodeFilenames { get { return GetBool("ENABLEUNICODEFILENAMES"); } }
+		public bool LinkFolderToHandledFolder { get { return GetBool("LINKFOLDERTOHANDLEDFOLDER"); } }
+		/// <summary>Handled items are read-only unless their book says otherwise.</summary>
+		public bool MakeHandledReadOnly { get { return GetBool("MAKEHANDLEDREADONLY"); } }
+		public bool SetBookHandlersFromUserRights { get { return GetBool("SETBOOKHANDLERSFROMUSERRIGHTS"); } }
+		public bool SigningServiceMobilePhoneRequired { get { return GetBool("SIGNINGSERVICEMOBILEPHONEREQUIRED"); } }
+		public bool SortOnDesc { get { return GetBool("SORTONDESC"); } }
+		public bool UnlinkOldWorkflowOnMoveItem { get { return GetBool("UNLINKOLDWORKFLOWONMOVEITEM"); } }
+		public bool UpdateCompletedWFMacros { get { return GetBool("UPDATECOMPLETEDWFMACROS"); } }
+		public bool UseExternalSearchEngine { get { return GetBool("USEEXTERNALSEARCHENGINE"); } }
+		public bool UseMark { get { return GetBool("USEMARK"); } }
+		public bool UseRightsOnWorkflows { get { return GetBool("USERIGHTSONWORKFLOWS"); } }
+		public bool UseVersionManagement { get { return GetBool("USEVERSIONMANAGEMENT"); } }
+		public bool UseWorkflow { get { return GetBool("USEWORKFLOW"); } }
+		public bool UseZtcFieldIndex { get { return GetBool("USEZTCFIELDINDEX"); } }
+
+		/// <summary>The site of the web pages, the base of routed links.</summary>
+		public string AspxSite { get { return Get("ASPXSITE", BaseUrl); } }
+		/// <summary>The URL that opens an item when its key is appended.</summary>
+		public string ItemPageFullUrl { get { return Get("ITEMPAGEFULLURL", AspxSite.TrimEnd('/') + "/item.aspx?i="); } }
+		/// <summary>New main items get this prefix and a new GUID as external id, when set.</summary>
+		public string DefaultExternalIdentifierPrefix { get { return Get("DEFAULTEXTERNALIDENTIFIERPREFIX"); } }
+		/// <summary>The ITEM fields the index is written for, as |FIELD|FIELD|.</summary>
+		public string IndexFieldList { get { return Get("INDEXFIELDLIST", "|SUBJECT1|SUBJECT2|TEXT1|"); } }
+		/// <summary>The item types that take the item types of their folder, as TYPE|TYPE.</summary>
+		public string InheritFolderItemTypes { get { return Get("INHERITFOLDERITEMTYPES"); } }
+		public string KCSContactHistoryUrl { get { return Get("KCSCONTACTHISTORYURL"); } }
+		public string KCSSystemCode { get { return Get("KCSSYSTEMCODE"); } }
+		public string SigningServiceMobilePhoneFieldContact { get { return Get("SIGNINGSERVICEMOBILEPHONEFIELDCONTACT", "TEXT9"); } }
+		public string SigningServiceMobilePhoneFieldUser { get { return Get("SIGNINGSERVICEMOBILEPHONEFIELDUSER", "TEXT9"); } }
+		/// <summary>The relation types whose links get no sequence, as TYPE|TYPE.</summary>
+		public string SkipSequenceForReltypes { get { return Get("SKIPSEQUENCEFORRELTYPES"); } }
+		public string ZtcRootBookKey { get { return Get("ZTCROOTBOOKKEY"); } }
+		public string ZtcRootExclusiveDocumentBookKey { get { return Get("ZTCROOTEXCLUSIVEDOCUMENTBOOKKEY"); } }
+
+		/// <summary>The rights (15: all, 0: none) on table values that have no rights of their own.</summary>
+		public int DefaultTableRight { get { return GetInt("DEFAULTTABLERIGHT", 15); } }
+		/// <summary>The rights (15: all, 0: none) on workflows that have no rights of their own.</summary>
+		public int DefaultWorkflowRight { get { return GetInt("DEFAULTWORKFLOWRIGHT", 15); } }
+		/// <summary>The days a document stays checked out when its folder sets none.</summary>
+		public int DocumentCheckOutDays { get { return GetInt("DOCUMENTCHECKOUTDAYS", 0); } }
+		public int MaxRelatedDocumentItems { get { return GetInt("MAXRELATEDDOCUMENTITEMS", 100); } }
+
+		/// <summary>Set while no workflow may start by itself (DISABLEAUTOMATICWORKFLOW setting at start).</summary>
+		public bool DisableAutomaticWorkflow { get; set; }
+
+		/// <summary>Set while item events are not raised (DISABLEITEMEVENTS setting at start).</summary>
+		public bool DisableItemEvents { get; set; }
+
+		/// <summary>The ITEM table has the external id column IT_EXTID.</summary>
+		public bool ExternalIdColumnExists
+		{
+			get
+			{
+				if (m_bExternalIdColumnExists == null)
+					m_bExternalIdColumnExists = m_App.DataConn.ItemColumnExists("IT_EXTID");
+				return m_bExternalIdColumnExists.Value;
+			}
+		}
+
+		/// <summary>The database has the ITEMREL_EXTENSION table (extra data of relations).</summary>
+		public bool ItemRelExtensionExist
+		{
+			get
+			{
+				if (m_bItemRelExtensionExist == null)
+				{
+					DataSet ds = new DataSet();
+					try
+					{
+						m_App.DataConn.SqlQuery("SELECT * FROM ITEMREL_EXTENSION WHERE 1=0", ds, "ITEMREL_EXTENSION");
+					}
+					catch (Exception ex)
+					{
+						System.Diagnostics.Trace.WriteLine(ex);
+					}
+					m_bItemRelExtensionExist = ds.Tables.Count > 0 && ds.Tables[0].Columns.Count > 0;
+				}
+				return m_bItemRelExtensionExist.Value;
+			}
+		}
+
+		/// <summary>
+		/// True when audit rows are written for the audit type: the AUDIT setting is 1 (all
+		/// types) or names the type in a list (e.g. New|Update|aDelete).
+		/// </summary>
+		public bool AuditEnabled(App.AuditType auditType)
+		{
+			string sAudit = Get("AUDIT");
+			if (sAudit == "1" || string.Compare(sAudit, "true", true) == 0)
+				return true;
+			return ("|" + sAudit.ToUpper() + "|").IndexOf("|" + auditType.ToString().ToUpper() + "|") >= 0;
+		}
+
+		/// <summary>
+		/// True when the feature is on: its setting FEATURE_NAME is 1, or lists the item type
+		/// sItemType (as TYPE|TYPE).
+		/// </summary>
+		public bool FeatureEnabled(Feature feature, string sItemType = null)
+		{
+			// Orm and ORMItem are one feature: its name is fixed here, not left to ToString().
+			string sName = feature == Feature.Orm ? "ORM" : feature.ToString().ToUpper();
+			string sValue = Get("FEATURE_" + sName);
+			if (sValue == "1" || string.Compare(sValue, "true", true) == 0)
+				return true;
+			return !string.IsNullOrEmpty(sItemType) && ("|" + sValue.ToUpper() + "|").IndexOf("|" + sItemType.ToUpper() + "|") >= 0;
+		}
+
+		/// <summary>The options of the licence of the database.</summary>
+		public ConfigLicense License
+		{
+			get
+			{
+				if (m_License == null)
+					m_License = new ConfigLicense(m_App);
+				return m_License;
+			}
+		}
+
+		/// <summary>What is copied with an item of each type (reference copy).</summary>
+		public ReferenceCopy ReferenceCopy
+		{
+			get
+			{
+				if (m_ReferenceCopy == null)
+					m_ReferenceCopy = new ReferenceCopy(this);
+				return m_ReferenceCopy;
+			}
+		}
 
 		/// <summary>Set while scripts run that must reach the database as written.</summary>
 		public bool DisableSqlParameterParsing { get; set; }
@@ -102,6 +264,19 @@ namespace Dorneno.DornenoApp
 			if (db.SqlExec(db.CreateCommand("UPDATE GLOBAL_VAR SET SESSION_MEMO=" + db.FormatParam("Memo") + " WHERE SESSION_VARIABLE=" + db.FormatParam("Name"), aParams)) < 1)
 				db.SqlExec(db.CreateCommand("INSERT INTO GLOBAL_VAR (SESSION_MEMO, SESSION_VARIABLE) VALUES (" + db.FormatParam("Memo") + ", " + db.FormatParam("Name") + ")", aParams));
 		}
+	}
+
+	/// <summary>
+	/// Features that are switched on one by one (settings FEATURE_NAME). Names that mean the same
+	/// feature have the same value.
+	/// </summary>
+	public enum Feature
+	{
+		Orm,
+		DataModelConvert039,
+		LocalDateStorage,
+		UINewTextField,
+		ORMItem = Orm
 	}
 
 	/// <summary>

@@ -1,10 +1,87 @@
+using System;
+using System.Data;
+using Dorneno.DornenoDoc;
+using Dorneno.GaltaNia;
+
 namespace Dorneno.DornenoApp
 {
-	/// <summary>Workflow look-ups of an App.</summary>
+	/// <summary>
+	/// Workflow look-ups of an App. A main item has its workflow instances (WORKFLOWINSTANCE
+	/// items) as children of the relation type ITEMTYPEWF; an instance stands under the workflow
+	/// it was made from (IT_PARENT_KEY), and BOL3 marks it finished. A new version of a
+	/// workflow is the child of the version it replaces by the relation type WORKFLOWVERSION.
+	/// </summary>
 	public class WorkFlow
 	{
-		public enum DefaultWorklowASyncSettings { None }
+		/// <summary>How a default workflow runs (NUM2 of a DEFAULTWORKFLOWSETTING): 1 asynchronously, 2 not.</summary>
+		public enum DefaultWorklowASyncSettings { None = 0, Async = 1, Sync = 2 }
 
 		public enum WorkflowLinkError { NoError }
+
+		private readonly App m_App;
+
+		public WorkFlow(App app)
+		{
+			m_App = app;
+		}
+
+		/// <summary>The days of the running postponements of the main item (WORKFLOW_POSTPONEMENT rows not ended).</summary>
+		public int GetActivePostponementTerm(string sMainItemKey)
+		{
+			return m_App.DataConn.SqlFirstNum(m_App.SqlCommand("SELECT SUM(POSTPONED_DAYS) FROM WORKFLOW_POSTPONEMENT WHERE ITEM_KEY = {0} AND POSTPONE_END IS NULL", sMainItemKey));
+		}
+
+		/// <summary>The key of the workflow a workflow instance was made from; empty when none.</summary>
+		public string GetWorkflowOriginal(string sWorkflowInstanceKey)
+		{
+			return m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY = {0}", sWorkflowInstanceKey));
+		}
+
+		/// <summary>The latest version of a workflow: the newest live workflow that replaces it, step by step.</summary>
+		public string GetLatestWorkflowFromArchived(string sWorkflowKey)
+		{
+			string sLatest = sWorkflowKey;
+			// A version replaces one other; the count bounds the walk should the data hold a ring.
+			for (int i = 0; i < 1000; i++)
+			{
+				string sNext = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT R.CHILD_KEY FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY = {0} AND R.RELTYPE_KEY = 'WORKFLOWVERSION' AND R.ITEMREL_DELETED IS NULL"
+					+ " AND I.ITEM_KEY = R.CHILD_KEY AND I.ITEM_DELETED IS NULL", sLatest));
+				if (sNext.Length == 0)
+					break;
+				sLatest = sNext;
+			}
+			return sLatest;
+		}
+
+		/// <summary>True when the item has a live link to a workflow instance that is not finished.</summary>
+		public bool HasActiveWorkflowLinks(string sItemKey)
+		{
+			return m_App.DataConn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY = {0} AND R.CHILD_TYPE = 'WORKFLOWINSTANCE' AND R.ITEMREL_DELETED IS NULL"
+				+ " AND I.ITEM_KEY = R.CHILD_KEY AND I.ITEM_DELETED IS NULL AND (I.BOL3 IS NULL OR I.BOL3 <> '1')", sItemKey)) > 0;
+		}
+
+		/// <summary>Unlinks the workflow instances of a main item (relation type ITEMTYPEWF).</summary>
+		public void UnlinkWorkflowsFromMainItem(IGaltaNia mainItem)
+		{
+			string sRelType = mainItem.ItemType + "WF";
+			DataSet ds = new DataSet();
+			m_App.DataConn.SqlQuery(m_App.SqlCommand("SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = {0} AND CHILD_TYPE = 'WORKFLOWINSTANCE' AND RELTYPE_KEY = {1} AND ITEMREL_DELETED IS NULL",
+				mainItem.ItemKey, sRelType), ds, "ITEMREL");
+			if (ds.Tables.Count == 0)
+				return;
+			foreach (DataRow dr in ds.Tables[0].Rows)
+				mainItem.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]), sRelType, false);
+		}
+
+		/// <summary>
+		/// A value of a table (sTableKey) was renamed from sOldValue to sNewValue: the decisions
+		/// (DECISION items) on that table that decide on the old value decide on the new one.
+		/// A decision names its table in TEXT1 and its value in TEXT2.
+		/// </summary>
+		public void UpdateDecisionsForChangedTableValue(string sTableKey, string sOldValue, string sNewValue)
+		{
+			m_App.DataConn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET TEXT2 = {0} WHERE ITEMTYPE_KEY = 'DECISION' AND TEXT1 = {1} AND TEXT2 = {2} AND ITEM_DELETED IS NULL",
+				sNewValue, sTableKey, sOldValue));
+		}
 	}
 }
