@@ -1,7 +1,93 @@
+using System;
+using System.Collections.Generic;
+
 namespace Dorneno.DornenoDoc
 {
-	/// <summary>A list of strings joined by a separator, trimmed or SQL-encoded on the way in.</summary>
+	/// <summary>
+	/// A list of distinct strings (compared ignoring case) that ToString joins by a separator,
+	/// e.g. a field list for SELECT or a key list for IN (...). Values are trimmed (doTrim) or
+	/// made SQL string literals (doSqlEncode) on the way in; empty values are left out.
+	/// </summary>
 	public class DornenoStringList
 	{
+		private readonly List<string> m_lstValues = new List<string>();
+		private readonly bool m_bSqlEncode;
+		private readonly bool m_bTrim;
+		private readonly char m_chSep;
+
+		/// <summary>
+		/// With doSqlEncode, a value that is not an SQL string literal yet ('...') becomes one.
+		/// </summary>
+		public DornenoStringList(bool doSqlEncode, bool doTrim, char chSep = ',')
+		{
+			m_bSqlEncode = doSqlEncode;
+			m_bTrim = doTrim;
+			m_chSep = chSep;
+		}
+
+		public int Count
+		{
+			get { return m_lstValues.Count; }
+		}
+
+		public bool HasValues
+		{
+			get { return m_lstValues.Count > 0; }
+		}
+
+		/// <summary>
+		/// Adds a value unless it is empty or in the list.
+		/// </summary>
+		public void AddStringToList(string sValue)
+		{
+			if (sValue == null)
+				return;
+			if (m_bTrim)
+				sValue = sValue.Trim();
+			if (sValue.Trim().Length == 0)
+				return;
+			if (m_bSqlEncode && !(sValue.Length > 1 && sValue.StartsWith("'") && sValue.EndsWith("'")))
+				sValue = DornenoGlobal.SqlQuote(sValue);
+			if (!Contains(sValue))
+				m_lstValues.Add(sValue);
+		}
+
+		/// <summary>
+		/// Adds each value of a text of values separated by the list's separator.
+		/// </summary>
+		public void AddRange(string sValues)
+		{
+			if (string.IsNullOrEmpty(sValues))
+				return;
+			foreach (string sValue in sValues.Split(m_chSep))
+				AddStringToList(sValue);
+		}
+
+		public bool Contains(string sValue)
+		{
+			foreach (string sPresent in m_lstValues)
+			{
+				if (string.Compare(sPresent.Trim(), (sValue ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase) == 0)
+					return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Replaces a text in every value, e.g. a column name in a field list.
+		/// </summary>
+		public void Replace(string sOld, string sNew)
+		{
+			for (int i = 0; i < m_lstValues.Count; i++)
+				m_lstValues[i] = m_lstValues[i].Replace(sOld, sNew);
+		}
+
+		/// <summary>
+		/// The values joined by the separator.
+		/// </summary>
+		public override string ToString()
+		{
+			return string.Join(m_chSep.ToString(), m_lstValues.ToArray());
+		}
 	}
 }
