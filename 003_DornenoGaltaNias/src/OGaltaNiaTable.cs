@@ -10,10 +10,9 @@ using System.Linq;
 using System.Text;
 
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoDoc;
 using Dorneno.GaltaNia;
-using Dorneno.DornenoRpt.DornenoRptLayout;
 
 namespace Dorneno.GaltaNias
 {

@@ -802,6 +802,11 @@ namespace Dorneno.DornenoApp
 			return ItemRelExists(sParentKey, sChildKey, string.Empty, string.Empty, string.Empty);
 		}
 
+		public bool ItemRelExists(string sParentKey, string sChildKey, string sParentType, string sChildType)
+		{
+			return ItemRelExists(sParentKey, sChildKey, sParentType, sChildType, string.Empty);
+		}
+
 		/// <summary>
 		/// The same, with the parent type, child type and relation type the link must have
 		/// (an empty one is not checked).

@@ -227,7 +227,7 @@ namespace Dorneno.DornenoDoc
 			{
 				string sOperator, sTermValue;
 				ParseTerm(lstTerms[i], App.ItemFieldType(sField), out sOperator, out sTermValue);
-				queue.Enqueue(new FilterOpEntity { LogicalOperator = i == 0 ? string.Empty : lstJoins[i - 1], Operator = sOperator, Value = sTermValue });
+				queue.Enqueue(new FilterOpEntity { AndOr = i > 0 && string.Compare(lstJoins[i - 1], "OR", true) == 0 ? TextSearchRequest.EnumAndOr.OR : TextSearchRequest.EnumAndOr.AND, Operator = sOperator, Value = sTermValue });
 			}
 			return queue;
 		}

@@ -80,7 +80,7 @@ namespace Dorneno.DornenoDoc
 			return TimestampString(DateTime.Now);
 		}
 
-		public static string FirstUpper(string sText)
+		public static string FirstUpper(this string sText)
 		{
 			return string.IsNullOrEmpty(sText) ? sText : char.ToUpper(sText[0]) + sText.Substring(1);
 		}

@@ -67,6 +67,28 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
+		/// The key of the user's item, after making the user book of a string key (a container
+		/// of that type under the user's item, named by the string) when the user has none yet.
+		/// </summary>
+		public string AddUserBook(string sStringKey, string sItemType)
+		{
+			string sUserItemKey = UserItemKey;
+			string sName = m_App.LoadString(sStringKey);
+			if (m_App.DataConn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = {0} AND ITEMTYPE_KEY = {1} AND TEXT1 = {2} AND ITEM_DELETED IS NULL",
+				sUserItemKey, sItemType, sName)) == 0)
+			{
+				Dorneno.GaltaNia.IGaltaNia book = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+				book.Application = m_App;
+				if (book.NewItem(sUserItemKey, sItemType))
+				{
+					book.ItemDataRow["TEXT1"] = sName;
+					book.Commit();
+				}
+			}
+			return sUserItemKey;
+		}
+
+		/// <summary>
 		/// The user key (DORNENO_USER.USER_KEY) in 18 characters, so that it fits in item keys; the
 		/// user name when the user has no item.
 		/// </summary>

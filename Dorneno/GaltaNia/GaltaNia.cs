@@ -44,17 +44,17 @@ namespace Dorneno.GaltaNia
 			public string ParentKey { get; set; }
 			public string ChildType { get; set; }
 			public string ChildKey { get; set; }
-			public bool PrimaryRel { get; set; }
+			public int PrimaryRel { get; set; }
 		}
 
 		/// <summary>
 		/// A document related to an item, with the book it stands in.
 		/// </summary>
-		public class RelatedDocument
+		public struct RelatedDocument
 		{
 			public string BookName { get; set; }
 			public string ItemKey { get; set; }
-			public int Sequence { get; set; }
+			public string Sequence { get; set; }
 			public IGaltaNiaDocument DocumentItem { get; set; }
 		}
 

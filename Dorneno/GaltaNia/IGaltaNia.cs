@@ -30,6 +30,7 @@ namespace Dorneno.GaltaNia
 		BindingList<Note> ItemNotes { get; }
 		DornenoRights Rights { get; }
 		DornenoProfile ListFields { get; }
+		DornenoProfile FormFields { get; }
 		IGaltaNiaContainer Container { get; }
 		IGaltaNiaDisplayContext DisplayContext { get; }
 		bool DisableMathMacros { get; set; }
