@@ -24,7 +24,7 @@ namespace Dorneno.Tests
 		private string NewItem(string sText)
 		{
 			string sKey = Guid.NewGuid().ToString("N").ToUpper();
-			Assert.Equal(1, Db.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, TEXT1, NUM1, DATE1) VALUES (" + Db.SqlEncode(sKey) + ", 'TEST', "
+			Assert.Equal(1, Db.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, ITEM_CREATED, TEXT1, NUM1, DATE1) VALUES (" + Db.SqlEncode(sKey) + ", 'TEST', NOW(), "
 				+ Db.SqlEncode(sText) + ", " + Db.SqlEncode((object)12.5m) + ", " + Db.SqlEncode((object)new DateTime(2024, 2, 29, 13, 14, 15)) + ")"));
 			return sKey;
 		}

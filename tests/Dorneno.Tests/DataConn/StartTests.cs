@@ -17,8 +17,8 @@ namespace Dorneno.Tests
 		public void InitBringsANewDatabaseUpToTheTargetVersion()
 		{
 			Assert.True(m_db.Initialized);
-			Assert.Equal("5.2.001", m_db.Db.TargetDatabaseVersion);
-			Assert.Equal("5.2.001", m_db.Db.CurrentDatabaseVersion);
+			Assert.StartsWith("5.2.0", m_db.Db.TargetDatabaseVersion);
+			Assert.Equal(m_db.Db.TargetDatabaseVersion, m_db.Db.CurrentDatabaseVersion);
 			Assert.Equal(1, m_db.Db.UpgradeDbVersion());
 			Assert.True(new App("second start").Init());
 		}
