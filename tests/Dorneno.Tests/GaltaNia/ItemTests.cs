@@ -18,9 +18,14 @@ namespace Dorneno.Tests
 			m_App = db.App;
 		}
 
-		private IGaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		private GaltaNia.GaltaNia Load(string sItemKey)
 		{
-			IGaltaNia item = GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+			return (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sItemKey, m_App);
+		}
+
+		private GaltaNia.GaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		{
+			GaltaNia.GaltaNia item = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
 			item.Application = m_App;
 			Assert.True(item.NewItem(sParentKey, sItemType));
 			item.ItemDataRow["TEXT1"] = sText;
@@ -31,14 +36,86 @@ namespace Dorneno.Tests
 		[Fact]
 		public void CreatesAnItemUnderAParentAndLoadsItByKey()
 		{
-			IGaltaNia book = NewItem("ROOT", "CONTAINER", "Letters");
-			IGaltaNia document = NewItem(book.ItemKey, "DOCUMENT", "Invoice 12");
+			var book = NewItem("ROOT", "CONTAINER", "Letters");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Invoice 12");
 
-			IGaltaNia loaded = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(document.ItemKey, m_App);
+			var loaded = Load(document.ItemKey);
 			Assert.Equal("DOCUMENT", loaded.ItemType);
 			Assert.Equal("Invoice 12", loaded.ItemDataRow["TEXT1"]);
 			Assert.Equal(book.ItemKey, loaded.ItemDataRow["IT_PARENT_KEY"]);
 			Assert.True(loaded.Exists);
+		}
+		[Fact]
+		public void LinksAndUnlinksTwoItems()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Cases");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Case 1");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Letter");
+
+			folder.LinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
+			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+			Assert.Equal(new[] { folder.ItemKey }, document.GetRelItemKeys("FOLDER", "FOLDERDOC1", true));
+
+			folder.UnlinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
+			Assert.Empty(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+		}
+
+		[Fact]
+		public void MovesAnItemToAnotherBook()
+		{
+			var from = NewItem("ROOT", "CONTAINER", "Inbox");
+			var to = NewItem("ROOT", "CONTAINER", "Archive");
+			var document = NewItem(from.ItemKey, "DOCUMENT", "Memo");
+
+			bool bRenumber = false;
+			Assert.True(document.MoveItem(to.ItemKey, ref bRenumber));
+			Assert.Equal(to.ItemKey, Load(document.ItemKey).ItemDataRow["IT_PARENT_KEY"]);
+		}
+
+		[Fact]
+		public void DeletesUndeletesAndDestroysAnItemWithItsLinks()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Deletes");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Case 2");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Report");
+			folder.LinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
+
+			document.DeleteItem();
+			Assert.False(Load(document.ItemKey).Exists);
+			Assert.Empty(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+
+			document.UndeleteItem();
+			Assert.True(Load(document.ItemKey).Exists);
+			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+
+			Assert.True(document.DestroyItem());
+			Assert.Equal(0, m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(document.ItemKey)));
+		}
+
+		[Fact]
+		public void KeepsTheMemoAndTheNotes()
+		{
+			var document = NewItem(NewItem("ROOT", "CONTAINER", "Memos").ItemKey, "DOCUMENT", "Minutes");
+			document.Memo = "Discussed the budget";
+			document.CommitMemo();
+			document.AddNote("Call back on Monday", DornenoDoc.Note.enNoteType.UserNoteEntered);
+
+			var loaded = Load(document.ItemKey);
+			Assert.Equal("Discussed the budget", loaded.Memo);
+			Assert.Equal("Call back on Monday", Assert.Single(loaded.ItemNotes).Text);
+		}
+
+		[Fact]
+		public void ListsTheChildrenOfABook()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Children");
+			NewItem(book.ItemKey, "DOCUMENT", "First");
+			NewItem(book.ItemKey, "DOCUMENT", "Second");
+
+			var list = Load(book.ItemKey);
+			list.SetItemFromParent("DOCUMENT");
+			Assert.Equal(2, list.ItemDataSet.Tables[0].Rows.Count);
+			Assert.True(list.HasChildren("DOCUMENT"));
 		}
 	}
 }
