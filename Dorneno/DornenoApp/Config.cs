@@ -136,6 +136,12 @@ namespace Dorneno.DornenoApp
 		/// <summary>The days a document stays checked out when its folder sets none.</summary>
 		public int DocumentCheckOutDays { get { return GetInt("DOCUMENTCHECKOUTDAYS", 0); } }
 		public int MaxRelatedDocumentItems { get { return GetInt("MAXRELATEDDOCUMENTITEMS", 100); } }
+		/// <summary>A table with more values than this is large: its values are read by the first characters typed.</summary>
+		public int CharRange { get { return GetInt("CHARRANGE", 500); } }
+		/// <summary>How user names sort and show: "SURNAME" (surname, first name) or "FIRSTNAME".</summary>
+		public string UserSortOrder { get { return Get("USERSORTORDER", "SURNAME").ToUpper(); } }
+		/// <summary>E-mail can be sent (EMAILENABLED setting; on by default).</summary>
+		public bool EmailEnabled { get { return GetBool("EMAILENABLED", true); } }
 
 		/// <summary>Set while no workflow may start by itself (DISABLEAUTOMATICWORKFLOW setting at start).</summary>
 		public bool DisableAutomaticWorkflow { get; set; }

@@ -21,6 +21,40 @@ namespace Dorneno.DornenoDoc
 			"dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy", "d.M.yyyy"
 		};
 
+		private readonly DateTime m_dtValue;
+
+		/// <summary>A date.</summary>
+		public DornenoDate(DateTime dtValue)
+		{
+			m_dtValue = dtValue;
+		}
+
+		/// <summary>
+		/// A date from a text, read as StringToDate reads it (a timestamp yyyyMMddHHmmss among
+		/// others); DateTime.MinValue when it is no date.
+		/// </summary>
+		public DornenoDate(string sValue)
+		{
+			m_dtValue = StringToDate(sValue);
+		}
+
+		/// <summary>The date.</summary>
+		public DateTime Value
+		{
+			get { return m_dtValue; }
+		}
+
+		/// <summary>
+		/// The date as a timestamp (yyyyMMddHHmmss), the form of ITEM_TIMESTAMP; DEFAULT_TIMESTAMP
+		/// for DateTime.MinValue.
+		/// </summary>
+		public string yyyymmddhhmmss()
+		{
+			if (m_dtValue == DateTime.MinValue)
+				return DEFAULT_TIMESTAMP;
+			return m_dtValue.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+		}
+
 		public static string IsoDateTime(DateTime date)
 		{
 			return IsoDateTime(date, true);

@@ -32,6 +32,7 @@ namespace Dorneno.DornenoDoc
 			UniqueValue = DornenoGlobal.ConvertNullToBool(drField["UNIQUE_VALUE"]);
 			AutoNum = DornenoGlobal.ConvertNullToBool(drField["AUTONUM"]);
 			OnlyTableValues = DornenoGlobal.ConvertNullToBool(drField["ONLY_TABLE_VALUES"]);
+			MaxOneTableValue = drField.Table.Columns.Contains("MAX_ONE_TABLE_VALUE") && DornenoGlobal.ConvertNullToBool(drField["MAX_ONE_TABLE_VALUE"]);
 			IsMultiLine = DornenoGlobal.ConvertNullToBool(drField["MULTILINE"]) || FieldType == App.FieldType.FIELD_TYPE_TEXTMEMO;
 			InputMask = DornenoGlobal.ConvertNullAndTrim(drField["INPUT_MASK"]);
 			Format = DornenoGlobal.ConvertNullAndTrim(drField["FORMAT"]);
@@ -100,6 +101,9 @@ namespace Dorneno.DornenoDoc
 
 		/// <summary>Only values of the table TableKey may be entered.</summary>
 		public bool OnlyTableValues { get; private set; }
+
+		/// <summary>The field holds one table value: a ';' in it is part of the value, not a separator of values.</summary>
+		public bool MaxOneTableValue { get; private set; }
 
 		public bool IsMultiLine { get; private set; }
 

@@ -28,6 +28,7 @@ namespace Dorneno.DornenoDoc
 		private readonly List<string> m_lstFields = new List<string>();
 		private readonly List<string> m_lstValues = new List<string>();
 		private string m_sCharFilterSql = string.Empty;
+		private string m_sFilterSql = string.Empty;
 
 		/// <summary>The filter of the lists of an item.</summary>
 		public DornenoFilter(App app, IGaltaNia item)
@@ -35,7 +36,17 @@ namespace Dorneno.DornenoDoc
 			m_App = app;
 			m_Item = item as OGaltaNia;
 			GlobalFilterFields = new OrderedDictionary(StringComparer.OrdinalIgnoreCase);
-			JoinTables = ItemKeyFilterSQL = NewItemKeyFilterClause = DeletedItemKeyFilterClause = string.Empty;
+			JoinTables = ItemKeyFilterSQL = NewItemKeyFilterClause = DeletedItemKeyFilterClause = FilterSql = string.Empty;
+		}
+
+		/// <summary>
+		/// A condition in SQL (no leading AND) that the filter adds as it is, besides the filtered
+		/// fields: e.g. the levels and start of the values of a table.
+		/// </summary>
+		public string FilterSql
+		{
+			get { return m_sFilterSql; }
+			set { m_sFilterSql = value ?? string.Empty; }
 		}
 
 		/// <summary>The filtered fields, in the order they were added; a field may come more than once.</summary>
@@ -107,7 +118,7 @@ namespace Dorneno.DornenoDoc
 			GlobalFilterFields[sField.Trim().ToUpper()] = sValue;
 		}
 
-		/// <summary>A field has a value to filter on, or there is a global filter.</summary>
+		/// <summary>A field has a value to filter on, or there is a global filter or an SQL condition.</summary>
 		public bool HasFilter()
 		{
 			foreach (string sValue in m_lstValues)
@@ -115,7 +126,17 @@ namespace Dorneno.DornenoDoc
 				if (sValue.Trim().Length > 0)
 					return true;
 			}
-			return HasGlobalFilter;
+			return HasGlobalFilter || m_sFilterSql.Trim().Length > 0;
+		}
+
+		/// <summary>Removes every filter: the fields, the global filter, the character filter and the SQL condition.</summary>
+		public void ClearFilter()
+		{
+			m_lstFields.Clear();
+			m_lstValues.Clear();
+			GlobalFilterFields.Clear();
+			m_sCharFilterSql = string.Empty;
+			m_sFilterSql = string.Empty;
 		}
 
 		/// <summary>A filter that seeks values, not only empty or filled fields (IS NULL, IS NOT NULL).</summary>
@@ -170,7 +191,7 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// The conditions of the filter, the global filter and the character filter, each as
+		/// The conditions of the filter, the global filter, the character filter and FilterSql, each as
 		/// " AND (...)"; empty without a filter. Terms whose value doesn't fit the field's type are
 		/// left out (SqlErrorMsgId says why).
 		/// </summary>
@@ -210,6 +231,8 @@ namespace Dorneno.DornenoDoc
 
 			if (m_sCharFilterSql.Length > 0)
 				sb.Append(" AND (").Append(m_sCharFilterSql).Append(")");
+			if (m_sFilterSql.Trim().Length > 0)
+				sb.Append(" AND (").Append(m_sFilterSql).Append(")");
 			return sb.ToString();
 		}
 

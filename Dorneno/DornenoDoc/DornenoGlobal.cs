@@ -241,6 +241,40 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
+		/// Compares the first iLength characters of two texts (the whole texts when iLength is 0
+		/// or less), as string.Compare does, ignoring case when bIgnoreCase.
+		/// </summary>
+		public static int CompareUptoLength(string sValue1, string sValue2, int iLength, bool bIgnoreCase)
+		{
+			sValue1 = sValue1 ?? string.Empty;
+			sValue2 = sValue2 ?? string.Empty;
+			if (iLength > 0)
+			{
+				if (sValue1.Length > iLength)
+					sValue1 = sValue1.Substring(0, iLength);
+				if (sValue2.Length > iLength)
+					sValue2 = sValue2.Substring(0, iLength);
+			}
+			return string.Compare(sValue1, sValue2, bIgnoreCase ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture);
+		}
+
+		/// <summary>
+		/// True when two texts are equal, ignoring case (null equals only null).
+		/// </summary>
+		public static bool ICEquals(this string sText, string sOther)
+		{
+			return string.Equals(sText, sOther, StringComparison.OrdinalIgnoreCase);
+		}
+
+		/// <summary>
+		/// True when two texts differ, ignoring case.
+		/// </summary>
+		public static bool ICEqualsNot(this string sText, string sOther)
+		{
+			return !ICEquals(sText, sOther);
+		}
+
+		/// <summary>
 		/// The filter "sField IN (keys)" for keys that are SQL-encoded already, in batches of at
 		/// most iBatchSize keys joined by OR (Oracle allows 1000 values in a list), after sPrefix.
 		/// No keys give a filter that is never true.
@@ -354,6 +388,15 @@ namespace Dorneno.DornenoDoc
 		public static string HtmlEncode(string sText)
 		{
 			return HttpUtility.HtmlEncode(sText ?? string.Empty);
+		}
+
+		/// <summary>
+		/// Encodes a text for an XML attribute or element: &amp;, &lt;, &gt;, quotes and
+		/// apostrophes become entities (null becomes empty).
+		/// </summary>
+		public static string XmlEncode(string sText)
+		{
+			return System.Security.SecurityElement.Escape(sText ?? string.Empty);
 		}
 
 		/// <summary>

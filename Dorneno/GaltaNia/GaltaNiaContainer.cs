@@ -10,7 +10,7 @@ namespace Dorneno.GaltaNia
 	/// <summary>
 	/// A container item: a book. Its settings come from its own ITEM row: NUM1 holds the book
 	/// properties (App.BookProperty flags), TEXT1 the title, TEXT2 the default folder book, TEXT3
-	/// the default address book, BOL1 marks a placeholder book and BOL2 a book of a shared (ZTC)
+	/// the default address book, TEXT4 the default contact book, BOL1 marks a placeholder book and BOL2 a book of a shared (ZTC)
 	/// case type. Its book data item is the BOOKDATA child linked by CONTBOOKDATA, and its
 	/// exclusive document books are the containers linked to it by FOLDEXCLDOCBOOK.
 	/// </summary>
@@ -92,6 +92,12 @@ namespace Dorneno.GaltaNia
 		public string DefaultAddressBook
 		{
 			get { return RowText("TEXT3"); }
+		}
+
+		/// <summary>The book new contacts of this book go to (TEXT4); empty when none is set.</summary>
+		public string DefaultContactBook
+		{
+			get { return RowText("TEXT4"); }
 		}
 
 		/// <summary>
@@ -259,6 +265,33 @@ namespace Dorneno.GaltaNia
 		public virtual bool PrepareRelChildItemForLink(ref string sKeyToLink, string sNodeParentKey)
 		{
 			return true;
+		}
+
+		/// <summary>
+		/// Fills ItemDataSet (table ITEM) with the items linked below the book sTableKey, as this
+		/// book's FieldList (all fields when empty), Filter and OrderBy ask. A book plug-in that
+		/// defines its items by its own query gives them instead.
+		/// </summary>
+		public virtual void SetRelatedItems(string sTableKey)
+		{
+			try
+			{
+				IElsaRio db = Application.DataConn;
+				string sFields = DornenoGlobal.ConvertNullAndTrim(FieldList);
+				if (sFields.Length == 0)
+					sFields = "*";
+				string sSql = "SELECT " + sFields + " FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = "
+					+ db.SqlEncode(sTableKey) + " AND ITEMREL_DELETED IS NULL)" + Filter.GetFilterSQL();
+				if (DornenoGlobal.ConvertNullAndTrim(OrderBy).Length > 0)
+					sSql += " ORDER BY " + OrderBy;
+				DataSet ds = new DataSet("ITEMS");
+				db.SqlQuery(sSql, ds, "ITEM");
+				ItemDataSet = ds;
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine(ex);
+			}
 		}
 
 		private string RowText(string sField)

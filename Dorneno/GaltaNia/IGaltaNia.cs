@@ -35,8 +35,24 @@ namespace Dorneno.GaltaNia
 		IGaltaNiaDisplayContext DisplayContext { get; }
 		bool DisableMathMacros { get; set; }
 		bool DisableUpdateLinkedMathMacros { get; set; }
+		bool ExistsOrDeleted { get; }
+		string ItemType2 { get; }
+		string Timestamp { get; }
+		string RelType { get; }
+		DornenoFilter Filter { get; }
+		string OrderBy { get; set; }
+		string FieldList { get; set; }
+		bool KeysOnly { get; set; }
+		int TableLevel { get; set; }
+		DataSet ItemDataSet { get; set; }
 
 		bool NewItem(string sParentKey, string sItemType);
+		bool NewItem(string sParentKey, string sItemType, string sItemKey);
+		void UndeleteItem();
+		void SetItemFromParent(string sChildType);
+		void SetItemFromParent(string sChildType, string sRelType);
+		void SetItemFromParent(string sChildType, int iStartRecord, int iMaxRecords);
+		void SetItemFromRel(string sRelItemType, string sItemRelType, bool bRelItemIsChild, int iStartRecord, int iMaxRecords);
 		void Commit();
 		void DeleteItem();
 		void DeleteItem(DateTime dtDateOfDeletion);
@@ -76,6 +92,7 @@ namespace Dorneno.GaltaNia
 		bool ZTCSharedCaseType { get; }
 		string DefaultFolderBook { get; }
 		string DefaultAddressBook { get; }
+		string DefaultContactBook { get; }
 		IGaltaNia MetaDataBook { get; }
 		IGaltaNia MetaDataItem { get; }
 		string StringList { get; }
@@ -86,6 +103,7 @@ namespace Dorneno.GaltaNia
 		string GetParnerCustomerKey(string sKeys);
 		bool PrepareChildItemForLink(ref string sKeyToLink);
 		bool PrepareRelChildItemForLink(ref string sKeyToLink, string sNodeParentKey);
+		void SetRelatedItems(string sTableKey);
 	}
 
 	/// <summary>A document item.</summary>
