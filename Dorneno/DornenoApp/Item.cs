@@ -106,6 +106,163 @@ namespace Dorneno.DornenoApp
 			return sTableAlias.EndsWith(".") ? sTableAlias : sTableAlias + ".";
 		}
 
+		/// <summary>
+		/// The tables whose values the program makes itself instead of reading table value items:
+		/// layout types, template types, action profiles, the ITEM_APPLIES_TO list and the
+		/// organizational units.
+		/// </summary>
+		public bool IsSpecialTable(string sTableKey)
+		{
+			string sKey = DornenoGlobal.ConvertNullAndTrim(sTableKey).ToUpper();
+			return sKey.Length > 0 && "|OVERVIEWLAYOUTTYPE|TEMPLATETYPE|ACTPROFILES|ITEM_APPLIES_TO|ORGANIZATIONALUNIT|".IndexOf("|" + sKey + "|") >= 0;
+		}
+
+		/// <summary>
+		/// True when the contact book sBookKey is a book of this database (a live CONTAINER
+		/// item), not one that a plug-in gives from elsewhere.
+		/// </summary>
+		public bool DefaultContactBookIsLocal(string sBookKey)
+		{
+			if (string.IsNullOrEmpty(sBookKey))
+				return false;
+			return Conn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = " + Enc(sBookKey) + " AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL") > 0;
+		}
+
+		/// <summary>
+		/// True when a ZTC case type mapping names the value: the XML data of the metadata item of
+		/// the book (of every live book below Config.ZtcRootBookKey when no book is given) holds an
+		/// element sDataSet with an attribute or child element sField of value sValue.
+		/// </summary>
+		public bool MappedInZtcDataSet(string sDataSet, string sField, string sValue, IGaltaNiaContainer container, bool bIgnoreCase)
+		{
+			if (string.IsNullOrEmpty(sValue))
+				return false;
+			List<IGaltaNiaContainer> lstBooks = new List<IGaltaNiaContainer>();
+			if (container != null)
+			{
+				lstBooks.Add(container);
+			}
+			else
+			{
+				string sRoot = m_App.Config.ZtcRootBookKey;
+				if (sRoot.Length == 0)
+					return false;
+				DataSet ds = new DataSet();
+				Conn.SqlQuery("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Enc(sRoot) + " AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL", ds, "ITEM");
+				foreach (DataRow dr in ds.Tables[0].Rows)
+				{
+					IGaltaNiaContainer book = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), m_App, "CONTAINER") as IGaltaNiaContainer;
+					if (book != null)
+						lstBooks.Add(book);
+				}
+			}
+			StringComparison comparison = bIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+			foreach (IGaltaNiaContainer book in lstBooks)
+			{
+				IGaltaNia metaData = book.MetaDataItem;
+				string sXml = metaData != null ? DornenoGlobal.ConvertNullAndTrim(metaData.XmlData) : string.Empty;
+				if (sXml.Length == 0)
+					continue;
+				XmlDocument xmlDoc = new XmlDocument();
+				try
+				{
+					xmlDoc.LoadXml(sXml);
+				}
+				catch (XmlException)
+				{
+					continue;
+				}
+				foreach (XmlElement xeSet in xmlDoc.GetElementsByTagName("*"))
+				{
+					if (string.Compare(xeSet.LocalName, sDataSet, true) != 0)
+						continue;
+					foreach (XmlAttribute xa in xeSet.Attributes)
+					{
+						if (string.Compare(xa.LocalName, sField, true) == 0 && string.Equals(xa.Value.Trim(), sValue, comparison))
+							return true;
+					}
+					foreach (XmlNode xn in xeSet.ChildNodes)
+					{
+						if (xn is XmlElement && string.Compare(xn.LocalName, sField, true) == 0 && string.Equals(xn.InnerText.Trim(), sValue, comparison))
+							return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// The template types as table values (table ITEM: DISPLAYMEMBER the name, VALUEMEMBER its
+		/// number from 1), from the '|' list of the string TEMPLATETYPES. With sCheckValue only
+		/// the type of that number or the types whose name starts with it; null gives all.
+		/// </summary>
+		public DataTable GetTemplateTypesAsTable(string sCheckValue)
+		{
+			DataTable dt = new DataTable("ITEM");
+			dt.Columns.Add("DISPLAYMEMBER");
+			dt.Columns.Add("VALUEMEMBER");
+			string sTypes = m_App.LoadString("TEMPLATETYPES");
+			if (sTypes == "TEMPLATETYPES")
+				return dt;
+			string[] asTypes = sTypes.Split('|');
+			int iCheckValue = DornenoGlobal.ConvertNullToInt32(sCheckValue);
+			for (int i = 0; i < asTypes.Length; i++)
+			{
+				string sName = asTypes[i].Trim();
+				if (sName.Length == 0)
+					continue;
+				if (iCheckValue > 0 ? iCheckValue != i + 1 : !string.IsNullOrEmpty(sCheckValue) && !sName.StartsWith(sCheckValue, StringComparison.CurrentCultureIgnoreCase))
+					continue;
+				DataRow dr = dt.NewRow();
+				dr["DISPLAYMEMBER"] = sName;
+				dr["VALUEMEMBER"] = (i + 1).ToString();
+				dt.Rows.Add(dr);
+			}
+			return dt;
+		}
+
+		/// <summary>
+		/// The organizational units (table ORGANIZATIONALUNIT: OU_CODE, OU_NAME, by name) as a
+		/// copy that the caller may change, in a DataSet of its own. They are read once and kept in
+		/// the expiring cache (the time they were read as OU_TABLE_TIMESTAMP); bReload reads them
+		/// again.
+		/// </summary>
+		public DataTable GetOrganizationalUnitTable(bool bReload)
+		{
+			System.Web.Caching.Cache cache = m_App.Cache.ExpiringCache;
+			DataTable dtUnits = bReload || cache == null ? null : cache["OU_TABLE"] as DataTable;
+			if (dtUnits == null)
+			{
+				DataSet ds = new DataSet();
+				Conn.SqlQuery("SELECT OU_CODE, OU_NAME FROM ORGANIZATIONALUNIT ORDER BY OU_NAME", ds, "ORGANIZATIONALUNIT");
+				dtUnits = ds.Tables["ORGANIZATIONALUNIT"];
+				if (cache != null && dtUnits != null)
+				{
+					cache["OU_TABLE"] = dtUnits;
+					cache["OU_TABLE_TIMESTAMP"] = DornenoGlobal.TimestampString();
+				}
+			}
+			DataSet dsCopy = new DataSet();
+			DataTable dtCopy = dtUnits != null ? dtUnits.Copy() : new DataTable("ORGANIZATIONALUNIT");
+			dsCopy.Tables.Add(dtCopy);
+			return dtCopy;
+		}
+
+		/// <summary>
+		/// True when the user of a USRINFO row (user name in TEXT7, profile in ITEMPROFILE_KEY2 when
+		/// given) may handle items of the book: he may edit in it.
+		/// </summary>
+		public bool IsValidActHandler(DataRow drUser, string sBookKey)
+		{
+			if (drUser == null || string.IsNullOrEmpty(sBookKey))
+				return false;
+			string sUserName = drUser.Table.Columns.Contains("TEXT7") ? DornenoGlobal.ConvertNullAndTrim(drUser["TEXT7"]) : string.Empty;
+			if (sUserName.Length == 0)
+				sUserName = m_App.User.UserNameFromItemKey(DornenoGlobal.ConvertNullAndTrim(drUser["ITEM_KEY"]));
+			string sProfile = drUser.Table.Columns.Contains("ITEMPROFILE_KEY2") ? DornenoGlobal.ConvertNullAndTrim(drUser["ITEMPROFILE_KEY2"]) : string.Empty;
+			return new DornenoRights(m_App, sBookKey, "CONTAINER", sUserName, sProfile).MayEdit;
+		}
+
 		private static string NewTimestamp()
 		{
 			return DornenoGlobal.TimestampString(DateTime.Now);
@@ -848,6 +1005,18 @@ namespace Dorneno.DornenoApp
 			if (!string.IsNullOrEmpty(sCharFilter) && string.Compare(sCharFilter, "all", true) != 0)
 				sbSql.Append(" AND ").Append(Conn.UpperWhenNeeded("I.TEXT1")).Append(" LIKE ").Append(Enc(sCharFilter.ToUpper() + Conn.SqlWildcard));
 			return Conn.SqlFirstNum(sbSql.ToString());
+		}
+
+		/// <summary>
+		/// The number of live items of a type below an item: with bOwnChildrenOnly only the items
+		/// whose own parent (IT_PARENT_KEY) it is, else every item linked below it.
+		/// </summary>
+		public int CountChildren(string sParentKey, string sChildType, bool bOwnChildrenOnly)
+		{
+			if (!bOwnChildrenOnly)
+				return CountChildren(sParentKey, sChildType, string.Empty, string.Empty);
+			return Conn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = " + Enc(sParentKey) + " AND ITEMTYPE_KEY = " + Enc(sChildType) +
+				" AND ITEM_DELETED IS NULL");
 		}
 
 		public bool HasChildren(string sItemKey, string sChildType)

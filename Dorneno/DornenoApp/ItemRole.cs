@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Data;
 using System.Xml;
 using Dorneno.GaltaNia;
 
@@ -77,6 +78,23 @@ namespace Dorneno.DornenoApp
 			}
 			app.Item.SetItemTimeStamp(sMainKey);
 			return true;
+		}
+
+		/// <summary>
+		/// The roles that links may be given (ROLE items; SUBJECT1 is the name) as a DataSet with
+		/// the table ROLE (ITEM_KEY, SUBJECT1): with bIncludeDeleted also deleted roles, with
+		/// bOrderByName ordered by name.
+		/// </summary>
+		public static DataSet GetRoles(App app, bool bIncludeDeleted, bool bOrderByName)
+		{
+			string sSql = "SELECT ITEM_KEY, SUBJECT1 FROM ITEM WHERE ITEMTYPE_KEY = 'ROLE'";
+			if (!bIncludeDeleted)
+				sSql += " AND ITEM_DELETED IS NULL";
+			if (bOrderByName)
+				sSql += " ORDER BY SUBJECT1";
+			DataSet ds = new DataSet("ITEMS");
+			app.DataConn.SqlQuery(sSql, ds, "ROLE");
+			return ds;
 		}
 
 		private static string NewKey()

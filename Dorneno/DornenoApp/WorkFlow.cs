@@ -18,11 +18,33 @@ namespace Dorneno.DornenoApp
 
 		public enum WorkflowLinkError { NoError }
 
+		/// <summary>
+		/// To whom a workflow step is forwarded (FORWARDTYPE in a display context; 0: to a user):
+		/// to a role, or to one user who has the role.
+		/// </summary>
+		public enum ForwardType { ForwardToRole = 1, ForwardToUserHavingRole = 2 }
+
 		private readonly App m_App;
 
 		public WorkFlow(App app)
 		{
 			m_App = app;
+		}
+
+		/// <summary>
+		/// A workflow status (the MARK of a step, a value of ACTSTATUSTBL) in sLanguage: the
+		/// status texts are the strings of type WFSTATUS, so the string whose text in any language
+		/// is the status gives its text in sLanguage. The status itself when no string has it.
+		/// </summary>
+		public string TranslateStatus(string sStatus, string sLanguage)
+		{
+			if (string.IsNullOrEmpty(sStatus))
+				return string.Empty;
+			string sKey = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT STRING_KEY FROM DORNENO_STRING WHERE STRING_TYPE = 'WFSTATUS' AND UPPER(DESCRIPTION) = {0}", sStatus.Trim().ToUpper()));
+			if (sKey.Length == 0)
+				return sStatus;
+			string sText = m_App.GetDornenoString(sKey, sLanguage, "WFSTATUS");
+			return sText.Length > 0 ? sText : sStatus;
 		}
 
 		/// <summary>The days of the running postponements of the main item (WORKFLOW_POSTPONEMENT rows not ended).</summary>

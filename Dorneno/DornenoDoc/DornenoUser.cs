@@ -206,6 +206,52 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
+		/// An ITEM_APPLIES_TO list (|NAME|#PROFILE|) as it is shown: the users by their full
+		/// names, the profiles (#PROFILE) by their names, separated by "; ".
+		/// </summary>
+		public string TranslateItemAppliesToValue(string sValue)
+		{
+			List<string> lstShown = new List<string>();
+			foreach (string sEntry in NormalizeItemAppliesToValue(sValue).Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				string sShown = sEntry;
+				if (sEntry.StartsWith("#"))
+				{
+					sShown = m_App.DataConn.SqlFirstString(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT PROFILE_NAME FROM ITEMPROFILE WHERE ITEMPROFILE_KEY = {0}", sEntry.Substring(1)) });
+					if (sShown.Length == 0)
+						sShown = sEntry.Substring(1);
+				}
+				else
+				{
+					DataRow dr = m_App.DataConn.SqlFirstRow(new SqlCommandParam
+					{
+						DbCommand = m_App.SqlCommand("SELECT FIRSTNAME, PREFIX, SURNAME FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND UPPER(TEXT7) = {0} AND ITEM_DELETED IS NULL", sEntry)
+					});
+					if (dr != null && BuildFullName(dr).Length > 0)
+						sShown = BuildFullName(dr);
+				}
+				lstShown.Add(sShown);
+			}
+			return string.Join("; ", lstShown.ToArray());
+		}
+
+		/// <summary>
+		/// The name of the user of a USRINFO row in the order sOrderField gives (a field list
+		/// such as "SURNAME, FIRSTNAME, PREFIX" or Config.UserSortOrder): "Surname, Firstname
+		/// Prefix" when it starts with SURNAME, else "Firstname Prefix Surname".
+		/// </summary>
+		public static string GetFullNameFromDataRow(App app, DataRow drUser, string sOrderField)
+		{
+			if (!DornenoGlobal.ConvertNullAndTrim(sOrderField).ToUpper().StartsWith("SURNAME"))
+				return BuildFullName(drUser);
+			string sSurname = DornenoGlobal.ConvertNullAndTrim(drUser["SURNAME"]);
+			string sRest = (DornenoGlobal.ConvertNullAndTrim(drUser["FIRSTNAME"]) + " " + DornenoGlobal.ConvertNullAndTrim(drUser["PREFIX"])).Trim();
+			if (sSurname.Length == 0)
+				return sRest;
+			return sRest.Length > 0 ? sSurname + ", " + sRest : sSurname;
+		}
+
+		/// <summary>
 		/// An ITEM_APPLIES_TO list in its one form: |NAME|#PROFILE|, upper case, each entry once,
 		/// no empty entries; empty when it names nobody.
 		/// </summary>

@@ -107,11 +107,21 @@ namespace Dorneno.GaltaNia
 		}
 
 		/// <summary>
-		/// The same as GetIGaltaNiaFromType: a new item object of the class of the item type.
+		/// As GetIGaltaNiaFromType, typed as the item class: a new item object of the class of the
+		/// item type.
 		/// </summary>
-		public static IGaltaNia GetItemFromType(string sItemType)
+		public static GaltaNia GetItemFromType(string sItemType)
 		{
-			return GetIGaltaNiaFromType(sItemType);
+			// The classes that don't derive from GaltaNia (selection, activity) give a plain item
+			// of the type.
+			GaltaNia item = GetIGaltaNiaFromType(sItemType) as GaltaNia;
+			if (item == null)
+			{
+				item = new GaltaNia();
+				if (!string.IsNullOrEmpty(sItemType))
+					item.ItemType = sItemType.Trim().ToUpper();
+			}
+			return item;
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
@@ -66,6 +67,31 @@ namespace Dorneno.GaltaNia
 			{
 				Trace.WriteLine(ex);
 			}
+		}
+
+		/// <summary>
+		/// The live tabs (TABS items) of the folder sFolderKey, linked to it by BTABS, as table
+		/// values: a DataSet with the table ITEM (VALUEMEMBER the key, DISPLAYMEMBER the name,
+		/// TEXT1), in the order of the links, only those whose name starts with sStartsWith.
+		/// </summary>
+		public DataSet GetFolderTabs(string sFolderKey, string sStartsWith)
+		{
+			DataSet ds = new DataSet("ITEMS");
+			try
+			{
+				IElsaRio db = Application.DataConn;
+				string sSql = "SELECT I.ITEM_KEY AS VALUEMEMBER, I.TEXT1 AS DISPLAYMEMBER FROM ITEM I, ITEMREL R WHERE I.ITEMTYPE_KEY = 'TABS' AND I.ITEM_DELETED IS NULL"
+					+ " AND R.RELTYPE_KEY = '" + TABRELTYPE + "' AND R.ITEMREL_DELETED IS NULL AND ((R.PARENT_KEY = I.ITEM_KEY AND R.CHILD_KEY = " + db.SqlEncode(sFolderKey)
+					+ ") OR (R.CHILD_KEY = I.ITEM_KEY AND R.PARENT_KEY = " + db.SqlEncode(sFolderKey) + "))";
+				if (!string.IsNullOrEmpty(sStartsWith))
+					sSql += " AND " + db.UpperWhenNeeded("I.TEXT1") + " LIKE " + db.SqlEncode(db.EncodeLikeCondition(sStartsWith.ToUpper()) + "%");
+				db.SqlQuery(sSql + " ORDER BY R.SEQUENCE, I.TEXT1", ds, "ITEM");
+			}
+			catch (Exception ex)
+			{
+				Trace.WriteLine(ex);
+			}
+			return ds;
 		}
 
 		/// <summary>The number of live relations of type sRelType from sParentKey to sChildKey.</summary>

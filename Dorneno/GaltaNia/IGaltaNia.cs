@@ -174,6 +174,17 @@ namespace Dorneno.GaltaNia
 	{
 	}
 
+	/// <summary>An address item.</summary>
+	public interface IGaltaNiaAddress : IGaltaNia
+	{
+	}
+
+	/// <summary>A document template: a file item of the table DOCUMENTTEMPLATE.</summary>
+	public interface IGaltaNiaTemplate : IGaltaNia
+	{
+		string TemplateName { get; }
+	}
+
 	/// <summary>A role, linked to the relations it is given on.</summary>
 	public interface IGaltaNiaRole : IGaltaNia
 	{
