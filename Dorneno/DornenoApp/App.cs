@@ -338,16 +338,19 @@ namespace Dorneno.DornenoApp
 		}
 
 		/// <summary>
-		/// The type of an ITEM column, from its name: NUM.. and the sequence are numeric, DATE..
-		/// are dates, MEMO is long text and the rest is text.
+		/// The type of an ITEM column, from its name: NUM.., the sequences, levels and ids are
+		/// numeric, DATE.., .._DATE and the creation and deletion stamps are dates, BOL.. and the
+		/// hidden flag are yes/no, MEMO is long text and the rest is text.
 		/// </summary>
 		public static FieldType ItemFieldType(string sField)
 		{
 			string sUpper = (sField ?? string.Empty).ToUpper();
-			if (sUpper.StartsWith("NUM") || sUpper == "SEQUENCE" || sUpper == "IT_SEQUENCE")
+			if (sUpper.StartsWith("NUM") || sUpper.EndsWith("SEQUENCE") || sUpper.EndsWith("_LEVEL") || sUpper == "ITEM_FULLTEXTID" || sUpper == "IT_ZTC")
 				return FieldType.FIELD_TYPE_NUMERIC;
-			if (sUpper.StartsWith("DATE"))
+			if (sUpper.StartsWith("DATE") || sUpper.EndsWith("_DATE") || sUpper == "ITEM_CREATED" || sUpper == "ITEM_DELETED")
 				return FieldType.FIELD_TYPE_DATE;
+			if (sUpper.StartsWith("BOL") || sUpper == "ITEM_HIDDEN")
+				return FieldType.YesNo;
 			if (sUpper == "MEMO")
 				return FieldType.FIELD_TYPE_TEXTMEMO;
 			return FieldType.FIELD_TYPE_TEXT;

@@ -619,10 +619,23 @@ namespace Dorneno.DornenoApp
 		}
 
 		/// <summary>
-		/// The MEMO of an item; taken from MemoCache while the item still has the timestamp
-		/// the caller knows.
+		/// The memo note of an item: its MEMO, or the note part of a memo kept as XML.
 		/// </summary>
 		public string GetItemMemo(string sItemKey, string sTimestamp)
+		{
+			string sMemo = GetStoredMemo(sItemKey, sTimestamp);
+			XmlDocument xmlDoc = ParseMemoXml(sMemo);
+			if (xmlDoc == null)
+				return sMemo;
+			XmlNode xn = xmlDoc.DocumentElement.SelectSingleNode(MemoNode.MemoNote.ToString().ToUpper());
+			return xn == null ? string.Empty : xn.InnerText;
+		}
+
+		/// <summary>
+		/// The MEMO column of an item; taken from MemoCache while the item still has the
+		/// timestamp the caller knows.
+		/// </summary>
+		private string GetStoredMemo(string sItemKey, string sTimestamp)
 		{
 			string sMemo;
 			if (MemoCache.TryGet(sItemKey, sTimestamp, out sMemo))
@@ -653,7 +666,11 @@ namespace Dorneno.DornenoApp
 		{
 			if (bRemoveScript && sMemo != null)
 				sMemo = Regex.Replace(sMemo, "<script[^>]*>.*?</script\\s*>", string.Empty, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-			return SetItemMemo(sItemKey, sMemo);
+			XmlDocument xmlDoc = ParseMemoXml(GetStoredMemo(sItemKey, null));
+			if (xmlDoc == null)
+				return SetItemMemo(sItemKey, sMemo);
+			SetMemoNode(xmlDoc, MemoNode.MemoNote, sMemo);
+			return SetItemMemo(sItemKey, xmlDoc.OuterXml);
 		}
 
 		/// <summary>
@@ -662,7 +679,7 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public string GetMemoDataFromXml(string sItemKey, MemoNode node, string sTimestamp)
 		{
-			string sMemo = GetItemMemo(sItemKey, sTimestamp);
+			string sMemo = GetStoredMemo(sItemKey, sTimestamp);
 			if (node == MemoNode.MemoXml)
 				return sMemo;
 			XmlDocument xmlDoc = ParseMemoXml(sMemo);
@@ -680,7 +697,7 @@ namespace Dorneno.DornenoApp
 				SetItemMemo(sItemKey, sValue);
 				return;
 			}
-			XmlDocument xmlDoc = MemoXmlOf(GetItemMemo(sItemKey));
+			XmlDocument xmlDoc = MemoXmlOf(GetStoredMemo(sItemKey, null));
 			SetMemoNode(xmlDoc, node, sValue);
 			SetItemMemo(sItemKey, xmlDoc.OuterXml);
 		}
@@ -699,7 +716,7 @@ namespace Dorneno.DornenoApp
 		/// <summary>Stores the XML data of an item with its schema and style sheet in its memo.</summary>
 		public void AppendXmlDataInToMemo(string sItemKey, string sXmlData, string sXsdSchema, string sXslFileName)
 		{
-			XmlDocument xmlDoc = MemoXmlOf(GetItemMemo(sItemKey));
+			XmlDocument xmlDoc = MemoXmlOf(GetStoredMemo(sItemKey, null));
 			SetMemoNode(xmlDoc, MemoNode.XmlData, sXmlData);
 			SetMemoNode(xmlDoc, MemoNode.XsdSchema, sXsdSchema);
 			SetMemoNode(xmlDoc, MemoNode.XslFileName, sXslFileName);

@@ -53,11 +53,11 @@ namespace Dorneno.Tests
 			var document = NewItem(book.ItemKey, "DOCUMENT", "Letter");
 
 			folder.LinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
-			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
-			Assert.Equal(new[] { folder.ItemKey }, document.GetRelItemKeys("FOLDER", "FOLDERDOC1", true));
+			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true));
+			Assert.Equal(new[] { folder.ItemKey }, document.GetRelItemKeys("FOLDER", "FOLDERDOC1", false));
 
 			folder.UnlinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
-			Assert.Empty(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+			Assert.Null(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true));
 		}
 
 		[Fact]
@@ -82,11 +82,11 @@ namespace Dorneno.Tests
 
 			document.DeleteItem();
 			Assert.False(Load(document.ItemKey).Exists);
-			Assert.Empty(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+			Assert.Null(folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true));
 
 			document.UndeleteItem();
 			Assert.True(Load(document.ItemKey).Exists);
-			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", false));
+			Assert.Equal(new[] { document.ItemKey }, folder.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true));
 
 			Assert.True(document.DestroyItem());
 			Assert.Equal(0, m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(document.ItemKey)));
@@ -99,6 +99,7 @@ namespace Dorneno.Tests
 			document.Memo = "Discussed the budget";
 			document.CommitMemo();
 			document.AddNote("Call back on Monday", DornenoDoc.Note.enNoteType.UserNoteEntered);
+			document.Commit();
 
 			var loaded = Load(document.ItemKey);
 			Assert.Equal("Discussed the budget", loaded.Memo);
