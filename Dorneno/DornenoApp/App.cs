@@ -73,6 +73,9 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public bool Init()
 		{
+			// SOAP\\ paths go to the file server that the FILESERVER setting names, if any.
+			if (Config.FileServer.Length > 0)
+				System.IO.DornenoFso.Activate(string.Empty, Config.FileServer, false);
 			DefaultDb db = new DefaultDb();
 			db.InitDb(this, Config.ConnectString, string.Empty, string.Empty);
 			if (DataConn == null || !db.ValidConnection())

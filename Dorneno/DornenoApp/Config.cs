@@ -54,6 +54,8 @@ namespace Dorneno.DornenoApp
 		public string ExtraIndexes { get { return Get("EXTRAINDEXES"); } }
 		public string AzureStorageConnectionString { get { return Get("AZURESTORAGECONNECTIONSTRING"); } }
 		public string S3ServiceUrl { get { return Get("S3SERVICEURL"); } }
+		/// <summary>The remote file server (host[:port]) for SOAP\\ paths; none when empty.</summary>
+		public string FileServer { get { return Get("FILESERVER"); } }
 		public int MaxParameterCount { get { return DornenoDoc.DornenoGlobal.ConvertNullToInt32(Get("MAXPARAMETERCOUNT")); } }
 		public bool IsProfiling { get { return GetBool("ISPROFILING"); } }
 		public bool DisableIndexHints { get { return GetBool("DISABLEINDEXHINTS"); } }
