@@ -1190,7 +1190,7 @@ namespace System.IO
 		{
 			if( IsRemote( sIniPath ) )
 			{
-				return Server.ReadIniFile(sIniPath, sSection, sKeyName);
+				return Server.ReadIniFile(ConvertPath(sIniPath), sSection, sKeyName);
 			}
 			else
 			{
@@ -1209,7 +1209,7 @@ namespace System.IO
 		{
 			if( IsRemote( sIniPath ) )
 			{
-				Server.WriteIniFile(sIniPath, sSection, sKeyName, sValue);
+				Server.WriteIniFile(ConvertPath(sIniPath), sSection, sKeyName, sValue);
 			}
 			else
 			{
