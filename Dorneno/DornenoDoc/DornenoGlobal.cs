@@ -228,16 +228,7 @@ namespace Dorneno.DornenoDoc
 		/// </summary>
 		public static int CompareUptoLength(string sValue1, string sValue2, int iLength)
 		{
-			sValue1 = sValue1 ?? string.Empty;
-			sValue2 = sValue2 ?? string.Empty;
-			if (iLength > 0)
-			{
-				if (sValue1.Length > iLength)
-					sValue1 = sValue1.Substring(0, iLength);
-				if (sValue2.Length > iLength)
-					sValue2 = sValue2.Substring(0, iLength);
-			}
-			return string.Compare(sValue1, sValue2, StringComparison.CurrentCultureIgnoreCase);
+			return CompareUptoLength(sValue1, sValue2, iLength, true);
 		}
 
 		/// <summary>
