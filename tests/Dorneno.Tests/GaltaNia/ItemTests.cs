@@ -118,5 +118,36 @@ namespace Dorneno.Tests
 			Assert.Equal(2, list.ItemDataSet.Tables[0].Rows.Count);
 			Assert.True(list.HasChildren("DOCUMENT"));
 		}
+		[Fact]
+		public void ChangesFieldsAndCopiesThemToAnotherItem()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Changes");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Offer");
+			document.ItemDataRow["TEXT2"] = "Accepted";
+			document.Commit();
+			Assert.Equal("Accepted", Load(document.ItemKey).ItemDataRow["TEXT2"]);
+
+			var copy = NewItem(book.ItemKey, "DOCUMENT", "Copy of the offer");
+			copy.CopyFieldsFromSource(document);
+			Assert.Equal("Accepted", Load(copy.ItemKey).ItemDataRow["TEXT2"]);
+		}
+
+		[Fact]
+		public void ArchivesAnItem()
+		{
+			var document = NewItem(NewItem("ROOT", "CONTAINER", "To archive").ItemKey, "DOCUMENT", "Old contract");
+			Assert.Equal(CanArchiveStatusCode.CanArchive, document.CanArchive());
+			Assert.True(document.Archive(true));
+			document.Commit();
+			Assert.Equal("1", m_App.DataConn.SqlFirstString("SELECT ARCHIVED FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(document.ItemKey)));
+		}
+
+		[Fact]
+		public void GivesTheItemXmlAndABarcode()
+		{
+			var document = NewItem(NewItem("ROOT", "CONTAINER", "Xml").ItemKey, "DOCUMENT", "Statement");
+			Assert.Contains("<TEXT1>Statement</TEXT1>", document.ItemXml);
+			Assert.Matches("^Z[0-9A-F]+$", document.GenerateBarcode());
+		}
 	}
 }
