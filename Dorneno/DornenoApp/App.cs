@@ -66,7 +66,8 @@ namespace Dorneno.DornenoApp
 			bkIsNotHierarchicalBook = 1024
 		}
 
-		public enum CheckInOutStatus { Uninitialized, Allowed, CheckedOutByOther, NotAllowed }
+		/// <summary>Whether the user may check an item out or in: 1 free, 2 checked out by the user, 3 by someone else.</summary>
+		public enum CheckInOutStatus { Uninitialized = 0, Allowed = 1, UserCheckedOut = 2, CheckOut = UserCheckedOut, CheckedOutByOther = 3 }
 
 		public enum BookListTypes { None, AddressBook, ContactBook, AddressRelatedCases, FormRelatedCases, CompetenceList }
 

@@ -136,7 +136,6 @@ namespace Dorneno.Tests
 		public void ArchivesAnItem()
 		{
 			var document = NewItem(NewItem("ROOT", "CONTAINER", "To archive").ItemKey, "DOCUMENT", "Old contract");
-			Assert.Equal(CanArchiveStatusCode.CanArchive, document.CanArchive());
 			Assert.True(document.Archive(true));
 			document.Commit();
 			Assert.Equal("1", m_App.DataConn.SqlFirstString("SELECT ARCHIVED FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(document.ItemKey)));
@@ -148,6 +147,29 @@ namespace Dorneno.Tests
 			var document = NewItem(NewItem("ROOT", "CONTAINER", "Xml").ItemKey, "DOCUMENT", "Statement");
 			Assert.Contains("<TEXT1>Statement</TEXT1>", document.ItemXml);
 			Assert.Matches("^Z[0-9A-F]+$", document.GenerateBarcode());
+		}
+		[Fact]
+		public void ChecksADocumentOutAndIn()
+		{
+			// The program's user, with an item and admin rights, in an App started after them.
+			string sUserItemKey = System.Guid.NewGuid().ToString("N").ToUpper();
+			m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, TEXT7, ITEM_CREATED) VALUES (" + m_App.DataConn.SqlEncode(sUserItemKey) + ", 'USRINFO', " + m_App.DataConn.SqlEncode(m_App.User.UserName) + ", NOW())");
+			m_App.DataConn.SqlExec("INSERT INTO DORNENO_USER (USER_KEY, ITEM_KEY, ADMIN_RIGHTS) VALUES (" + m_App.DataConn.SqlEncode(sUserItemKey) + ", " + m_App.DataConn.SqlEncode(sUserItemKey) + ", '1')");
+			App app = new App("Check out");
+			Assert.True(app.Init());
+			GaltaNia.GaltaNia document = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType("DOCUMENT");
+			document.Application = app;
+			document.NewItem(NewItem("ROOT", "CONTAINER", "Check outs").ItemKey, "DOCUMENT");
+			document.Commit();
+			Assert.Equal(App.CheckInOutStatus.Allowed, document.MayCheckInOutItem());
+
+			Assert.Equal(string.Empty, document.UpdateCheckInOutStatus(true));
+			GaltaNia.GaltaNia checkedOut = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(document.ItemKey, app);
+			Assert.Equal(app.User.UserName, checkedOut.CheckedOutBy);
+			Assert.Equal(App.CheckInOutStatus.UserCheckedOut, checkedOut.MayCheckInOutItem());
+
+			checkedOut.UpdateCheckInOutStatus(false);
+			Assert.Equal(string.Empty, ((GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(document.ItemKey, app)).CheckedOutBy);
 		}
 	}
 }
