@@ -142,10 +142,11 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void GivesTheItemXmlAndABarcode()
+		public void GivesTheItemXmlItsPrintAndABarcode()
 		{
 			var document = NewItem(NewItem("ROOT", "CONTAINER", "Xml").ItemKey, "DOCUMENT", "Statement");
 			Assert.Contains("<TEXT1>Statement</TEXT1>", document.ItemXml);
+			Assert.Contains("<td>Statement</td>", document.CreateItemPrintHTML());
 			Assert.Matches("^Z[0-9A-F]+$", document.GenerateBarcode());
 		}
 		[Fact]
@@ -170,6 +171,20 @@ namespace Dorneno.Tests
 
 			checkedOut.UpdateCheckInOutStatus(false);
 			Assert.Equal(string.Empty, ((GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(document.ItemKey, app)).CheckedOutBy);
+		}
+		[Fact]
+		public void HidesAndShowsAnItemThroughTheVisibleFieldOfItsBook()
+		{
+			m_App.DataConn.SqlExec("INSERT INTO PROFILEFIELD (PROFILE_KEY, FIELD, SHOW_IN_FORM, DEFAULT_VALUE, DEFAULT_IS_MACRO) VALUES ('VISIBLEBOOK', 'BOL1', '1', 'SETINVISIBLE()', '1')");
+			var book = NewItem("ROOT", "CONTAINER", "Private letters");
+			book.ItemDataRow["ITEMPROFILE_KEY2"] = "VISIBLEBOOK";
+			book.Commit();
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Personal");
+
+			Assert.True(document.SetItemVisible(false));
+			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsNotVisible, Load(document.ItemKey).GetItemVisible());
+			Assert.True(document.SetItemVisible(true));
+			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsVisible, Load(document.ItemKey).GetItemVisible());
 		}
 	}
 }
