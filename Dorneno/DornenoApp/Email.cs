@@ -81,8 +81,14 @@ namespace Dorneno.DornenoApp
 				sbMail.Append("subject=").Append(OneLine(emailParam.Subject)).Append("\r\n");
 				if (!string.IsNullOrEmpty(emailParam.ItemKey))
 					sbMail.Append("dockey=").Append(emailParam.ItemKey).Append("\r\n");
-				// Everything after body= is the body; an HTML body is recognised by its markup.
-				sbMail.Append("body=").Append(!string.IsNullOrEmpty(emailParam.HtmlBodyText) ? emailParam.HtmlBodyText : emailParam.BodyText ?? string.Empty);
+				// An HTML body goes beside the mail file, which names it; everything after body= is
+				// the plain text body.
+				if (!string.IsNullOrEmpty(emailParam.HtmlBodyText))
+				{
+					File.WriteAllText(Path.Combine(sOutbox, sName + ".html"), emailParam.HtmlBodyText, Encoding.UTF8);
+					sbMail.Append("htmlbody=").Append(sName).Append(".html\r\n");
+				}
+				sbMail.Append("body=").Append(emailParam.BodyText ?? string.Empty);
 				// Written under another name first, so that the sender never reads half a file.
 				string sTemp = Path.Combine(sOutbox, sName + ".tmp");
 				File.WriteAllText(sTemp, sbMail.ToString(), Encoding.GetEncoding(1252));

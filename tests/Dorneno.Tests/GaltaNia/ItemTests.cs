@@ -186,5 +186,21 @@ namespace Dorneno.Tests
 			Assert.True(document.SetItemVisible(true));
 			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsVisible, Load(document.ItemKey).GetItemVisible());
 		}
+		[Fact]
+		public void SendsAnItemAsEMailThroughTheOutbox()
+		{
+			var document = NewItem(NewItem("ROOT", "CONTAINER", "Mail").ItemKey, "DOCUMENT", "Quotation 7");
+			string sSubject = "Quotation " + document.ItemKey;
+			document.SendAsEmail("buyer@example.org", "", false, sSubject, "Please find the quotation.");
+
+			string sOutbox = System.IO.Path.Combine(m_App.Config.DocRoot, "email", "outbox");
+			string sMail = System.Linq.Enumerable.Single(System.IO.Directory.GetFiles(sOutbox), f => System.IO.File.ReadAllText(f).Contains("subject=" + sSubject));
+			string sText = System.IO.File.ReadAllText(sMail);
+			System.IO.File.Delete(sMail);
+			System.IO.File.Delete(System.IO.Path.ChangeExtension(sMail, ".html"));
+			Assert.Contains("to=buyer@example.org", sText);
+			Assert.Contains("dockey=" + document.ItemKey, sText);
+			Assert.Contains("Please find the quotation.", sText);
+		}
 	}
 }
