@@ -126,6 +126,7 @@ namespace Dorneno.Tests
 			document.ItemDataRow["TEXT2"] = "Accepted";
 			document.Commit();
 			Assert.Equal("Accepted", Load(document.ItemKey).ItemDataRow["TEXT2"]);
+			Assert.Equal(1, m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM DORNENO_AUDIT WHERE AUDIT_TYPE='Update' AND AUDIT_DATA LIKE '%Accepted%' AND KEY_REF=" + m_App.DataConn.SqlEncode(document.ItemKey)));
 
 			var copy = NewItem(book.ItemKey, "DOCUMENT", "Copy of the offer");
 			copy.CopyFieldsFromSource(document);
@@ -201,6 +202,14 @@ namespace Dorneno.Tests
 			Assert.Contains("to=buyer@example.org", sText);
 			Assert.Contains("dockey=" + document.ItemKey, sText);
 			Assert.Contains("Please find the quotation.", sText);
+		}
+		[Fact]
+		public void FindsTheAutomaticWorkflowOfABook()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "With workflow");
+			var setting = NewItem(book.ItemKey, "DEFAULTWORKFLOWSETTING", "WF-INVOICES");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Invoice 31");
+			Assert.Equal("WF-INVOICES", document.GetAutomaticWorkflow());
 		}
 	}
 }
