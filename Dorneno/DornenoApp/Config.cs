@@ -162,24 +162,16 @@ namespace Dorneno.DornenoApp
 			}
 		}
 
-		/// <summary>The database has the ITEMREL_EXTENSION table (extra data of relations).</summary>
+		/// <summary>
+		/// Relations of the database may carry an extension (an ITEMREL_EXTENSION item that
+		/// ITEMREL.ITEMREL_EXTENSION_KEY names).
+		/// </summary>
 		public bool ItemRelExtensionExist
 		{
 			get
 			{
 				if (m_bItemRelExtensionExist == null)
-				{
-					DataSet ds = new DataSet();
-					try
-					{
-						m_App.DataConn.SqlQuery("SELECT * FROM ITEMREL_EXTENSION WHERE 1=0", ds, "ITEMREL_EXTENSION");
-					}
-					catch (Exception ex)
-					{
-						System.Diagnostics.Trace.WriteLine(ex);
-					}
-					m_bItemRelExtensionExist = ds.Tables.Count > 0 && ds.Tables[0].Columns.Count > 0;
-				}
+					m_bItemRelExtensionExist = m_App.DataConn.ItemRelColumnExists("ITEMREL_EXTENSION_KEY");
 				return m_bItemRelExtensionExist.Value;
 			}
 		}

@@ -91,6 +91,7 @@ namespace Dorneno.DornenoApp
 		IDbCommand CreateCommand(SqlCommandParam sqlCmd);
 		string FormatParam(string sParamName);
 		bool ItemColumnExists(string sColumnName);
+		bool ItemRelColumnExists(string sColumnName);
 		string GetItemFields();
 	}
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Data;
 using Dorneno.DornenoApp;
 using Dorneno.GaltaNia;
@@ -210,6 +211,51 @@ namespace Dorneno.Tests
 			var setting = NewItem(book.ItemKey, "DEFAULTWORKFLOWSETTING", "WF-INVOICES");
 			var document = NewItem(book.ItemKey, "DOCUMENT", "Invoice 31");
 			Assert.Equal("WF-INVOICES", document.GetAutomaticWorkflow());
+		}
+		[Fact]
+		public void ReordersTheChildrenOfABook()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Order");
+			var first = NewItem(book.ItemKey, "DOCUMENT", "First");
+			var second = NewItem(book.ItemKey, "DOCUMENT", "Second");
+			var third = NewItem(book.ItemKey, "DOCUMENT", "Third");
+
+			Assert.True(book.MoveChildItems(new[] { third.ItemKey }, first.ItemKey, "DOCUMENT"));
+			Assert.Equal(2, DornenoDoc.DornenoGlobal.ConvertNullToInt32(Load(third.ItemKey).ItemDataRow["IT_SEQUENCE"]));
+			Assert.Equal(3, DornenoDoc.DornenoGlobal.ConvertNullToInt32(Load(second.ItemKey).ItemDataRow["IT_SEQUENCE"]));
+		}
+
+		[Fact]
+		public void ListsAndCopiesRelatedItems()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Related");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Case 3");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "Decision");
+			folder.LinkItemByKey(document.ItemKey, "FOLDERDOC1", false);
+
+			folder.SetItemFromRel("DOCUMENT", "FOLDERDOC1", true, 0, 10);
+			Assert.Equal(document.ItemKey, Assert.Single(folder.ItemDataSet.Tables[0].Rows.Cast<DataRow>())["ITEM_KEY"]);
+
+			var copy = NewItem(book.ItemKey, "FOLDER", "Case 3, copy");
+			Assert.True(copy.CopyRelatedItem(folder, "DOCUMENT"));
+			Assert.Equal(new[] { document.ItemKey }, copy.GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true));
+		}
+
+		[Fact]
+		public void PlansTheLegalEndDateOfACase()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Permits");
+			var bookData = NewItem(book.ItemKey, "BOOKDATA", "Permit terms");
+			bookData.ItemDataRow["NUM1"] = 56;
+			bookData.Commit();
+			book.LinkItemByKey(bookData.ItemKey, "CONTBOOKDATA", false);
+			var request = NewItem(book.ItemKey, "FOLDER", "Permit request");
+			m_App.DataConn.SqlExec("INSERT INTO POSTPONEMENT (ITEM_KEY, POSTPONED_DAYS) VALUES (" + m_App.DataConn.SqlEncode(request.ItemKey) + ", 3)");
+			m_App.DataConn.SqlExec("INSERT INTO WORKFLOW_POSTPONEMENT (ITEM_KEY, POSTPONED_DAYS) VALUES (" + m_App.DataConn.SqlEncode(request.ItemKey) + ", 5)");
+
+			request.ItemDataRow["DOCUMENT_DATE"] = new System.DateTime(2026, 3, 2);
+			Assert.True(request.CalculatePlannedLegalEndDate(false));
+			Assert.Equal(new System.DateTime(2026, 3, 2).AddDays(56 + 3 + 5), request.ItemDataRow["DATE2"]);
 		}
 	}
 }
