@@ -1053,8 +1053,8 @@ namespace Dorneno.GaltaNias
                         {
                             if (dr != null)
                             {
-                                if (string.Compare(DornenoGlobal.ConvertNullAndTrim(dr["IT_PARENT_KEY"]), "DECOSMANUALWORKFLOW") == 0)
-                                    dr["SUBJECT1"] = m_App.LoadString("DECOSMANUALWORKFLOW_NAME");
+                                if (string.Compare(DornenoGlobal.ConvertNullAndTrim(dr["IT_PARENT_KEY"]), "DORNENOMANUALWORKFLOW") == 0)
+                                    dr["SUBJECT1"] = m_App.LoadString("DORNENOMANUALWORKFLOW_NAME");
                             }
                         }
                     }

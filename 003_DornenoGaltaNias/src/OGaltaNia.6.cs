@@ -397,7 +397,7 @@ namespace Dorneno.GaltaNias
                                     m_App.Cache.CacheReset("BOOK-TABLECON", m_App.User.UserName);
                                 }
                                 // drop cache for ml_beheermenu
-                                m_App.DataConn.SqlExec("DELETE FROM DECOSCACHE WHERE CACHE_VARIABLE LIKE 'ML_BEHEERMENU%'", Index.Unknown);
+                                m_App.DataConn.SqlExec("DELETE FROM DORNENOCACHE WHERE CACHE_VARIABLE LIKE 'ML_BEHEERMENU%'", Index.Unknown);
                                 break;
                             case "RPTGLOBAL":
                             case "RPTPERSONAL":

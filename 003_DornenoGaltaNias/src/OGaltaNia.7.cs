@@ -235,7 +235,7 @@ namespace Dorneno.GaltaNias
 				}
 
 				//fix for changed RulesReport 'WF'YYYY deadline reports
-				if (0 == string.Compare(stParentInfo.ParentKey, "DECOSMANUALWORKFLOW"))
+				if (0 == string.Compare(stParentInfo.ParentKey, "DORNENOMANUALWORKFLOW"))
 				{
 					stParentInfo.ParentType = "WORKFLOW";
 					stParentInfo.RelTypeKey = "WFORIGINAL";

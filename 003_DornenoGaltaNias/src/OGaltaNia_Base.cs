@@ -328,7 +328,7 @@ namespace Dorneno.GaltaNias
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
                         // handmatige/geïnformeerde/geplande workflows moeten ook gewoon gelinkt kunnen worden
-                        if (String.Compare(Application.WorkFlow.GetWorkflowOriginal(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"])),"DECOSMANUALWORKFLOW",true) != 0 
+                        if (String.Compare(Application.WorkFlow.GetWorkflowOriginal(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"])),"DORNENOMANUALWORKFLOW",true) != 0 
                             && !DornenoGlobal.ConvertNullToBool(dr["BOL3"]))
                         {
                             return false;
@@ -361,7 +361,7 @@ namespace Dorneno.GaltaNias
                 string sSql = "SELECT R2.PARENT_KEY FROM ITEMREL R1, ITEMREL R2 WHERE R1.PARENT_KEY=" + m_App.DataConn.SqlEncode(ItemKey) + " AND R1.CHILD_TYPE='WORKFLOWINSTANCE' AND R1.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(ItemType + "WF") + " AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOW' AND R2.ITEMREL_DELETED IS NULL";
                 // Only the first parent workflow key returned is checked, and it is compared
                 // case-sensitively.
-                if (String.Compare(Application.DataConn.SqlFirstString(sSql), @"DECOSMANUALWORKFLOW") == 0)
+                if (String.Compare(Application.DataConn.SqlFirstString(sSql), @"DORNENOMANUALWORKFLOW") == 0)
                 {
                     m_iHasManualWorkflow = 1;
                 }

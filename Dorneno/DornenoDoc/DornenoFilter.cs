@@ -191,8 +191,8 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// The conditions of the filter, the global filter, the character filter and FilterSql, each as
-		/// " AND (...)"; empty without a filter. Terms whose value doesn't fit the field's type are
+		/// The conditions of the filter, the global filter, the character filter and FilterSql, each in
+		/// brackets and joined by AND; empty without a filter. Terms whose value doesn't fit the field's type are
 		/// left out (SqlErrorMsgId says why).
 		/// </summary>
 		public string GetFilterSQL(string sTableAlias)
@@ -233,7 +233,7 @@ namespace Dorneno.DornenoDoc
 				sb.Append(" AND (").Append(m_sCharFilterSql).Append(")");
 			if (m_sFilterSql.Trim().Length > 0)
 				sb.Append(" AND (").Append(m_sFilterSql).Append(")");
-			return sb.ToString();
+			return sb.Length > 0 ? sb.ToString(" AND ".Length, sb.Length - " AND ".Length) : string.Empty;
 		}
 
 		/// <summary>

@@ -281,7 +281,10 @@ namespace Dorneno.GaltaNia
 				if (sFields.Length == 0)
 					sFields = "*";
 				string sSql = "SELECT " + sFields + " FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = "
-					+ db.SqlEncode(sTableKey) + " AND ITEMREL_DELETED IS NULL)" + Filter.GetFilterSQL();
+					+ db.SqlEncode(sTableKey) + " AND ITEMREL_DELETED IS NULL)";
+				string sFilterSql = Filter.GetFilterSQL();
+				if (sFilterSql.Length > 0)
+					sSql += " AND " + sFilterSql;
 				if (DornenoGlobal.ConvertNullAndTrim(OrderBy).Length > 0)
 					sSql += " ORDER BY " + OrderBy;
 				DataSet ds = new DataSet("ITEMS");

@@ -135,7 +135,7 @@ namespace Dorneno.GaltaNia
 		/// <summary>
 		/// Adds an instance of the manual workflow to the document and to each of its decision
 		/// chapters (DOCUMENTCHAPTER) that has none yet. The manual workflow is the WORKFLOW item
-		/// whose key ends in MANUALWORKFLOW, the key the item class checks for.
+		/// DORNENOMANUALWORKFLOW, the key the item class checks for.
 		/// </summary>
 		public void LinkManualWFandChapters(IGaltaNia diDocument)
 		{
@@ -145,8 +145,8 @@ namespace Dorneno.GaltaNia
 					return;
 				IElsaRio db = Application.DataConn;
 				string sManualWorkflowKey = db.SqlFirstString(db.CreateCommand(
-					"SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='WORKFLOW' AND ITEM_KEY LIKE " + db.FormatParam("Key") + " AND ITEM_DELETED IS NULL",
-					new CommandParameter { ParameterName = "Key", Value = "%MANUALWORKFLOW", DataType = DbDataType.String }));
+					"SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='WORKFLOW' AND ITEM_KEY = " + db.FormatParam("Key") + " AND ITEM_DELETED IS NULL",
+					new CommandParameter { ParameterName = "Key", Value = "DORNENOMANUALWORKFLOW", DataType = DbDataType.String }));
 				if (sManualWorkflowKey.Length == 0)
 					return;
 				GaltaNiaWorkFlow oWorkflow = new GaltaNiaWorkFlow(sManualWorkflowKey, Application);

@@ -257,5 +257,48 @@ namespace Dorneno.Tests
 			Assert.True(request.CalculatePlannedLegalEndDate(false));
 			Assert.Equal(new System.DateTime(2026, 3, 2).AddDays(56 + 3 + 5), request.ItemDataRow["DATE2"]);
 		}
+		[Fact]
+		public void ValidatesAndFillsFieldsByTheProfileOfTheBook()
+		{
+			string[] aFields = {
+				"'TEXT2', 'Reference', NULL, NULL, '1'",
+				"'TEXT3', 'Author', '%USERNAME%', '1', NULL",
+				"'NUM2', 'Total', '=NUM1*2', '1', NULL",
+				"'TEXT4', 'Status', 'New', NULL, NULL" };
+			foreach (string sField in aFields)
+				m_App.DataConn.SqlExec("INSERT INTO PROFILEFIELD (PROFILE_KEY, SHOW_IN_FORM, FIELD, DESCRIPTION, DEFAULT_VALUE, DEFAULT_IS_MACRO, MANDATORY) VALUES ('RULES', '1', " + sField + ")");
+			var book = NewItem("ROOT", "CONTAINER", "Orders");
+			book.ItemDataRow["ITEMPROFILE_KEY2"] = "RULES";
+			book.Commit();
+
+			var order = NewItem(book.ItemKey, "DOCUMENT", "Order 1");
+			Assert.Equal("Reference must be filled in", order.ValidateItem(DornenoDoc.DornenoProfile.ValidateItemFormat.Text));
+			var loaded = Load(order.ItemKey);
+			Assert.Equal(m_App.User.UserName, loaded.ItemDataRow["TEXT3"]);
+			Assert.Equal("New", loaded.ItemDataRow["TEXT4"]);
+
+			order.ItemDataRow["TEXT2"] = "R-1";
+			order.ItemDataRow["NUM1"] = 21;
+			order.Commit();
+			Assert.Equal(string.Empty, order.ValidateItem(DornenoDoc.DornenoProfile.ValidateItemFormat.Text));
+			Assert.Equal(42m, Load(order.ItemKey).ItemDataRow["NUM2"]);
+		}
+
+		[Fact]
+		public void GivesTheSubBooksOfAHierarchicalBook()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Regions");
+			book.ItemDataRow["NUM1"] = (int)(App.BookProperty.Hierarchical | App.BookProperty.ViewBookAsHierarchy);
+			book.Commit();
+			var north = NewItem(book.ItemKey, "CONTAINER", "North");
+			var south = NewItem(book.ItemKey, "CONTAINER", "South");
+
+			var hierarchy = Load(book.ItemKey);
+			Assert.Equal(book.ItemKey, ((IGaltaNiaContainer)Load(north.ItemKey)).HierarchicalRootBookKey);
+			hierarchy.Filter.AddFilter("TEXT1", "N*");
+			string sKeys = hierarchy.GetHierarchicalBookKeys(string.Empty);
+			Assert.Contains("'" + north.ItemKey + "'", sKeys);
+			Assert.Contains("'" + south.ItemKey + "'", sKeys);
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace Dorneno.MireRia.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/decosweb/5.3aspx/DDCServer/Service.asmx")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/dornenoweb/5.3aspx/DDCServer/Service.asmx")]
         public string MireRia_DornenoFileServer_Service {
             get {
                 return ((string)(this["MireRia_DornenoFileServer_Service"]));
