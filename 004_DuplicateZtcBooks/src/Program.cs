@@ -3,10 +3,9 @@ using System.IO;
 using System.Data;
 using System.Diagnostics;
 using System.Windows.Forms;
-using Decos.Ztc;
-using Decos.DecosApp;
-using Decos.DecosDoc;
-using Decos.Ztc.D5SyncCore;
+using Dorneno.DornenoDoc.Ztc;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
 using DataTable=System.Data.DataTable;
 
 namespace DuplicateZtcBooks
@@ -15,13 +14,13 @@ namespace DuplicateZtcBooks
     {
         DataTable m_dtALLDuplicateBooks = new DataTable();
 
-        Decos.DecosApp.App m_App;
+        Dorneno.DornenoApp.App m_App;
         [STAThread]
         static void Main(string[] args)
         {
             // The trace listener is added before the window opens so that startup errors are
             // logged too.
-            Trace.Listeners.Add( new DecosXmlTraceListener("DuplicateZTCBooks", GetBaseDirectory()));
+            Trace.Listeners.Add( new DornenoXmlTraceListener("DuplicateZTCBooks", GetBaseDirectory()));
             Console.ForegroundColor = ConsoleColor.White ;
             Console.BackgroundColor = ConsoleColor.Black ;
             // The using block disposes the form only after Application.Run returns, when the main
