@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
@@ -31,7 +30,7 @@ namespace DuplicateZtcBooks
 		public DeDuplicateZtcBooks()
 		{
 			Text = "Duplicate ZTC books";
-			ClientSize = new Size(760, 360);
+			ClientSize = new Size(900, 360);
 			Panel pnlBottom = new Panel { Dock = DockStyle.Bottom, Height = 36, Padding = new Padding(6) };
 			pnlBottom.Controls.Add(m_lblStatus);
 			pnlBottom.Controls.Add(m_btnRemove);
@@ -65,6 +64,7 @@ namespace DuplicateZtcBooks
 		private void FindDuplicates()
 		{
 			m_gridBooks.DataSource = m_Duplicates.Find();
+			m_gridBooks.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
 			m_btnRemove.Enabled = m_Duplicates.DuplicateSets.Count > 0;
 			m_lblStatus.Text = m_App.Config.ZtcRootBookKey.Length == 0 ? "No ZTC root book is set (ZTCROOTBOOKKEY)"
 				: m_Duplicates.DuplicateSets.Count + " duplicated ZTC book name(s)";
