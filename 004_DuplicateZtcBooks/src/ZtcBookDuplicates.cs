@@ -9,6 +9,7 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;
 using Dorneno.GaltaNia;
+using Dorneno.GaltaNias;
 
 [assembly: InternalsVisibleTo("Dorneno.Tests")]
 
@@ -197,7 +198,8 @@ namespace DuplicateZtcBooks
 		/// </summary>
 		private void PointMappingAt(string sMetaDataKey, List<string> lstRemoved, string sKeepKey)
 		{
-			GaltaNia metaData = (GaltaNia)GaltaNia.GetIGaltaNiaFromKey(sMetaDataKey, m_App);
+			// Any item class of a metadata item derives from OGaltaNia, which can write its XML data.
+			OGaltaNia metaData = (OGaltaNia)GaltaNia.GetIGaltaNiaFromKey(sMetaDataKey, m_App);
 			XmlDocument xmlDoc = LoadXml(metaData.XmlData);
 			if (xmlDoc == null)
 				return;

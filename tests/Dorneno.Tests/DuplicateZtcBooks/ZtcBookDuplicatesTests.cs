@@ -19,9 +19,9 @@ namespace Dorneno.Tests
 			m_App = db.App;
 		}
 
-		private GaltaNia.GaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		private GaltaNias.OGaltaNia NewItem(string sParentKey, string sItemType, string sText)
 		{
-			GaltaNia.GaltaNia item = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+			GaltaNias.OGaltaNia item = (GaltaNias.OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
 			item.Application = m_App;
 			Assert.True(item.NewItem(sParentKey, sItemType));
 			item.ItemDataRow["TEXT1"] = sText;
@@ -35,7 +35,7 @@ namespace Dorneno.Tests
 		}
 
 		/// <summary>A book under the root whose metadata item holds the XML data sXml.</summary>
-		private GaltaNia.GaltaNia NewMappedBook(string sRootKey, string sName, string sXml)
+		private GaltaNias.OGaltaNia NewMappedBook(string sRootKey, string sName, string sXml)
 		{
 			var book = NewItem(sRootKey, "CONTAINER", sName);
 			var metaData = NewItem(book.ItemKey, "BOOKDATA", sName);
