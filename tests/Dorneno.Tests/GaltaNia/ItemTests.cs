@@ -300,5 +300,19 @@ namespace Dorneno.Tests
 			Assert.Contains("'" + north.ItemKey + "'", sKeys);
 			Assert.Contains("'" + south.ItemKey + "'", sKeys);
 		}
+		[Fact]
+		public void ResetsTheCachedListsOfItsBook()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Cached");
+			book.ItemDataRow["ITEMTYPE_KEY2"] = "DOCUMENT";
+			book.Commit();
+			var subBook = NewItem(book.ItemKey, "CONTAINER", "Listed");
+			m_App.Cache.InMemoryCache["BOOK|DOCUMENT|list"] = "documents";
+			m_App.Cache.InMemoryCache["BOOK|ADDRESS|list"] = "addresses";
+
+			subBook.CacheReset();
+			Assert.Null(m_App.Cache.InMemoryCache["BOOK|DOCUMENT|list"]);
+			Assert.Equal("addresses", m_App.Cache.InMemoryCache["BOOK|ADDRESS|list"]);
+		}
 	}
 }
