@@ -10,10 +10,7 @@ using Dorneno.DornenoApp;
 using Dorneno.GaltaNia;
 using Dorneno.DornenoImage;
 using Dorneno.QR;
-using Dorneno.DornenoHtmlParser;
 using Dorneno.DornenoDBFileStorage.Interfaces;
-using Dorneno.DornenoDBFileStorage.Impl;
-using Dorneno.SigningService.Client.Services;
 using System.Security.Cryptography.X509Certificates;
 using Dorneno.SigningService.Client.Config;
 

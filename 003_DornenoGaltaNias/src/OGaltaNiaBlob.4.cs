@@ -1,8 +1,7 @@
-using Decos.DecosDoc;
-using Decos.DecosDoc.Orm.Model;
-using Decos.DecosApp.Db;
-using Decos.DecosApp.Util;
-using Decos.DecosDBFileStorage.Interfaces;
+using Dorneno.DornenoDoc;
+using Dorneno.DornenoDoc.Orm.Model;
+using Dorneno.DornenoApp.Db;
+using Dorneno.DornenoDBFileStorage.Interfaces;
 using System;
 using System.Collections;
 using System.Data;
@@ -10,8 +9,8 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using Decos.GaltaNia;
-using Decos.KCS.Client;
+using Dorneno.GaltaNia;
+using Dorneno.KCS.Client;
 
 namespace Dorneno.GaltaNias {
 	public partial class OGaltaNiaBlob : OGaltaNia, IGaltaNiaBlob {
@@ -67,11 +66,11 @@ namespace Dorneno.GaltaNias {
 					}
 
 					//  Is the document own dir created on this :DOCROOT?
-					if (DecosGlobal.CheckFilePath(sDir))
+					if (DornenoGlobal.CheckFilePath(sDir))
 					{
-						lOldFileSize = DecosFSO.FileLength(sOldPath);
+						lOldFileSize = DornenoFSO.FileLength(sOldPath);
 
-						if (DecosGlobal.CheckFilePath(DecosFSO.GetDirectoryName(sOldPath)))
+						if (DornenoGlobal.CheckFilePath(DornenoFSO.GetDirectoryName(sOldPath)))
 						{
 							bMayUpdate = true;
 						}
@@ -110,7 +109,7 @@ namespace Dorneno.GaltaNias {
 								// The appended ".extract" marks the extracted copy as temporary so
 								// the cleanup after the copy step deletes it.
 								sSourceFile += ".extract";
-								if (!DecosGlobal.ExtractFile(sFileOnClient, sSourceFile))
+								if (!DornenoGlobal.ExtractFile(sFileOnClient, sSourceFile))
 								{
 									bSucceeded = false;
 								}
@@ -120,7 +119,7 @@ namespace Dorneno.GaltaNias {
 							if (Application.Config.MeasureDiskUsage)
 							{
 								// Allowed to update (create new version)
-								bSucceeded = bSucceeded && Application.DailyUsage.IsUsageAllowed(DecosDailyUsage.UsageAction.ChangeBlob, lOldFileSize, DecosFSO.FileLength(tmpExtractFile));
+								bSucceeded = bSucceeded && Application.DailyUsage.IsUsageAllowed(DornenoDailyUsage.UsageAction.ChangeBlob, lOldFileSize, DornenoFSO.FileLength(tmpExtractFile));
 							}
 
 							if (bSucceeded)
@@ -157,16 +156,16 @@ namespace Dorneno.GaltaNias {
 									// OriginalPath is filled only the first time, so it keeps the
 									// first uploaded content while later updates replace only the
 									// current file.
-									if (!DecosFSO.FileExists(OriginalPath))
+									if (!DornenoFSO.FileExists(OriginalPath))
 									{
 										// copy file to original location 
-										DecosFSO.CopyFile(sSourceFile, OriginalPath);
+										DornenoFSO.CopyFile(sSourceFile, OriginalPath);
 									}
 
 									// Refuses to replace a non-empty stored file with an empty or
 									// missing source, so an interrupted upload cannot wipe out the
 									// document.
-									if (DecosSec.FileLength(sOldPath) > 0 && DecosSec.FileLength(sSourceFile) <= 0)
+									if (DornenoFSO.FileLength(sOldPath) > 0 && DornenoFSO.FileLength(sSourceFile) <= 0)
 									{	// check if content is a living file (we do not want to overwrite the main file)
 										Trace.WriteLine("Attempt to overwrite server file with empty file: " + sOldPath, "WARNING");
 										bSucceeded = false;
@@ -174,17 +173,17 @@ namespace Dorneno.GaltaNias {
 									else
 									{
 										// copy new file to current location
-										DecosFSO.CopyFile(sSourceFile, sOldPath);
+										DornenoFSO.CopyFile(sSourceFile, sOldPath);
 
-										lNewFileSize = DecosFSO.FileLength(OriginalPath);
+										lNewFileSize = DornenoFSO.FileLength(OriginalPath);
 
-										bSucceeded_ODatabaseBinaryFileExists = DecosFSO.FileExists(OriginalPath);
-										bCreated = DecosFSO.FileExists(sOldPath);
+										bSucceeded_ODatabaseBinaryFileExists = DornenoFSO.FileExists(OriginalPath);
+										bCreated = DornenoFSO.FileExists(sOldPath);
 
 										// Create DailyUsage get for filesize of updated file.
 										if (Application.Config.MeasureDiskUsage)
 										{
-											Application.DailyUsage.UpdateDailyUsage(DecosDailyUsage.UsageAction.ChangeBlob, lOldFileSize, lNewFileSize);
+											Application.DailyUsage.UpdateDailyUsage(DornenoDailyUsage.UsageAction.ChangeBlob, lOldFileSize, lNewFileSize);
 										}
 
 										bCreated = bSucceeded_ODatabaseBinaryFileExists | bCreated;
@@ -203,7 +202,7 @@ namespace Dorneno.GaltaNias {
 					if (bSucceeded) 
 					{
 						bool bVersionAllowed = Application.Config.UseVersionManagement &&
-								   DecosGlobal.ConvertNullToBool(ItemDataRow["BOL9"]);
+								   DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL9"]);
 
 						if (Application.Config.DatabaseFileStorageEnabled)
 						{
@@ -242,8 +241,8 @@ namespace Dorneno.GaltaNias {
 								if (sVersionFile.Length > 0)
 								{
 									// create version file, even if there are not allowed file types
-									DecosGlobal.SendCallToCreateVersionFile(sFileOnClient, sVersionFile, bCompressed, string.Compare(sFileOnClient, sOldPath, true) != 0, Application);
-									string sOldHash = new DecosDoc.FileHash(this).GetHash(false);
+									DornenoGlobal.SendCallToCreateVersionFile(sFileOnClient, sVersionFile, bCompressed, string.Compare(sFileOnClient, sOldPath, true) != 0, Application);
+									string sOldHash = new DornenoDoc.FileHash(this).GetHash(false);
 									if (sOldHash.Length > 0)
 									{
 										OldHash = sOldHash;
@@ -257,11 +256,11 @@ namespace Dorneno.GaltaNias {
 					{
 						if (tmpExtractFile.EndsWith(".extract"))
 						{
-							DecosFSO.DeleteFile(tmpExtractFile);
+							DornenoFSO.DeleteFile(tmpExtractFile);
 						}
 						if (sSourceFile.EndsWith(".extract"))
 						{
-							DecosFSO.DeleteFile(sSourceFile);
+							DornenoFSO.DeleteFile(sSourceFile);
 						}
 					}
 
@@ -297,7 +296,7 @@ namespace Dorneno.GaltaNias {
 							string sDossierTypeName = string.Empty;
 							int nDossierTypeID = 0;
 							
-							DecosDoc.DecosDC.GetFileInfoFromBlobKey(ItemKey, Application, out sActionCategory, out sTriggerProfile, out sDossierTypeName, out nDossierTypeID);			
+							DornenoDoc.DornenoDC.GetFileInfoFromBlobKey(ItemKey, Application, out sActionCategory, out sTriggerProfile, out sDossierTypeName, out nDossierTypeID);			
 							Application.Audit.Data.AddModifyFileAudit(sActionCategory, "MODIFY", ItemKey, ParentItem);
 						}
 					}
@@ -382,7 +381,7 @@ namespace Dorneno.GaltaNias {
 					}
 					string sUserName = string.Empty;
 
-					DateTime lastModified = DecosFSO.GetLastWriteTime(sLocalPath);
+					DateTime lastModified = DornenoFSO.GetLastWriteTime(sLocalPath);
 
 					// Fill default FileVersion and FileRepresentation after strings are setted
 					drDefaultFile["VersionMajor"] = nVersionMajor;
@@ -399,7 +398,7 @@ namespace Dorneno.GaltaNias {
 					drFileRepresentation["VersionMajor"] = nVersionMajor;
 					drFileRepresentation["LastModified"] = lastModified;
 					drFileRepresentation["Extension"] = sExtension;
-					drFileRepresentation["FileSize"] = DecosFSO.FileLength(sLocalPath);
+					drFileRepresentation["FileSize"] = DornenoFSO.FileLength(sLocalPath);
 
 					dtFileRepresentations.Rows.Add(drFileRepresentation);
 
@@ -416,9 +415,9 @@ namespace Dorneno.GaltaNias {
 						if (0 == string.Compare(ParentItem, "DOCUMENTTEMPLATE", true))
 						{
 							// In DOCUMENTTEMPLATE Revision is SequenceNumber (EG: 1, 2, etc).
-							sVersionAlternativePath = DecosGlobal.AssemblePath(sVersionPath, DecosGlobal.ConvertNullAndTrim(ItemDataRow["IT_SEQUENCE"]));
+							sVersionAlternativePath = DornenoGlobal.AssemblePath(sVersionPath, DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_SEQUENCE"]));
 
-							if (sVersionAlternativePath.Length > 0 && System.IO.DecosFso.DirectoryExists(sVersionAlternativePath))
+							if (sVersionAlternativePath.Length > 0 && System.IO.DornenoFso.DirectoryExists(sVersionAlternativePath))
 							{
 								bExistAlternativeVersionDir = true;
 							}
@@ -427,7 +426,7 @@ namespace Dorneno.GaltaNias {
 						sVersionPath = GetVersionDirectory(sVersionPath);
 					}
 
-					if (sVersionPath.Length > 0 && System.IO.DecosFso.DirectoryExists(sVersionPath))
+					if (sVersionPath.Length > 0 && System.IO.DornenoFso.DirectoryExists(sVersionPath))
 					{
 						bExistVersionDir = true;
 					}
@@ -438,11 +437,11 @@ namespace Dorneno.GaltaNias {
 						string[] arrVersionFiles = new string[0];
 
 						if (bExistVersionDir)
-							arrVersionFiles = DecosFSO.GetFiles(sVersionPath, sRoot + "_*" + sExtension + "*");
+							arrVersionFiles = DornenoFSO.GetFiles(sVersionPath, sRoot + "_*" + sExtension + "*");
 
 						if (bExistAlternativeVersionDir)
 						{
-							string[] arrPersonalVersionFiles = DecosFSO.GetFiles(sVersionAlternativePath, sRoot + "_*" + sExtension + "*");
+							string[] arrPersonalVersionFiles = DornenoFSO.GetFiles(sVersionAlternativePath, sRoot + "_*" + sExtension + "*");
 
 							string[] arrAllVersionFiles = new string[arrVersionFiles.Length + arrPersonalVersionFiles.Length];
 							if (arrVersionFiles.Length > 0)
@@ -469,12 +468,12 @@ namespace Dorneno.GaltaNias {
 								sUserName = sUserName.Substring(0, sUserName.Length - sExtension.Length - 4);
 
 								DataRow drFileVersion = dtVersions.NewRow();
-								DateTime lastModifiedFileVer = DecosFSO.GetLastWriteTime(sFile);
+								DateTime lastModifiedFileVer = DornenoFSO.GetLastWriteTime(sFile);
 
 								drFileVersion["VersionMajor"] = nVersionMajor;
 								drFileVersion["UserName"] = sUserName;
 								drFileVersion["LastModified"] = lastModifiedFileVer;
-								drFileVersion["DisplayValue"] = string.Format(sVersionDisplayNameFormat, nVersionMajor, sUserName, DecosDate.DateFormat(lastModifiedFileVer, true, true, this.Application.User.Language));
+								drFileVersion["DisplayValue"] = string.Format(sVersionDisplayNameFormat, nVersionMajor, sUserName, DornenoDate.DateFormat(lastModifiedFileVer, true, true, this.Application.User.Language));
 								drFileVersion["FilePath"] = sFile;
 
 								dtVersions.Rows.Add(drFileVersion);
@@ -485,7 +484,7 @@ namespace Dorneno.GaltaNias {
 								drVersionRepresentation["VersionMajor"] = nVersionMajor;
 								drVersionRepresentation["LastModified"] = lastModifiedFileVer;
 								drVersionRepresentation["Extension"] = sExtension;
-								drVersionRepresentation["FileSize"] = DecosFSO.FileLength(sFile);
+								drVersionRepresentation["FileSize"] = DornenoFSO.FileLength(sFile);
 
 								dtFileRepresentations.Rows.Add(drVersionRepresentation);
 
@@ -569,7 +568,7 @@ namespace Dorneno.GaltaNias {
 					}
 
 					dr["UserName"] = bIsDatabaseFile ? fv.VersionCreator : string.Empty;
-					dr["LastModified"] = bIsDatabaseFile ? fv.LastModified : DecosFSO.GetLastWriteTime(sLocalPath);
+					dr["LastModified"] = bIsDatabaseFile ? fv.LastModified : DornenoFSO.GetLastWriteTime(sLocalPath);
 					dr["DisplayValue"] = bIsDatabaseFile ? string.Format(sVersionDisplayNameFormat, fv.VersionNumber, fv.VersionCreator, fv.LastModified) : System.IO.Path.GetFileName(sLocalPath);
 				}
 			}
@@ -602,9 +601,9 @@ namespace Dorneno.GaltaNias {
 						dr["VersionMinor"] = fv.Minor;
 					}
 
-					dr["LastModified"] = bIsDatabaseFile ? fv.LastModified : DecosFSO.GetLastWriteTime(sLocalPath);
+					dr["LastModified"] = bIsDatabaseFile ? fv.LastModified : DornenoFSO.GetLastWriteTime(sLocalPath);
 					dr["Extension"] = bIsDatabaseFile ? repres.Extension : System.IO.Path.GetExtension(sLocalPath);
-					dr["FileSize"] = bIsDatabaseFile ? repres.DBinary.FileSize : DecosFSO.FileLength(sLocalPath);
+					dr["FileSize"] = bIsDatabaseFile ? repres.DBinary.FileSize : DornenoFSO.FileLength(sLocalPath);
 				}
 			}
 			catch (Exception exc)
@@ -662,9 +661,9 @@ namespace Dorneno.GaltaNias {
 					long lVerNum = 0;
 
 					// check whether dir exists
-					if (DecosFSO.DirectoryExists(sDirectory))
+					if (DornenoFSO.DirectoryExists(sDirectory))
 					{
-						string[] arrVersionFiles = System.IO.DecosFso.GetFiles(sDirectory, sRoot + "_*" + System.IO.Path.GetExtension(sFileName) + "*");
+						string[] arrVersionFiles = System.IO.DornenoFso.GetFiles(sDirectory, sRoot + "_*" + System.IO.Path.GetExtension(sFileName) + "*");
 						foreach (string sFile in arrVersionFiles)
 						{
 							long nVer = GetVersionOfFile(sFile, sFileName);
@@ -684,7 +683,7 @@ namespace Dorneno.GaltaNias {
 					sRoot += System.IO.Path.GetExtension(sFileName);
 					sRoot += ".dz-";
 
-					sRoot = DecosGlobal.AssemblePath(sDirectory, sRoot);
+					sRoot = DornenoGlobal.AssemblePath(sDirectory, sRoot);
 
 					return sRoot;
 				}
@@ -725,8 +724,8 @@ namespace Dorneno.GaltaNias {
 					DataRow[] symFileVersions = GetFileVersionDataSet(out relVersions).Tables[0].Select(string.Format("VersionMajor >= {0}", lVersionNo), "VersionMajor ASC");
 					if (symFileVersions.Length > 0)
 					{
-						sVersionDisplayName = DecosGlobal.ConvertNullAndTrim(symFileVersions[0]["DisplayValue"]);
-						return DecosGlobal.ConvertNullAndTrim(symFileVersions[0]["FilePath"]);
+						sVersionDisplayName = DornenoGlobal.ConvertNullAndTrim(symFileVersions[0]["DisplayValue"]);
+						return DornenoGlobal.ConvertNullAndTrim(symFileVersions[0]["FilePath"]);
 					}
 				}
 				catch (Exception exc)
@@ -762,7 +761,7 @@ namespace Dorneno.GaltaNias {
 					else
 					{
 						string sOriginalFilename = GetFileNameInternal(false);
-						string sVersionDirectory = DecosFSO.GetDirectoryName(sOriginalFilename);
+						string sVersionDirectory = DornenoFSO.GetDirectoryName(sOriginalFilename);
 
 						Int64 nSequence = -1;
 						try
@@ -774,16 +773,16 @@ namespace Dorneno.GaltaNias {
 						// string is returned, so UpdateInternal skips the version copy.
 						if (nSequence > 0)
 						{
-							sVersionDirectory = DecosGlobal.AssemblePath(sVersionDirectory, nSequence.ToString());
+							sVersionDirectory = DornenoGlobal.AssemblePath(sVersionDirectory, nSequence.ToString());
 
 							string sRoot = System.IO.Path.GetFileNameWithoutExtension(sOriginalFilename);
 
 							long lVerNum = 0;
 
 							// check whether dir exists
-							if (DecosFSO.DirectoryExists(sVersionDirectory))
+							if (DornenoFSO.DirectoryExists(sVersionDirectory))
 							{
-								string[] arrVersionFiles = System.IO.DecosFso.GetFiles(sVersionDirectory, sRoot + "_*" + System.IO.Path.GetExtension(sOriginalFilename) + "*");
+								string[] arrVersionFiles = System.IO.DornenoFso.GetFiles(sVersionDirectory, sRoot + "_*" + System.IO.Path.GetExtension(sOriginalFilename) + "*");
 								foreach (string sFile in arrVersionFiles)
 								{
 									long nVer = GetVersionOfFile(sFile, sOriginalFilename);
@@ -794,7 +793,7 @@ namespace Dorneno.GaltaNias {
 							else
 							{
 								// create dir
-								System.IO.DecosFso.CreateDirectory(sVersionDirectory);
+								System.IO.DornenoFso.CreateDirectory(sVersionDirectory);
 							}
 							lVerNum++;
 							sRoot = sRoot + "_" + lVerNum.ToString();
@@ -804,7 +803,7 @@ namespace Dorneno.GaltaNias {
 							sRoot += System.IO.Path.GetExtension(sOriginalFilename);
 							sRoot += ".dz-";
 
-							sRoot = DecosGlobal.AssemblePath(sVersionDirectory, sRoot);
+							sRoot = DornenoGlobal.AssemblePath(sVersionDirectory, sRoot);
 
 							return sRoot;
 						}
@@ -853,11 +852,11 @@ namespace Dorneno.GaltaNias {
 		#region Visibility
 
 		public override GaltaNia.GaltaNia.ItemVisibleState GetItemVisible() {
-			return GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(DecosGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]), Application, null).GetItemVisible();
+			return GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]), Application, null).GetItemVisible();
 		}
 
 		public override bool SetItemVisible(bool bVisible) {
-			return GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(DecosGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]), Application, null).SetItemVisible(bVisible);
+			return GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]), Application, null).SetItemVisible(bVisible);
 		}
 
 		#endregion
@@ -883,7 +882,7 @@ namespace Dorneno.GaltaNias {
 		/// </summary>
 		public bool IsScan { get { return OriginalFileIsScan && (HasSignedPDF == false || Application.Config.SigningServiceEnabled == false); } }
 
-		private bool OriginalFileIsScan { get { return ItemDataRow != null && DecosGlobal.ConvertNullToBool(ItemDataRow["BOL1"]); } }
+		private bool OriginalFileIsScan { get { return ItemDataRow != null && DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]); } }
 		#endregion
 
 		#region Scanpages
@@ -940,7 +939,7 @@ namespace Dorneno.GaltaNias {
 						int i=0;
 						foreach(DataRow oRow in dsScanPages.Tables["SCAN"].Rows)
 						{
-							string sScanKey = DecosGlobal.ConvertNullAndTrim(oRow["ITEM_KEY"]);
+							string sScanKey = DornenoGlobal.ConvertNullAndTrim(oRow["ITEM_KEY"]);
 
 							if (sScanKey.Length > 0)
 							{
@@ -973,7 +972,7 @@ namespace Dorneno.GaltaNias {
 				if (this.OriginalFileIsScan) {
 					return ".PDF";
 				} else {
-					return Path.GetExtension( DecosGlobal.ConvertNullAndTrim( this.ItemDataRow["SUBJECT2"] ) ).ToUpper();
+					return Path.GetExtension( DornenoGlobal.ConvertNullAndTrim( this.ItemDataRow["SUBJECT2"] ) ).ToUpper();
 				}
 			}
 		}
@@ -991,7 +990,7 @@ namespace Dorneno.GaltaNias {
 				string sNewMemo = string.Empty;
 				string sNewContents = string.Empty;
 
-				if (System.IO.DecosFso.IsRemote(sPath))
+				if (System.IO.DornenoFso.IsRemote(sPath))
 				{
 					// Cannot index remote files
 					IndexingResult = "Can't retrieve the index contents of a remote file";
@@ -1004,7 +1003,7 @@ namespace Dorneno.GaltaNias {
 					if (Application.Config.DatabaseFileStorageEnabled)
 					{
 						bCleanupTempFile = true;
-						sPath = DecosTempFile.GetTempFileName(Application.Config.TempPath, System.IO.Path.GetExtension(sPath));
+						sPath = DornenoTempFile.GetTempFileName(Application.Config.TempPath, System.IO.Path.GetExtension(sPath));
 
 						// Under database storage the binary is first written to a temp file, since
 						// the text filter only reads from disk.
@@ -1016,12 +1015,12 @@ namespace Dorneno.GaltaNias {
 						}
 					}
 
-					if (System.IO.DecosFso.FileExists(sPath) && System.IO.DecosFso.FileLength(sPath) > 0)
+					if (System.IO.DornenoFso.FileExists(sPath) && System.IO.DornenoFso.FileLength(sPath) > 0)
 					{
-						DecosIFilter oFilter = new DecosIFilter();
+						DornenoIFilter oFilter = new DornenoIFilter();
 
 						// When retrieving an .doc file, expect it is an .rtf
-						if (sPath.ToLower().EndsWith(".doc") && DecosGlobal.IsRtf(sPath))
+						if (sPath.ToLower().EndsWith(".doc") && DornenoGlobal.IsRtf(sPath))
 						{
 							bCleanupTempFile = true;
 							File.Copy(sPath, sPath + ".rtf", true);
@@ -1045,7 +1044,7 @@ namespace Dorneno.GaltaNias {
 
 						if (!string.IsNullOrEmpty(sNewContents))
 						{
-							string sHash = DecosGlobal.ConvertNullAndTrim(ItemDataRow[sHashField]);
+							string sHash = DornenoGlobal.ConvertNullAndTrim(ItemDataRow[sHashField]);
 							string sPrnt = Application.Item.GetItemParent(ParentItem);
 							// The hash field is set to the parent's parent key, and the method
 							// reports true only when that value changed.
@@ -1061,10 +1060,10 @@ namespace Dorneno.GaltaNias {
 							bool bMayReplaceContent = true;
 
 							// Strip XSS 
-							sNewContents = DecosGlobal.StripXSS(sNewContents);
+							sNewContents = DornenoGlobal.StripXSS(sNewContents);
 
 							// Strip invalid XML characters injected by the filter
-							sNewContents = DecosGlobal.StripInvalidXmlChars(sNewContents);
+							sNewContents = DornenoGlobal.StripInvalidXmlChars(sNewContents);
 
 							// If memo is xml document, than look for content inside that xml
 							if (Application.Item.IsValidXMLMemo(sNewMemo))
@@ -1077,7 +1076,7 @@ namespace Dorneno.GaltaNias {
 								catch (XmlException)
 								{
 									// sNewMemo is dirty! clean it! XMLDecode is not the solution, because it could be double encapsuled.
-									xmlMemoDoc.LoadXml(DecosGlobal.StripInvalidXmlChars(sNewMemo));
+									xmlMemoDoc.LoadXml(DornenoGlobal.StripInvalidXmlChars(sNewMemo));
 								}
 								XmlNode xmlNode = xmlMemoDoc.SelectSingleNode("//memo/info");
 								if (xmlNode != null)
@@ -1093,7 +1092,7 @@ namespace Dorneno.GaltaNias {
 										bMayReplaceContent = (xmlNode.Attributes["preserve"].Value == "0");
 									}
 
-									sNewMemo = DecosGlobal.XmlDecode(xmlNode.InnerText);
+									sNewMemo = DornenoGlobal.XmlDecode(xmlNode.InnerText);
 								}
 								else
 								{
@@ -1193,7 +1192,7 @@ namespace Dorneno.GaltaNias {
 				if (m_iSignedPDF == -1)
 				{
 					m_iSignedPDF = 0;
-					if (Application.Config.License.LicenseOptionIsEnabled(Decos.DecosApp.ConfigLicense.LicenseOption.SigningService))
+					if (Application.Config.License.LicenseOptionIsEnabled(Dorneno.DornenoApp.ConfigLicense.LicenseOption.SigningService))
 					{
 						// With the signing license on, any PDF counts as signed; no signature is
 						// checked.
@@ -1217,6 +1216,7 @@ namespace Dorneno.GaltaNias {
 
 		#region Sorting
 
+#if false
 		/// <summary>
 		/// Implements a Icomparer to sort files in descending Versionnumber order.
 		/// </summary>
@@ -1248,6 +1248,7 @@ namespace Dorneno.GaltaNias {
 				return 0;
 			}
 		}
+#endif
 
 		#endregion
 	}

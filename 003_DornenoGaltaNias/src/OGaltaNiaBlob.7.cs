@@ -7,8 +7,6 @@ using System.Diagnostics;
 
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.File;
-using Dorneno.DornenoApp.Ocr;
 
 using Dorneno.GaltaNia;
 

@@ -1,52 +1,30 @@
 using System;
 using System.Collections.Specialized;
 using System.Data;
-using System.DecosDocTypes;
 using System.Diagnostics;
 using System.Drawing.Imaging;
-using System.DynMod;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Xml.XPath;
 
-using Decos.DecosApp;
-using Decos.DecosApp.Db;
-using Decos.DecosDoc;
-using Decos.DecosDoc.DecosTenantConfiguration;
-using Decos.DecosDoc.XmlData;
-using Decos.DecosImage;
-using Decos.GaltaNia;
-using Decos.GaltaNia.Common;
-using Decos.DecosDBFileStorage.Interfaces;
-using Decos.DecosDBFileStorage;
-using iTextSharp.text.pdf;
-using iTextSharp.text;
-using Decos.DecosCalc;
-using Decos.DecosDoc.TwoFactorSigning;
-using Decos.DecosImageStamping;
-using Decos.DecosSec;
-using Decos.OpenXml;
-using Decos.SigningService.Client.Config;
-using Decos.DecosDoc.Drn;
-using Decos.DecosDoc.Drn.Contract;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoApp.Db;
+using Dorneno.DornenoDoc;
+using Dorneno.DornenoImage;
+using Dorneno.GaltaNia;
+using Dorneno.DornenoDBFileStorage.Interfaces;
+using Dorneno.DornenoSec;
+using Dorneno.SigningService.Client.Config;
 using Dorneno.GaltaNias;
-using decosWord;
-using iTextSharp.text.xml.xmp;
-using Decos.OpenXml.IO;
-using Decos.QR;
+using Dorneno.QR;
 
 namespace Dorneno.GaltaNias
 {
 	#region Using directives
 
-	using Decos.ADFS;
-	using Decos.DecosDoc.DecosExternalSystems;
-	using Decos.DecosQRScan;
 	using System.Text;
-	using DecosFileTransfer;
-	using Decos.DecosDoc.Security;
 
 	#endregion
 
@@ -70,7 +48,9 @@ namespace Dorneno.GaltaNias
 		private IDbFileStorageConfig m_cfgDbFileStorage;
 		private IDbFileStorageDFile m_dfDatabaseBlob;
 		private IDbFileStorageScan m_dsDatabaseScan;
+#if false
 		private NameValueCollection m_nvScanHeaderFooter;
+#endif
 		private string m_sScanSequenceMacro;
 		private BlobError m_enumBlobError;
 		private bool m_bAllowAllFileExtensions;
@@ -145,7 +125,7 @@ namespace Dorneno.GaltaNias
 		/// <param name="sBlobItemKey">The key belonging to the BLOB.</param>
 		/// <param name="sDocumentItemKey">The key belonging to the document 
 		/// where this BLOB belongs to.</param>
-		/// <param name="app">The DecosApp pointer to DECOSDOC.</param>
+		/// <param name="app">The DornenoApp pointer to DECOSDOC.</param>
 		public void Init(string sBlobItemKey, string sDocumentItemKey, App app)
 		{
 			m_enumBlobError = BlobError.NoError;
@@ -159,7 +139,7 @@ namespace Dorneno.GaltaNias
 			if(sDocumentItemKey != null && sDocumentItemKey.Length>0)
 				ParentItem = sDocumentItemKey;
 			else if(app != null && sBlobItemKey != null && sBlobItemKey.Length>0)
-				ParentItem = Decos.DecosDoc.DecosGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]);
+				ParentItem = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_PARENT_KEY"]);
 		}
 
 		/// <summary>
@@ -256,7 +236,7 @@ namespace Dorneno.GaltaNias
 		/// <code>
 		/// ' if there's a problem adding the BLOB do this:
 		/// If Not NewItem(DitCodes.DITI_BLOB,"",sDescription) Then
-		///		DecosMsgError(I("UNABLE_BLOB"))
+		///		DornenoMsgError(I("UNABLE_BLOB"))
 		///		Exit Function
 		///	Else
 		///	'  there's no problem adding the BLOB so do this:
@@ -287,14 +267,14 @@ namespace Dorneno.GaltaNias
 
 			// Throws when sItemKey is null. An empty key gets a new unique key.
 			if (sItemKey.Length==0) 
-				sItemKey = DecosGlobal.DecosGetUID();
+				sItemKey = DornenoGlobal.DornenoGetUID();
 
 			// Check whether or not we've reach the diskusage limit
 			if (Application.Config.MeasureDiskUsage)
 			{
 				// The quota check uses the source file's size, before any record exists, so a
 				// rejected file leaves nothing behind.
-				if (!Application.DailyUsage.IsUsageAllowed(DecosDailyUsage.UsageAction.Action_CheckIn, 0, DecosFSO.FileLength(sFilePath)))
+				if (!Application.DailyUsage.IsUsageAllowed(DornenoDailyUsage.UsageAction.Action_CheckIn, 0, DornenoFSO.FileLength(sFilePath)))
 				{
 					return false;
 				}
@@ -304,7 +284,7 @@ namespace Dorneno.GaltaNias
 			if (NewItem(sDocumentItemKey, sItemType, sItemKey) == true)
 			{
 				// And attempt to link the actual file:
-				if(bCreateBlankFile == false && System.IO.DecosFso.FileExists(sFilePath) == false)
+				if(bCreateBlankFile == false && System.IO.DornenoFso.FileExists(sFilePath) == false)
 				{
 					Trace.WriteLine("File to be linked is not found: " + sFilePath);
 					return false;
@@ -348,14 +328,14 @@ namespace Dorneno.GaltaNias
 		}
 
 		/// <summary>
-		/// Deletes this item from Decos and from the file system after confirming 
+		/// Deletes this item from Dorneno and from the file system after confirming 
 		/// with the user.
 		/// 
 		/// The base class handles the confirmation prompt (if any).
 		/// 
 		/// Callers will be expected to:
 		/// <code>
-		/// If Not DeleteItem() Then DecosMsgError(I("UNABLE_DELETE"));
+		/// If Not DeleteItem() Then DornenoMsgError(I("UNABLE_DELETE"));
 		/// </code>
 		/// </summary>
 		/// <!-- Initial version: 20.1.628.0 -->
@@ -375,7 +355,7 @@ namespace Dorneno.GaltaNias
 
 				if(Application.Config.MeasureDiskUsage)
 				{
-					Application.DailyUsage.UpdateDailyUsage(DecosDailyUsage.UsageAction.Action_CheckInUndo, GetFileSize());
+					Application.DailyUsage.UpdateDailyUsage(DornenoDailyUsage.UsageAction.Action_CheckInUndo, GetFileSize());
 				}
 
 				if (OriginalFileIsScan)
@@ -401,7 +381,7 @@ namespace Dorneno.GaltaNias
 									// are stripped before each key is looked up.
 									relatedScans[i] = relatedScans[i].Replace("'", "");
 
-									Decos.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(relatedScans[i], Application, "SCAN").DeleteItem(sTimeStamp);
+									Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(relatedScans[i], Application, "SCAN").DeleteItem(sTimeStamp);
 								}
 							}
 						}
@@ -424,17 +404,17 @@ namespace Dorneno.GaltaNias
 					}
 					else
 					{
-						string sPdfFileName = Path.GetFileNameWithoutExtension(DecosGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT2"])) + "_" + ItemKey + ".PDF";
-						sPath = DecosGlobal.AssemblePath(Application.Config.ScanRoot, sPdfFileName);
-						bFileExists = Decos.DecosDoc.DecosFSO.FileExists(sPath);
-						lFileSize = Decos.DecosDoc.DecosFSO.FileLength(sPath);
+						string sPdfFileName = Path.GetFileNameWithoutExtension(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT2"])) + "_" + ItemKey + ".PDF";
+						sPath = DornenoGlobal.AssemblePath(Application.Config.ScanRoot, sPdfFileName);
+						bFileExists = Dorneno.DornenoDoc.DornenoFSO.FileExists(sPath);
+						lFileSize = Dorneno.DornenoDoc.DornenoFSO.FileLength(sPath);
 					}
 
 					// Disk usage is only reduced by the scan PDF's size when that PDF really
 					// exists.
 					if (bFileExists && Application.Config.MeasureDiskUsage)
 					{
-						Application.DailyUsage.UpdateDailyUsage(DecosDailyUsage.UsageAction.Action_CheckInUndo, lFileSize);
+						Application.DailyUsage.UpdateDailyUsage(DornenoDailyUsage.UsageAction.Action_CheckInUndo, lFileSize);
 					}
 				}
 				
@@ -463,36 +443,36 @@ namespace Dorneno.GaltaNias
 						if(!bIsSymLnk && !IsSymbolicBlob)
 						{
 							//delete the Blob
-							sPath = DecosGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT1"]);
-							sPath = DecosGlobal.AssemblePath(Application.Config.DocRoot, sPath);
-							sPath = DecosGlobal.AssemblePath(sPath, DecosGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT2"]));
-							if (DecosFso.FileExists(sPath))
+							sPath = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT1"]);
+							sPath = DornenoGlobal.AssemblePath(Application.Config.DocRoot, sPath);
+							sPath = DornenoGlobal.AssemblePath(sPath, DornenoGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT2"]));
+							if (DornenoFso.FileExists(sPath))
 							{
 								//KOP-72071 Delete folder
 
-								string sBlobFolder = DecosGlobal.AssemblePath(Path.GetDirectoryName(LocalPath), Application.Item.QueryField("IT_SEQUENCE", ParentItem));
-								if (DecosFso.DirectoryExists(sBlobFolder))
+								string sBlobFolder = DornenoGlobal.AssemblePath(Path.GetDirectoryName(LocalPath), Application.Item.QueryField("IT_SEQUENCE", ParentItem));
+								if (DornenoFso.DirectoryExists(sBlobFolder))
 								{
 									string sBaseFileName = Path.GetFileNameWithoutExtension(sPath.Length > 0 ? sPath : LocalPath);
 									string sFileExtension = Path.GetExtension(sPath.Length > 0 ? sPath : LocalPath);
 									//KOP-50655 delete with related files
-									string[] files = DecosFSO.GetFiles(sBlobFolder, sBaseFileName + "_*" + sFileExtension + "*");
+									string[] files = DornenoFSO.GetFiles(sBlobFolder, sBaseFileName + "_*" + sFileExtension + "*");
 
 									foreach (string file in files)
 									{
-										if (DecosFso.FileExists(file))
+										if (DornenoFso.FileExists(file))
 										{
-											DecosFso.DeleteFile(file);
+											DornenoFso.DeleteFile(file);
 										}
 									}
 
 									// The per-parent folder is only removed once the related files
 									// have left it empty.
-									if (DecosFso.LocalDirectoryIsEmpty(sBlobFolder))
-										DecosFso.DeleteDirectory(sBlobFolder);
+									if (DornenoFso.LocalDirectoryIsEmpty(sBlobFolder))
+										DornenoFso.DeleteDirectory(sBlobFolder);
 								}
 
-								if (!DecosFso.DeleteFile(sPath))
+								if (!DornenoFso.DeleteFile(sPath))
 								{
 									Trace.WriteLine("Failed to delete the Blob (" + ItemKey + ") from file " +
 										"system with path " + sPath);
@@ -513,8 +493,8 @@ namespace Dorneno.GaltaNias
 
 				sItemRelKey = Application.DataConn.SqlFirstString(sSql, Db.Index.XPK46ITEMREL);
 
-                // DecosGlobal.ConvertNullToBool() is used because the key "FileDelete" could be absent. 
-                string sTableToLog = Decos.DecosDoc.DecosGlobal.ConvertNullToBool(DisplayContext["FileDelete"]) ? "ITEM" :"ITEMREL" ;
+                // DornenoGlobal.ConvertNullToBool() is used because the key "FileDelete" could be absent. 
+                string sTableToLog = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullToBool(DisplayContext["FileDelete"]) ? "ITEM" :"ITEMREL" ;
 
 				Application.AuditRecord(
 					sTableToLog,
@@ -553,7 +533,7 @@ namespace Dorneno.GaltaNias
 					// cleared, so it is no longer a symbolic BLOB.
 					insertid = sSymlinks[0];
 
-					dibBlob = Decos.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(insertid, Application, BLOB) as IGaltaNiaBlob;
+					dibBlob = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(insertid, Application, BLOB) as IGaltaNiaBlob;
 
 					if (dibBlob != null && dibBlob.Exists)
 					{
@@ -573,7 +553,7 @@ namespace Dorneno.GaltaNias
 								coll.Add(Application.DataConn.SqlEncode(sSymlinks[i]));
 							}
 
-							string filterQuery = Decos.DecosDoc.DecosGlobal.GetFilterQueryFromKeyBatch(coll, iBatch, "ITEM_KEY", Decos.DecosDoc.DecosGlobal.FilterQueryOperator.OperatorIN, "");
+							string filterQuery = Dorneno.DornenoDoc.DornenoGlobal.GetFilterQueryFromKeyBatch(coll, iBatch, "ITEM_KEY", Dorneno.DornenoDoc.DornenoGlobal.FilterQueryOperator.OperatorIN, "");
 
 							// The same key filter is reused on ITEMREL by renaming the column.
 							// This works because both filters are built from the same keys.
@@ -687,7 +667,7 @@ namespace Dorneno.GaltaNias
 			else
 			{
 				//Mantis 0026084 requesting a PDF convertion and waiting until a PDF is available.
-				string value = Decos.DecosDoc.DecosGlobal.SendCallToConvertToPdf(Application, ItemKey, string.Empty, Application.User.UserName, false, false, false);
+				string value = Dorneno.DornenoDoc.DornenoGlobal.SendCallToConvertToPdf(Application, ItemKey, string.Empty, Application.User.UserName, false, false, false);
 
 				if (string.IsNullOrEmpty(value))
 				{
@@ -707,7 +687,7 @@ namespace Dorneno.GaltaNias
 						}
 
 						Thread.Sleep(250);
-						bTmpHasPdf = DecosGlobal.ConvertNullToBool(Application.Item.QueryField("BOL8", ItemKey, false));
+						bTmpHasPdf = DornenoGlobal.ConvertNullToBool(Application.Item.QueryField("BOL8", ItemKey, false));
 					}
 
 					//After a PDF was available set the value of the memory stream.
@@ -718,11 +698,11 @@ namespace Dorneno.GaltaNias
 						m_sFileName = string.Empty;
 						ItemDataRow["BOL8"] = bTmpHasPdf;
 						MemoryStream xMemStream = new MemoryStream();
-						DecosGlobal.CopyStream(new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), xMemStream, true, false);
+						DornenoGlobal.CopyStream(new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), xMemStream, true, false);
 						xMemStream.Position = 0;
 						// The converted file is copied into memory first, so the returned stream
 						// stays readable after the file is deleted and BOL8 is reset to 0.
-						DecosFSO.DeleteFile(FileName);
+						DornenoFSO.DeleteFile(FileName);
 						Application.DataConn.SqlExec("UPDATE ITEM SET BOL8 = '0' WHERE ITEM_KEY = " + Application.DataConn.SqlEncode(ItemKey));
 						return xMemStream;
 					}
@@ -748,7 +728,7 @@ namespace Dorneno.GaltaNias
 				{
 					string sPdfFile = string.Empty;
 					string sPdfCreated = string.Empty;
-					string sDbModified = DecosGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
+					string sDbModified = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
 
 					if (Application.Config.DatabaseFileStorageEnabled)
 					{
@@ -761,7 +741,7 @@ namespace Dorneno.GaltaNias
 							if( pdfFile!= null && pdfFile.Exists == true)
 							{
 								bPdfExists = true;
-								sPdfCreated = Decos.DecosDoc.DecosGlobal.TimestampString(pdfFile.CreationDate);
+								sPdfCreated = Dorneno.DornenoDoc.DornenoGlobal.TimestampString(pdfFile.CreationDate);
 							}
 						}
 					}
@@ -771,12 +751,12 @@ namespace Dorneno.GaltaNias
 						sPdfFile = FileName;
 						// Outside database storage, a PDF only counts when its DSC file exists as
 						// well.
-						if (DecosFso.FileExists(DscFile))
+						if (DornenoFso.FileExists(DscFile))
 						{
-							bPdfExists = DecosFso.FileExists(sPdfFile);
+							bPdfExists = DornenoFso.FileExists(sPdfFile);
 							if (bPdfExists)
 							{
-								sPdfCreated = Decos.DecosDoc.DecosGlobal.TimestampString(DecosFso.GetLastWriteTime(sPdfFile));
+								sPdfCreated = Dorneno.DornenoDoc.DornenoGlobal.TimestampString(DornenoFso.GetLastWriteTime(sPdfFile));
 							}
 						}
 					}
@@ -796,7 +776,7 @@ namespace Dorneno.GaltaNias
 						}
 						else
 						{
-							bTest = DecosFso.DeleteFile(sPdfFile);
+							bTest = DornenoFso.DeleteFile(sPdfFile);
 						}
 						if (!bTest)
 						{
@@ -835,7 +815,7 @@ namespace Dorneno.GaltaNias
 		{
 			// The check only applies when a target is given. An empty target means the PDF is only
 			// produced at its own location or temp file.
-			if (sLocalTargetFileName.Length > 0 && DecosFso.IsRemote(sLocalTargetFileName))
+			if (sLocalTargetFileName.Length > 0 && DornenoFso.IsRemote(sLocalTargetFileName))
 			{
 				throw new Exception("Cannot specify a remote file name as sLocalTargetFileName parameter");
 			}
@@ -844,7 +824,7 @@ namespace Dorneno.GaltaNias
 
 			try
 			{
-				string sDbModified = DecosGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
+				string sDbModified = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
 				bool bDscExists = false;
 				string sDscFile = string.Empty;
 				//Get the pdf path (from the foreign key column if a directory bucket is found, else from the current directory bucket
@@ -864,7 +844,7 @@ namespace Dorneno.GaltaNias
 
                     sDscFile = DscFile;
                     
-                    if (DecosFSO.FileExists(sDscFile))
+                    if (DornenoFSO.FileExists(sDscFile))
                     {
                         bDscExists = true;
                     }
@@ -928,7 +908,7 @@ namespace Dorneno.GaltaNias
 									Application.Item.SetProgress(iProgressPercentage);
 
 									DataRow oScanRow = oDataSetScan.Tables[0].Rows[iCounter];
-									sDscFile = DscFilePath(DecosGlobal.ConvertNullAndTrim(oScanRow["SUBJECT2"]));
+									sDscFile = DscFilePath(DornenoGlobal.ConvertNullAndTrim(oScanRow["SUBJECT2"]));
 
 									// When the scan row's own SUBJECT2 does not resolve to a .DSC
 									// path, the BLOB's own DSC file is used instead.
@@ -940,7 +920,7 @@ namespace Dorneno.GaltaNias
 
 									#region QR Scanning Flow
 
-									string sDetectedQRCodeInImage = DecosGlobal.ConvertNullAndTrim(ItemDataRow["TEXT8"]);
+									string sDetectedQRCodeInImage = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT8"]);
                                     // A scan that originated as a file with a detected QR code
                                     // always takes its pages from the BLOB's own DSC file,
                                     // overriding the per-row path.
@@ -970,7 +950,7 @@ namespace Dorneno.GaltaNias
 								oPdfaWriter.EndDocument();
 							}
 
-							//KOP-47190: PDF signen met Decos.PDFSigningservice
+							//KOP-47190: PDF signen met Dorneno.PDFSigningservice
 							//
 							using (var client = new PDFSigningServiceClient(Application))
 							{
@@ -982,9 +962,9 @@ namespace Dorneno.GaltaNias
 							//Set create-time of pdf-file to modify date of the document selected to convert
 							//Used for conversion in case of mixed documents: for example image-files
 							//and pdf-files within one document
-							if(DateTime.Compare(DecosGlobal.TimestampToDate(sDbModified), DateTime.MinValue) != 0)
+							if(DateTime.Compare(DornenoGlobal.TimestampToDate(sDbModified), DateTime.MinValue) != 0)
 							{
-								Decos.DecosDoc.DecosFSO.SetLastWriteTime(sPdfFile, DecosGlobal.TimestampToDate(sDbModified));
+								Dorneno.DornenoDoc.DornenoFSO.SetLastWriteTime(sPdfFile, DornenoGlobal.TimestampToDate(sDbModified));
 							}
 
 							double xDuration = Math.Round(DateTime.Now.Subtract(dtStart).TotalSeconds, 3);
@@ -995,8 +975,8 @@ namespace Dorneno.GaltaNias
 								// In database storage the PDF was built in a temp file. It is read
 								// into the store with the item timestamp, then the temp file is
 								// removed.
-								DatabaseScan.ReadPDFFromDisk(sPdfFile, DecosGlobal.TimestampToDate(sDbModified));
-								DecosFso.DeleteFile(sPdfFile);
+								DatabaseScan.ReadPDFFromDisk(sPdfFile, DornenoGlobal.TimestampToDate(sDbModified));
+								DornenoFso.DeleteFile(sPdfFile);
 							}
 						}
 					}
@@ -1005,7 +985,7 @@ namespace Dorneno.GaltaNias
 					//indien DatabaseFileStorage is ingeschakeld
 					if (sLocalTargetFileName.Length > 0 && File.Exists(sPdfFile))
 					{
-						DecosFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
+						DornenoFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
 					}
 				}
 				else
@@ -1015,7 +995,7 @@ namespace Dorneno.GaltaNias
 						if(Application.Config.DatabaseFileStorageEnabled)
 							DatabaseScan.WritePDFToDisk(sLocalTargetFileName);
 						else
-							DecosFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
+							DornenoFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
 					}
 
 				}
@@ -1056,7 +1036,7 @@ namespace Dorneno.GaltaNias
 				if (dtScans.Rows.Count == 1)
 				{
 					// 1 scan
-					sbScanMarkingsSql.Append("=" + Application.DataConn.SqlEncode(DecosGlobal.ConvertNullAndTrim(dtScans.Rows[0]["ITEM_KEY"])));
+					sbScanMarkingsSql.Append("=" + Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(dtScans.Rows[0]["ITEM_KEY"])));
 				}
 				else
 				{
@@ -1078,7 +1058,7 @@ namespace Dorneno.GaltaNias
 
 						foreach (DataRow drScan in dtScans.Rows)
 						{
-							sbScanMarkingsSql.Append(Application.DataConn.SqlEncode(DecosGlobal.ConvertNullAndTrim(drScan["ITEM_KEY"])) + ",");
+							sbScanMarkingsSql.Append(Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(drScan["ITEM_KEY"])) + ",");
 						}
 					}
 					sbScanMarkingsSql.Append(")");

@@ -12,7 +12,7 @@ namespace Dorneno.DornenoApp
 	/// The application object every program starts with: its settings, caches, item functions and
 	/// the database connection.
 	/// </summary>
-	public class App : IDisposable
+	public partial class App : IDisposable
 	{
 		public enum InitFlags
 		{
@@ -66,12 +66,13 @@ namespace Dorneno.DornenoApp
 			bkIsNotHierarchicalBook = 1024
 		}
 
-		public enum CheckInOutStatus { Uninitialized, Allowed, CheckedOutByOther, NotAllowed }
+		/// <summary>MayCheckInOutItem: 1 free, 2 checked out by the user (CheckOut, UserCheckedOut), 3 by someone else.</summary>
+		public enum CheckInOutStatus { Uninitialized, Allowed, CheckedOutByOther, NotAllowed, CheckOut = 2, UserCheckedOut = 2 }
 
 		public enum BookListTypes { None, AddressBook, ContactBook, AddressRelatedCases, FormRelatedCases, CompetenceList }
 
 		/// <summary>What an audit row records.</summary>
-		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote }
+		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote, AuditDelete = aDelete }
 
 		public static InitFlags InitializationFlags { get; set; }
 

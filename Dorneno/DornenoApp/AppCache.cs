@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Web;
@@ -23,7 +24,8 @@ namespace Dorneno.DornenoApp
 		}
 
 		public Hashtable InMemoryCache { get; } = Hashtable.Synchronized(new Hashtable());
-		public Hashtable StaticCache { get; } = Hashtable.Synchronized(new Hashtable());
+		/// <summary>Texts kept while the program runs (e.g. the last scan container of a book).</summary>
+		public ConcurrentDictionary<string, string> StaticCache { get; } = new ConcurrentDictionary<string, string>();
 
 		/// <summary>Values that expire after a time or when not used for a time.</summary>
 		public Cache ExpiringCache

@@ -90,7 +90,7 @@ namespace Dorneno.DornenoApp
 	/// Audit rows of the administration program, whose data lists the fields and their values:
 	/// &lt;Fields&gt;&lt;Field name="F"&gt;value&lt;/Field&gt;...&lt;/Fields&gt;.
 	/// </summary>
-	public class AuditData
+	public partial class AuditData
 	{
 		private readonly Audit m_Audit;
 

@@ -11,7 +11,7 @@ namespace Dorneno.DornenoApp
 	/// The settings of the program, read from the appSettings of its config file, and the global
 	/// variables of the database (GLOBAL_VAR).
 	/// </summary>
-	public class Config
+	public partial class Config
 	{
 		private readonly App m_App;
 		private readonly Hashtable m_htGlobalVars = Hashtable.Synchronized(new Hashtable());
@@ -290,7 +290,7 @@ namespace Dorneno.DornenoApp
 	/// <summary>
 	/// A settings file in the INI form.
 	/// </summary>
-	public class IniFile
+	public partial class IniFile
 	{
 		private readonly string m_sPath;
 		private readonly string m_sSection;

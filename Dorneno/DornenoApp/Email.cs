@@ -12,7 +12,7 @@ namespace Dorneno.DornenoApp
 	/// outbox, DocRoot/email/outbox, from where the e-mail sender of the background service
 	/// sends it.
 	/// </summary>
-	public class Email
+	public partial class Email
 	{
 		/// <summary>What to send.</summary>
 		public class SendEmailParameter

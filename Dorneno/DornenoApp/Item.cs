@@ -18,7 +18,7 @@ namespace Dorneno.DornenoApp
 	/// Item functions of an App that work on the tables directly: ITEM, ITEMREL, the item types
 	/// (ITEMTYPE) and relation types (RELTYPE), and the SQL conditions that lists of items use.
 	/// </summary>
-	public class Item
+	public partial class Item
 	{
 		public delegate void ProgressChanged(int iPercentage, string sMessage);
 
@@ -37,7 +37,8 @@ namespace Dorneno.DornenoApp
 			StringList,
 			XmlData,
 			XsdSchema,
-			XslFileName
+			XslFileName,
+			OcrNativeXml
 		}
 
 		/// <summary>How many items a relation type allows on each side (RELTYPE.QUANTITY).</summary>

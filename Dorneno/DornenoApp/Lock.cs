@@ -12,7 +12,7 @@ namespace Dorneno.DornenoApp
 	/// (ITEM_COUNT) and of archived children (ARCHIVED_COUNT). A row is changed only by whoever
 	/// holds it: LOCKED_BY names him while he does.
 	/// </summary>
-	public class Lock
+	public partial class Lock
 	{
 		/// <summary>How often taking a row is tried, and how long is waited between tries.</summary>
 		private const int LOCK_TRIES = 50;

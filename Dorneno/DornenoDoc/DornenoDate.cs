@@ -6,7 +6,7 @@ namespace Dorneno.DornenoDoc
 	/// <summary>
 	/// Date texts in the forms databases read.
 	/// </summary>
-	public class DornenoDate
+	public partial class DornenoDate
 	{
 		/// <summary>
 		/// The timestamp (yyyyMMddHHmmss) of an item that has none: older than any other.

@@ -20,14 +20,14 @@ namespace Dorneno.DornenoDoc
 	/// Conversions and helpers used everywhere. The conversions are extension methods too, so
 	/// both DornenoGlobal.ConvertNullAndTrim(x) and x.ConvertNullAndTrim() work.
 	/// </summary>
-	public static class DornenoGlobal
+	public static partial class DornenoGlobal
 	{
 		/// <summary>
 		/// How a key filter of GetFilterQueryFromKeyBatch stands in its statement: And and Sql
 		/// put a filter of several batches in parentheses, so it can be joined with AND to other
 		/// conditions; OR leaves the batches bare, joined by OR.
 		/// </summary>
-		public enum FilterQueryOperator { And, OR, Sql }
+		public enum FilterQueryOperator { And, OR, Sql, OperatorIN = And }
 
 		public static string ConvertNullAndTrim(this object oValue)
 		{
@@ -718,12 +718,15 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// Asks the PDF conversion service for a PDF of a document. Stand-in: there is no PDF
-		/// conversion service here, so the request is only traced.
+		/// Asks the PDF conversion service for a PDF of a document; empty when it was asked, else
+		/// why not. Stand-in: there is no PDF conversion service here, so the request is only
+		/// traced and the answer says so.
 		/// </summary>
-		public static void SendCallToConvertToPdf(App app, string sItemKey, string sFileName, string sUserName, bool bSign, bool bOverwrite, bool bWait)
+		public static string SendCallToConvertToPdf(App app, string sItemKey, string sFileName, string sUserName, bool bSign, bool bOverwrite, bool bWait)
 		{
-			Trace.WriteLine("PDF conversion of item " + sItemKey + " for " + sUserName + " not done: no PDF conversion service.");
+			string sMessage = "PDF conversion of item " + sItemKey + " for " + sUserName + " not done: no PDF conversion service.";
+			Trace.WriteLine(sMessage);
+			return sMessage;
 		}
 
 		/// <summary>

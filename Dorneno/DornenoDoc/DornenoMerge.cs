@@ -10,7 +10,7 @@ namespace Dorneno.DornenoDoc
 	/// The document side (Office content controls, custom document properties) is a stand-in:
 	/// it is not handled here.
 	/// </summary>
-	public class DornenoMerge
+	public partial class DornenoMerge
 	{
 		private DornenoProfile m_Profile;
 

@@ -7,7 +7,7 @@ namespace Dorneno.DornenoDoc
 	/// <summary>
 	/// Creates the objects that implement an interface of the program.
 	/// </summary>
-	public static class DornenoObjectManager
+	public static partial class DornenoObjectManager
 	{
 		/// <summary>
 		/// Creates an object of implementationType, which must implement interfaceType, and calls

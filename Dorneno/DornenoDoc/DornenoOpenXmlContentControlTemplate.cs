@@ -9,7 +9,7 @@ namespace Dorneno.DornenoDoc
 	/// A Word (Open XML) document whose content controls show item fields. Stand-in: Office
 	/// content controls are not handled here.
 	/// </summary>
-	public class DornenoOpenXmlContentControlTemplate : DornenoTemplateFile
+	public partial class DornenoOpenXmlContentControlTemplate : DornenoTemplateFile
 	{
 		/// <summary>
 		/// Puts the values of the merge row in the content controls named after its columns.

@@ -11,7 +11,7 @@ namespace Dorneno.DornenoDoc
 	/// DORNENO_USER (the user key, ADMIN_RIGHTS and the list of ACTION_RIGHTS). The user's states
 	/// and variables are kept in APP_STATUS.
 	/// </summary>
-	public class DornenoUser
+	public partial class DornenoUser
 	{
 		/// <summary>Rights on action buttons; a user holds those his ACTION_RIGHTS list names.</summary>
 		public enum DornenoActionButtonRights

@@ -96,6 +96,12 @@ namespace Dorneno.GaltaNia
 				case "SELECTION":
 					item = new OGaltaNiaSelection();
 					break;
+				case "BLOB":
+					item = new OGaltaNiaBlob();
+					break;
+				case "SCAN":
+					item = new GaltaNiaScan();
+					break;
 				default:
 					item = new GaltaNia();
 					break;

@@ -8,7 +8,7 @@ namespace Dorneno.GaltaNia
 	/// A document template: a file (BLOB) item linked below a template table (DOCUMENTTEMPLATE).
 	/// TEXT1 holds its name, SUBJECT2 its file name.
 	/// </summary>
-	public class GaltaNiaTemplate : GaltaNia, IGaltaNiaTemplate
+	public partial class GaltaNiaTemplate : GaltaNia, IGaltaNiaTemplate
 	{
 		private const string TEMPLATETABLE = "DOCUMENTTEMPLATE";
 

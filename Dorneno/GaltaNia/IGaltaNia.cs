@@ -12,7 +12,7 @@ using Dorneno.DornenoDoc.Ztc.CaseTypeRelation;
 namespace Dorneno.GaltaNia
 {
 	/// <summary>An item: the public members of OGaltaNia that callers use through the interface.</summary>
-	public interface IGaltaNia
+	public partial interface IGaltaNia
 	{
 		App Application { get; set; }
 		string ItemKey { get; set; }
@@ -120,7 +120,7 @@ namespace Dorneno.GaltaNia
 	}
 
 	/// <summary>A file item (OGaltaNiaBlob).</summary>
-	public interface IGaltaNiaBlob : IGaltaNia
+	public partial interface IGaltaNiaBlob : IGaltaNia
 	{
 		IDbFileStorageDFile DatabaseBlob { get; }
 		string Extension { get; }
@@ -164,6 +164,9 @@ namespace Dorneno.GaltaNia
 
 	public interface IGaltaNiaScan : IGaltaNia
 	{
+		IDbFileStorageScanPage DatabaseScanPage { get; }
+
+		bool ExtractTiff(string sTargetFile);
 	}
 
 	public interface IGaltaNiaUser : IGaltaNia
@@ -180,7 +183,7 @@ namespace Dorneno.GaltaNia
 	}
 
 	/// <summary>A document template: a file item of the table DOCUMENTTEMPLATE.</summary>
-	public interface IGaltaNiaTemplate : IGaltaNia
+	public partial interface IGaltaNiaTemplate : IGaltaNia
 	{
 		string TemplateName { get; }
 	}
