@@ -381,7 +381,7 @@ namespace Dorneno.GaltaNias
         private string ScanPdfFileName()
         {
             // bijv. SCAN_0123201000000564.pdf
-            string sPdfFile = DscFile.ToUpper().Replace(".DSC", "") + "_" + ((this.IsSymbolicBlob && this.TargetBlob != null) ? TargetBlob.ItemKey.Trim() : ItemKey.Trim()) + ".pdf";
+            string sPdfFile = System.Text.RegularExpressions.Regex.Replace(DscFile, @"\.DSC$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase) + "_" + ((this.IsSymbolicBlob && this.TargetBlob != null) ? TargetBlob.ItemKey.Trim() : ItemKey.Trim()) + ".pdf";
 
             string sFileNameMacro = CalculateFileNameMacro(ParentItem.Trim());
             // When the parent has a file name macro, the name becomes "<macro>_<IT_SEQUENCE>.pdf"

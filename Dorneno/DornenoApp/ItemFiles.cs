@@ -12,12 +12,20 @@ namespace Dorneno.DornenoApp
 	{
 		/// <summary>
 		/// The folder (relative to DocRoot and ScanRoot) of the files of a book: its short name
-		/// (SUBJECT1), or its key when it has none; characters no folder may have become '_'.
+		/// (SUBJECT1), or its key when it has none; characters no folder may have become '_'. For
+		/// an item that is no book, the folder of the book it is in.
 		/// </summary>
 		public string GetFileFolderNameForBook(string sBookKey)
 		{
 			if (string.IsNullOrEmpty(sBookKey))
 				return string.Empty;
+			string sType = GetItemType(sBookKey);
+			if (sType.Length > 0 && string.Compare(sType, "CONTAINER", true) != 0)
+			{
+				string sBook = GetParentContFromKey(sBookKey, sType);
+				if (sBook.Length > 0)
+					sBookKey = sBook;
+			}
 			string sName = QueryField("SUBJECT1", sBookKey);
 			if (sName.Length == 0)
 				sName = sBookKey.Trim();

@@ -12,7 +12,8 @@ using PdfSharp.Pdf.IO;
 namespace Dorneno.DornenoImage
 {
 	/// <summary>
-	/// Writes the pages of a scan as a PDF/A file (PDFsharp): one page per scan page, the page
+	/// Writes the pages of a scan as a PDF file for archiving (PDFsharp; fonts embedded; not
+	/// declared PDF/A, whose PDFsharp mode asks for a tagged structure): one page per scan page, the page
 	/// image with its OCR text hidden under it (so the text can be searched and selected), header
 	/// and footer text, a QR code, markings (rectangles) and sticky notes. A page may also be a
 	/// PDF, whose first page is taken over as it is.
@@ -93,7 +94,6 @@ namespace Dorneno.DornenoImage
 			catch (IOException) { }
 			m_Document = new PdfDocument();
 			m_Document.Info.Creator = Creator ?? string.Empty;
-			m_Document.SetPdfA();
 		}
 
 		/// <summary>

@@ -6,8 +6,8 @@ using Dorneno.GaltaNias;
 namespace Dorneno.GaltaNia
 {
 	/// <summary>
-	/// The file of a template and how files are made from it. The template's file stands under
-	/// Config.DotRoot: SUBJECT1 is its folder there, SUBJECT2 its name.
+	/// The file of a template and how files are made from it: the template is a blob, whose
+	/// file is the template's file (SUBJECT2 its name).
 	/// </summary>
 	public partial class GaltaNiaTemplate
 	{
@@ -17,14 +17,10 @@ namespace Dorneno.GaltaNia
 			get { return DornenoGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT2"]); }
 		}
 
-		/// <summary>The full path of the template's file.</summary>
+		/// <summary>The full path of the template's file (the file of the template as a blob).</summary>
 		public string TemplateFilePath
 		{
-			get
-			{
-				string sFolder = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["SUBJECT1"]).Trim('\\', '/');
-				return DornenoGlobal.AssemblePath(DornenoGlobal.AssemblePath(Application.Config.DotRoot, sFolder), TemplateFileName);
-			}
+			get { return new OGaltaNiaBlob(ItemKey, Application).GetFileName(); }
 		}
 
 		/// <summary>

@@ -1,0 +1,228 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using BitMiracle.LibTiff.Classic;
+using Dorneno.DornenoApp;
+using Dorneno.GaltaNia;
+using Dorneno.GaltaNias;
+using Xunit;
+
+namespace Dorneno.Tests
+{
+	/// <summary>
+	/// The jobs of the file item (BLOB): files on disk under DocRoot, scans as SCAN pages, their
+	/// PDF, locks and files made from templates, as callers reach them through GaltaNia's statics.
+	/// </summary>
+	[Collection("Database")]
+	public class BlobTests : IDisposable
+	{
+		private readonly App m_App;
+		private readonly TempFolder m_Temp = new TempFolder();
+
+		public BlobTests(TestDatabase db)
+		{
+			m_App = db.App;
+		}
+
+		public void Dispose()
+		{
+			m_Temp.Dispose();
+		}
+
+		private GaltaNia.GaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		{
+			GaltaNia.GaltaNia item = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+			item.Application = m_App;
+			Assert.True(item.NewItem(sParentKey, sItemType));
+			item.ItemDataRow["TEXT1"] = sText;
+			item.Commit();
+			return item;
+		}
+
+		/// <summary>A document in a new book whose files go to the folder sBookFolder.</summary>
+		private GaltaNia.GaltaNia NewDocument(string sBookFolder)
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Files " + sBookFolder);
+			book.ItemDataRow["SUBJECT1"] = sBookFolder + Guid.NewGuid().ToString("N").Substring(0, 8);
+			book.Commit();
+			return NewItem(book.ItemKey, "DOCUMENT", "Letter");
+		}
+
+		private OGaltaNiaBlob NewBlob(string sDocumentKey, string sFile)
+		{
+			OGaltaNiaBlob blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
+			blob.Application = m_App;
+			Assert.True(blob.NewItem(sDocumentKey, "BLOB", string.Empty, sFile), blob.ErrorMessage);
+			return blob;
+		}
+
+		private OGaltaNiaBlob Load(string sKey)
+		{
+			return (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sKey, m_App);
+		}
+
+		/// <summary>A TIFF of iPages black and white pages (400 x 300, a black bar) at 100 dpi.</summary>
+		private string Tiff(string sName, int iPages)
+		{
+			string sFile = Path.Combine(m_Temp.Path, sName);
+			using (Tiff tif = BitMiracle.LibTiff.Classic.Tiff.Open(sFile, "w"))
+			{
+				for (int iPage = 0; iPage < iPages; iPage++)
+				{
+					tif.SetField(TiffTag.IMAGEWIDTH, 400);
+					tif.SetField(TiffTag.IMAGELENGTH, 300);
+					tif.SetField(TiffTag.BITSPERSAMPLE, 8);
+					tif.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+					tif.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+					tif.SetField(TiffTag.XRESOLUTION, 100.0);
+					tif.SetField(TiffTag.YRESOLUTION, 100.0);
+					tif.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
+					tif.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
+					tif.SetField(TiffTag.PAGENUMBER, iPage, iPages);
+					for (int y = 0; y < 300; y++)
+					{
+						byte[] abRow = Enumerable.Repeat((byte)255, 400).ToArray();
+						if (y >= 20 + 30 * iPage && y < 40 + 30 * iPage)
+							for (int x = 20; x < 320; x++)
+								abRow[x] = 0;
+						tif.WriteScanline(abRow, y);
+					}
+					tif.WriteDirectory();
+				}
+			}
+			return sFile;
+		}
+
+		[Fact]
+		public void StoresAFileInADocumentAndReadsItBack()
+		{
+			var document = NewDocument("store");
+			string sSource = m_Temp.File("offer.txt", "The offer of May.");
+
+			var blob = Load(NewBlob(document.ItemKey, sSource).ItemKey);
+
+			string sPath = blob.GetFileName();
+			Assert.StartsWith(m_App.Config.DocRoot, sPath);
+			Assert.Equal("The offer of May.", File.ReadAllText(sPath));
+			Assert.True(blob.FileExists);
+			Assert.Equal(17, blob.GetFileSize());
+			Assert.Equal(File.GetLastWriteTime(sPath), blob.GetFileModifiedDate(), TimeSpan.FromSeconds(2));
+			Assert.Equal(document.ItemKey, blob.ParentItem);
+			Assert.Equal(File.ReadAllBytes(sSource), Convert.FromBase64String(blob.GetFileAsBase64()));
+		}
+
+		[Fact]
+		public void StoresANewVersionAndListsTheVersions()
+		{
+			var document = NewDocument("versions");
+			var blob = NewBlob(document.ItemKey, m_Temp.File("plan.txt", "first"));
+			blob.ItemDataRow["BOL9"] = "1";
+			blob.Commit();
+
+			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan2.txt", "second"), true));
+
+			var loaded = Load(blob.ItemKey);
+			Assert.Equal("second", File.ReadAllText(loaded.GetFileName()));
+			DataTable versions = loaded.GetFileVersionDataSet().Tables[0];
+			Assert.Equal(2, versions.Rows.Count);
+			// The check-in is kept as a version file beside the file itself.
+			string sVersion = versions.Rows.Cast<DataRow>().Select(dr => Convert.ToString(dr["FilePath"])).First(s => s != loaded.GetFileName());
+			Assert.Equal("second", File.ReadAllText(sVersion));
+		}
+
+		[Fact]
+		public void LocksAndUnlocksAFile()
+		{
+			var blob = NewBlob(NewDocument("locks").ItemKey, m_Temp.File("memo.txt", "x"));
+
+			Assert.True(blob.Lock("anna", DateTime.Now));
+			Assert.Equal("anna", Load(blob.ItemKey).LockedBy);
+			Assert.False(Load(blob.ItemKey).Lock("piet", DateTime.Now));
+			Assert.True(Load(blob.ItemKey).Unlock("piet"));
+			Assert.Equal("anna", Load(blob.ItemKey).LockedBy);
+			Assert.True(Load(blob.ItemKey).Unlock("anna"));
+			Assert.Equal(string.Empty, Load(blob.ItemKey).LockedBy);
+		}
+
+		[Fact]
+		public void DeletesAndDestroysAFile()
+		{
+			var document = NewDocument("deletes");
+			var blob = NewBlob(document.ItemKey, m_Temp.File("old.txt", "gone"));
+			string sPath = blob.GetFileName();
+
+			Load(blob.ItemKey).DeleteItem(m_App.DataConn.DateToSql(DateTime.Now, true));
+			Assert.False(Load(blob.ItemKey).Exists);
+			Assert.False(File.Exists(sPath));
+
+			var other = NewBlob(document.ItemKey, m_Temp.File("other.txt", "destroyed"));
+			Assert.True(Load(other.ItemKey).DestroyItem());
+			Assert.Equal(0, m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = " + m_App.DataConn.SqlEncode(other.ItemKey)));
+		}
+
+		[Fact]
+		public void StoresAScanAsPagesAndListsThem()
+		{
+			var document = NewDocument("scans");
+			OGaltaNiaBlob blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
+			blob.Application = m_App;
+			Assert.True(blob.NewItem(document.ItemKey, "BLOB"));
+			blob.Commit();
+
+			string[] keys = blob.StoreScan(Tiff("scan.tif", 3));
+
+			Assert.Equal(3, keys.Length);
+			IGaltaNiaScan[] pages = Load(blob.ItemKey).GetScanPages(false);
+			Assert.Equal(keys, pages.Select(p => p.ItemKey).ToArray());
+			Assert.Equal(3, Load(blob.ItemKey).GetTotalScanPages());
+			string sPage = Path.Combine(m_Temp.Path, "page2.tif");
+			Assert.True(pages[1].ExtractTiff(sPage));
+			using (Image img = Image.FromFile(sPage))
+				Assert.Equal(400, img.Width);
+		}
+
+		[Fact]
+		public void MakesThePdfOfAScan()
+		{
+			var document = NewDocument("pdfs");
+			OGaltaNiaBlob blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
+			blob.Application = m_App;
+			Assert.True(blob.NewItem(document.ItemKey, "BLOB"));
+			blob.Commit();
+			blob.StoreScan(Tiff("letter.tif", 2));
+			string sTarget = Path.Combine(m_Temp.Path, "letter.pdf");
+
+			string sPdf = Load(blob.ItemKey).ToPDF(sTarget);
+
+			Assert.True(File.Exists(sPdf));
+			byte[] abPdf = File.ReadAllBytes(sTarget);
+			string sText = System.Text.Encoding.ASCII.GetString(abPdf);
+			Assert.StartsWith("%PDF-", sText);
+			Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(sText, @"/Type\s*/Page[^s]").Count);
+			Assert.True(Load(blob.ItemKey).ScanPdfExists);
+		}
+
+		[Fact]
+		public void CreatesAFileFromATemplate()
+		{
+			var table = NewItem("ROOT", "CONTAINER", "Templates");
+			var template = NewBlob(table.ItemKey, m_Temp.File("letter.dotx", "template body"));
+			var document = NewDocument("fromtemplate");
+			OGaltaNiaBlob blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
+			blob.Application = m_App;
+			Assert.True(blob.NewItem(document.ItemKey, "BLOB"));
+			blob.Commit();
+
+			string sFile, sDataSource;
+			Assert.True(blob.CreateFileFromTemplate(template.ItemKey, out sFile, out sDataSource));
+
+			var made = Load(blob.ItemKey);
+			Assert.Equal(".DOCX", Path.GetExtension(made.GetFileName()).ToUpper());
+			Assert.Equal("template body", File.ReadAllText(made.GetFileName()));
+			Assert.Contains("Letter", File.ReadAllText(sDataSource));
+		}
+	}
+}
