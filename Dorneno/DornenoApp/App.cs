@@ -12,7 +12,7 @@ namespace Dorneno.DornenoApp
 	/// The application object every program starts with: its settings, caches, item functions and
 	/// the database connection.
 	/// </summary>
-	public class App : IDisposable
+	public partial class App : IDisposable
 	{
 		public enum InitFlags
 		{
@@ -72,7 +72,7 @@ namespace Dorneno.DornenoApp
 		public enum BookListTypes { None, AddressBook, ContactBook, AddressRelatedCases, FormRelatedCases, CompetenceList }
 
 		/// <summary>What an audit row records.</summary>
-		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote }
+		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote, AuditDelete = aDelete }
 
 		public static InitFlags InitializationFlags { get; set; }
 
