@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Xml;
-using System.Windows;
 
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
@@ -15,7 +14,6 @@ using Dorneno.DornenoRpt;
 
 using Dorneno.DornenoDoc.Orm.Model;
 using Dorneno.DornenoDoc.Orm;
-using Dorneno.DornenoDoc.Orm.ORMAPI;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;

@@ -8,9 +8,7 @@ using System.Linq;
 using System.Text;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.Kernel;
 using Dorneno.DornenoDoc;
-using Dorneno.DornenoDoc.Forms;
 using Dorneno.DornenoDoc.Ztc;
 using Dorneno.GaltaNia;
 using Dorneno.KCS;
@@ -730,7 +728,7 @@ namespace Dorneno.GaltaNias
 				{
 					return;
 				}
-				arrRelDocumentKeys = GetRelItemKeys("DOCUMENT", "FOLDERDOC1", bParentFilter: true, "I.PROCESSED NOT IN ('J','Y','1') OR I.PROCESSED IS NULL");
+				arrRelDocumentKeys = GetRelItemKeys("DOCUMENT", "FOLDERDOC1", bIsParent: true, "I.PROCESSED NOT IN ('J','Y','1') OR I.PROCESSED IS NULL");
 				if (arrRelDocumentKeys == null)
 				{
 					return;

@@ -2,9 +2,9 @@ using System;
 using System.Data;
 using System.IO;
 
-using Decos.DecosApp;
-using Decos.DecosDoc;
-using Decos.GaltaNia;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
+using Dorneno.GaltaNia;
 
 namespace Dorneno.GaltaNias
 {
@@ -137,9 +137,9 @@ namespace Dorneno.GaltaNias
 
 				sFilePath = sTempFile.Substring(0, nIndex) + ".rtf";
 
-				System.IO.DecosFso.WriteText(sFilePath, sBlockContent);
+				System.IO.DornenoFso.WriteText(sFilePath, sBlockContent);
 
-				System.IO.DecosFso.DeleteFile(sTempFile);
+				System.IO.DornenoFso.DeleteFile(sTempFile);
 			}
 			catch(Exception exc)
 			{
@@ -188,7 +188,7 @@ namespace Dorneno.GaltaNias
 			// returned and no parsing is done.
 			if(drMergeData.Table.Columns.IndexOf(sFieldName) >= 0)
 			{
-				DecosTemplateBlockParser parser = new DecosTemplateBlockParser();
+				DornenoTemplateBlockParser parser = new DornenoTemplateBlockParser();
 				parser.App = this.Application;
 				parser.DotMerge = false;
 				string sBlockParseText = parser.ParseBlockItem(this, drMergeData);

@@ -315,12 +315,12 @@ namespace Dorneno.GaltaNias
 
         public double MinTime
         {
-            get { return DornenoGlobal.ConvertStrToNum(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["NUM2"])); }
+            get { return (double)DornenoGlobal.ConvertStrToNum(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["NUM2"])); }
         }
 
         double IGaltaNiaAction.DueTerm
         {
-            get { return DornenoGlobal.ConvertStrToNum(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["NUM1"])); }
+            get { return (double)DornenoGlobal.ConvertStrToNum(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["NUM1"])); }
         }
 
         public bool CalculateInWorkdays

@@ -71,7 +71,7 @@ namespace Dorneno.DornenoApp
 		public enum BookListTypes { None, AddressBook, ContactBook, AddressRelatedCases, FormRelatedCases, CompetenceList }
 
 		/// <summary>What an audit row records.</summary>
-		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote }
+		public enum AuditType { New, Update, aDelete, Moved, Link, UnLink, ItemPrint, AddNote, ChgNote, DelNote, WorkOnAuditing }
 
 		public static InitFlags InitializationFlags { get; set; }
 
@@ -101,6 +101,7 @@ namespace Dorneno.DornenoApp
 			Email = new Email(this);
 			ExternalSearchEngineServiceClient = new ExternalSearchEngineServiceClient(this);
 			FieldFormat = new FieldFormat(this);
+			UserRole = new UserRole(this);
 		}
 
 		public string AppId { get; private set; }
@@ -117,6 +118,8 @@ namespace Dorneno.DornenoApp
 		public Email Email { get; private set; }
 		public ExternalSearchEngineServiceClient ExternalSearchEngineServiceClient { get; private set; }
 		public FieldFormat FieldFormat { get; private set; }
+		/// <summary>User role look-ups.</summary>
+		public UserRole UserRole { get; private set; }
 
 		/// <summary>The administration program (application id ADMIN).</summary>
 		public bool IsAdminApp
@@ -357,6 +360,25 @@ namespace Dorneno.DornenoApp
 			if (sUpper == "MEMO")
 				return FieldType.FIELD_TYPE_TEXTMEMO;
 			return FieldType.FIELD_TYPE_TEXT;
+		}
+
+		/// <summary>
+		/// The merge fields (MERGEFIELD NAME) of the RTF files in sFiles ('\0' after each path),
+		/// each once, separated by ','.
+		/// </summary>
+		public static string GetRTFTemplateFields(string sFiles)
+		{
+			System.Collections.Generic.List<string> lstFields = new System.Collections.Generic.List<string>();
+			foreach (string sFile in sFiles.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				string sRtf = System.IO.File.ReadAllText(sFile, System.Text.Encoding.Default);
+				foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sRtf, @"MERGEFIELD\s+""?([^\s""\\}]+)"))
+				{
+					if (!lstFields.Contains(m.Groups[1].Value))
+						lstFields.Add(m.Groups[1].Value);
+				}
+			}
+			return string.Join(",", lstFields);
 		}
 	}
 }

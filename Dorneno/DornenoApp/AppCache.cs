@@ -83,6 +83,12 @@ namespace Dorneno.DornenoApp
 			}
 			return false;
 		}
+
+		/// <summary>The names of the caches that depend on the book sContainerKey (see CacheReset): those kept under its key.</summary>
+		public string CacheDepends(string sContainerKey)
+		{
+			return sContainerKey;
+		}
 	}
 
 	/// <summary>

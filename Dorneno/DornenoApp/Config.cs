@@ -272,6 +272,21 @@ namespace Dorneno.DornenoApp
 			if (db.SqlExec(db.CreateCommand("UPDATE GLOBAL_VAR SET SESSION_MEMO=" + db.FormatParam("Memo") + " WHERE SESSION_VARIABLE=" + db.FormatParam("Name"), aParams)) < 1)
 				db.SqlExec(db.CreateCommand("INSERT INTO GLOBAL_VAR (SESSION_MEMO, SESSION_VARIABLE) VALUES (" + db.FormatParam("Memo") + ", " + db.FormatParam("Name") + ")", aParams));
 		}
+
+		/// <summary>The folder of the files of disposal lists (DESTRUCTIONLISTROOT; default DestructionLists in the document root).</summary>
+		public string DestructionListRoot { get { return Get("DESTRUCTIONLISTROOT", DornenoDoc.DornenoGlobal.AssemblePath(DocRoot.Length > 0 ? DocRoot : Path.GetTempPath(), "DestructionLists")); } }
+		/// <summary>The folder of the scans (SCANROOT).</summary>
+		public string ScanRoot { get { return Get("SCANROOT"); } }
+		/// <summary>Handling a case handles its documents that have no open case left (HANDLELINKEDDOCUMENTS).</summary>
+		public bool HandleLinkedDocuments { get { return GetBool("HANDLELINKEDDOCUMENTS"); } }
+		/// <summary>The documents of a case take the case's fields when its mark changes (FOLDERLINKDOC).</summary>
+		public bool FolderLinkDoc { get { return GetBool("FOLDERLINKDOC"); } }
+		/// <summary>The field of a workflow step that holds its delay in days (WORKFLOWDELAYFIELD, default NUM1).</summary>
+		public string WorkflowDelayField { get { return Get("WORKFLOWDELAYFIELD", "NUM1"); } }
+		/// <summary>User roles have an action book of forwarded actions (STOREFORWARDEDACTIONS).</summary>
+		public bool StoreForwardedActions { get { return GetBool("STOREFORWARDEDACTIONS"); } }
+		/// <summary>How many recent items a user keeps (MAXRECENTITEMS, default 10).</summary>
+		public int MaxRececntItems { get { return GetInt("MAXRECENTITEMS", 10); } }
 	}
 
 	/// <summary>
@@ -285,6 +300,7 @@ namespace Dorneno.DornenoApp
 		LocalDateStorage,
 		UINewTextField,
 		ORMItem = Orm
+
 	}
 
 	/// <summary>
@@ -305,5 +321,6 @@ namespace Dorneno.DornenoApp
 		{
 			return System.IO.DornenoFso.ReadIniFile(m_sPath, m_sSection, sKey);
 		}
+
 	}
 }

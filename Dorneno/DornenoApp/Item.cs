@@ -356,21 +356,27 @@ namespace Dorneno.DornenoApp
 
 		/// <summary>
 		/// Copies the values of the source fields of one item to the target fields (the same
-		/// place in the comma lists) of another, in its item row; the caller commits.
+		/// place in the comma lists) of another, in its item row; the caller commits. True when a
+		/// value changed.
 		/// </summary>
-		public void CopyItemFields(IGaltaNia diSource, IGaltaNia diTarget, string sSourceFields, string sTargetFields)
+		public bool CopyItemFields(IGaltaNia diSource, IGaltaNia diTarget, string sSourceFields, string sTargetFields)
 		{
 			string[] asSource = sSourceFields.Split(',');
 			string[] asTarget = sTargetFields.Split(',');
 			DataRow drSource = diSource.ItemDataRow;
 			DataRow drTarget = diTarget.ItemDataRow;
+			bool bChanged = false;
 			for (int i = 0; i < asSource.Length && i < asTarget.Length; i++)
 			{
 				string sSource = asSource[i].Trim();
 				string sTarget = asTarget[i].Trim();
 				if (sSource.Length > 0 && sTarget.Length > 0 && drSource.Table.Columns.Contains(sSource) && drTarget.Table.Columns.Contains(sTarget))
+				{
+					bChanged |= !drTarget[sTarget].Equals(drSource[sSource]);
 					drTarget[sTarget] = drSource[sSource];
+				}
 			}
+			return bChanged;
 		}
 
 		/// <summary>
@@ -1294,6 +1300,129 @@ namespace Dorneno.DornenoApp
 		public DataRow GetEntityDefinitionRow(IGaltaNia item, string sSystemKey, string sEntityType)
 		{
 			return GetEntityDefinitionRows(item, sSystemKey).FirstOrDefault(dr => string.Compare(DornenoGlobal.ConvertNullAndTrim(dr["ENTITYTYPE_KEY"]), sEntityType, true) == 0);
+		}
+
+		#endregion
+
+		#region Items of part 003's item classes
+
+		/// <summary>A new item of the type below sParentKey, stored at once, as an object of its class.</summary>
+		public IGaltaNia CreateItem(string sParentKey, string sItemType)
+		{
+			IGaltaNia item = m_App.GetItemOfType(sItemType);
+			if (!item.NewItem(sParentKey, sItemType))
+				return null;
+			item.Commit();
+			return item;
+		}
+
+		/// <summary>The parent of a relation of the type to the item, deleted relations too when bIncludeDeleted (live ones first).</summary>
+		public string GetRelParentKey(string sChildKey, string sParentType, string sRelType, bool bIncludeDeleted)
+		{
+			if (!bIncludeDeleted)
+				return GetRelParentKey(sChildKey, sParentType, sRelType);
+			return Conn.SqlFirstString("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = " + Enc(sChildKey) + " AND PARENT_TYPE = " + Enc(sParentType) +
+				" AND RELTYPE_KEY = " + Enc(sRelType) + " ORDER BY ITEMREL_DELETED, PARENT_KEY");
+		}
+
+		/// <summary>The number of live items of a type linked below an item by the relation type.</summary>
+		public int CountChildren(string sParentKey, string sChildType, string sRelType)
+		{
+			return CountChildren(sParentKey, sChildType, "|" + sRelType + "|", string.Empty);
+		}
+
+		/// <summary>The number of live items of the parent type that the item is linked below by the relation type.</summary>
+		public int CountParents(string sChildKey, string sParentType, string sRelType)
+		{
+			return Conn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEMREL R, ITEM I WHERE R.CHILD_KEY = {0} AND R.PARENT_TYPE = {1} AND R.RELTYPE_KEY = {2}"
+				+ " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_KEY = R.PARENT_KEY AND I.ITEM_DELETED IS NULL", sChildKey, sParentType, sRelType));
+		}
+
+		/// <summary>The organizational unit that new cases get: the first one (by name); null when there is none.</summary>
+		public DataRowView GetDefaultOrganizationalUnit()
+		{
+			DataTable dtUnits = GetOrganizationalUnitTable(false);
+			return dtUnits.Rows.Count > 0 ? dtUnits.DefaultView[0] : null;
+		}
+
+		/// <summary>
+		/// The item field that a property of a case type version is kept in (ZTC_FIELDMAPPING), by
+		/// the property's version id or else its id; empty when it isn't mapped.
+		/// </summary>
+		public string GetD5MappedRetentionSourceField(string sCaseTypeVersionId, string sPropertyId, string sPropertyVersionId)
+		{
+			return Conn.SqlFirstString(m_App.SqlCommand("SELECT FIELD_KEY FROM ZTC_FIELDMAPPING WHERE CASETYPE_VERSION_ID = {0} AND (PROPERTY_VERSION_ID = {1} OR PROPERTY_ID = {2})"
+				+ " ORDER BY PROPERTY_VERSION_ID DESC", sCaseTypeVersionId, sPropertyVersionId ?? string.Empty, sPropertyId ?? string.Empty)).Trim();
+		}
+
+		/// <summary>
+		/// Tells the handler of a case (its e-mail address, EMAIL1) that the item sItemKey was
+		/// linked to it: a mail in the outbox. Nothing when the case has no address.
+		/// </summary>
+		public void SendNotificationForLinkedItem(string sFolderKey, string sItemKey)
+		{
+			string sTo = QueryField("EMAIL1", sFolderKey);
+			if (sTo.Length == 0)
+				return;
+			m_App.Email.SendEmail(new Email.SendEmailParameter
+			{
+				To = sTo,
+				Subject = m_App.LoadString("NOTIFICATION_LINKEDITEM_SUBJECT") + " " + QueryField("SUBJECT1", sFolderKey),
+				BodyText = m_App.Config.ItemPageFullUrl + sItemKey,
+				ItemKey = sFolderKey
+			});
+		}
+
+		/// <summary>
+		/// Makes the action book AB_&lt;sBook&gt;_&lt;owner key18&gt; of a user or role when it doesn't
+		/// exist: a book titled sTitle (TEXT1) with the owner's name (TEXT2), below the owner's
+		/// root action book (ROOT itself below the root).
+		/// </summary>
+		public void InitActionBook(string sBook, string sTitle, string sOwner, bool bUserRole)
+		{
+			string sKey18 = DornenoUser.ToUserKey18(sOwner);
+			string sKey = "AB_" + sBook + "_" + sKey18;
+			if (Exists(sKey))
+				return;
+			IGaltaNia book = m_App.GetItemOfType("CONTAINER");
+			book.NewItem(sBook == "ROOT" ? "ROOT" : "AB_ROOT_" + sKey18, "CONTAINER", sKey);
+			book.ItemDataRow["TEXT1"] = sTitle;
+			book.ItemDataRow["TEXT2"] = sOwner;
+			book.ItemDataRow["ITEMTYPE_KEY2"] = bUserRole ? "USRROLE" : "USRINFO";
+			book.Commit();
+		}
+
+		private bool Exists(string sItemKey)
+		{
+			return Conn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = {0}", sItemKey)) > 0;
+		}
+
+		/// <summary>
+		/// Renames action books: each key of sBooksBefore (KEY|KEY) becomes the key at the same
+		/// place in sBooksAfter, in the items and their relations; the root action book takes the
+		/// title sNewTitle.
+		/// </summary>
+		public void UpdateActionBooks(string sBooksBefore, string sBooksAfter, string sNewTitle)
+		{
+			string[] asBefore = sBooksBefore.Split('|');
+			string[] asAfter = sBooksAfter.Split('|');
+			for (int i = 0; i < asBefore.Length && i < asAfter.Length; i++)
+			{
+				if (asBefore[i].Length == 0 || asBefore[i] == asAfter[i] || !Exists(asBefore[i]) || Exists(asAfter[i]))
+					continue;
+				Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET ITEM_KEY = {0} WHERE ITEM_KEY = {1}", asAfter[i], asBefore[i]));
+				Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET IT_PARENT_KEY = {0} WHERE IT_PARENT_KEY = {1}", asAfter[i], asBefore[i]));
+				Conn.SqlExec(m_App.SqlCommand("UPDATE ITEMREL SET PARENT_KEY = {0} WHERE PARENT_KEY = {1}", asAfter[i], asBefore[i]));
+				Conn.SqlExec(m_App.SqlCommand("UPDATE ITEMREL SET CHILD_KEY = {0} WHERE CHILD_KEY = {1}", asAfter[i], asBefore[i]));
+				if (asAfter[i].StartsWith("AB_ROOT_"))
+					Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET TEXT1 = {0} WHERE ITEM_KEY = {1}", sNewTitle, asAfter[i]));
+			}
+		}
+
+		/// <summary>The action books of the user or role with key sOwnerKey18 show sOwnerName as their owner (TEXT2).</summary>
+		public void UpdateHandlerOfActivities(string sOwnerKey18, string sOwnerName, bool bUser)
+		{
+			Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET TEXT2 = {0} WHERE ITEMTYPE_KEY = 'CONTAINER' AND ITEM_KEY LIKE {1}", sOwnerName, "AB\\_%\\_" + Conn.EncodeLikeCondition(sOwnerKey18)));
 		}
 
 		#endregion

@@ -210,5 +210,22 @@ namespace Dorneno.DornenoApp
 			m_App.DataConn.SqlExec(m_App.SqlCommand("UPDATE DORNENO_LOCK SET LOCKED_BY = NULL, LOCK_DATE = NULL WHERE ITEM_KEY = {0} AND CHILD_TYPE = {1} AND RELTYPE_KEY = {2} AND LOCKED_BY = {3}",
 				sParentKey, sChildType, sRelType, sHolder));
 		}
+
+		/// <summary>
+		/// An item of the type below the parent went from sOldValue to sNewValue: the character
+		/// filter counts (child type TYPE-X, see ResetLockData) of the first characters of both
+		/// values are counted again, where they are kept.
+		/// </summary>
+		public void UpdateCharFilterLockValue(string sParentKey, string sChildType, string sOldValue, string sNewValue, string sUserName, string sItemKey, long lOldValue)
+		{
+			foreach (string sValue in new string[] { sOldValue, sNewValue })
+			{
+				if (string.IsNullOrEmpty(sValue))
+					continue;
+				string sFilterType = sChildType + "-" + sValue.Substring(0, 1).ToUpper();
+				if (m_App.DataConn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM DORNENO_LOCK WHERE ITEM_KEY = {0} AND CHILD_TYPE = {1}", sParentKey, sFilterType)) > 0)
+					ResetLockData(sParentKey, sFilterType, false, true);
+			}
+		}
 	}
 }

@@ -105,5 +105,32 @@ namespace Dorneno.DornenoApp
 			m_App.DataConn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET TEXT2 = {0} WHERE ITEMTYPE_KEY = 'DECISION' AND TEXT1 = {1} AND TEXT2 = {2} AND ITEM_DELETED IS NULL",
 				sNewValue, sTableKey, sOldValue));
 		}
+
+		/// <summary>The path of the program that runs computer actions of workflows (COMPUTERACTIONPATH setting); empty when none.</summary>
+		public string ComputerActionPath
+		{
+			get { return Config.Get("COMPUTERACTIONPATH"); }
+		}
+
+		/// <summary>The live, unfinished workflow instance of a main item; empty when none.</summary>
+		public string GetWorkflowFromItem(string sItemKey)
+		{
+			return m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT R.CHILD_KEY FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY = {0} AND R.CHILD_TYPE = 'WORKFLOWINSTANCE' AND R.ITEMREL_DELETED IS NULL"
+				+ " AND I.ITEM_KEY = R.CHILD_KEY AND I.ITEM_DELETED IS NULL AND (I.BOL3 IS NULL OR I.BOL3 <> '1') ORDER BY I.ITEM_CREATED DESC", sItemKey));
+		}
+
+		/// <summary>
+		/// The steps (WORKFLOWLINKINSTANCE items, ITEM_KEY) of the unfinished workflow instances of
+		/// a main item that are not handled yet.
+		/// </summary>
+		public DataTable GetActiveWorkflowLinkInstances(string sItemKey)
+		{
+			DataSet ds = new DataSet();
+			m_App.DataConn.SqlQuery(m_App.SqlCommand("SELECT L.ITEM_KEY FROM ITEMREL W, ITEM I, ITEMREL R, ITEM L WHERE W.PARENT_KEY = {0} AND W.CHILD_TYPE = 'WORKFLOWINSTANCE'"
+				+ " AND W.ITEMREL_DELETED IS NULL AND I.ITEM_KEY = W.CHILD_KEY AND I.ITEM_DELETED IS NULL AND (I.BOL3 IS NULL OR I.BOL3 <> '1')"
+				+ " AND R.PARENT_KEY = I.ITEM_KEY AND R.RELTYPE_KEY = 'WFINSTANCELINK' AND R.ITEMREL_DELETED IS NULL AND L.ITEM_KEY = R.CHILD_KEY AND L.ITEM_DELETED IS NULL"
+				+ " AND (L.PROCESSED IS NULL OR L.PROCESSED NOT IN ('J','Y','1'))", sItemKey), ds, "ITEM");
+			return ds.Tables[0];
+		}
 	}
 }

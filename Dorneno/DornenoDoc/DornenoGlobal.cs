@@ -734,5 +734,57 @@ namespace Dorneno.DornenoDoc
 		{
 			return false;
 		}
+
+		/// <summary>A new attribute of xd with the value as text (dates as yyyy-MM-ddTHH:mm:ss).</summary>
+		public static XmlAttribute CreateAttribute(ref XmlDocument xd, string sName, object oValue)
+		{
+			XmlAttribute xa = xd.CreateAttribute(sName);
+			xa.Value = oValue is DateTime ? ((DateTime)oValue).ToString("s") : ConvertNullAndTrim(oValue);
+			return xa;
+		}
+
+		/// <summary>A value as a double; 0 for null, DBNull and text that is no number.</summary>
+		public static double ConvertNullToDouble(object oValue)
+		{
+			if (oValue == null || oValue is DBNull)
+				return 0;
+			if (oValue is IConvertible && !(oValue is string))
+				return Convert.ToDouble(oValue);
+			return (double)ConvertStrToNum(oValue.ToString());
+		}
+
+		/// <summary>
+		/// Removes sValue from the list sList (items split by cSeparator), ignoring case, and the
+		/// item at the same place from sPairedList.
+		/// </summary>
+		public static void RemoveStringFromPairedList(ref string sList, ref string sPairedList, string sValue, char cSeparator)
+		{
+			List<string> lst = new List<string>(sList.Split(cSeparator));
+			List<string> lstPaired = new List<string>(sPairedList.Split(cSeparator));
+			int i = lst.FindIndex(s => string.Compare(s.Trim(), sValue, true) == 0);
+			if (i < 0)
+				return;
+			lst.RemoveAt(i);
+			if (i < lstPaired.Count)
+				lstPaired.RemoveAt(i);
+			sList = string.Join(cSeparator.ToString(), lst);
+			sPairedList = string.Join(cSeparator.ToString(), lstPaired);
+		}
+
+		/// <summary>CompareUptoLength of two values as text.</summary>
+		public static int CompareUptoLength(object oValue1, object oValue2, int iLength, bool bIgnoreCase)
+		{
+			return CompareUptoLength(ConvertNullAndTrim(oValue1), ConvertNullAndTrim(oValue2), iLength, bIgnoreCase);
+		}
+
+		/// <summary>
+		/// The image of a custom item type: sImageDir + sImageName when that file is in the web
+		/// folder sWebRoot (the program's folder when empty), otherwise sDefaultImage.
+		/// </summary>
+		public static string GetCustomRootItemTypeImageName(string sImageDir, string sImageName, string sDefaultImage, string sWebRoot)
+		{
+			string sRoot = string.IsNullOrEmpty(sWebRoot) ? AppDomain.CurrentDomain.BaseDirectory : sWebRoot;
+			return System.IO.File.Exists(AssemblePath(sRoot, sImageDir + sImageName)) ? sImageDir + sImageName : sDefaultImage;
+		}
 	}
 }

@@ -60,6 +60,12 @@ namespace Dorneno.DornenoDoc
 			return null;
 		}
 
+		/// <summary>The plug-in that implements interfaceType (see above), without an init call.</summary>
+		public static object InstantiatePluggableObject(Type interfaceType)
+		{
+			return InstantiatePluggableObject(interfaceType, null);
+		}
+
 		/// <summary>
 		/// Creates the plug-in of an item that the global variable PLUGIN_&lt;key&gt; names (the
 		/// full name of a class, with its assembly when it is another one), made with the item

@@ -529,5 +529,11 @@ namespace Dorneno.DornenoDoc
 				.Replace(nfi.PercentSymbol, string.Empty).Replace(" ", string.Empty).Replace("\u00a0", string.Empty);
 			return sStripped.Trim();
 		}
+
+		/// <summary>The field of a document that holds the mark of its case: MARK, when the profile has it; empty otherwise.</summary>
+		public string FolderMarkField
+		{
+			get { return Contains("MARK") ? "MARK" : string.Empty; }
+		}
 	}
 }

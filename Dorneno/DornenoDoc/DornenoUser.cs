@@ -389,6 +389,41 @@ namespace Dorneno.DornenoDoc
 				m_sActionRights = "|" + DornenoGlobal.ConvertNullAndTrim(drUser["ACTION_RIGHTS"]).Trim('|').ToUpper() + "|";
 			}
 		}
+
+		/// <summary>The user sUserName (not the user of the program).</summary>
+		public DornenoUser(App app, string sUserName) : this(app)
+		{
+			UserName = sUserName ?? string.Empty;
+		}
+
+		/// <summary>
+		/// A user or role name in the form item keys use: its letters, digits and '_' in upper
+		/// case, at most 18 of them (e.g. the action books AB_ACTIVE_&lt;key18&gt;).
+		/// </summary>
+		public static string ToUserKey18(string sName)
+		{
+			System.Text.StringBuilder sb = new System.Text.StringBuilder();
+			foreach (char c in (sName ?? string.Empty).ToUpper())
+			{
+				if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_')
+					sb.Append(c);
+				if (sb.Length == 18)
+					break;
+			}
+			return sb.ToString();
+		}
+
+		/// <summary>The key of the container of the user's recent items: RECENT_&lt;user key18&gt;.</summary>
+		public string RecentContainerKey()
+		{
+			return "RECENT_" + ToUserKey18(UserName);
+		}
+
+		/// <summary>The user may start new items from the JoinNow pages (JOINNOWADDNEWITEM setting, default on).</summary>
+		public bool JoinNowAllowToAddNewItem
+		{
+			get { return Config.Get("JOINNOWADDNEWITEM", "1") == "1"; }
+		}
 	}
 }
 
@@ -401,5 +436,6 @@ namespace Dorneno.DornenoApp
 		CaseView,
 		ReportsView,
 		Supervisor
+
 	}
 }

@@ -48,5 +48,19 @@ namespace Dorneno.DornenoDoc
 				+ " AND U.ITEM_KEY = L.PARENT_KEY AND U.ITEM_DELETED IS NULL) ORDER BY R.SUBJECT1", ds, "ITEM");
 			return ds;
 		}
+
+		/// <summary>The role name with each character that is not a letter, digit, space, '-' or '_' replaced by sReplacement.</summary>
+		public static string ReplaceIllegalCharacters(string sName, string sReplacement)
+		{
+			System.Text.StringBuilder sb = new System.Text.StringBuilder();
+			foreach (char c in sName ?? string.Empty)
+			{
+				if (char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_')
+					sb.Append(c);
+				else
+					sb.Append(sReplacement);
+			}
+			return sb.ToString();
+		}
 	}
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Web.Caching;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
+using Dorneno.DornenoDoc;
 using Dorneno.GaltaNias;
 
 namespace Dorneno.GaltaNia
@@ -58,9 +59,13 @@ namespace Dorneno.GaltaNia
 			public IGaltaNiaDocument DocumentItem { get; set; }
 		}
 
+		/// <summary>Makes the item objects by item type (ItemFactory of part 003).</summary>
+		private static readonly IDornenoObjectFactory s_ItemFactory = new ItemFactory();
+
 		/// <summary>
-		/// A new item object of the class that handles the item type, without key or App. This is
-		/// the one place that maps item types to classes.
+		/// A new item object of the class that handles the item type, without key or App. The
+		/// item factory makes it; the types it doesn't know (it gives a plain OGaltaNia) are made
+		/// here, a plain item (GaltaNia) when no class handles them.
 		/// </summary>
 		public static IGaltaNia GetIGaltaNiaFromType(string sItemType)
 		{
@@ -68,36 +73,22 @@ namespace Dorneno.GaltaNia
 			OGaltaNia item;
 			switch (sType)
 			{
-				case "CONTAINER":
-				case "ADMINCONTAINER":
-				case "RECENTCONTAINER":
-					item = new GaltaNiaContainer();
-					break;
-				case "DOCUMENT":
-					item = new GaltaNiaDocument();
-					break;
-				case "ACTIVITY":
-					item = new OGaltaNiaActivity();
-					break;
 				case "WORKFLOW":
 					item = new GaltaNiaWorkFlow();
 					break;
 				case "WORKFLOWINSTANCE":
 					item = new GaltaNiaWFInstance();
 					break;
-				case "FOLDERTAB":
-					item = new GaltaNiaFolderTab();
-					break;
 				case "ITEMREL_EXTENSION":
-				case "REL_EXTENSION":
-				case "RELEXTENSION":
 					item = new GaltaNiaRelExtension();
 					break;
-				case "SELECTION":
-					item = new OGaltaNiaSelection();
+				case "CDECISION":
+					item = new OGaltaNiaDecision();
 					break;
 				default:
-					item = new GaltaNia();
+					item = s_ItemFactory.CreateObject(sType) as OGaltaNia;
+					if (item == null || item.GetType() == typeof(OGaltaNia))
+						item = new GaltaNia();
 					break;
 			}
 			// Without a key the object can't read its type, so it is given the one asked for.

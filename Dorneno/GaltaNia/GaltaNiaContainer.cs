@@ -64,6 +64,12 @@ namespace Dorneno.GaltaNia
 			get { return RowText("TEXT1"); }
 		}
 
+		/// <summary>A book of decisions (book property DecisionBook).</summary>
+		public bool IsDecisionBook
+		{
+			get { return CheckBookProperty(App.BookProperty.DecisionBook); }
+		}
+
 		public bool IsHierarchicalBook
 		{
 			get { return CheckBookProperty(App.BookProperty.Hierarchical); }

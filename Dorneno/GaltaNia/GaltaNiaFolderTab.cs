@@ -104,5 +104,12 @@ namespace Dorneno.GaltaNia
 				new CommandParameter { ParameterName = "Child", Value = sChildKey, DataType = DbDataType.String },
 				new CommandParameter { ParameterName = "RelType", Value = sRelType, DataType = DbDataType.String }));
 		}
+
+		/// <summary>Shows the document sItemKey on the tab sTabKey of the folder sFolderKey (see LinkFolderTab).</summary>
+		public void LinkFolderTab(string sTabKey, string sItemKey, string sFolderKey)
+		{
+			ItemKey = sTabKey;
+			LinkFolderTab(sItemKey, sFolderKey);
+		}
 	}
 }

@@ -115,6 +115,20 @@ namespace Dorneno.GaltaNia
 			}
 		}
 
+		/// <summary>
+		/// Sets and commits the due date (DATE2) of the instance: its start (DATE1) plus its term
+		/// in days (NUM1) and the days its main item is postponed; no due date without a start.
+		/// </summary>
+		public void CalculateDueDate()
+		{
+			DateTime dtStart = DornenoGlobal.ConvertNullToDate(ItemDataRow["DATE1"]);
+			if (dtStart == DateTime.MinValue)
+				ItemDataRow["DATE2"] = DBNull.Value;
+			else
+				ItemDataRow["DATE2"] = dtStart.AddDays(DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM1"]) + Application.WorkFlow.GetActivePostponementTerm(MainItemKey));
+			Commit();
+		}
+
 		private void RecalcLinkInstance(IGaltaNia diLink, bool bDoNotifications)
 		{
 			ArrayList oFields, oValues;

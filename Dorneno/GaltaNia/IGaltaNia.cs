@@ -58,6 +58,12 @@ namespace Dorneno.GaltaNia
 		void DeleteItem(DateTime dtDateOfDeletion);
 		void DeleteItem(string sSqlEncodedDateTime);
 		bool DestroyItem();
+		bool IsArchived { get; }
+		bool Archive(bool bArchive);
+		void SetItemAsProcessed();
+		void UpdateRelType(string sLinkedItemKey, string sNewRelType, bool bWasParent);
+		void LinkItemByKey(string sItemKeyToLink, string sRelType, bool bLinkAsParent, bool bPrimaryRel);
+		string[] GetRelItemKeys(string sRelItemType, string sRelType, bool bIsParent);
 		CanArchiveStatusCode CanArchive();
 		bool ChangedItemFields(DataRow drItemData, out ArrayList oFields, out ArrayList oValues, bool bUpdatedataRow = false);
 		bool RecalcAndCommitMathMacros();
@@ -82,6 +88,7 @@ namespace Dorneno.GaltaNia
 		App.BookProperty BookProperties { get; set; }
 		string Title { get; }
 		bool IsHierarchicalBook { get; }
+		bool IsDecisionBook { get; }
 		string HierarchicalRootBookKey { get; }
 		string HierarchicalSubBookSelected { get; }
 		bool IsExclusiveDocumentBook { get; }
@@ -112,6 +119,9 @@ namespace Dorneno.GaltaNia
 		string ContainerItemKey { get; }
 		bool IsExclusiveDocumentItem { get; }
 		bool IsProcessed { get; }
+		string CheckedOutBy { get; }
+
+		string GetCheckOutAlert(bool bSubItemCall);
 
 		DataSet GetBlobItems();
 		DataSet GetBlobItems(string sCondition);
@@ -203,6 +213,7 @@ namespace Dorneno.GaltaNia
 	/// <summary>A workflow instance: a workflow running for a main item.</summary>
 	public interface IGaltaNiaWFInstance : IGaltaNia
 	{
+		void CalculateDueDate();
 	}
 
 	/// <summary>A step (link) of a workflow instance.</summary>
@@ -210,6 +221,9 @@ namespace Dorneno.GaltaNia
 	{
 		IGaltaNia MainItem { get; set; }
 		LinkType LinkInstanceType { get; }
+		bool SkipMainItemMacroUpdate { get; set; }
+
+		void CalculateDueDate();
 	}
 
 	public interface IGaltaNiaActionLinkInstance : IGaltaNiaWFLinkInstance

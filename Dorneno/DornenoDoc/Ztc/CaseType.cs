@@ -11,6 +11,18 @@ namespace Dorneno.DornenoDoc.Ztc
 	{
 		public string VersionId { get; set; } = string.Empty;
 
+		/// <summary>The organisational unit the case type fixes for its cases; empty when none.</summary>
+		public string OrganizationalUnitId { get; set; } = string.Empty;
+
+		/// <summary>The properties of its cases.</summary>
+		public CaseTypeProperties CaseTypeProperties { get; } = new CaseTypeProperties();
+
+		/// <summary>The results a case can end with.</summary>
+		public CaseTypeResults CaseTypeResults { get; } = new CaseTypeResults();
+
+		/// <summary>The documents of its cases.</summary>
+		public CaseTypeDocuments CaseTypeDocuments { get; } = new CaseTypeDocuments();
+
 		public List<string> ExternalHandlers { get; } = new List<string>();
 
 		/// <summary>The relation to other case types, by their version id.</summary>

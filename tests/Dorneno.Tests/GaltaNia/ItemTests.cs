@@ -18,14 +18,14 @@ namespace Dorneno.Tests
 			m_App = db.App;
 		}
 
-		private GaltaNia.GaltaNia Load(string sItemKey)
+		private GaltaNias.OGaltaNia Load(string sItemKey)
 		{
-			return (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sItemKey, m_App);
+			return (GaltaNias.OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sItemKey, m_App);
 		}
 
-		private GaltaNia.GaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		private GaltaNias.OGaltaNia NewItem(string sParentKey, string sItemType, string sText)
 		{
-			GaltaNia.GaltaNia item = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+			GaltaNias.OGaltaNia item = (GaltaNias.OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
 			item.Application = m_App;
 			Assert.True(item.NewItem(sParentKey, sItemType));
 			item.ItemDataRow["TEXT1"] = sText;
