@@ -267,8 +267,6 @@ namespace Dorneno.DornenoApp
 
 		/// <summary>The folder of the files of disposal lists (DESTRUCTIONLISTROOT; default DestructionLists in the document root).</summary>
 		public string DestructionListRoot { get { return Get("DESTRUCTIONLISTROOT", DornenoDoc.DornenoGlobal.AssemblePath(DocRoot.Length > 0 ? DocRoot : Path.GetTempPath(), "DestructionLists")); } }
-		/// <summary>The folder of the scans (SCANROOT).</summary>
-		public string ScanRoot { get { return Get("SCANROOT"); } }
 		/// <summary>Handling a case handles its documents that have no open case left (HANDLELINKEDDOCUMENTS).</summary>
 		public bool HandleLinkedDocuments { get { return GetBool("HANDLELINKEDDOCUMENTS"); } }
 		/// <summary>The documents of a case take the case's fields when its mark changes (FOLDERLINKDOC).</summary>

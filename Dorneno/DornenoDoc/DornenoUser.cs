@@ -396,22 +396,6 @@ namespace Dorneno.DornenoDoc
 			UserName = sUserName ?? string.Empty;
 		}
 
-		/// <summary>
-		/// A user or role name in the form item keys use: its letters, digits and '_' in upper
-		/// case, at most 18 of them (e.g. the action books AB_ACTIVE_&lt;key18&gt;).
-		/// </summary>
-		public static string ToUserKey18(string sName)
-		{
-			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			foreach (char c in (sName ?? string.Empty).ToUpper())
-			{
-				if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_')
-					sb.Append(c);
-				if (sb.Length == 18)
-					break;
-			}
-			return sb.ToString();
-		}
 
 		/// <summary>The key of the container of the user's recent items: RECENT_&lt;user key18&gt;.</summary>
 		public string RecentContainerKey()

@@ -179,11 +179,6 @@ namespace Dorneno.DornenoDoc
 
 	public static partial class DornenoObjectManager
 	{
-		/// <summary>The plug-in that implements interfaceType (see the other form), without Init call.</summary>
-		public static object InstantiatePluggableObject(Type interfaceType)
-		{
-			return InstantiatePluggableObject(interfaceType, (string)null);
-		}
 
 		/// <summary>
 		/// Calls the static method sFunction of the plug-in class that implements interfaceType,
