@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Dorneno.DornenoImage;
 using Dorneno.Configuration;
 

@@ -251,7 +251,7 @@ namespace Dorneno.Scanning
 								// Names are compared in upper case, so exclusions are
 								// case-insensitive.
 								if (sExcludedSubDirs.IndexOf("|" + sDir + "|") < 0)
-									CrawlDir(Path.Combine(sInputDirectory, sDir), sDir);
+									CrawlDir(Path.Combine(sInputDirectory, Path.GetFileName(aDirs[i])), Path.GetFileName(aDirs[i]));
 							}
 						}
 					}
