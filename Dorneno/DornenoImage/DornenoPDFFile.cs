@@ -94,18 +94,28 @@ namespace Dorneno.DornenoImage
 		}
 
 		/// <summary>
-		/// The first image of the first page of a PDF that GetPdfPageContent could not decode, as
+		/// The first image of the first page of a PDF, which GetPdfPageContent could not decode, as
 		/// a stream System.Drawing reads: the data of a JPEG (DCT) image as it is, whatever
-		/// bColorImage says. Null for other kinds (JPEG 2000, JBIG2), which can't be decoded here.
+		/// bColorImage says. Other kinds (JPEG 2000, JBIG2) can't be decoded here: they are given
+		/// as one black pixel, so that their page is never taken for blank. Null without image.
 		/// </summary>
 		public static MemoryStream ConvertUnsupportedPageImage(string sFile, bool bColorImage)
 		{
 			using (UglyToad.PdfPig.PdfDocument pdf = UglyToad.PdfPig.PdfDocument.Open(sFile))
 			{
 				IPdfImage image = pdf.GetPage(1).GetImages().FirstOrDefault();
-				if (image == null || !image.ImageDictionary.ToString().Contains("/DCTDecode"))
+				if (image == null)
 					return null;
-				return new MemoryStream(image.RawBytes.ToArray());
+				if (image.ImageDictionary.ToString().Contains("/DCTDecode"))
+					return new MemoryStream(image.RawBytes.ToArray());
+				MemoryStream stream = new MemoryStream();
+				using (System.Drawing.Bitmap dot = new System.Drawing.Bitmap(1, 1))
+				{
+					dot.SetPixel(0, 0, System.Drawing.Color.Black);
+					dot.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+				}
+				stream.Position = 0;
+				return stream;
 			}
 		}
 	}

@@ -1,14 +1,12 @@
-using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
-using BitMiracle.LibTiff.Classic;
+using System.Text;
 
 namespace Dorneno.DornenoImage
 {
 	/// <summary>
-	/// Image transformations on TIFF files (System.Drawing; libgdiplus under Mono).
+	/// Image transformations on TIFF files, through Imaging (BitMiracle.LibTiff: the bit depth of
+	/// a page is kept).
 	/// </summary>
 	public static class ImageTransform
 	{
@@ -24,8 +22,7 @@ namespace Dorneno.DornenoImage
 		}
 
 		/// <summary>
-		/// As SplittTiff; a nonzero iConvertBWScan stores the pages as black and white (CCITT G4,
-		/// through LibTiff: libgdiplus writes no G4).
+		/// As SplittTiff; a nonzero iConvertBWScan stores the pages as black and white (CCITT G4).
 		/// </summary>
 		public static string[] SplittTiffEx(string sTiffFile, string sTargetDir, int iPage, int iConvertBWScan)
 		{
@@ -33,65 +30,44 @@ namespace Dorneno.DornenoImage
 				sTargetDir = Path.GetDirectoryName(sTiffFile);
 
 			List<string> pages = new List<string>();
-			using (Image img = Image.FromFile(sTiffFile))
+			Imaging img = new Imaging();
+			if (!img.BitmapOpen(sTiffFile, true, ColorType.Undefined))
+				throw new IOException("Not a TIFF file: " + sTiffFile);
+			for (int i = 1; i <= img.BitmapPageCount; i++)
 			{
-				int iCount = img.GetFrameCount(FrameDimension.Page);
-				for (int i = 1; i <= iCount; i++)
-				{
-					if (iPage > 0 && i != iPage)
-						continue;
-					img.SelectActiveFrame(FrameDimension.Page, i - 1);
-					string sPageFile = Path.Combine(sTargetDir, Path.GetFileName(sTiffFile) + "." + i);
-					if (iConvertBWScan != 0)
-					{
-						SaveBlackWhite(img, sPageFile);
-					}
-					else
-					{
-						// The page is copied first: saving the image itself would store the first page.
-						using (Bitmap page = new Bitmap(img))
-						{
-							if (img.HorizontalResolution > 0 && img.VerticalResolution > 0)
-								page.SetResolution(img.HorizontalResolution, img.VerticalResolution);
-							page.Save(sPageFile, ImageFormat.Tiff);
-						}
-					}
-					pages.Add(sPageFile);
-				}
+				if ((iPage > 0 && i != iPage) || !img.BitmapPageLock(i - 1))
+					continue;
+				string sPageFile = Path.Combine(sTargetDir, Path.GetFileName(sTiffFile) + "." + i);
+				if (iConvertBWScan != 0)
+					using (System.Drawing.Bitmap page = img.BitmapGetPage(true))
+						new Imaging().SaveWindowsBitmap(page, sPageFile, ColorType.BlackAndWhite, false);
+				else
+					img.BitmapSavePage(sPageFile, true);
+				pages.Add(sPageFile);
 			}
+			img.BitmapClose();
 			return pages.ToArray();
 		}
 
 		/// <summary>
-		/// Stores the current page as a 1 bit CCITT G4 TIFF: pixels brighter than half are white.
+		/// The colour type of a page file: PDF, BlackWhiteG4 (a 1 bit TIFF), Color (a JPEG
+		/// compressed TIFF), FullColor (another TIFF); Undefined when it is neither PDF nor TIFF.
 		/// </summary>
-		private static void SaveBlackWhite(Image img, string sFile)
+		public static ColorType GetColorType(string sFile)
 		{
-			using (Bitmap src = new Bitmap(img))
-			using (Tiff tiff = Tiff.Open(sFile, "w"))
-			{
-				tiff.SetField(TiffTag.IMAGEWIDTH, src.Width);
-				tiff.SetField(TiffTag.IMAGELENGTH, src.Height);
-				tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
-				tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-				tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
-				tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
-				tiff.SetField(TiffTag.ROWSPERSTRIP, src.Height);
-				tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
-				tiff.SetField(TiffTag.XRESOLUTION, img.HorizontalResolution);
-				tiff.SetField(TiffTag.YRESOLUTION, img.VerticalResolution);
-				byte[] abRow = new byte[(src.Width + 7) / 8];
-				for (int y = 0; y < src.Height; y++)
-				{
-					Array.Clear(abRow, 0, abRow.Length);
-					for (int x = 0; x < src.Width; x++)
-					{
-						if (src.GetPixel(x, y).GetBrightness() > 0.5f)
-							abRow[x >> 3] |= (byte)(0x80 >> (x & 7));
-					}
-					tiff.WriteScanline(abRow, y);
-				}
-			}
+			byte[] abStart = new byte[4];
+			using (FileStream fs = File.OpenRead(sFile))
+				fs.Read(abStart, 0, 4);
+			if (Encoding.ASCII.GetString(abStart) == "%PDF")
+				return ColorType.PDF;
+			Imaging img = new Imaging();
+			if (abStart[0] != abStart[1] || (abStart[0] != 'I' && abStart[0] != 'M') || !img.BitmapOpen(sFile, true, ColorType.Undefined))
+				return ColorType.Undefined;
+			ColorType ct = ColorType.Undefined;
+			if (img.BitmapPageLock(0))
+				ct = img.BitmapPageGetBPP() == 1 ? ColorType.BlackWhiteG4 : (img.BitmapPageIsJpegCompressedTiff ? ColorType.Color : ColorType.FullColor);
+			img.BitmapClose();
+			return ct;
 		}
 	}
 }
