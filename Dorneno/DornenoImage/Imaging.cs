@@ -233,7 +233,8 @@ namespace Dorneno.DornenoImage
 
 		/// <summary>
 		/// Writes a Bitmap as a one page TIFF: BlackAndWhite 1 bit CCITT G4 (pixels darker than
-		/// half are black), Color or a JPEG compressed source JPEG, others LZW.
+		/// half are black); others 8 bit grey when every pixel is grey, else RGB: Color or a JPEG
+		/// compressed source JPEG, others LZW.
 		/// </summary>
 		public bool SaveWindowsBitmap(Bitmap bmp, string sFile, ColorType ct, bool bJpegCompressedTiff)
 		{
@@ -241,7 +242,8 @@ namespace Dorneno.DornenoImage
 				return false;
 			if (ct != ColorType.BlackAndWhite)
 				ct = (ct == ColorType.Color || bJpegCompressedTiff) ? ColorType.Color : ColorType.FullColor;
-			bool bResult = WriteTiff(sFile, m_aiPixels, m_iWidth, m_iHeight, m_fDpiX, m_fDpiY, ct, false);
+			bool bGray = Array.TrueForAll(m_aiPixels, p => ((p >> 16) & 0xFF) == (p & 0xFF) && ((p >> 8) & 0xFF) == (p & 0xFF));
+			bool bResult = WriteTiff(sFile, m_aiPixels, m_iWidth, m_iHeight, m_fDpiX, m_fDpiY, ct, bGray);
 			BitmapClose();
 			return bResult;
 		}

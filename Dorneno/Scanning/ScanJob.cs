@@ -136,8 +136,6 @@ namespace Dorneno.Scanning
 					page.Dispose();
 				}
 				m_pages.Clear();
-				if (PdfFile != null)
-					PdfFile.Dispose();
 			}
 			return bResult;
 		}
