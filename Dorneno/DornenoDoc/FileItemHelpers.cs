@@ -9,32 +9,6 @@ using Dorneno.GaltaNia;
 
 namespace Dorneno.DornenoDoc
 {
-	/// <summary>Names of temporary files.</summary>
-	public static class DornenoTempFile
-	{
-		/// <summary>The path of a new, empty temporary file in sTempPath (the system's when empty).</summary>
-		public static string GetTempFileName(string sTempPath)
-		{
-			return GetTempFileName(sTempPath, ".tmp");
-		}
-
-		/// <summary>The path of a new, empty temporary file in sTempPath with the extension sExtension.</summary>
-		public static string GetTempFileName(string sTempPath, string sExtension)
-		{
-			if (string.IsNullOrEmpty(sTempPath))
-				sTempPath = Path.GetTempPath();
-			if (!Directory.Exists(sTempPath))
-				Directory.CreateDirectory(sTempPath);
-			if (string.IsNullOrEmpty(sExtension))
-				sExtension = ".tmp";
-			else if (!sExtension.StartsWith("."))
-				sExtension = "." + sExtension;
-			string sFile = Path.Combine(sTempPath, "dorneno_" + Guid.NewGuid().ToString("N") + sExtension);
-			File.WriteAllBytes(sFile, new byte[0]);
-			return sFile;
-		}
-	}
-
 	/// <summary>Hashes of files.</summary>
 	public static class Encryption
 	{

@@ -20,6 +20,7 @@ namespace Dorneno.GaltaNia
 
 		string GetBlockFields();
 		bool IsTemplateBlockNameExist(string sBlockName);
+		string ParseBlockWithRow(System.Data.DataRow drMergeData);
 	}
 
 	/// <summary>A user role (OGaltaNiaUserRole).</summary>
