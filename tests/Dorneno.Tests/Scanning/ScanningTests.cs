@@ -17,6 +17,8 @@ namespace Dorneno.Tests
 	/// Scanned files dropped in a watched folder, crawled by a ScanWatcher of a ScanJobMonitor as
 	/// the background service runs them (here the test ticks the watcher).
 	/// </summary>
+	// One collection with the barcode tests: the barcode settings of BarcodeImaging are static.
+	[Collection("Database")]
 	public class ScanningTests : IDisposable
 	{
 		private readonly TempFolder m_tmp = new TempFolder();
