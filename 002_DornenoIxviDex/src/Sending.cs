@@ -178,7 +178,7 @@ namespace Dorneno.IxviDex
 					if (bUseNotificationStationary)
 					{
 						// Do we have a notification html file?
-						string sNotificationStationary = Dorneno.DornenoDoc.DornenoGlobal.AssemblePath(sParent, "Notifications");
+						string sNotificationStationary = Dorneno.DornenoDoc.DornenoGlobal.AssemblePath(sParent, "notifications");
 						if (Dorneno.DornenoDoc.DornenoFSO.DirectoryExists(sNotificationStationary))
 						{
 							sStationary = sNotificationStationary;
@@ -1113,7 +1113,7 @@ namespace Dorneno.IxviDex
 									if (arr[1].IndexOf("<") > -1)
 									{
 										string[] sFrom;
-										if (arr[1].ToUpper().Replace(" ", "") == "<DECOSMAILBOX>")
+										if (arr[1].ToUpper().Replace(" ", "") == "<DORNENOMAILBOX>")
 										{
 											sFrom = m_App.Email.DornenoMailboxFrom().Split(new char[] { '<' });
 										}

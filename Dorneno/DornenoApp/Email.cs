@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -127,6 +129,158 @@ namespace Dorneno.DornenoApp
 				}
 			}
 			return sItemKey;
+		}
+
+		/// <summary>The SMTP server the outbox is sent through (SMTPSERVER setting: host or host:port); empty: none.</summary>
+		public string SMTPServer()
+		{
+			return Config.Get("SMTPSERVER");
+		}
+
+		/// <summary>The user the SMTP server is logged on with (SMTPUSER setting); empty: no log-on.</summary>
+		public string SMTPUser
+		{
+			get { return Config.Get("SMTPUSER"); }
+		}
+
+		public string SMTPPassword
+		{
+			get { return Config.Get("SMTPPASSWORD"); }
+		}
+
+		/// <summary>The seconds between two rounds of the background service over the outbox (EMAILINTERVAL setting).</summary>
+		public int SendInterval
+		{
+			get { return Math.Max(1, DornenoGlobal.ConvertNullToInt32(Config.Get("EMAILINTERVAL", "30"))); }
+		}
+
+		/// <summary>Mail goes through the mail program of Windows (Simple MAPI; USEMAPI setting) instead of SMTP.</summary>
+		public bool UseMAPI
+		{
+			get { return Config.Get("USEMAPI") == "1" || string.Compare(Config.Get("USEMAPI"), "true", true) == 0; }
+		}
+
+		/// <summary>
+		/// The program's own sender, as "name" &lt;address&gt; (MAILBOXNAME and MAILBOX settings);
+		/// mail files name it with from=&lt;DORNENOMAILBOX&gt;.
+		/// </summary>
+		public string DornenoMailboxFrom()
+		{
+			return "\"" + Config.Get("MAILBOXNAME", "Dorneno") + "\" <" + Config.Get("MAILBOX", "dorneno@localhost") + ">";
+		}
+
+		/// <summary>
+		/// Prepares a mail file of the outbox before it is sent. Mail files need nothing here: a
+		/// notification mail (sendnotificationstationary=1) gets its stationery when it is sent.
+		/// </summary>
+		public void ProcessNotificationFile(string sFile)
+		{
+		}
+
+		/// <summary>
+		/// The names a mail file may address instead of an e-mail address: the user names (TEXT7)
+		/// of the users that have an address, as TEXT1, with the key of the user's item as ITEM_KEY.
+		/// </summary>
+		public DataTable GetAllEmailAddresses()
+		{
+			DataSet ds = new DataSet();
+			m_App.DataConn.SqlQuery(m_App.SqlCommand("SELECT TEXT7 AS TEXT1, ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND ITEM_DELETED IS NULL AND EMAIL1 IS NOT NULL"), ds, "ITEM");
+			return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+		}
+
+		/// <summary>The address of an entry written as SMTP:address; false for any other entry.</summary>
+		public bool GetEmailIdFromSMTP(string sEntry, ref string sAddress)
+		{
+			if (sEntry == null || !sEntry.StartsWith("SMTP:", StringComparison.OrdinalIgnoreCase))
+				return false;
+			string sRest = sEntry.Substring(5).Trim();
+			if (!ValidEmailAddress(sRest))
+				return false;
+			sAddress = sRest;
+			return true;
+		}
+
+		/// <summary>
+		/// The e-mail address an entry stands for: the address itself (also from "name &lt;address&gt;"),
+		/// or the address (EMAIL1) of the item whose key it is; empty when none.
+		/// </summary>
+		public string GetSmtpFromEmailAddress(string sEntry)
+		{
+			string sValue = (sEntry ?? string.Empty).Trim();
+			int iStart = sValue.LastIndexOf('<');
+			if (iStart >= 0 && sValue.EndsWith(">"))
+				sValue = sValue.Substring(iStart + 1, sValue.Length - iStart - 2).Trim();
+			if (ValidEmailAddress(sValue))
+				return sValue;
+			if (sValue.Length == 0 || sValue.Length > 32)
+				return string.Empty;
+			return m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT EMAIL1 FROM ITEM WHERE ITEM_KEY = {0} AND ITEM_DELETED IS NULL", sValue)).Trim();
+		}
+
+		/// <summary>
+		/// The contact (CONTACT item) and address (ADDRESS item) of an e-mail address: the contact
+		/// with that address and the address it belongs to (ADRCON1); without such a contact, the
+		/// address item with that address. Keys not found stay as they are.
+		/// </summary>
+		public void FindAddressFromEmail(string sEmail, ref string sAddressKey, ref string sContactKey)
+		{
+			string sContact = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTACT' AND UPPER(EMAIL1) = {0} AND ITEM_DELETED IS NULL", sEmail.Trim().ToUpper()));
+			if (sContact.Length > 0)
+			{
+				sContactKey = sContact;
+				string sAddress = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {0} AND RELTYPE_KEY = 'ADRCON1' AND ITEMREL_DELETED IS NULL", sContact));
+				if (sAddress.Length > 0)
+					sAddressKey = sAddress;
+				return;
+			}
+			string sAddressItem = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'ADDRESS' AND UPPER(EMAIL1) = {0} AND ITEM_DELETED IS NULL", sEmail.Trim().ToUpper()));
+			if (sAddressItem.Length > 0)
+				sAddressKey = sAddressItem;
+		}
+
+		/// <summary>
+		/// The key of the e-mail book of an address, the book its sent mail is kept in: made from
+		/// the address, so it is known before the book exists (EnsureEmailBookExists makes it).
+		/// </summary>
+		public string EmailAddressKey(string sEmail)
+		{
+			using (MD5 md5 = MD5.Create())
+			{
+				byte[] abHash = md5.ComputeHash(Encoding.UTF8.GetBytes((sEmail ?? string.Empty).Trim().ToLower()));
+				return "EMAILBOOK" + BitConverter.ToString(abHash).Replace("-", string.Empty).Substring(0, 23);
+			}
+		}
+
+		/// <summary>Makes the e-mail book of an address (a book under the root, named by the address) when there is none.</summary>
+		public void EnsureEmailBookExists(string sEmail)
+		{
+			string sBookKey = EmailAddressKey(sEmail);
+			if (m_App.Item.GetItemType(sBookKey).Length > 0)
+				return;
+			Dorneno.GaltaNia.IGaltaNia book = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromType("CONTAINER");
+			book.Application = m_App;
+			book.NewItem("ROOT", "CONTAINER", sBookKey);
+			book.ItemDataRow["TEXT1"] = "E-mail " + sEmail.Trim();
+			book.ItemDataRow["ITEMTYPE_KEY2"] = "DOCUMENT";
+			book.Commit();
+		}
+
+		/// <summary>
+		/// True when the mail a user sends is to be kept as a document: the user with that address
+		/// (USRINFO item) has the variable SAVESENTMAIL set to 1; without it, the SAVESENTMAIL
+		/// global variable says.
+		/// </summary>
+		public bool SaveSentMail(string sFromEmail)
+		{
+			string sUserItemKey = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND UPPER(EMAIL1) = {0} AND ITEM_DELETED IS NULL", (sFromEmail ?? string.Empty).Trim().ToUpper()));
+			if (sUserItemKey.Length > 0)
+			{
+				string sValue = m_App.DataConn.SqlFirstString(m_App.SqlCommand("SELECT SESSION_VALUE FROM APP_STATUS WHERE STATUS_KEY = 'USERVAR' AND STATUS_LEVEL = 0 AND STATUS_NAME = 'SAVESENTMAIL' AND USER_KEY = {0}",
+					m_App.User.UserKey18FromItemKey(sUserItemKey)));
+				if (sValue.Length > 0)
+					return sValue == "1";
+			}
+			return m_App.Config.GetGlobalVar("SAVESENTMAIL", "0") == "1";
 		}
 
 		/// <summary>The e-mail address of the user (EMAIL1 of his item); empty when he has none.</summary>

@@ -29,6 +29,9 @@ namespace Dorneno.DornenoDoc
 		/// </summary>
 		public enum FilterQueryOperator { And, OR, Sql }
 
+		/// <summary>The files and folders of this machine (System.IO), as the e-mail sender reads and writes them.</summary>
+		public static readonly DornenoFileSystem FileSystem = new DornenoFileSystem();
+
 		public static string ConvertNullAndTrim(this object oValue)
 		{
 			return oValue == null || oValue is DBNull ? string.Empty : oValue.ToString().Trim();

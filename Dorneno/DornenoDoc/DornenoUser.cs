@@ -345,7 +345,7 @@ namespace Dorneno.DornenoDoc
 				(sUserName ?? string.Empty).ToUpper()));
 		}
 
-		private string UserKey18FromItemKey(string sItemKey)
+		internal string UserKey18FromItemKey(string sItemKey)
 		{
 			if (sItemKey.Length == 0)
 				return string.Empty;

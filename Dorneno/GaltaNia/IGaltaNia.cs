@@ -132,6 +132,7 @@ namespace Dorneno.GaltaNia
 		string LockedBy { get; }
 
 		bool NewItem(string sDocumentItemKey, string sItemType, string sItemKey, string sFilePath);
+		bool NewItem(string sDocumentItemKey, string sItemType, string sItemKey, string sFilePath, string sTargetName);
 		string GetFileName();
 		string GetFileVersionName(long lVersionNo);
 		string GetFileVersionName(string sDirectory, string sFileName);
