@@ -80,11 +80,19 @@ namespace Dorneno.DornenoApp
 					sbMail.Append("bcc=").Append(sFromAddress).Append("\r\n");
 				if (sFromAddress.Length > 0)
 					sbMail.Append("from=").Append(OneLine(m_App.User.FullName.Length > 0 ? m_App.User.FullName : m_App.User.UserName)).Append(" <").Append(sFromAddress).Append(">\r\n");
+				else
+					sbMail.Append("from=<DORNENOMAILBOX>\r\n");
 				sbMail.Append("subject=").Append(OneLine(emailParam.Subject)).Append("\r\n");
 				if (!string.IsNullOrEmpty(emailParam.ItemKey))
 					sbMail.Append("dockey=").Append(emailParam.ItemKey).Append("\r\n");
-				// Everything after body= is the body; an HTML body is recognised by its markup.
-				sbMail.Append("body=").Append(!string.IsNullOrEmpty(emailParam.HtmlBodyText) ? emailParam.HtmlBodyText : emailParam.BodyText ?? string.Empty);
+				// An HTML body goes in a file of its own beside the mail file (htmlbody=; not .htm or
+				// .html, which would be attached); the lines after body= are the text body.
+				if (!string.IsNullOrEmpty(emailParam.HtmlBodyText))
+				{
+					File.WriteAllText(Path.Combine(sOutbox, sName + ".htmlbody"), emailParam.HtmlBodyText, Encoding.GetEncoding(1252));
+					sbMail.Append("htmlbody=").Append(sName).Append(".htmlbody\r\n");
+				}
+				sbMail.Append("body=\r\n").Append(emailParam.BodyText ?? string.Empty);
 				// Written under another name first, so that the sender never reads half a file.
 				string sTemp = Path.Combine(sOutbox, sName + ".tmp");
 				File.WriteAllText(sTemp, sbMail.ToString(), Encoding.GetEncoding(1252));

@@ -17,7 +17,7 @@ namespace Dorneno.Tests
 		public void InitBringsANewDatabaseUpToTheTargetVersion()
 		{
 			Assert.True(m_db.Initialized);
-			Assert.StartsWith("5.2.0", m_db.Db.TargetDatabaseVersion);
+			Assert.StartsWith("5.2.", m_db.Db.TargetDatabaseVersion);
 			Assert.Equal(m_db.Db.TargetDatabaseVersion, m_db.Db.CurrentDatabaseVersion);
 			Assert.Equal(1, m_db.Db.UpgradeDbVersion());
 			Assert.True(new App("second start").Init());

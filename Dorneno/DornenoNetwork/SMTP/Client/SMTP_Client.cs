@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using MailKit;
 using MailKit.Net.Smtp;
@@ -68,7 +69,7 @@ namespace Dorneno.DornenoNetwork.SMTP.Client
 		public event SMTP_ErrorEventHandler Error;
 		public event PartOfMessageEventHandler PartOfMessageIsSent;
 
-		/// <summary>Sends the message in stream (MIME text) to asRecipients, with sFrom as the envelope sender.</summary>
+		/// <summary>Sends the message in stream (MIME text) to asRecipients, with sFrom (empty: the From of the message) as the envelope sender.</summary>
 		public bool Send(string[] asRecipients, string sFrom, Stream stream)
 		{
 			LastError = string.Empty;
@@ -100,7 +101,7 @@ namespace Dorneno.DornenoNetwork.SMTP.Client
 				{
 					if (!string.IsNullOrEmpty(SmtpUser))
 						client.Authenticate(SmtpUser, SmtpPassword ?? string.Empty);
-					client.Send(msg, ParseMailbox(sFrom), lstRecipients, default, PartOfMessageIsSent != null ? new Progress(this) : null);
+					client.Send(msg, string.IsNullOrWhiteSpace(sFrom) ? msg.From.Mailboxes.First() : ParseMailbox(sFrom), lstRecipients, default, PartOfMessageIsSent != null ? new Progress(this) : null);
 					client.Disconnect(true);
 					return true;
 				}
