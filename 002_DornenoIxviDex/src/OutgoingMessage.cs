@@ -215,7 +215,7 @@ namespace Dorneno.IxviDex
             get { return m_sErrorMessage; }
         }
 
-        public string ItemKey { get; internal set; }
+        public string ItemKey { get; internal set; } = string.Empty;
 
         public DateTime GroupSendAfter { get; internal set; }
 

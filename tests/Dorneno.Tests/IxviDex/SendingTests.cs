@@ -206,7 +206,7 @@ namespace Dorneno.Tests
 		[Fact(Skip = "needs the BLOB item class OGaltaNiaBlob (helper H); runs once merged")]
 		public void TheSentMailIsKeptAsADocumentWithItsAttachmentWhenTheSenderAsksForIt()
 		{
-			string sUserKey = NewUser("jjansen", "jan@example.org");
+			string sUserKey = NewUser("mvos", "maria@example.org");
 			m_App.DataConn.SqlExec("INSERT INTO APP_STATUS (USER_KEY, STATUS_KEY, STATUS_LEVEL, STATUS_NAME, SESSION_VALUE) VALUES (" +
 				m_App.DataConn.SqlEncode(sUserKey.Substring(0, 18)) + ", 'USERVAR', 0, 'SAVESENTMAIL', '1')");
 			m_App.DataConn.SqlExec("INSERT IGNORE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('LINKEMAILADDRESS', '1')");
@@ -214,22 +214,23 @@ namespace Dorneno.Tests
 			GaltaNia.GaltaNia folder = NewItem(book.ItemKey, "FOLDER", "TEXT1", "Case 7", "");
 			GaltaNia.GaltaNia address = NewItem(book.ItemKey, "ADDRESS", "COMPANY", "Alice & Co", "info@alice.example.org");
 			File.WriteAllText(Path.Combine(m_sOutbox, "notes.txt"), "notes");
-			Drop("mail0007.txt", "ixvidex=mail0007", "to=info@alice.example.org", "cc=carol@example.org", "from=Jan Jansen <jan@example.org>",
+			Drop("mail0007.txt", "ixvidex=mail0007", "to=info@alice.example.org", "cc=carol@example.org", "from=Maria Vos <maria@example.org>",
 				"subject=Case 7", "dockey=" + folder.ItemKey, "attachment=notes.txt", "body=", "About case 7");
 			using (SmtpSink smtp = StartSmtpServer())
 			{
 				m_Sending.SendEmail();
 
 				Assert.Single(smtp.Messages);
-				string sBookKey = m_App.Email.EmailAddressKey("jan@example.org");
+				string sBookKey = m_App.Email.EmailAddressKey("maria@example.org");
 				GaltaNia.GaltaNia document = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(
 					m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + m_App.DataConn.SqlEncode(sBookKey)), m_App);
 				Assert.Equal("DOCUMENT", document.ItemType);
 				Assert.Equal("Case 7", document.ItemDataRow["SUBJECT1"]);
-				Assert.Equal("\"Jan Jansen\" <jan@example.org>", document.ItemDataRow["EMAIL1"]);
+				Assert.Equal("\"Maria Vos\" <maria@example.org>", document.ItemDataRow["EMAIL1"]);
 				Assert.Equal("info@alice.example.org", document.ItemDataRow["EMAIL2"]);
 				Assert.Equal("carol@example.org", document.ItemDataRow["EMAIL3"]);
-				Assert.Equal("notes.txt", m_App.DataConn.SqlFirstString("SELECT TEXT1 FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = " + m_App.DataConn.SqlEncode(document.ItemKey)));
+				// The file name of a BLOB is its SUBJECT2 (notes(1).txt when the store has a notes.txt already).
+				Assert.StartsWith("notes", m_App.DataConn.SqlFirstString("SELECT SUBJECT2 FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = " + m_App.DataConn.SqlEncode(document.ItemKey)));
 				Assert.Equal(new[] { folder.ItemKey }, document.GetRelItemKeys("FOLDER", "FOLDERMAIL", false));
 				Assert.Equal(new[] { address.ItemKey }, document.GetRelItemKeys("ADDRESS", "ADDRESSDOC1", false));
 			}
