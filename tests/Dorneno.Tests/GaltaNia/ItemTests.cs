@@ -199,7 +199,7 @@ namespace Dorneno.Tests
 			string sMail = System.Linq.Enumerable.Single(System.IO.Directory.GetFiles(sOutbox), f => System.IO.File.ReadAllText(f).Contains("subject=" + sSubject));
 			string sText = System.IO.File.ReadAllText(sMail);
 			System.IO.File.Delete(sMail);
-			System.IO.File.Delete(System.IO.Path.ChangeExtension(sMail, ".html"));
+			System.IO.File.Delete(System.IO.Path.ChangeExtension(sMail, ".htmlbody"));
 			Assert.Contains("to=buyer@example.org", sText);
 			Assert.Contains("dockey=" + document.ItemKey, sText);
 			Assert.Contains("Please find the quotation.", sText);
