@@ -1199,7 +1199,8 @@ namespace Dorneno.DornenoApp
 
 		/// <summary>
 		/// The condition that leaves out items that are not created yet (a new item gets
-		/// ITEM_CREATED when it is first committed).
+		/// ITEM_CREATED when it is first committed), but those the user is making himself (ITEM_CREATED_BY):
+		/// his own new items, e.g. the selections StartSelection makes, are his to see.
 		/// </summary>
 		public string ItemCreatedCondition(string sItemType)
 		{
@@ -1208,7 +1209,8 @@ namespace Dorneno.DornenoApp
 
 		public string ItemCreatedCondition(string sItemType, string sTableAlias)
 		{
-			return " AND " + Alias(sTableAlias) + "ITEM_CREATED IS NOT NULL";
+			string sA = Alias(sTableAlias);
+			return " AND (" + sA + "ITEM_CREATED IS NOT NULL OR " + sA + "ITEM_CREATED_BY = " + Enc(m_App.User.UserName) + ")";
 		}
 
 		public string ItemAppliesToCond(string sItemType)

@@ -6,7 +6,9 @@ namespace Dorneno.DornenoDoc
 	/// <summary>
 	/// A list of distinct strings (compared ignoring case) that ToString joins by a separator,
 	/// e.g. a field list for SELECT or a key list for IN (...). Values are trimmed (doTrim) or
-	/// made SQL string literals (doSqlEncode) on the way in; empty values are left out.
+	/// have their quotes doubled for use in SQL (doSqlEncode) on the way in; empty values are left
+	/// out. Callers that need literals add values already encoded (DataConn.SqlEncode), so the
+	/// list itself never quotes them: a list of keys (doTrim) gives the keys as they are.
 	/// </summary>
 	public class DornenoStringList
 	{
@@ -15,10 +17,7 @@ namespace Dorneno.DornenoDoc
 		private readonly bool m_bTrim;
 		private readonly char m_chSep;
 
-		/// <summary>
-		/// With doSqlEncode, a value that is not an SQL string literal yet ('...') becomes one.
-		/// </summary>
-		public DornenoStringList(bool doSqlEncode, bool doTrim, char chSep = ',')
+		public DornenoStringList(bool doTrim, bool doSqlEncode, char chSep = ',')
 		{
 			m_bSqlEncode = doSqlEncode;
 			m_bTrim = doTrim;
@@ -46,8 +45,8 @@ namespace Dorneno.DornenoDoc
 				sValue = sValue.Trim();
 			if (sValue.Trim().Length == 0)
 				return;
-			if (m_bSqlEncode && !(sValue.Length > 1 && sValue.StartsWith("'") && sValue.EndsWith("'")))
-				sValue = DornenoGlobal.SqlQuote(sValue);
+			if (m_bSqlEncode)
+				sValue = sValue.Replace("'", "''");
 			if (!Contains(sValue))
 				m_lstValues.Add(sValue);
 		}

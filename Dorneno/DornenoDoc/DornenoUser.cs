@@ -34,6 +34,7 @@ namespace Dorneno.DornenoDoc
 
 		private readonly App m_App;
 		private bool m_bLoaded;
+		private bool m_bRecentContainerMade;
 		private string m_sUserItemKey = string.Empty;
 		private string m_sUserKey18 = string.Empty;
 		private string m_sFullName = string.Empty;
@@ -397,10 +398,26 @@ namespace Dorneno.DornenoDoc
 		}
 
 
-		/// <summary>The key of the container of the user's recent items: RECENT_&lt;user key18&gt;.</summary>
+		/// <summary>
+		/// The key of the container of the user's recent items: RECENT_&lt;user key18&gt;. The
+		/// container (a CONTAINER below the user's item, or the root for a user without one) is
+		/// made at the first question when it doesn't exist, so its links name their parent type.
+		/// </summary>
 		public string RecentContainerKey()
 		{
-			return "RECENT_" + ToUserKey18(UserName);
+			string sKey = "RECENT_" + ToUserKey18(UserName);
+			if (!m_bRecentContainerMade)
+			{
+				if (m_App.DataConn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = {0}", sKey)) == 0)
+				{
+					Dorneno.GaltaNia.IGaltaNia container = m_App.GetItemOfType("CONTAINER");
+					container.NewItem(UserItemKey.Length > 0 ? UserItemKey : "ROOT", "CONTAINER", sKey);
+					container.ItemDataRow["TEXT1"] = m_App.LoadString("STR_M_RECENTITEMS");
+					container.Commit();
+				}
+				m_bRecentContainerMade = true;
+			}
+			return sKey;
 		}
 
 		/// <summary>The user may start new items from the JoinNow pages (JOINNOWADDNEWITEM setting, default on).</summary>
