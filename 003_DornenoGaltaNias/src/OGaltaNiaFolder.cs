@@ -145,6 +145,7 @@ namespace Dorneno.GaltaNias
 				if (sTabKeys != null && sTabKeys.Length != 0)
 				{
 					Dorneno.GaltaNia.GaltaNia myItem = Dorneno.GaltaNia.GaltaNia.GetItemFromType("TABS");
+					myItem.Application = base.Application;
 					string[] array = sTabKeys;
 					foreach (string sKey in array)
 					{

@@ -1,0 +1,81 @@
+using System;
+using Dorneno.DornenoApp;
+using Dorneno.GaltaNias;
+using Xunit;
+
+namespace Dorneno.Tests
+{
+	/// <summary>
+	/// The jobs of the case folder (FOLDER): its case type from the book's metadata item, the
+	/// retention date set on commit, and deleting it with its tabs.
+	/// </summary>
+	[Collection("Database")]
+	public class FolderTests
+	{
+		private readonly App m_App;
+
+		public FolderTests(TestDatabase db)
+		{
+			m_App = db.App;
+		}
+
+		private OGaltaNia NewItem(string sParentKey, string sItemType, string sText)
+		{
+			OGaltaNia item = (OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
+			item.Application = m_App;
+			Assert.True(item.NewItem(sParentKey, sItemType));
+			item.ItemDataRow["TEXT1"] = sText;
+			item.Commit();
+			return item;
+		}
+
+		private OGaltaNiaFolder Load(string sKey)
+		{
+			return (OGaltaNiaFolder)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sKey, m_App);
+		}
+
+		/// <summary>A book whose metadata item (BOOKDATA, linked CONTBOOKDATA) holds the case type XML.</summary>
+		private OGaltaNia NewCaseBook(string sCaseTypeXml)
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Permits");
+			var bookData = (OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BOOKDATA");
+			bookData.Application = m_App;
+			Assert.True(bookData.NewItem(book.ItemKey, "BOOKDATA"));
+			bookData.Commit();
+			book.LinkItemByKey(bookData.ItemKey, "CONTBOOKDATA", false);
+			bookData.XmlData = "<xmldata>" + sCaseTypeXml + "</xmldata>";
+			bookData.CommitMemo();
+			return book;
+		}
+
+		[Fact]
+		public void SetsTheRetentionDateOfAProcessedCaseFromItsCaseType()
+		{
+			var book = NewCaseBook("<CaseType VersionId=\"CT-7\"><Result Description=\"Granted\" RetentionSource=\"1\"/><Result Description=\"Refused\" RetentionSource=\"5\"/></CaseType>");
+			var folder = (OGaltaNiaFolder)NewItem(book.ItemKey, "FOLDER", "Permit 12");
+
+			folder = Load(folder.ItemKey);
+			Assert.Equal("CT-7", folder.CaseType.VersionId);
+			folder.ItemDataRow["DATE5"] = new DateTime(2020, 3, 4);
+			folder.ItemDataRow["DFUNCTION"] = "granted";
+			folder.ItemDataRow["PROCESSED"] = "1";
+			folder.Commit();
+
+			Assert.Equal(new DateTime(2020, 3, 4), m_App.DataConn.SqlFirstRow("SELECT RECEIVED_DATE FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(folder.ItemKey))[0]);
+		}
+
+		[Fact]
+		public void DeletesACaseWithItsTabs()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Cases");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Case 3");
+			var tab = NewItem(book.ItemKey, "TABS", "Correspondence");
+			folder.LinkItemByKey(tab.ItemKey, "BTABS", false);
+
+			Load(folder.ItemKey).DeleteItem();
+
+			Assert.False(Load(folder.ItemKey).Exists);
+			Assert.False(GaltaNia.GaltaNia.GetIGaltaNiaFromKey(tab.ItemKey, m_App).Exists);
+		}
+	}
+}
