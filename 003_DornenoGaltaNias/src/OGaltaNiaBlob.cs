@@ -630,7 +630,9 @@ namespace Dorneno.GaltaNias
 					Commit();
 
 					// Overwrite file in its new location
+					m_sCachedFileName = string.Empty;
 					string sNewFileName = GetFileName();
+					DornenoFso.CreateDirectory(Path.GetDirectoryName(sNewFileName));
 					// File.Move throws if the target already exists. The exception is caught, and
 					// false is returned even though the base move has already happened.
 					File.Move(sOrgFileName, sNewFileName);

@@ -148,6 +148,22 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void MovesAFileToAnotherBook()
+		{
+			var blob = NewBlob(NewDocument("movefrom").ItemKey, m_Temp.File("move.txt", "moved"));
+			string sOldPath = blob.GetFileName();
+			var target = NewDocument("moveto");
+
+			bool bRenumber = false;
+			Assert.True(Load(blob.ItemKey).MoveItem(target.ItemKey, "DOCUMENT", "BLOB", ref bRenumber));
+
+			string sNewPath = Load(blob.ItemKey).GetFileName();
+			Assert.Contains(m_App.Item.GetFileFolderNameForBook(target.ItemDataRow["IT_PARENT_KEY"].ToString()), sNewPath);
+			Assert.Equal("moved", File.ReadAllText(sNewPath));
+			Assert.False(File.Exists(sOldPath));
+		}
+
+		[Fact]
 		public void DeletesAndDestroysAFile()
 		{
 			var document = NewDocument("deletes");
