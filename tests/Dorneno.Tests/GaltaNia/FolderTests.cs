@@ -65,17 +65,54 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void DeletesACaseWithItsTabs()
+		public void TakesTheRetentionDateFromTheLatestDecisionOrAMappedProperty()
+		{
+			const string PROPERTY = "0f8fad5b-d9cb-469f-a165-70867728950e";
+			var book = NewCaseBook("<CaseType VersionId=\"CT-8\"><Property PropertyId=\"" + PROPERTY + "\" VersionId=\"P-1\" Name=\"Expiry\"/>"
+				+ "<Result Description=\"Granted\" RetentionSource=\"2\"/><Result Description=\"Expired\" RetentionSource=\"" + PROPERTY + "\"/></CaseType>");
+			m_App.DataConn.SqlExec("INSERT INTO ZTC_FIELDMAPPING (CASETYPE_VERSION_ID, PROPERTY_ID, PROPERTY_VERSION_ID, FIELD_KEY) VALUES ('CT-8', '" + PROPERTY + "', 'P-1', 'DATE4')");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Permit 13");
+			foreach (DateTime dtStart in new[] { new DateTime(2019, 1, 1), new DateTime(2021, 6, 1) })
+			{
+				var decision = NewItem(book.ItemKey, "CDECISION", "Decision");
+				decision.ItemDataRow["DATE2"] = dtStart;
+				decision.Commit();
+				folder.LinkItemByKey(decision.ItemKey, "FOLDERCDECISION", false);
+			}
+
+			var loaded = Load(folder.ItemKey);
+			loaded.ItemDataRow["DFUNCTION"] = "Granted";
+			loaded.ItemDataRow["PROCESSED"] = "J";
+			loaded.ItemDataRow["DATE4"] = new DateTime(2030, 12, 31);
+			loaded.Commit();
+			Assert.Equal(new DateTime(2021, 6, 1), m_App.DataConn.SqlFirstRow("SELECT RECEIVED_DATE FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(folder.ItemKey))[0]);
+
+			loaded = Load(folder.ItemKey);
+			loaded.ItemDataRow["DFUNCTION"] = "Expired";
+			loaded.Commit();
+			Assert.Equal(new DateTime(2030, 12, 31), m_App.DataConn.SqlFirstRow("SELECT RECEIVED_DATE FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(folder.ItemKey))[0]);
+		}
+
+		[Fact]
+		public void DeletesACaseWithItsTabsAndItsOwnDecisions()
 		{
 			var book = NewItem("ROOT", "CONTAINER", "Cases");
 			var folder = NewItem(book.ItemKey, "FOLDER", "Case 3");
+			var other = NewItem(book.ItemKey, "FOLDER", "Case 4");
 			var tab = NewItem(book.ItemKey, "TABS", "Correspondence");
 			folder.LinkItemByKey(tab.ItemKey, "BTABS", false);
+			var own = NewItem(book.ItemKey, "CDECISION", "Own decision");
+			var shared = NewItem(book.ItemKey, "CDECISION", "Shared decision");
+			folder.LinkItemByKey(own.ItemKey, "FOLDERCDECISION", false);
+			folder.LinkItemByKey(shared.ItemKey, "FOLDERCDECISION", false);
+			other.LinkItemByKey(shared.ItemKey, "FOLDERCDECISION", false);
 
 			Load(folder.ItemKey).DeleteItem();
 
 			Assert.False(Load(folder.ItemKey).Exists);
 			Assert.False(GaltaNia.GaltaNia.GetIGaltaNiaFromKey(tab.ItemKey, m_App).Exists);
+			Assert.False(GaltaNia.GaltaNia.GetIGaltaNiaFromKey(own.ItemKey, m_App).Exists);
+			Assert.True(GaltaNia.GaltaNia.GetIGaltaNiaFromKey(shared.ItemKey, m_App).Exists);
 		}
 	}
 }
