@@ -120,7 +120,7 @@ namespace Dorneno.Tests
 			Assert.Equal(0, list.GenerateList());
 
 			string sText = PdfText(list.DestructionListPdf);
-			Assert.Contains("Cases 2001", sText);
+			Assert.Contains("Disposal list - Cases 2001", sText);
 			Assert.Contains("Case A", sText);
 			Assert.Contains("Case B", sText);
 			Assert.Contains("Letter 1", sText);
@@ -173,6 +173,7 @@ namespace Dorneno.Tests
 			string sKeptDocument = cases[1].GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true)[0];
 			list.UpdateDestructionList(cases[1].ItemKey, "RETAINED");
 			Assert.Equal(0, Load(list.ItemKey).GenerateList());
+			Assert.Contains("Retained items - Cases 2001", PdfText(list.RetainListPdf));
 			Assert.Contains("Case B", PdfText(list.RetainListPdf));
 			Assert.DoesNotContain("Case B", PdfText(list.DestructionListPdf));
 			Assert.Contains("Case A", PdfText(list.DestructionListPdf));
