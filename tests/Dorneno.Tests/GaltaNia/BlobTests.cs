@@ -34,12 +34,7 @@ namespace Dorneno.Tests
 
 		private GaltaNia.GaltaNia NewItem(string sParentKey, string sItemType, string sText)
 		{
-			GaltaNia.GaltaNia item = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
-			item.Application = m_App;
-			Assert.True(item.NewItem(sParentKey, sItemType));
-			item.ItemDataRow["TEXT1"] = sText;
-			item.Commit();
-			return item;
+			return TestItems.New<GaltaNia.GaltaNia>(m_App, sParentKey, sItemType, sText);
 		}
 
 		/// <summary>A document in a new book whose files go to the folder sBookFolder.</summary>

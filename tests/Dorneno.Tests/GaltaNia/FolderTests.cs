@@ -21,12 +21,7 @@ namespace Dorneno.Tests
 
 		private OGaltaNia NewItem(string sParentKey, string sItemType, string sText)
 		{
-			OGaltaNia item = (OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
-			item.Application = m_App;
-			Assert.True(item.NewItem(sParentKey, sItemType));
-			item.ItemDataRow["TEXT1"] = sText;
-			item.Commit();
-			return item;
+			return TestItems.New<OGaltaNia>(m_App, sParentKey, sItemType, sText);
 		}
 
 		private OGaltaNiaFolder Load(string sKey)

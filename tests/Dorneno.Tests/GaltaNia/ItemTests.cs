@@ -26,12 +26,7 @@ namespace Dorneno.Tests
 
 		private GaltaNias.OGaltaNia NewItem(string sParentKey, string sItemType, string sText)
 		{
-			GaltaNias.OGaltaNia item = (GaltaNias.OGaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType(sItemType);
-			item.Application = m_App;
-			Assert.True(item.NewItem(sParentKey, sItemType));
-			item.ItemDataRow["TEXT1"] = sText;
-			item.Commit();
-			return item;
+			return TestItems.New<GaltaNias.OGaltaNia>(m_App, sParentKey, sItemType, sText);
 		}
 
 		[Fact]
@@ -154,12 +149,7 @@ namespace Dorneno.Tests
 		[Fact]
 		public void ChecksADocumentOutAndIn()
 		{
-			// The program's user, with an item and admin rights, in an App started after them.
-			string sUserItemKey = System.Guid.NewGuid().ToString("N").ToUpper();
-			m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, TEXT7, ITEM_CREATED) VALUES (" + m_App.DataConn.SqlEncode(sUserItemKey) + ", 'USRINFO', " + m_App.DataConn.SqlEncode(m_App.User.UserName) + ", NOW())");
-			m_App.DataConn.SqlExec("INSERT INTO DORNENO_USER (USER_KEY, ITEM_KEY, ADMIN_RIGHTS) VALUES (" + m_App.DataConn.SqlEncode(sUserItemKey) + ", " + m_App.DataConn.SqlEncode(sUserItemKey) + ", '1')");
-			App app = new App("Check out");
-			Assert.True(app.Init());
+			App app = TestItems.AppWithUser(m_App);
 			GaltaNia.GaltaNia document = (GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromType("DOCUMENT");
 			document.Application = app;
 			document.NewItem(NewItem("ROOT", "CONTAINER", "Check outs").ItemKey, "DOCUMENT");
