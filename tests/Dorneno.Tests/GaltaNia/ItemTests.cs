@@ -304,5 +304,34 @@ namespace Dorneno.Tests
 			Assert.Null(m_App.Cache.InMemoryCache["BOOK|DOCUMENT|list"]);
 			Assert.Equal("addresses", m_App.Cache.InMemoryCache["BOOK|ADDRESS|list"]);
 		}
+		[Fact]
+		public void SearchesTheSubBooksOfAHierarchicalBookByTheirBookData()
+		{
+			m_App.DataConn.SqlExec("INSERT INTO PROFILEFIELD (PROFILE_KEY, FIELD, SHOW_IN_LIST, DESCRIPTION) VALUES ('REGIONDATA', 'TEXT1', '1', 'Region')");
+			var bookData = NewItem("ROOT", "CONTAINER", "Region data");
+			bookData.ItemDataRow["ITEMPROFILE_KEY2"] = "REGIONDATA";
+			bookData.Commit();
+			System.Func<string, string, string, GaltaNias.OGaltaNia> book = (sParentKey, sName, sData) =>
+			{
+				var newBook = NewItem(sParentKey, "CONTAINER", sName);
+				var data = (GaltaNias.OGaltaNiaBookData)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BOOKDATA");
+				data.Application = m_App;
+				data.MetaDataContainerItem = (IGaltaNiaContainer)Load(newBook.ItemKey);
+				data.NewItem(bookData.ItemKey, "BOOKDATA");
+				data.ItemDataRow["TEXT1"] = sData;
+				data.Commit();
+				return newBook;
+			};
+			var regions = book("ROOT", "Regions", "All regions");
+			regions.ItemDataRow["NUM1"] = (int)(App.BookProperty.Hierarchical | App.BookProperty.ViewBookAsHierarchy);
+			regions.Commit();
+			book(regions.ItemKey, "North", "Northern region");
+			book(regions.ItemKey, "South", "Southern region");
+
+			var search = Load(regions.ItemKey);
+			search.Filter.AddFilter("TEXT1", "Northern*");
+			search.SearchSubBooks(0, 10, string.Empty);
+			Assert.Equal("North", Assert.Single(search.ItemDataSet.Tables[0].Rows.Cast<DataRow>())["BOOKNAME"]);
+		}
 	}
 }
