@@ -625,7 +625,7 @@ if (String.Compare(otherVal, sValue, true) == 0)
                 spEmailParam.Subject = sSubject;
                 spEmailParam.BodyText = sBodyText;
 
-                SendAsEmail(spEmailParam);
+                return SendAsEmail(spEmailParam);
             }
             catch (Exception oErr)
             {

@@ -183,7 +183,7 @@ namespace Dorneno.Tests
 		{
 			var document = NewItem(NewItem("ROOT", "CONTAINER", "Mail").ItemKey, "DOCUMENT", "Quotation 7");
 			string sSubject = "Quotation " + document.ItemKey;
-			document.SendAsEmail("buyer@example.org", "", false, sSubject, "Please find the quotation.");
+			Assert.True(document.SendAsEmail("buyer@example.org", "", false, sSubject, "Please find the quotation."));
 
 			string sOutbox = System.IO.Path.Combine(m_App.Config.DocRoot, "email", "outbox");
 			string sMail = System.Linq.Enumerable.Single(System.IO.Directory.GetFiles(sOutbox), f => System.IO.File.ReadAllText(f).Contains("subject=" + sSubject));
