@@ -125,7 +125,7 @@ namespace Dorneno.GaltaNias
 		/// <param name="sBlobItemKey">The key belonging to the BLOB.</param>
 		/// <param name="sDocumentItemKey">The key belonging to the document 
 		/// where this BLOB belongs to.</param>
-		/// <param name="app">The DornenoApp pointer to DECOSDOC.</param>
+		/// <param name="app">The DornenoApp pointer to DORNENODOC.</param>
 		public void Init(string sBlobItemKey, string sDocumentItemKey, App app)
 		{
 			m_enumBlobError = BlobError.NoError;
