@@ -2974,7 +2974,7 @@ namespace Dorneno.DataConn
 								{
 									sApp = "Connect";
 								}
-								else if(sRequestURL.IndexOf("/decosdirect/decosdirect.asmx") >= 0)
+								else if(sRequestURL.IndexOf("/dornenodirect/dornenodirect.asmx") >= 0)
 								{
 									sApp = "DornenoDirect";
 								}

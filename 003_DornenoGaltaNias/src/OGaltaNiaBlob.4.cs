@@ -375,7 +375,7 @@ namespace Dorneno.GaltaNias {
 
 					// ItemDataRow is not reloaded, so value may be outdated!
 					if (Application.Config.UseVersionManagement && this.UseVersionManagement &&
-						string.Compare(Application.AppId, "DECOSSERVICEBUS", true) != 0)
+						string.Compare(Application.AppId, "DORNENOSERVICEBUS", true) != 0)
 					{
 						nVersionMajor = 1;
 					}
