@@ -1,17 +1,27 @@
-// Compile-only stand-in for the unmanaged Oracle driver (Oracle.DataAccess), because no Oracle
-// server or driver can be had here. It has only the members that DornenoOracleLob calls. Opening a
-// connection, running a command and reading a row throw NotSupportedException; the other members
-// only hold the values they are given.
+// Compile-only stand-in for the Oracle drivers, because no Oracle server or driver can be had here:
+// the unmanaged one (Oracle.DataAccess, in Stubs) and, built from this same file with MANAGED, the
+// managed one (Oracle.ManagedDataAccess). It has only the members that DornenoOracleLob,
+// DornenoOracleDALob and DefaultDb call. Opening a connection, running a command and reading a row
+// throw NotSupportedException; the other members only hold the values they are given.
 using System;
 using System.Collections.Generic;
 using System.Data;
 
+#if MANAGED
+namespace Oracle.ManagedDataAccess.Client
+#else
 namespace Oracle.DataAccess.Client
+#endif
 {
 	public enum OracleDbType
 	{
+		Blob,
 		Char,
+		Clob,
 		Int32,
+		Long,
+		LongRaw,
+		NClob,
 		Varchar2
 	}
 
@@ -146,7 +156,11 @@ namespace Oracle.DataAccess.Client
 	}
 }
 
+#if MANAGED
+namespace Oracle.ManagedDataAccess.Types
+#else
 namespace Oracle.DataAccess.Types
+#endif
 {
 	public class OracleClob
 	{
