@@ -1,3 +1,4 @@
+// Stand-in member here (README "Stand-ins"): ProcessNotificationFile (nothing to prepare).
 using System;
 using System.Data;
 using System.IO;

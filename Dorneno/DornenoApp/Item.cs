@@ -1,3 +1,4 @@
+// Stand-in member here (README "Stand-ins"): WriteIndexFile (index files of an outside indexer).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+// Stand-in members here (README "Stand-ins"): DornenoDecrypt2 (credential cipher) and SendCallToConvertToPdf (PDF conversion service).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -96,18 +96,22 @@ namespace Dorneno.DornenoImage
 		/// <summary>
 		/// The first image of the first page of a PDF, which GetPdfPageContent could not decode, as
 		/// a stream System.Drawing reads: the data of a JPEG (DCT) image as it is, whatever
-		/// bColorImage says. Other kinds (JPEG 2000, JBIG2) can't be decoded here: they are given
-		/// as one black pixel, so that their page is never taken for blank. Null without image.
+		/// bColorImage says; other kinds (JBIG2 and JPEG 2000 through PdfPig's filter packages) as
+		/// PNG. An image that can't be decoded at all is given as one black pixel, so that its
+		/// page is never taken for blank. Null without image.
 		/// </summary>
 		public static MemoryStream ConvertUnsupportedPageImage(string sFile, bool bColorImage)
 		{
-			using (UglyToad.PdfPig.PdfDocument pdf = UglyToad.PdfPig.PdfDocument.Open(sFile))
+			using (UglyToad.PdfPig.PdfDocument pdf = UglyToad.PdfPig.PdfDocument.Open(sFile, DornenoPDFGetContent.Options))
 			{
 				IPdfImage image = pdf.GetPage(1).GetImages().FirstOrDefault();
 				if (image == null)
 					return null;
 				if (image.ImageDictionary.ToString().Contains("/DCTDecode"))
 					return new MemoryStream(image.RawBytes.ToArray());
+				byte[] abPng;
+				if (image.TryGetPng(out abPng))
+					return new MemoryStream(abPng);
 				MemoryStream stream = new MemoryStream();
 				using (System.Drawing.Bitmap dot = new System.Drawing.Bitmap(1, 1))
 				{

@@ -2,9 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Filters;
+using UglyToad.PdfPig.Filters.Jbig2.PdfboxJbig2;
+using UglyToad.PdfPig.Filters.Jpx.OpenJpeg;
+using UglyToad.PdfPig.Tokens;
 
 namespace Dorneno.DornenoImage
 {
@@ -22,9 +27,30 @@ namespace Dorneno.DornenoImage
 	/// </summary>
 	public static class DornenoPDFGetContent
 	{
+		/// <summary>PdfPig's filters, with the decoders of JBIG2 and JPEG 2000 images of PdfPig's filter packages.</summary>
+		private sealed class ImageFilterProvider : IFilterProvider
+		{
+			private readonly IFilter m_jbig2 = new PdfboxJbig2DecodeFilter();
+			private readonly IFilter m_jpx = new OpenJpegJpxDecodeFilter();
+
+			public IReadOnlyList<IFilter> GetFilters(DictionaryToken dictionary) => WithImageDecoders(DefaultFilterProvider.Instance.GetFilters(dictionary));
+
+			public IReadOnlyList<IFilter> GetNamedFilters(IReadOnlyList<NameToken> names) => WithImageDecoders(DefaultFilterProvider.Instance.GetNamedFilters(names));
+
+			public IReadOnlyList<IFilter> GetAllFilters() => WithImageDecoders(DefaultFilterProvider.Instance.GetAllFilters());
+
+			private IReadOnlyList<IFilter> WithImageDecoders(IReadOnlyList<IFilter> filters)
+			{
+				return filters.Select(f => f is Jbig2DecodeFilter ? m_jbig2 : f is JpxDecodeFilter ? m_jpx : f).ToList();
+			}
+		}
+
+		/// <summary>The options with which the PDFs of scans are read.</summary>
+		internal static readonly ParsingOptions Options = new ParsingOptions { FilterProvider = new ImageFilterProvider() };
+
 		/// <summary>
 		/// The text and the images of page iPage (1 based). An image that can't be decoded here
-		/// (e.g. JPEG, JPEG 2000 or JBIG2 data) is a null entry. bColorImage tells whether an
+		/// (e.g. JPEG data) is a null entry. bColorImage tells whether an
 		/// image has 8 bits per colour component. False when the page can't be read.
 		/// </summary>
 		public static bool GetPdfPageContent(string sFile, int iPage, PdfContentType contentType, out Image[] aImages, out StringBuilder sbText, out bool bColorImage)
@@ -32,7 +58,7 @@ namespace Dorneno.DornenoImage
 			aImages = null;
 			sbText = null;
 			bColorImage = false;
-			using (PdfDocument pdf = PdfDocument.Open(sFile))
+			using (PdfDocument pdf = PdfDocument.Open(sFile, Options))
 			{
 				if (iPage < 1 || iPage > pdf.NumberOfPages)
 					return false;

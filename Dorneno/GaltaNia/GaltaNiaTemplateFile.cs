@@ -1,3 +1,4 @@
+// Stand-in member here (README "Stand-ins"): CreateExternalFileGenerator (server-side file generation).
 using System.IO;
 using Dorneno.DornenoDBFileStorage.Interfaces;
 using Dorneno.DornenoDoc;

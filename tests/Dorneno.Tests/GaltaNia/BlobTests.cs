@@ -110,6 +110,15 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void IndexesTheTextOfAPdfInTheMemo()
+		{
+			var blob = NewBlob(NewDocument("index").ItemKey, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "minutes.pdf"));
+
+			Assert.True(blob.IndexContentsInMemoField(), blob.IndexingResult);
+			Assert.Contains("Minutes of the budget meeting", Load(blob.ItemKey).Memo);
+		}
+
+		[Fact]
 		public void StoresANewVersionAndListsTheVersions()
 		{
 			var document = NewDocument("versions");

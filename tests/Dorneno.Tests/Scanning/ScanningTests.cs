@@ -149,6 +149,16 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void SplitsAPdfAtASeparatorPageStoredAsJpeg2000()
+		{
+			// Text page, separator page (a JPXDecode image), text page.
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "scan-jpx.pdf"), Path.Combine(m_sIn, "scan.pdf"));
+			Watcher(m_sIn, m_sOut).LoopThroughDirectory(null, null);
+
+			Assert.Equal(new[] { "scan_001.001", "scan_002.001" }, Output());
+		}
+
+		[Fact]
 		public void TakesAFileOnlyWhenItHasNotChangedForTheDelay()
 		{
 			ScanWatcher watcher = Watcher(m_sIn, m_sOut, sSettings: "ScanFileMonitorDelaySeconds=1");

@@ -7,14 +7,10 @@ namespace Dorneno
 	public static class Signing
 	{
 		/// <summary>
-		/// The extensions (dotted, upper case) of the files that can be saved as PDF to be signed.
+		/// The extensions (dotted, upper case) of the files that can be saved as PDF to be signed:
+		/// none, as there is no signing service.
 		/// </summary>
-		public static readonly string[] DefaultSavePdfExtensions =
-		{
-			".PDF", ".DOC", ".DOCX", ".DOCM", ".DOT", ".DOTX", ".RTF", ".TXT", ".ODT",
-			".XLS", ".XLSX", ".ODS", ".PPT", ".PPTX", ".ODP", ".HTM", ".HTML",
-			".TIF", ".TIFF", ".JPG", ".JPEG", ".PNG", ".BMP", ".GIF"
-		};
+		public static readonly string[] DefaultSavePdfExtensions = new string[0];
 
 		/// <summary>
 		/// Drops the cached list of signers after a user or contact changed.
