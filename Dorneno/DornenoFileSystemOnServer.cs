@@ -10,13 +10,12 @@ namespace Dorneno
 	/// DornenoFso.Activate: the web service at the path of the MireRia_DornenoFileServer_Service
 	/// setting on ServerName (host[:port]; https when SecureWebSite), with UnlockCode as the header
 	/// token. Paths are relative to the server's root. A server that does not answer fails the call
-	/// after TIMEOUT. The calls for TIFF and DSC files, e-mail files, counting, temp names, copying on
-	/// the server, setting a time stamp and moving a folder are not served: they throw
-	/// NotSupportedException.
+	/// after TIMEOUT.
 	/// </summary>
 	public class DornenoFileSystemOnServer
 	{
 		private const int TIMEOUT = 10000;
+		private const string PREFIX = @"SOAP\\";
 
 		private Service m_Service;
 
@@ -115,20 +114,32 @@ namespace Dorneno
 			}
 		}
 
-		private static Exception NotServed()
+		public void CopyFile(string sSource, string sTarget, bool bOverWrite) { Proxy.CopyFile(sSource, sTarget, bOverWrite); }
+		public void SetTimeStamp(string sPath, string sTimeStamp) { Proxy.SetTimeStamp(Relative(sPath), sTimeStamp); }
+		public string GetServerTempFileName() { return Proxy.GetServerTempFileName(); }
+		public void MoveDirectory(string sSource, string sTarget) { Proxy.MoveDirectory(sSource, sTarget); }
+		public string[] SplitTiff(string sTiffFile, string sTargetDir, int iPage) { return Remote(Proxy.SplitTiff(sTiffFile, sTargetDir, iPage)); }
+		public string[] SplitTiffEx(string sTiffFile, string sTargetDir, int iPage, int iConvertBWScan) { return Remote(Proxy.SplitTiffEx(sTiffFile, sTargetDir, iPage, iConvertBWScan)); }
+		public bool RemoveTiff(string sDSCFilePath, long lStartPos) { return Proxy.RemoveTiff(sDSCFilePath, lStartPos); }
+		public string TiffColor(string sDSCFilePath, int iStartPos) { return Proxy.TiffColor(sDSCFilePath, iStartPos); }
+		public string[] GetEmailFiles(string sDirectory, string sSearchPattern, DateTime dtSendDate) { return Proxy.GetEmailFiles(sDirectory, sSearchPattern, dtSendDate); }
+		public int CountFiles(string sDirectory) { return Proxy.CountFiles(Relative(sDirectory)); }
+
+		/// <summary>
+		/// DornenoFso passes the paths of SetTimeStamp and CountFiles with their SOAP\\ prefix.
+		/// </summary>
+		private static string Relative(string sPath)
 		{
-			return new NotSupportedException("The remote file server client does not serve this call.");
+			return DornenoFso.IsRemote(sPath) ? sPath.Substring(PREFIX.Length) : sPath;
 		}
 
-		public void CopyFile(string sSource, string sTarget, bool bOverWrite) { throw NotServed(); }
-		public void SetTimeStamp(string sPath, string sTimeStamp) { throw NotServed(); }
-		public string GetServerTempFileName() { throw NotServed(); }
-		public void MoveDirectory(string sSource, string sTarget) { throw NotServed(); }
-		public string[] SplitTiff(string sTiffFile, string sTargetDir, int iPage) { throw NotServed(); }
-		public string[] SplitTiffEx(string sTiffFile, string sTargetDir, int iPage, int iConvertBWScan) { throw NotServed(); }
-		public bool RemoveTiff(string sDSCFilePath, long lStartPos) { throw NotServed(); }
-		public string TiffColor(string sDSCFilePath, int iStartPos) { throw NotServed(); }
-		public string[] GetEmailFiles(string sDirectory, string sSearchPattern, DateTime dtSendDate) { throw NotServed(); }
-		public int CountFiles(string sDirectory) { throw NotServed(); }
+		/// <summary>
+		/// DornenoFso hands the pages of SplitTiff on as they come: they get the prefix here, so
+		/// that they are remote paths as the local pages are local ones.
+		/// </summary>
+		private static string[] Remote(string[] aPaths)
+		{
+			return aPaths == null ? null : Array.ConvertAll(aPaths, s => PREFIX + s);
+		}
 	}
 }

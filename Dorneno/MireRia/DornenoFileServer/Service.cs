@@ -90,5 +90,65 @@ namespace Dorneno.MireRia.DornenoFileServer {
         public void DeleteFolder(string sPath) {
             this.Invoke("DeleteFolder", new object[] { sPath });
         }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/CopyFile", RequestNamespace=NS, ResponseNamespace=NS)]
+        public void CopyFile(string sSource, string sTarget, bool bOverWrite) {
+            this.Invoke("CopyFile", new object[] { sSource, sTarget, bOverWrite });
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/SetTimeStamp", RequestNamespace=NS, ResponseNamespace=NS)]
+        public void SetTimeStamp(string sPath, string sTimeStamp) {
+            this.Invoke("SetTimeStamp", new object[] { sPath, sTimeStamp });
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/GetServerTempFileName", RequestNamespace=NS, ResponseNamespace=NS)]
+        public string GetServerTempFileName() {
+            return (string)this.Invoke("GetServerTempFileName", new object[0])[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/MoveDirectory", RequestNamespace=NS, ResponseNamespace=NS)]
+        public void MoveDirectory(string sSource, string sTarget) {
+            this.Invoke("MoveDirectory", new object[] { sSource, sTarget });
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/SplitTiff", RequestNamespace=NS, ResponseNamespace=NS)]
+        public string[] SplitTiff(string sTiffFile, string sTargetDir, int iPage) {
+            return (string[])this.Invoke("SplitTiff", new object[] { sTiffFile, sTargetDir, iPage })[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/SplitTiffEx", RequestNamespace=NS, ResponseNamespace=NS)]
+        public string[] SplitTiffEx(string sTiffFile, string sTargetDir, int iPage, int iConvertBWScan) {
+            return (string[])this.Invoke("SplitTiffEx", new object[] { sTiffFile, sTargetDir, iPage, iConvertBWScan })[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/RemoveTiff", RequestNamespace=NS, ResponseNamespace=NS)]
+        public bool RemoveTiff(string sDSCFilePath, long lStartPos) {
+            return (bool)this.Invoke("RemoveTiff", new object[] { sDSCFilePath, lStartPos })[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/TiffColor", RequestNamespace=NS, ResponseNamespace=NS)]
+        public string TiffColor(string sDSCFilePath, int iStartPos) {
+            return (string)this.Invoke("TiffColor", new object[] { sDSCFilePath, iStartPos })[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/GetEmailFiles", RequestNamespace=NS, ResponseNamespace=NS)]
+        public string[] GetEmailFiles(string sDirectory, string sSearchPattern, System.DateTime dtSendDate) {
+            return (string[])this.Invoke("GetEmailFiles", new object[] { sDirectory, sSearchPattern, dtSendDate })[0];
+        }
+        
+        [SoapHeader("HeaderValue")]
+        [SoapDocumentMethod(NS + "/CountFiles", RequestNamespace=NS, ResponseNamespace=NS)]
+        public int CountFiles(string sDirectory) {
+            return (int)this.Invoke("CountFiles", new object[] { sDirectory })[0];
+        }
     }
 }

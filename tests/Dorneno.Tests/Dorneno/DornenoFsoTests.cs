@@ -149,7 +149,7 @@ namespace Dorneno.Tests
 			}
 		}
 
-		private static void WriteImage(Stream s, string sColorType, byte[] abTiff)
+		internal static void WriteImage(Stream s, string sColorType, byte[] abTiff)
 		{
 			string sHeader = ("Dorneno Post tiff-file header " + sColorType + "BOOK".PadLeft(25) + "1".PadLeft(6)
 				+ "1".PadLeft(4) + abTiff.Length.ToString().PadLeft(10)).PadRight(100);
@@ -159,7 +159,7 @@ namespace Dorneno.Tests
 		}
 
 		/// <summary>A multipage RGB TIFF with one 4x4 page per colour.</summary>
-		private static void WriteTiff(string sFile, params Color[] aColors)
+		internal static void WriteTiff(string sFile, params Color[] aColors)
 		{
 			using (Tiff tiff = Tiff.Open(sFile, "w"))
 			{

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using BitMiracle.LibTiff.Classic;
 using Dorneno.DornenoApp;
 using Xunit;
 
@@ -42,6 +44,7 @@ namespace Dorneno.Tests
 			m_Root.File("list/a.txt"); m_Root.File("list/b.log"); m_Root.File("list/one/c.txt"); m_Root.File("list/two/d.txt");
 			string sDir = REMOTE + "list";
 			Assert.Equal(new[] { Path.Combine(sDir, "a.txt") }, DornenoFso.GetFiles(sDir, "*.txt"));
+			Assert.Equal(new[] { Path.Combine(sDir, "two/d.txt") }, DornenoFso.GetFiles(sDir, @"t*\*.txt"));
 			string[] aSubDirs = DornenoFso.GetDirectories(sDir);
 			Array.Sort(aSubDirs);
 			Assert.Equal(new[] { Path.Combine(sDir, "one"), Path.Combine(sDir, "two") }, aSubDirs);
@@ -87,6 +90,80 @@ namespace Dorneno.Tests
 			DornenoFso.WriteIniFile(REMOTE + "job.hps", "Job", "Pages", "4");
 			Assert.Equal("4", DornenoFso.ReadIniFile(REMOTE + "job.hps", "Job", "Pages"));
 			Assert.Contains("Pages=4", File.ReadAllText(sIni));
+		}
+
+		[Fact]
+		public void CopiesAFileOnTheServer()
+		{
+			m_Root.File("copy/a.txt", "12345");
+			DornenoFso.CopyFile(REMOTE + "copy/a.txt", REMOTE + "copy/b.txt");
+			Assert.Equal("12345", File.ReadAllText(Path.Combine(m_Root.Path, "copy/b.txt")));
+		}
+
+		[Fact]
+		public void SetsARemoteTimeStamp()
+		{
+			string sFile = m_Root.File("stamp.txt");
+			DateTime dtStamp = new DateTime(2024, 5, 6, 7, 8, 9);
+			DornenoFso.SetLastWriteTime(REMOTE + "stamp.txt", dtStamp);
+			Assert.Equal(dtStamp, File.GetLastWriteTime(sFile));
+			Assert.Equal(File.GetLastWriteTimeUtc(sFile).ToString("o"), DornenoFso.GetLastWriteTimeUtc(REMOTE + "stamp.txt").ToString("o"));
+		}
+
+		[Fact]
+		public void AppendsToAFileUnderAServerTempName()
+		{
+			string sTemp = DornenoFso.GetServerTempFileName();
+			Assert.True(DornenoFso.FileExists(sTemp));
+			Assert.True(DornenoFso.WriteText(sTemp, "first "));
+			Assert.True(DornenoFso.WriteText(sTemp, "second", true));
+			Assert.Equal("first second", DornenoFso.ReadAllText(sTemp));
+		}
+
+		[Fact]
+		public void MovesARemoteFolder()
+		{
+			m_Root.File("folder/a/x.txt", "x");
+			Assert.True(DornenoFso.MoveDirectory(REMOTE + "folder/a", REMOTE + "folder/b"));
+			Assert.Equal("x", File.ReadAllText(Path.Combine(m_Root.Path, "folder/b/x.txt")));
+			Assert.False(DornenoFso.DirectoryExists(REMOTE + "folder/a"));
+		}
+
+		[Fact]
+		public void CountsTheFilesOfARemoteTree()
+		{
+			m_Root.File("count/a.txt"); m_Root.File("count/one/b.txt"); m_Root.File("count/two/c.txt"); m_Root.File("count/two/d.log");
+			Assert.Equal(4, DornenoFso.CountFiles(REMOTE + "count", ""));
+			Assert.Equal(1, DornenoFso.CountFiles(REMOTE + "count", @"t*\*.txt"));
+		}
+
+		[Fact]
+		public void ListsTheDueEmailFilesOnTheServer()
+		{
+			m_Root.File("outbox/mail1.txt", "ixvidex=mail1\nto=a@b.nl\n");
+			m_Root.File("outbox/mail2.txt", "ixvidex=mail2\nresendafter=20250101000000\n");
+			Assert.Equal(new[] { Path.Combine(REMOTE + "outbox", "mail1.txt") },
+				DornenoFso.GetEmailFiles(REMOTE + "outbox", "mail*.txt", new DateTime(2024, 1, 1)));
+		}
+
+		[Fact]
+		public void SplitsATiffAndEndsAScanContainerOnTheServer()
+		{
+			DornenoFsoTests.WriteTiff(m_Root.File("tiff/scan.tif"), Color.White, Color.Black);
+			Assert.Equal(new[] { REMOTE + "tiff/scan.tif.1", REMOTE + "tiff/scan.tif.2" }, DornenoFso.SplitTiff(REMOTE + "tiff/scan.tif"));
+			Assert.Equal(new[] { REMOTE + "tiff/scan.tif.2" }, DornenoFso.SplitTiff(REMOTE + "tiff/scan.tif", 1, 2));
+			using (Tiff page = Tiff.Open(Path.Combine(m_Root.Path, "tiff/scan.tif.2"), "r"))
+				Assert.Equal(Compression.CCITTFAX4, (Compression)page.GetField(TiffTag.COMPRESSION)[0].ToInt());
+
+			string sDsc = m_Root.File("tiff/BOOK.DSC");
+			using (FileStream fs = File.OpenWrite(sDsc))
+			{
+				DornenoFsoTests.WriteImage(fs, "P", new byte[3]);
+				DornenoFsoTests.WriteImage(fs, "C", new byte[4]);
+			}
+			Assert.Equal(DornenoFso.TiffImageType.Color, DornenoFso.TiffType(REMOTE + "tiff/BOOK.DSC", 103));
+			Assert.True(DornenoFso.RemoveTiff(REMOTE + "tiff/BOOK.DSC", 103));
+			Assert.Equal(103, new FileInfo(sDsc).Length);
 		}
 
 		[Fact]

@@ -509,7 +509,7 @@ namespace System.IO
 			{
 				string sTimeStamp = Server.GetTimeStamp( ConvertPath( sPath ) );
 				// A null stamp throws ArgumentNullException and an empty one FormatException.
-				return DateTime.ParseExact( sTimeStamp, "yyyyMMddHHmmss", System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat, System.Globalization.DateTimeStyles.AdjustToUniversal );
+				return DateTime.ParseExact( sTimeStamp, "yyyyMMddHHmmss", System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeLocal );
 			}
 			else
 			{
@@ -1089,6 +1089,8 @@ namespace System.IO
 				if (bRemote)
 				{
 					sTemp = System.IO.Path.GetTempFileName();
+					if (bAppend && FileExists(sFile))
+						CopyFile(sFile, sTemp);
 				}
 				else
 				{
@@ -1148,7 +1150,7 @@ namespace System.IO
 							int iLastIndex = sSearchPattern.LastIndexOf('\\');
 							// Same subfolder/file pattern split as in GetFiles; a failing
 							// criterion is traced while the others still count.
-							if (iLastIndex > 0)
+							if (iLastIndex > 0 && !IsRemote(sDirectory))
 							{
 								try
 								{
