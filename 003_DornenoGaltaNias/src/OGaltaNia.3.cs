@@ -593,6 +593,7 @@ namespace Dorneno.GaltaNias
                     {
                         ((IDictionary)DisplayContext)["ITEMMOVEDFROMPARENTKEY"] = parentItem;
                     }
+                    Application.Item.DataCache.RemoveByKeyPart("GetParentContFromKey|");
                     string key4 = "GetParentContFromKey|" + ItemKey + "|" + ItemType;
                     Application.Item.DataCache.Add(key4, sNewParentKey);
                     ShouldAudit = true;

@@ -473,7 +473,7 @@ namespace Dorneno.DornenoApp
 
 		/// <summary>
 		/// The book (CONTAINER) an item is in: the first container up its parents. Kept in
-		/// DataCache, where moving an item puts its new book.
+		/// DataCache; moving an item forgets the books kept there and puts its new book.
 		/// </summary>
 		public string GetParentContFromKey(string sItemKey, string sItemType)
 		{

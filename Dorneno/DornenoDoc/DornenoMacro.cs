@@ -14,6 +14,7 @@ namespace Dorneno.DornenoDoc
 	/// A default macro is a name between '%': %USERNAME%, %FULLNAME%, %DATE% (today), %NOW%,
 	/// %YEAR%, %ITEMKEY%, %PARENTKEY%, %BOOKDATA_FIELD% (a field of the item's book) and
 	/// %TYPE_FIELD% (a field of the parent of item type TYPE, e.g. %FOLDER_SUBJECT1%).
+	/// SETINVISIBLE() (or (FALSE), ...) gives the visible field of a profile its first value.
 	/// A math macro is '=' and an expression: numbers, 'texts' or "texts", fields ([NUM1] or
 	/// NUM1), default macros, parentheses and + - * / &amp;. '+' joins texts and adds days to a
 	/// date, '-' between dates gives days, '&amp;' joins. E.g. "=[NUM1]*[NUM2]",
@@ -49,6 +50,15 @@ namespace Dorneno.DornenoDoc
 					return false;
 				if (!TryEvalNamedMacro(sName, item, out oValue))
 					return false;
+			}
+			else if (sMacro.ToUpper().StartsWith("SETINVISIBLE("))
+			{
+				// The visible field of the profile (SetItemVisible finds it by this macro): a new
+				// item is hidden ("0") by SETINVISIBLE(), (TRUE), (ON), (1), shown ("1") by (FALSE),
+				// (OFF), (0). A commit leaves the field as SetItemVisible set it.
+				if (bAfterCommit)
+					return false;
+				oValue = "|SETINVISIBLE()|SETINVISIBLE(TRUE)|SETINVISIBLE(ON)|SETINVISIBLE(1)|".IndexOf("|" + sMacro.ToUpper() + "|") >= 0 ? "0" : "1";
 			}
 			else
 			{

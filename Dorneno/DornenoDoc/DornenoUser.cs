@@ -226,7 +226,7 @@ namespace Dorneno.DornenoDoc
 				{
 					DataRow dr = m_App.DataConn.SqlFirstRow(new SqlCommandParam
 					{
-						DbCommand = m_App.SqlCommand("SELECT FIRSTNAME, PREFIX, SURNAME FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND UPPER(TEXT7) = {0} AND ITEM_DELETED IS NULL", sEntry)
+						DbCommand = m_App.SqlCommand("SELECT FIRSTNAME, PREFIX, SURNAME FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND UPPER(TEXT7) = {0} AND ITEM_DELETED IS NULL", sEntry.ToUpper())
 					});
 					if (dr != null && BuildFullName(dr).Length > 0)
 						sShown = BuildFullName(dr);
@@ -253,16 +253,17 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// An ITEM_APPLIES_TO list in its one form: |NAME|#PROFILE|, upper case, each entry once,
-		/// no empty entries; empty when it names nobody.
+		/// An ITEM_APPLIES_TO list in its one form: |Name|#PROFILE|, the names as written (the
+		/// item compares them with the user name as it is), each entry once, no empty entries;
+		/// empty when it names nobody.
 		/// </summary>
 		public string NormalizeItemAppliesToValue(string sValue)
 		{
 			List<string> lstEntries = new List<string>();
 			foreach (string sEntry in (sValue ?? string.Empty).Split('|'))
 			{
-				string sName = sEntry.Trim().ToUpper();
-				if (sName.Length > 0 && !lstEntries.Contains(sName))
+				string sName = sEntry.Trim();
+				if (sName.Length > 0 && !lstEntries.Exists(s => string.Compare(s, sName, true) == 0))
 					lstEntries.Add(sName);
 			}
 			return lstEntries.Count > 0 ? "|" + string.Join("|", lstEntries.ToArray()) + "|" : string.Empty;

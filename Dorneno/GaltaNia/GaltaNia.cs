@@ -27,7 +27,7 @@ namespace Dorneno.GaltaNia
 
 		public enum ItemRelIncludeRecords { Active, ActiveItems, Current, Deleted, DeletedAtCheckinInclusive }
 
-		public enum ItemIncludeDeletedRecords { NonDeletedOnly, DeletedOnly, Exclude, idrExcludeDeleted = Exclude }
+		public enum ItemIncludeDeletedRecords { NonDeletedOnly, DeletedOnly, Exclude = NonDeletedOnly, idrExcludeDeleted = NonDeletedOnly }
 
 		public enum IncludeItemFieldType { AllFields, AlwaysInBrowserAsShortcut, NoFields, SequenceAndSubject }
 
@@ -69,7 +69,9 @@ namespace Dorneno.GaltaNia
 		/// </summary>
 		public static IGaltaNia GetIGaltaNiaFromType(string sItemType)
 		{
-			string sType = (sItemType ?? string.Empty).Trim().ToUpper();
+			// Callers may name the type by its interface ("IGaltaNiaFolder"), as ItemFactory takes it.
+			string sType = (sItemType ?? string.Empty).Trim();
+			sType = (sType.StartsWith("IGaltaNia") ? sType.Substring(9) : sType).ToUpper();
 			OGaltaNia item;
 			switch (sType)
 			{

@@ -5,6 +5,8 @@ namespace Dorneno.GaltaNia
 	/// <summary>The metadata item of a book (OGaltaNiaBookData).</summary>
 	public interface IGaltaNiaBookData : IGaltaNia
 	{
+		/// <summary>The book the data is of; set before NewItem, which links the two (CONTBOOKDATA).</summary>
+		IGaltaNiaContainer MetaDataContainerItem { get; set; }
 	}
 
 	/// <summary>A check of a checklist (OGaltaNiaCheck).</summary>

@@ -37,11 +37,28 @@ namespace Dorneno.GaltaNias
 		public OGaltaNiaAddress() { }
 	}
 
-	/// <summary>A user item (USRINFO).</summary>
+	/// <summary>
+	/// A user item (USRINFO): TEXT7 holds the user name, FIRSTNAME, PREFIX and SURNAME the full
+	/// name; its DORNENO_USER row (the user key is the item key) holds the rights.
+	/// </summary>
 	public class OGaltaNiaUser : GaltaNia.GaltaNia, IGaltaNiaUser
 	{
 		public OGaltaNiaUser(string sItemKey, App app) : base(sItemKey, app) { }
 		public OGaltaNiaUser() { }
+
+		/// <summary>A new user, under USERMENU as a rule; the caller fills TEXT7 and commits.</summary>
+		public override bool NewItem(string sParentKey, string sItemType)
+		{
+			return NewItem(sParentKey, sItemType, DornenoGlobal.DornenoGetUID());
+		}
+
+		public override bool NewItem(string sParentKey, string sItemType, string sItemKey)
+		{
+			if (!NewItem(sParentKey, sItemType, sItemKey, true))
+				return false;
+			Application.DataConn.SqlExec(Application.SqlCommand("INSERT INTO DORNENO_USER (USER_KEY, ITEM_KEY) VALUES ({0}, {1})", sItemKey, sItemKey));
+			return true;
+		}
 	}
 
 	/// <summary>

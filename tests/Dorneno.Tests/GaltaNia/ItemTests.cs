@@ -69,6 +69,56 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void GivesTheChildrenOfAMovedCaseTheirNewBook()
+		{
+			var from = NewItem("ROOT", "CONTAINER", "Open cases");
+			var to = NewItem("ROOT", "CONTAINER", "Closed cases");
+			var folder = NewItem(from.ItemKey, "FOLDER", "Case 6");
+			var tab = NewItem(folder.ItemKey, "TABS", "Letters");
+			Assert.Equal(from.ItemKey, Load(tab.ItemKey).ContainerItemKey);
+
+			bool bRenumber = false;
+			Assert.True(folder.MoveItem(to.ItemKey, ref bRenumber));
+			Assert.Equal(to.ItemKey, Load(tab.ItemKey).ContainerItemKey);
+		}
+
+		[Fact]
+		public void MakesTheItemClassOfATypeNamedByItsInterface()
+		{
+			IGaltaNia folder = GaltaNia.GaltaNia.GetIGaltaNiaFromType("IGaltaNiaFolder");
+			Assert.IsType<GaltaNias.OGaltaNiaFolder>(folder);
+			Assert.Equal("FOLDER", folder.ItemType);
+		}
+
+		[Fact]
+		public void RegistersAUserThatTheProgramThenKnows()
+		{
+			var user = (IGaltaNiaUser)GaltaNia.GaltaNia.GetIGaltaNiaFromType("USRINFO");
+			user.Application = m_App;
+			Assert.True(user.NewItem("USERMENU", "USRINFO"));
+			user.ItemDataRow["TEXT7"] = "anna";
+			user.ItemDataRow["FIRSTNAME"] = "Anna";
+			user.ItemDataRow["SURNAME"] = "Jansen";
+			user.Commit();
+
+			var anna = new DornenoDoc.DornenoUser(m_App, "anna");
+			Assert.Equal(user.ItemKey, anna.UserItemKey);
+			Assert.Equal("Anna Jansen", anna.FullName);
+		}
+
+		[Fact]
+		public void LinksBookDataToTheBookACallerGivesIt()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "With data");
+			var data = (IGaltaNiaBookData)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BOOKDATA");
+			data.Application = m_App;
+			data.MetaDataContainerItem = (IGaltaNiaContainer)Load(book.ItemKey);
+			Assert.True(data.NewItem(book.ItemKey, "BOOKDATA"));
+			data.Commit();
+			Assert.Equal(new[] { data.ItemKey }, book.GetRelItemKeys("BOOKDATA", "CONTBOOKDATA", true));
+		}
+
+		[Fact]
 		public void DeletesUndeletesAndDestroysAnItemWithItsLinks()
 		{
 			var book = NewItem("ROOT", "CONTAINER", "Deletes");
@@ -114,6 +164,25 @@ namespace Dorneno.Tests
 			Assert.Equal(2, list.ItemDataSet.Tables[0].Rows.Count);
 			Assert.True(list.HasChildren("DOCUMENT"));
 		}
+		[Fact]
+		public void LeavesDeletedAndUnlinkedItemsOutOfItsLists()
+		{
+			var book = NewItem("ROOT", "CONTAINER", "Without deleted");
+			var folder = NewItem(book.ItemKey, "FOLDER", "Case 5");
+			var kept = NewItem(book.ItemKey, "DOCUMENT", "Kept");
+			var unlinked = NewItem(book.ItemKey, "DOCUMENT", "Unlinked");
+			NewItem(book.ItemKey, "DOCUMENT", "Deleted").DeleteItem();
+			folder.LinkItemByKey(kept.ItemKey, "FOLDERDOC1", false);
+			folder.LinkItemByKey(unlinked.ItemKey, "FOLDERDOC1", false);
+			folder.UnlinkItemByKey(unlinked.ItemKey, "FOLDERDOC1", false);
+
+			var list = Load(book.ItemKey);
+			list.SetItemFromParent("DOCUMENT", "", 0, 10);
+			Assert.Equal(2, list.ItemDataSet.Tables[0].Rows.Count);
+			folder.SetItemFromRel("DOCUMENT", "FOLDERDOC1", true, 0, 10);
+			Assert.Equal(kept.ItemKey, Assert.Single(folder.ItemDataSet.Tables[0].Rows.Cast<DataRow>())["ITEM_KEY"]);
+		}
+
 		[Fact]
 		public void ChangesFieldsAndCopiesThemToAnotherItem()
 		{
@@ -167,15 +236,19 @@ namespace Dorneno.Tests
 		[Fact]
 		public void HidesAndShowsAnItemThroughTheVisibleFieldOfItsBook()
 		{
-			m_App.DataConn.SqlExec("INSERT INTO PROFILEFIELD (PROFILE_KEY, FIELD, SHOW_IN_FORM, DEFAULT_VALUE, DEFAULT_IS_MACRO) VALUES ('VISIBLEBOOK', 'BOL1', '1', 'SETINVISIBLE()', '1')");
+			m_App.DataConn.SqlExec("INSERT INTO PROFILEFIELD (PROFILE_KEY, FIELD, SHOW_IN_FORM, DEFAULT_VALUE, DEFAULT_IS_MACRO) VALUES ('VISIBLEBOOK', 'BOL1', '1', 'SETINVISIBLE(OFF)', '1')");
 			var book = NewItem("ROOT", "CONTAINER", "Private letters");
 			book.ItemDataRow["ITEMPROFILE_KEY2"] = "VISIBLEBOOK";
 			book.Commit();
 			var document = NewItem(book.ItemKey, "DOCUMENT", "Personal");
+			// The default macro of the visible field shows the new item.
+			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsVisible, Load(document.ItemKey).GetItemVisible());
 
-			Assert.True(document.SetItemVisible(false));
-			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsNotVisible, Load(document.ItemKey).GetItemVisible());
+			// Showing binds it to the user, who can then hide it again.
 			Assert.True(document.SetItemVisible(true));
+			Assert.True(Load(document.ItemKey).SetItemVisible(false));
+			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsNotVisible, Load(document.ItemKey).GetItemVisible());
+			Assert.True(Load(document.ItemKey).SetItemVisible(true));
 			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsVisible, Load(document.ItemKey).GetItemVisible());
 		}
 		[Fact]
@@ -314,7 +387,7 @@ namespace Dorneno.Tests
 			System.Func<string, string, string, GaltaNias.OGaltaNia> book = (sParentKey, sName, sData) =>
 			{
 				var newBook = NewItem(sParentKey, "CONTAINER", sName);
-				var data = (GaltaNias.OGaltaNiaBookData)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BOOKDATA");
+				var data = (IGaltaNiaBookData)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BOOKDATA");
 				data.Application = m_App;
 				data.MetaDataContainerItem = (IGaltaNiaContainer)Load(newBook.ItemKey);
 				data.NewItem(bookData.ItemKey, "BOOKDATA");

@@ -93,6 +93,23 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void DeletingATableClearsItFromTheWorkflowsThatNameIt()
+		{
+			var table = Colours();
+			var workflow = TestItems.New<IGaltaNia>(m_App, "ROOT", "WORKFLOW", "Repaint");
+			var step = TestItems.New<IGaltaNia>(m_App, workflow.ItemKey, "WORKFLOWLINK", "Choose a colour");
+			foreach (IGaltaNia item in new[] { workflow, step })
+			{
+				item.ItemDataRow["TITLE"] = table.ItemKey;
+				item.Commit();
+			}
+
+			table.DeleteItem();
+			Assert.Equal(string.Empty, m_App.Item.QueryField("TITLE", workflow.ItemKey));
+			Assert.Equal(string.Empty, m_App.Item.QueryField("TITLE", step.ItemKey));
+		}
+
+		[Fact]
 		public void ExportsATableAsXmlAndImportsItAgain()
 		{
 			var table = Colours();

@@ -1,4 +1,3 @@
-using System;
 using Dorneno.DornenoApp;
 using Xunit;
 
@@ -23,17 +22,17 @@ namespace Dorneno.Tests
 		}
 
 		/// <summary>
-		/// A new App whose user (the program's user) has a USRINFO item, as on a site where the
-		/// user is known; the item is made the first time.
+		/// A new App whose user (the program's user) has a USRINFO item with administrator rights,
+		/// as on a site where the user is known; the user is registered the first time.
 		/// </summary>
 		public static App AppWithUser(App app)
 		{
-			string sUser = app.DataConn.SqlEncode(app.User.UserName.ToUpper());
-			if (app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND UPPER(TEXT7)=" + sUser) == 0)
+			if (new DornenoDoc.DornenoUser(app, app.User.UserName).UserItemKey.Length == 0)
 			{
-				string sKey = app.DataConn.SqlEncode(Guid.NewGuid().ToString("N").ToUpper());
-				app.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, TEXT7, ITEM_CREATED) VALUES (" + sKey + ", 'USRINFO', " + app.DataConn.SqlEncode(app.User.UserName) + ", NOW())");
-				app.DataConn.SqlExec("INSERT INTO DORNENO_USER (USER_KEY, ITEM_KEY, ADMIN_RIGHTS) VALUES (" + sKey + ", " + sKey + ", '1')");
+				GaltaNia.IGaltaNia user = New<GaltaNia.IGaltaNiaUser>(app, "USERMENU", "USRINFO", "Test user");
+				user.ItemDataRow["TEXT7"] = app.User.UserName;
+				user.Commit();
+				app.DataConn.SqlExec("UPDATE DORNENO_USER SET ADMIN_RIGHTS='1' WHERE ITEM_KEY=" + app.DataConn.SqlEncode(user.ItemKey));
 			}
 			App appUser = new App("Dorneno.Tests user");
 			Assert.True(appUser.Init());
