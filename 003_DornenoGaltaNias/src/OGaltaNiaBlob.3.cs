@@ -495,7 +495,6 @@ namespace Dorneno.GaltaNias
 
                 if (Application.Config.UseVersionManagement)
                 {
-                    ItemDataRow["BOL9"] = "1";
                     if (!Application.Config.DatabaseFileStorageEnabled)
                     {
                         // Applications whose id starts with "CONNECT-" do not create the first
@@ -506,6 +505,7 @@ namespace Dorneno.GaltaNias
                             CreateFirstVersionFile(sTargetFile);
                         }
                     }
+                    ItemDataRow["BOL9"] = "1";
                 }
 
                 if (this.IsTemplate && DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT1"]).Length == 0)

@@ -169,6 +169,7 @@ namespace Dorneno.GaltaNias {
 									{	// check if content is a living file (we do not want to overwrite the main file)
 										Trace.WriteLine("Attempt to overwrite server file with empty file: " + sOldPath, "WARNING");
 										bSucceeded = false;
+										bCreated = true;
 									}
 									else
 									{

@@ -110,22 +110,41 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void StoresANewVersionAndListsTheVersions()
+		public void StoresNewVersionsAndKeepsTheFirst()
 		{
-			var document = NewDocument("versions");
-			var blob = NewBlob(document.ItemKey, m_Temp.File("plan.txt", "first"));
-			blob.ItemDataRow["BOL9"] = "1";
-			blob.Commit();
+			var blob = NewBlob(NewDocument("versions").ItemKey, m_Temp.File("plan.txt", "May"));
 
-			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan2.txt", "second"), true));
+			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan2.txt", "June"), true));
+			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan3.txt", "Third"), true));
 
 			var loaded = Load(blob.ItemKey);
-			Assert.Equal("second", File.ReadAllText(loaded.GetFileName()));
+			Assert.Equal("Third", File.ReadAllText(loaded.GetFileName()));
+			// The file itself, then its versions (each stored content), newest first.
 			DataTable versions = loaded.GetFileVersionDataSet().Tables[0];
-			Assert.Equal(2, versions.Rows.Count);
-			// The check-in is kept as a version file beside the file itself.
-			string sVersion = versions.Rows.Cast<DataRow>().Select(dr => Convert.ToString(dr["FilePath"])).First(s => s != loaded.GetFileName());
-			Assert.Equal("second", File.ReadAllText(sVersion));
+			Assert.Equal(new[] { "Third", "Third", "June", "May" }, versions.Rows.Cast<DataRow>().Select(dr => File.ReadAllText(dr["FilePath"].ToString())));
+		}
+
+		[Fact]
+		public void RefusesAnUpdateFromAnEmptyFileAndKeepsTheDocument()
+		{
+			var blob = NewBlob(NewDocument("refused").ItemKey, m_Temp.File("kept.txt", "kept"));
+
+			Assert.False(Load(blob.ItemKey).Update(m_Temp.File("empty.txt"), true));
+
+			var loaded = Load(blob.ItemKey);
+			Assert.True(loaded.Exists);
+			Assert.Equal("kept", File.ReadAllText(loaded.GetFileName()));
+		}
+
+		[Fact]
+		public void KeepsTheHashOfTheFileAtANewVersion()
+		{
+			var blob = NewBlob(NewDocument("hash").ItemKey, m_Temp.File("hash.txt", "one"));
+
+			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("hash2.txt", "two"), true));
+
+			var loaded = Load(blob.ItemKey);
+			Assert.Equal(Dorneno.DornenoDoc.Encryption.GetFileHash("SHA256", loaded.GetFileName()), loaded.OldHash);
 		}
 
 		[Fact]
