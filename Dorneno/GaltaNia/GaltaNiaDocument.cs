@@ -19,6 +19,13 @@ namespace Dorneno.GaltaNia
 			get { return Container != null && Container.IsExclusiveDocumentBook; }
 		}
 
+		/// <summary>Destroys the document with its files: their items and the files on disk.</summary>
+		public override bool DestroyItem()
+		{
+			DestroyChildItemsOfType("BLOB");
+			return base.DestroyItem();
+		}
+
 		/// <summary>The files of this document that are not deleted and not marked BOL1 (table "ITEM").</summary>
 		public DataSet GetBlobItems()
 		{

@@ -189,6 +189,28 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void DestroysTheFilesOfTheDestroyedDocuments()
+		{
+			var cases = NewCases();
+			var blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
+			blob.Application = m_App;
+			using (var tmp = new TempFolder())
+				Assert.True(blob.NewItem(cases[0].GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true)[0], "BLOB", string.Empty, tmp.File("letter.txt", "an old letter")));
+			string sFile = blob.GetFileName();
+			Assert.True(File.Exists(sFile));
+			var draft = NewList(cases[0].ParentItem);
+			Assert.Equal(0, draft.GenerateList());
+			var list = Load(draft.Confirm());
+			list.AuthenticateList("anna", ApprovalMethod.Approved);
+			Load(list.ItemKey).AuthenticateList("piet", ApprovalMethod.Approved);
+
+			Assert.Equal(0, Load(list.ItemKey).PerformDestruction());
+
+			Assert.False(Exists(blob.ItemKey));
+			Assert.False(File.Exists(sFile));
+		}
+
+		[Fact]
 		public void CancelsTheListAndFreesItsCases()
 		{
 			OGaltaNia[] cases;
