@@ -49,6 +49,7 @@ namespace Dorneno.DornenoImage
 		public bool BitmapOpen(Bitmap bmp)
 		{
 			BitmapClose();
+			m_iComplexity = -1;
 			if (bmp == null)
 				return false;
 			m_iWidth = bmp.Width;
@@ -76,6 +77,7 @@ namespace Dorneno.DornenoImage
 		public bool BitmapPageLock(int iPage)
 		{
 			BitmapPageUnlock();
+			m_iComplexity = -1;
 			if (m_tiff == null || iPage < 0 || iPage >= m_tiff.NumberOfDirectories() || !m_tiff.SetDirectory((short)iPage))
 				return false;
 			m_iWidth = m_tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
@@ -106,10 +108,10 @@ namespace Dorneno.DornenoImage
 			return true;
 		}
 
+		/// <summary>Lets the locked page go; its complexity stays readable until the next page is held.</summary>
 		public void BitmapPageUnlock()
 		{
 			m_aiPixels = null;
-			m_iComplexity = -1;
 		}
 
 		/// <summary>Bits per pixel of the locked page (1, 8, 24, ...).</summary>

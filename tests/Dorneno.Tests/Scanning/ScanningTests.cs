@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using BitMiracle.LibTiff.Classic;
 using Dorneno.DornenoApp;
+using Dorneno.DornenoImage;
 using Dorneno.Scanning;
 using PdfSharp.Drawing;
 using Xunit;
@@ -134,6 +135,24 @@ namespace Dorneno.Tests
 			Assert.Equal(new[] { "scan_001.001", "scan_002.001", "scan_002.002" }, Output());
 			Assert.Equal(1, BitsPerPixel(Path.Combine(m_sOut, "scan_002.002")));
 			Assert.False(File.Exists(Path.Combine(m_sIn, "scan.tif")));
+		}
+
+		[Fact]
+		public void KeepsTheComplexityOfAPageAfterItsUnlock()
+		{
+			string sFile = Path.Combine(m_sIn, "page.tif");
+			WriteTiff(sFile, Page());
+			var img = new Imaging { MaxEmptyPageComplexity = 2 };
+			Assert.True(img.BitmapOpen(sFile, true, ColorType.BlackAndWhite));
+			Assert.True(img.BitmapPageLock(0));
+			Assert.False(img.BitmapIsEmptyPage);
+			int iComplexity = img.BitmapComplexity;
+
+			img.BitmapPageUnlock();
+
+			Assert.NotEqual(0, iComplexity);
+			Assert.Equal(iComplexity, img.BitmapComplexity);
+			img.BitmapClose();
 		}
 
 		[Fact]
