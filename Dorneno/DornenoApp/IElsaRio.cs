@@ -13,37 +13,23 @@ namespace Dorneno.DornenoApp
 	public interface IElsaRio
 	{
 		string SqlEncode(object oData);
-		string SqlEncode(object oData, bool bUseAtNotationForDateAndNum);
 		string SqlEncode(string sData);
 		string SqlEncode(string sData, bool bAddDelimiters);
 		void SqlQuery(string sSql, DataSet dsResult, string sTableName);
 		void SqlQuery(string sSql, DataSet dsResult, string sTableName, Index IndexHint);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, string sIndexHint);
 		void SqlQuery(string sSql, DataSet dsResult, string sTableName, Index IndexHint, string sTableAlias);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, string sIndexHint, string sTableAlias);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords, string sIndexHint);
 		void SqlQuery(string sSql, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords, Index idxHint);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords, Index idxHint, string sTableAlias);
-		void SqlQuery(string sSql, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords, string sIndexHint, string sTableAlias);
 		void SqlQuery(IDbCommand cmd, DataSet dsResult, string sTableName);
-		void SqlQuery(IDbCommand cmd, DataSet dsResult, string sTableName, int iStartRecord, int iMaxRecords);
 		void SqlQuery(DataSet dsResult, string sTableName, SqlCommandParam sqlCmd);
 		int SqlExec(string sSql);
 		int SqlExec(string sSql, Index IndexHint);
-		int SqlExec(string sSql, Index IndexHint, string sTableAlias);
-		int SqlExec(string sSql, string sIndexHint, string sTableAlias);
 		int SqlExec(IDbCommand cmd);
-		int SqlExec(SqlCommandParam sqlCmd);
 		string UpperWhenNeeded(string sFieldName);
 		string SqlFirstString(string sSql);
 		string SqlFirstString(string sSql, Index IndexHint);
 		string SqlFirstString(string sSql, string sIndexHint);
-		string SqlFirstString(string sSql, Index IndexHint, string sTableAlias);
-		string SqlFirstString(string sSql, string sIndexHint, string sTableAlias);
 		string SqlFirstString(IDbCommand cmd);
 		string SqlFirstString(SqlCommandParam sqlCmd);
-		string AddIndexHint(string sSql, string sIndexHint);
 		string AddIndexHint(string sSql, Index idxHint);
 		string AddIndexHint(string sSql, Index idxHint, string sTableAlias);
 		string AddIndexHint(string sSql, string sIndexHint, string sTableAlias);
@@ -52,18 +38,12 @@ namespace Dorneno.DornenoApp
 		int SqlFirstNum(IDbCommand cmd);
 		int SqlFirstNum(string sSql);
 		int SqlFirstNum(string sSql, Index IndexHint);
-		int SqlFirstNum(string sSql, string sIndexHint);
-		int SqlFirstNum(string sSql, Index IndexHint, string sTableAlias);
-		int SqlFirstNum(string sSql, string sIndexHint, string sTableAlias);
-		int SqlFirstNum(SqlCommandParam sqlCmd);
 		bool UndoTransactionInProgress { get; }
 		IDbSession Orm { get; set; }
 		string DateToSql(DateTime date, bool bUseTime);
-		string DateToSql(DateTime date, bool bUseTime, DbProvider DbProvider);
 		void AppendUndoTransaction(string sSQL);
 		DataRow SqlFirstRow(string sSql);
 		DataRow SqlFirstRow(string sSql, Index IndexHint);
-		DataRow SqlFirstRow(string sSql, Index IndexHint, string sTableAlias);
 		DataRow SqlFirstRow(SqlCommandParam sqlCmd);
 		string SqlConcat { get; }
 		string IsNull(string sColumn, object oReplaceValue, bool bStringColumn);
@@ -72,23 +52,15 @@ namespace Dorneno.DornenoApp
 		string SqlWildcard { get; }
 		string EncodeLikeCondition(string sCondition);
 		string GetBlobColumn(string sTable, string sKeyField, string sKeyValue, string sBlobColumnName);
-		string GetBlobColumn(string sTable, string sKeyField, string sKeyValue, string sBlobColumnName, string sCond);
-		string GetBlobColumn(string sTable, string sKeyField, string sKeyValue, string sBlobColumnName, string sCond, bool bUseByteArray, out byte[] btRet);
 		bool ConnectionProblem { get; }
 		bool ValidConnection();
 		int GetColumnSizeInDatabase(string sTableName, string sColumnName);
 		string FindBestIndexHint(string sCondition, string sTableAlias);
 		void InitDb(App app, string sConnectionstring, DbProvider dbServerType);
-		void InitDb(App app, DbProvider dbServerType, string sDsnName);
-		void InitDb(App app, DbProvider dbServerType, string sDriver, string sServerName, string sDatabase, string sUser, string sPassWord);
 		void InitDb(App app, DbProvider dbServerType, string sDataSource, string sUser, string sPassWord);
 		void InitDb(App app, DbProvider dbServerType, string sDbServerName, string sDbName, string sDbUser, string sDbPassWord);
-		void InitDb(App app, string sDornenoAdminIniConnect, string sConnectUid, string sConnectPwd);
 		IDbCommand CreateCommand(string sSql, params CommandParameter[] dbCmdParams);
-		IDbCommand CreateCommand(string sSql, Index dbIndex, string sTableAlias, params CommandParameter[] dbCmdParams);
 		IDbCommand CreateCommand(string sSql, CommandParameterCollection dbCmdParams);
-		IDbCommand CreateCommand(string sSql, Index dbIndex, string sTableAlias, CommandParameterCollection dbCmdParams);
-		IDbCommand CreateCommand(SqlCommandParam sqlCmd);
 		string FormatParam(string sParamName);
 		bool ItemColumnExists(string sColumnName);
 		bool ItemRelColumnExists(string sColumnName);

@@ -26,13 +26,13 @@ namespace Dorneno.DornenoDoc
 		public DataSet GetUsersWithinRole(string sFilterSql)
 		{
 			IElsaRio db = m_App.DataConn;
-			string sSql = "SELECT * FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = "
-				+ db.SqlEncode(m_sRoleKey) + " AND PARENT_TYPE = 'USRINFO' AND ITEMREL_DELETED IS NULL)";
+			string sSql = "SELECT * FROM ITEM WHERE ITEMTYPE_KEY = 'USRINFO' AND ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {0}"
+				+ " AND PARENT_TYPE = 'USRINFO' AND ITEMREL_DELETED IS NULL)";
 			if (!string.IsNullOrEmpty(sFilterSql) && sFilterSql.Trim().Length > 0)
-				sSql += " AND (" + sFilterSql + ")";
+				sSql += " AND (" + sFilterSql.Replace("{", "{{").Replace("}", "}}") + ")";
 			sSql += " ORDER BY SURNAME, FIRSTNAME";
 			DataSet ds = new DataSet("ITEMS");
-			db.SqlQuery(sSql, ds, "ITEM");
+			db.SqlQuery(m_App.SqlCommand(sSql, m_sRoleKey), ds, "ITEM");
 			return ds;
 		}
 

@@ -194,7 +194,7 @@ namespace Dorneno.DornenoRpt
 
 		private void AddItem(XmlElement xeParent, XmlElement xeQuery, string sItemKey)
 		{
-			DataRow dr = m_App.DataConn.SqlFirstRow(new SqlCommandParam { Sql = "SELECT * FROM ITEM WHERE ITEM_KEY = " + m_App.DataConn.SqlEncode(sItemKey) });
+			DataRow dr = m_App.DataConn.SqlFirstRow(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT * FROM ITEM WHERE ITEM_KEY = {0}", sItemKey) });
 			if (dr == null)
 				return;
 			XmlDocument xd = xeParent.OwnerDocument;

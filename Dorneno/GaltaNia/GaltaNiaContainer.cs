@@ -286,15 +286,15 @@ namespace Dorneno.GaltaNia
 				string sFields = DornenoGlobal.ConvertNullAndTrim(FieldList);
 				if (sFields.Length == 0)
 					sFields = "*";
-				string sSql = "SELECT " + sFields + " FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = "
-					+ db.SqlEncode(sTableKey) + " AND ITEMREL_DELETED IS NULL)";
+				string sSql = "SELECT " + sFields + " FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = {0}"
+					+ " AND ITEMREL_DELETED IS NULL)";
 				string sFilterSql = Filter.GetFilterSQL();
 				if (sFilterSql.Length > 0)
-					sSql += " AND " + sFilterSql;
+					sSql += " AND " + sFilterSql.Replace("{", "{{").Replace("}", "}}");
 				if (DornenoGlobal.ConvertNullAndTrim(OrderBy).Length > 0)
 					sSql += " ORDER BY " + OrderBy;
 				DataSet ds = new DataSet("ITEMS");
-				db.SqlQuery(sSql, ds, "ITEM");
+				db.SqlQuery(Application.SqlCommand(sSql, sTableKey), ds, "ITEM");
 				ItemDataSet = ds;
 			}
 			catch (Exception ex)

@@ -81,11 +81,15 @@ namespace Dorneno.GaltaNia
 			{
 				IElsaRio db = Application.DataConn;
 				string sSql = "SELECT I.ITEM_KEY AS VALUEMEMBER, I.TEXT1 AS DISPLAYMEMBER FROM ITEM I, ITEMREL R WHERE I.ITEMTYPE_KEY = 'TABS' AND I.ITEM_DELETED IS NULL"
-					+ " AND R.RELTYPE_KEY = '" + TABRELTYPE + "' AND R.ITEMREL_DELETED IS NULL AND ((R.PARENT_KEY = I.ITEM_KEY AND R.CHILD_KEY = " + db.SqlEncode(sFolderKey)
-					+ ") OR (R.CHILD_KEY = I.ITEM_KEY AND R.PARENT_KEY = " + db.SqlEncode(sFolderKey) + "))";
+					+ " AND R.RELTYPE_KEY = '" + TABRELTYPE + "' AND R.ITEMREL_DELETED IS NULL AND ((R.PARENT_KEY = I.ITEM_KEY AND R.CHILD_KEY = {0}"
+					+ ") OR (R.CHILD_KEY = I.ITEM_KEY AND R.PARENT_KEY = {0}))";
+				string sLike = string.Empty;
 				if (!string.IsNullOrEmpty(sStartsWith))
-					sSql += " AND " + db.UpperWhenNeeded("I.TEXT1") + " LIKE " + db.SqlEncode(db.EncodeLikeCondition(sStartsWith.ToUpper()) + "%");
-				db.SqlQuery(sSql + " ORDER BY R.SEQUENCE, I.TEXT1", ds, "ITEM");
+				{
+					sSql += " AND " + db.UpperWhenNeeded("I.TEXT1") + " LIKE {1}";
+					sLike = db.EncodeLikeCondition(sStartsWith.ToUpper()) + "%";
+				}
+				db.SqlQuery(Application.SqlCommand(sSql + " ORDER BY R.SEQUENCE, I.TEXT1", sFolderKey, sLike), ds, "ITEM");
 			}
 			catch (Exception ex)
 			{

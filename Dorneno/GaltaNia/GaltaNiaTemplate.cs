@@ -50,9 +50,8 @@ namespace Dorneno.GaltaNia
 			if (string.IsNullOrEmpty(sTableKey))
 				sTableKey = TEMPLATETABLE;
 			IElsaRio db = app.DataConn;
-			string sKey = db.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND ITEM_DELETED IS NULL AND " + db.UpperWhenNeeded(sField) + " = "
-				+ db.SqlEncode(sValue.Trim().ToUpper()) + " AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = " + db.SqlEncode(sTableKey)
-				+ " AND ITEMREL_DELETED IS NULL) ORDER BY ITEM_KEY");
+			string sKey = db.SqlFirstString(app.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND ITEM_DELETED IS NULL AND " + db.UpperWhenNeeded(sField)
+				+ " = {0} AND ITEM_KEY IN (SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = {1} AND ITEMREL_DELETED IS NULL) ORDER BY ITEM_KEY", sValue.Trim().ToUpper(), sTableKey));
 			return sKey.Length > 0 ? new GaltaNiaTemplate(sKey, app) : null;
 		}
 	}

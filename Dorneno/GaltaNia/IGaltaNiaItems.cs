@@ -18,8 +18,6 @@ namespace Dorneno.GaltaNia
 		string BlockName { get; set; }
 		string BlockContent { get; set; }
 
-		string GetBlockFields();
-		bool IsTemplateBlockNameExist(string sBlockName);
 		string ParseBlockWithRow(System.Data.DataRow drMergeData);
 	}
 

@@ -4,9 +4,6 @@ namespace Dorneno.DornenoApp.Db
 {
 	public interface ITableInfo
 	{
-		string TableName { get; }
-		string ToQuery();
-		void CreateTriggerQuery(DefaultDb db);
 	}
 
 	/// <summary>

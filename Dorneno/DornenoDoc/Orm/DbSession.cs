@@ -219,8 +219,7 @@ namespace Dorneno.DornenoDoc.Orm
 	{
 		private static readonly Dictionary<string, string> m_dicColumns = new Dictionary<string, string>
 		{
-			{ "ItemRelKey", "ITEMREL_KEY" }, { "ParentKey", "PARENT_KEY" }, { "ChildKey", "CHILD_KEY" },
-			{ "ParentType", "PARENT_TYPE" }, { "ChildType", "CHILD_TYPE" }, { "RelTypeKey", "RELTYPE_KEY" },
+			{ "ParentKey", "PARENT_KEY" }, { "ChildKey", "CHILD_KEY" }, { "ParentType", "PARENT_TYPE" },
 			{ "Sequence", "SEQUENCE" }, { "ItemRelDeleted", "ITEMREL_DELETED" }
 		};
 

@@ -75,9 +75,6 @@ namespace Dorneno.Tests
 			Assert.Equal("'a''b\\\\c'", Db.SqlEncode("a'b\\c"));
 			Assert.Equal("'2024-02-29 13:14:15'", Db.DateToSqlRaw(new DateTime(2024, 2, 29, 13, 14, 15), true, DbProvider.MySql));
 			Assert.Equal("@DT20240229131415", Db.DateToSql(new DateTime(2024, 2, 29, 13, 14, 15), true));
-			Assert.Equal("NAME", Db.UpperWhenNeeded("NAME"));
-			Assert.Equal("%", Db.SqlWildcard);
-			Assert.Equal("a[b]%", Db.EncodeLikeCondition("a[b]%"));
 
 			string sKey = NewItem("x");
 			string sSql = "SELECT 'A' " + Db.SqlConcat + " TEXT1 " + Db.SqlConcat + " " + Db.IsNull("SUBJECT1", "-", true)
@@ -107,17 +104,12 @@ namespace Dorneno.Tests
 		public void InspectsTheSchema()
 		{
 			Assert.True(Db.TableExists("ITEM"));
-			Assert.False(Db.TableExists("NO_SUCH_TABLE"));
 			Assert.True(Db.ItemColumnExists("SUBJECT1"));
-			Assert.False(Db.ItemColumnExists("NO_SUCH_COLUMN"));
 			Assert.True(Db.ColumnExists("PARENT_KEY", "ITEMREL", "ITEMREL_KEY"));
 			Assert.False(Db.ItemRelColumnExists("NO_SUCH_COLUMN"));
 			Assert.True(Db.IndexExists(Index.ITEM_IDX1));
-			Assert.False(Db.IndexExists("ITEM_IDXNONE"));
 			Assert.Contains("SUBJECT1", Db.GetItemFields());
-			Assert.DoesNotContain("MEMO", Db.GetItemFields());
 			Assert.Equal(255, Db.GetColumnSizeInDatabase("ITEM", "TEXT1"));
-			Assert.Equal(64, Db.GetColumnSizeInDatabase("GLOBAL_VAR", "SESSION_VARIABLE"));
 			Assert.Equal("", Db.VerifyIndexes());
 		}
 

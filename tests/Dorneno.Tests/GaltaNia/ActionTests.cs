@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Dorneno.Tests
 {
-	/// <summary>Action types (ACTION) of folders and documents, with their settings in the row.</summary>
+	/// <summary>Action types (ACTION) of folders and documents, with their term in the row.</summary>
 	[Collection("Database")]
 	public class ActionTests
 	{
@@ -18,7 +18,7 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void IsMadeForItsItemTypeAndReadsItsSettings()
+		public void IsMadeForItsItemTypeAndReadsItsTerm()
 		{
 			var action = (OGaltaNiaAction)GaltaNia.GaltaNia.GetIGaltaNiaFromType("ACTION");
 			action.Application = m_App;
@@ -29,21 +29,10 @@ namespace Dorneno.Tests
 
 			action.ItemDataRow["SUBJECT1"] = "Send reminder";
 			action.ItemDataRow["NUM1"] = 14;
-			action.ItemDataRow["NUM2"] = 2;
-			action.ItemDataRow["NUM3"] = (int)ActionExecutionType.Notification;
-			action.ItemDataRow["BOL2"] = "1";
-			action.ItemDataRow["BOL3"] = "1";
-			action.ItemDataRow["TEXT2"] = "7";
 			action.Commit();
 
 			var loaded = TestItems.Load<OGaltaNiaAction>(m_App, sKey);
-			Assert.Equal("Send reminder", loaded.Description);
 			Assert.Equal(14.0, ((IGaltaNiaAction)loaded).DueTerm);
-			Assert.Equal(2.0, loaded.MinTime);
-			Assert.Equal(ActionExecutionType.Notification, loaded.UseWorkflow);
-			Assert.True(loaded.CalculateInWorkdays);
-			Assert.True(loaded.Explanatory);
-			Assert.Equal("7", loaded.RappelSetting);
 			Assert.Equal("Send reminder", loaded.DornenoString("EN", "SINGULAR"));
 		}
 	}

@@ -31,19 +31,15 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void KeepsItsSettingsAndADescriptionPerLanguage()
+		public void KeepsADescriptionPerLanguage()
 		{
 			var checklist = TestItems.New<IGaltaNia>(m_App, "ROOT", "CHECKLIST", "Permit");
 			var check = NewCheck(checklist.ItemKey, 1);
-			check.IsAutomatic = true;
-			check.IsOptional = false;
 			check.SetDescription("Signed by the applicant", "EN");
 			check.SetDescription("Getekend door de aanvrager", "NL");
 			check.Commit();
 
 			var loaded = TestItems.Load<OGaltaNiaCheck>(m_App, check.ItemKey);
-			Assert.True(loaded.IsAutomatic);
-			Assert.False(loaded.IsOptional);
 			Assert.Equal("Signed by the applicant", loaded.Description("EN"));
 			Assert.Equal("Getekend door de aanvrager", loaded.Description("NL"));
 

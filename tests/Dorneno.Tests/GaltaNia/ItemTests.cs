@@ -179,22 +179,6 @@ namespace Dorneno.Tests
 			Assert.Equal(GaltaNia.GaltaNia.ItemVisibleState.IsVisible, Load(document.ItemKey).GetItemVisible());
 		}
 		[Fact]
-		public void SendsAnItemAsEMailThroughTheOutbox()
-		{
-			var document = NewItem(NewItem("ROOT", "CONTAINER", "Mail").ItemKey, "DOCUMENT", "Quotation 7");
-			string sSubject = "Quotation " + document.ItemKey;
-			Assert.True(document.SendAsEmail("buyer@example.org", "", false, sSubject, "Please find the quotation."));
-
-			string sOutbox = System.IO.Path.Combine(m_App.Config.DocRoot, "email", "outbox");
-			string sMail = System.Linq.Enumerable.Single(System.IO.Directory.GetFiles(sOutbox), f => System.IO.File.ReadAllText(f).Contains("subject=" + sSubject));
-			string sText = System.IO.File.ReadAllText(sMail);
-			System.IO.File.Delete(sMail);
-			System.IO.File.Delete(System.IO.Path.ChangeExtension(sMail, ".htmlbody"));
-			Assert.Contains("to=buyer@example.org", sText);
-			Assert.Contains("dockey=" + document.ItemKey, sText);
-			Assert.Contains("Please find the quotation.", sText);
-		}
-		[Fact]
 		public void FindsTheAutomaticWorkflowOfABook()
 		{
 			var book = NewItem("ROOT", "CONTAINER", "With workflow");

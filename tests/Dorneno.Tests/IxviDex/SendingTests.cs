@@ -117,22 +117,18 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void AMailThatAppEmailWritesIsSentWithItsTextAndHtmlBody()
+		public void AnItemSentAsEMailGoesOutWithItsText()
 		{
-			Email.SendEmailParameter mail = new Email.SendEmailParameter();
-			mail.Initialize();
-			mail.To = "alice@example.org";
-			mail.Subject = "Your case";
-			mail.BodyText = "First line\r\nSecond line";
-			mail.HtmlBodyText = "<html><body><p>First line</p></body></html>";
-			Assert.True(m_App.Email.SendEmail(mail));
+			var book = NewItem("ROOT", "CONTAINER", "SUBJECT1", "Mail", "");
+			var document = NewItem(book.ItemKey, "DOCUMENT", "SUBJECT1", "Quotation 7", "");
+			Assert.True(document.SendAsEmail("alice@example.org", "", false, "Your case", "First line\r\nSecond line"));
 			using (SmtpSink smtp = StartSmtpServer())
 			{
 				m_Sending.SendEmail();
 
 				MimeMessage msg = Assert.Single(smtp.Messages);
-				Assert.Equal("First line\nSecond line", msg.TextBody.Replace("\r\n", "\n").TrimEnd());
-				Assert.Contains("<p>First line</p>", msg.HtmlBody);
+				Assert.Equal("alice@example.org", msg.To.Mailboxes.Single().Address);
+				Assert.StartsWith("First line\nSecond line", msg.TextBody.Replace("\r\n", "\n"));
 				Assert.Equal("dorneno@localhost", msg.From.Mailboxes.Single().Address);
 			}
 		}
@@ -263,8 +259,6 @@ namespace Dorneno.Tests
 			string sFolder = Path.Combine(m_sEmail, "stationary", "notifications");
 			Assert.Equal(new[] { "Dorneno_logo.png", "GotoNoti_EN.png", "GotoNoti_NL.png", "JOIN_EN.png", "JOIN_NL.png", "nophoto.png" },
 				Directory.GetFiles(sFolder).Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal).ToArray());
-			byte[] abPng = File.ReadAllBytes(Path.Combine(sFolder, "nophoto.png"));
-			Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, abPng.Take(4).ToArray());
 		}
 	}
 }

@@ -100,12 +100,6 @@ namespace Dorneno.DornenoDoc.Orm.Model
 	/// <summary>The ORM entity of an ITEMREL row.</summary>
 	public class ItemRel : Entity
 	{
-		public string ItemRelKey
-		{
-			get { return GetString("ITEMREL_KEY"); }
-			set { this["ITEMREL_KEY"] = value; }
-		}
-
 		public string ParentKey
 		{
 			get { return GetString("PARENT_KEY"); }
@@ -122,18 +116,6 @@ namespace Dorneno.DornenoDoc.Orm.Model
 		{
 			get { return GetString("PARENT_TYPE"); }
 			set { this["PARENT_TYPE"] = value; }
-		}
-
-		public string ChildType
-		{
-			get { return GetString("CHILD_TYPE"); }
-			set { this["CHILD_TYPE"] = value; }
-		}
-
-		public string RelTypeKey
-		{
-			get { return GetString("RELTYPE_KEY"); }
-			set { this["RELTYPE_KEY"] = value; }
 		}
 
 		public int Sequence
