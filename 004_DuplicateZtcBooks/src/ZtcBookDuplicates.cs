@@ -19,8 +19,8 @@ namespace DuplicateZtcBooks
 	/// Finds the ZTC books (CONTAINER items right under the ZTC root book) that share a name and
 	/// removes all but one of each name. The ZTC mapping names books by the "itemkey" field of
 	/// its entries, in the XML data of the books' metadata items (as App.Item.MappedInZtcDataSet
-	/// reads it): the book kept is the first one (oldest first) that the mapping names, live or
-	/// deleted, else the oldest live one. The other live books of the name are removed, and the
+	/// reads it): the book kept is the first live one (oldest first) that the mapping names, else
+	/// the first deleted one that it names (undeleted), else the oldest live one. The other live books of the name are removed, and the
 	/// mapping entries that name them are pointed at the kept book.
 	/// </summary>
 	internal class ZtcBookDuplicates
