@@ -708,17 +708,16 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// Stores a copy of a file as a version file (in the file's folder tree); with bMove the
-		/// original goes. The folder of the version is made when missing.
+		/// Stores a copy of a file as a version file (in the file's folder tree); the file itself
+		/// stays, also when it is the client's own file (bFromClient). The folder of the version is
+		/// made when missing.
 		/// </summary>
-		public static void SendCallToCreateVersionFile(string sSourceFile, string sVersionFile, bool bOverwrite, bool bMove, App app)
+		public static void SendCallToCreateVersionFile(string sSourceFile, string sVersionFile, bool bOverwrite, bool bFromClient, App app)
 		{
 			string sFolder = Path.GetDirectoryName(sVersionFile);
 			if (!string.IsNullOrEmpty(sFolder) && !DornenoFso.DirectoryExists(sFolder))
 				DornenoFso.CreateDirectory(sFolder);
 			DornenoFso.CopyFile(sSourceFile, sVersionFile, bOverwrite);
-			if (bMove)
-				DornenoFso.DeleteFile(sSourceFile);
 		}
 
 		/// <summary>

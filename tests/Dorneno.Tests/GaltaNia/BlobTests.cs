@@ -124,7 +124,9 @@ namespace Dorneno.Tests
 			var blob = NewBlob(NewDocument("versions").ItemKey, m_Temp.File("plan.txt", "May"));
 
 			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan2.txt", "June"), true));
-			Assert.True(Load(blob.ItemKey).Update(m_Temp.File("plan3.txt", "Third"), true));
+			string sThird = m_Temp.File("plan3.txt", "Third");
+			Assert.True(Load(blob.ItemKey).Update(sThird, true));
+			Assert.True(File.Exists(sThird));		// the caller's own file stays
 
 			var loaded = Load(blob.ItemKey);
 			Assert.Equal("Third", File.ReadAllText(loaded.GetFileName()));
