@@ -127,7 +127,7 @@ namespace Dorneno.DornenoApp
 		{
 			if (string.IsNullOrEmpty(sBookKey))
 				return false;
-			return Conn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = " + Enc(sBookKey) + " AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL") > 0;
+			return Conn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = {0} AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL", sBookKey)) > 0;
 		}
 
 		/// <summary>
@@ -150,7 +150,7 @@ namespace Dorneno.DornenoApp
 				if (sRoot.Length == 0)
 					return false;
 				DataSet ds = new DataSet();
-				Conn.SqlQuery("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Enc(sRoot) + " AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL", ds, "ITEM");
+				Conn.SqlQuery(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = {0} AND ITEMTYPE_KEY = 'CONTAINER' AND ITEM_DELETED IS NULL", sRoot), ds, "ITEM");
 				foreach (DataRow dr in ds.Tables[0].Rows)
 				{
 					IGaltaNiaContainer book = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), m_App, "CONTAINER") as IGaltaNiaContainer;
@@ -327,7 +327,7 @@ namespace Dorneno.DornenoApp
 		/// <summary>The value of an ITEM column of an item, trimmed; empty when there is none.</summary>
 		public string QueryField(string sFieldName, string sItemKey)
 		{
-			return Conn.SqlFirstString("SELECT " + DornenoGlobal.GetSafeSqlSymbolList(sFieldName) + " FROM ITEM WHERE ITEM_KEY = " + Enc(sItemKey)).Trim();
+			return Conn.SqlFirstString(m_App.SqlCommand("SELECT " + DornenoGlobal.GetSafeSqlSymbolList(sFieldName) + " FROM ITEM WHERE ITEM_KEY = {0}", sItemKey)).Trim();
 		}
 
 		/// <summary>The value of a numeric ITEM column of an item; 0 when there is none.</summary>
@@ -345,15 +345,14 @@ namespace Dorneno.DornenoApp
 		public bool UpdateItemField(string sItemKey, string sFieldName, string sValue)
 		{
 			string sField = DornenoGlobal.GetSafeSqlSymbolList(sFieldName);
-			string sSqlValue;
+			object oValue;
 			if (string.IsNullOrEmpty(sValue))
-				sSqlValue = "NULL";
+				oValue = null;
 			else if (App.ItemFieldType(sField) == App.FieldType.FIELD_TYPE_NUMERIC)
-				sSqlValue = decimal.Parse(sValue, System.Globalization.CultureInfo.InvariantCulture).ToString(System.Globalization.CultureInfo.InvariantCulture);
+				oValue = decimal.Parse(sValue, System.Globalization.CultureInfo.InvariantCulture);
 			else
-				sSqlValue = Enc(sValue);
-			return Conn.SqlExec("UPDATE ITEM SET " + sField + " = " + sSqlValue + ", ITEM_TIMESTAMP = " + Enc(NewTimestamp()) +
-				" WHERE ITEM_KEY = " + Enc(sItemKey)) > 0;
+				oValue = sValue;
+			return Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET " + sField + " = {0}, ITEM_TIMESTAMP = {1} WHERE ITEM_KEY = {2}", oValue, NewTimestamp(), sItemKey)) > 0;
 		}
 
 		/// <summary>
@@ -420,7 +419,7 @@ namespace Dorneno.DornenoApp
 		/// <summary>True when the item is there (and, with bNotDeleted, not deleted).</summary>
 		public bool ItemExists(string sItemKey, bool bNotDeleted)
 		{
-			return Conn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = " + Enc(sItemKey) + (bNotDeleted ? " AND ITEM_DELETED IS NULL" : string.Empty)) > 0;
+			return Conn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = {0}" + (bNotDeleted ? " AND ITEM_DELETED IS NULL" : string.Empty), sItemKey)) > 0;
 		}
 
 		public bool ItemExistsOrDeleted(string sItemKey)
@@ -435,7 +434,7 @@ namespace Dorneno.DornenoApp
 
 		public void SetItemTimeStamp(string sItemKey, string sTimestamp)
 		{
-			Conn.SqlExec("UPDATE ITEM SET ITEM_TIMESTAMP = " + Enc(sTimestamp) + " WHERE ITEM_KEY = " + Enc(sItemKey));
+			Conn.SqlExec(m_App.SqlCommand("UPDATE ITEM SET ITEM_TIMESTAMP = {0} WHERE ITEM_KEY = {1}", sTimestamp, sItemKey));
 		}
 
 		/// <summary>The name of a book (TEXT1 of the container).</summary>
@@ -457,7 +456,7 @@ namespace Dorneno.DornenoApp
 			string sKey = sBookKey;
 			while (sKey.Length > 0 && hsSeen.Add(sKey))
 			{
-				DataRow dr = Conn.SqlFirstRow("SELECT TEXT1, ITEMTYPE_KEY, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY = " + Enc(sKey));
+				DataRow dr = Conn.SqlFirstRow(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT TEXT1, ITEMTYPE_KEY, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY = {0}", sKey) });
 				if (dr == null || string.Compare(DornenoGlobal.ConvertNullAndTrim(dr["ITEMTYPE_KEY"]), "CONTAINER", true) != 0)
 					break;
 				lstNames.Insert(0, DornenoGlobal.ConvertNullAndTrim(dr["TEXT1"]));
@@ -486,7 +485,7 @@ namespace Dorneno.DornenoApp
 			HashSet<string> hsSeen = new HashSet<string>();
 			while (sKey.Length > 0 && hsSeen.Add(sKey))
 			{
-				DataRow dr = Conn.SqlFirstRow("SELECT ITEMTYPE_KEY, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY = " + Enc(sKey));
+				DataRow dr = Conn.SqlFirstRow(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT ITEMTYPE_KEY, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY = {0}", sKey) });
 				if (dr == null)
 				{
 					sKey = string.Empty;
@@ -506,9 +505,9 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public string FindChildItem(string sParentKey, string sChildType, string sCondition, bool bIncludeDeleted)
 		{
-			return Conn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Enc(sParentKey) + " AND ITEMTYPE_KEY = " + Enc(sChildType) +
-				(string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition + ")") +
-				(bIncludeDeleted ? string.Empty : " AND ITEM_DELETED IS NULL") + " ORDER BY ITEM_KEY");
+			return Conn.SqlFirstString(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = {0} AND ITEMTYPE_KEY = {1}" +
+				(string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition.Replace("{", "{{").Replace("}", "}}") + ")") +
+				(bIncludeDeleted ? string.Empty : " AND ITEM_DELETED IS NULL") + " ORDER BY ITEM_KEY", sParentKey, sChildType));
 		}
 
 		/// <summary>
@@ -517,13 +516,13 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public string FindParentItem(string sItemKey, string sParentType, string sBookKey, string sCondition)
 		{
-			string sWhere = " WHERE P.ITEMTYPE_KEY = " + Enc(sParentType) + " AND P.ITEM_DELETED IS NULL" +
-				(string.IsNullOrEmpty(sBookKey) ? string.Empty : " AND P.IT_PARENT_KEY = " + Enc(sBookKey)) +
-				(string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition + ")");
-			string sKey = Conn.SqlFirstString("SELECT P.ITEM_KEY FROM ITEM P" + sWhere + " AND P.ITEM_KEY IN (SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = " +
-				Enc(sItemKey) + " AND ITEMREL_DELETED IS NULL)");
+			string sWhere = " WHERE P.ITEMTYPE_KEY = {0} AND P.ITEM_DELETED IS NULL" +
+				(string.IsNullOrEmpty(sBookKey) ? string.Empty : " AND P.IT_PARENT_KEY = {1}") +
+				(string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition.Replace("{", "{{").Replace("}", "}}") + ")");
+			string sKey = Conn.SqlFirstString(m_App.SqlCommand("SELECT P.ITEM_KEY FROM ITEM P" + sWhere + " AND P.ITEM_KEY IN (SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {2}" +
+				" AND ITEMREL_DELETED IS NULL)", sParentType, sBookKey, sItemKey));
 			if (sKey.Length == 0)
-				sKey = Conn.SqlFirstString("SELECT P.ITEM_KEY FROM ITEM P" + sWhere + " ORDER BY P.ITEM_KEY");
+				sKey = Conn.SqlFirstString(m_App.SqlCommand("SELECT P.ITEM_KEY FROM ITEM P" + sWhere + " ORDER BY P.ITEM_KEY", sParentType, sBookKey));
 			return sKey;
 		}
 
@@ -543,8 +542,8 @@ namespace Dorneno.DornenoApp
 			else if (string.Compare(sType, "CONTACT", true) == 0)
 			{
 				sContactKey = diLinked.ItemKey;
-				sAddressKey = Conn.SqlFirstString("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = " + Enc(sContactKey) +
-					" AND PARENT_TYPE = 'ADDRESS' AND ITEMREL_DELETED IS NULL ORDER BY PARENT_KEY");
+				sAddressKey = Conn.SqlFirstString(m_App.SqlCommand("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {0}" +
+					" AND PARENT_TYPE = 'ADDRESS' AND ITEMREL_DELETED IS NULL ORDER BY PARENT_KEY", sContactKey));
 				if (sAddressKey.Length == 0 && string.Compare(GetItemType(GetItemParent(sContactKey)), "ADDRESS", true) == 0)
 					sAddressKey = GetItemParent(sContactKey);
 			}
@@ -554,8 +553,8 @@ namespace Dorneno.DornenoApp
 		/// <summary>The contacts linked below an address.</summary>
 		public string[] FindLinkedContactsForAddress(IGaltaNia diLinked, string sAddressKey)
 		{
-			return QueryKeys("SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = " + Enc(sAddressKey) +
-				" AND CHILD_TYPE = 'CONTACT' AND ITEMREL_DELETED IS NULL ORDER BY CHILD_KEY");
+			return QueryKeys(m_App.SqlCommand("SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY = {0}" +
+				" AND CHILD_TYPE = 'CONTACT' AND ITEMREL_DELETED IS NULL ORDER BY CHILD_KEY", sAddressKey));
 		}
 
 		/// <summary>False when the addressee has died (DATE_DECEASED of the address is set).</summary>
@@ -570,7 +569,7 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public string GetFullNameFromUserName(string sUserName)
 		{
-			string sFullName = Conn.SqlFirstString("SELECT I.TEXT1 FROM DORNENO_USER U, ITEM I WHERE I.ITEM_KEY = U.ITEM_KEY AND U.USER_KEY = " + Enc(sUserName)).Trim();
+			string sFullName = Conn.SqlFirstString(m_App.SqlCommand("SELECT I.TEXT1 FROM DORNENO_USER U, ITEM I WHERE I.ITEM_KEY = U.ITEM_KEY AND U.USER_KEY = {0}", sUserName)).Trim();
 			return sFullName.Length > 0 ? sFullName : sUserName;
 		}
 
@@ -609,10 +608,10 @@ namespace Dorneno.DornenoApp
 			return string.Join(Environment.NewLine, lines);
 		}
 
-		private string[] QueryKeys(string sSql)
+		private string[] QueryKeys(IDbCommand cmd)
 		{
 			DataSet ds = new DataSet();
-			Conn.SqlQuery(sSql, ds, "KEYS");
+			Conn.SqlQuery(cmd, ds, "KEYS");
 			return ds.Tables["KEYS"].Rows.Cast<DataRow>().Select(dr => DornenoGlobal.ConvertNullAndTrim(dr[0])).ToArray();
 		}
 
@@ -648,7 +647,7 @@ namespace Dorneno.DornenoApp
 			string sMemo;
 			if (MemoCache.TryGet(sItemKey, sTimestamp, out sMemo))
 				return sMemo;
-			DataRow dr = Conn.SqlFirstRow("SELECT MEMO FROM ITEM WHERE ITEM_KEY = " + Enc(sItemKey));
+			DataRow dr = Conn.SqlFirstRow(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT MEMO FROM ITEM WHERE ITEM_KEY = {0}", sItemKey) });
 			sMemo = dr == null ? string.Empty : Convert.ToString(dr["MEMO"]);
 			MemoCache.Add(sItemKey, sTimestamp, sMemo);
 			return sMemo;
@@ -995,21 +994,21 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public bool ItemRelExists(string sParentKey, string sChildKey, string sParentType, string sChildType, string sRelType)
 		{
-			string sSql = "SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY = " + Enc(sParentKey) + " AND CHILD_KEY = " + Enc(sChildKey) + " AND ITEMREL_DELETED IS NULL";
+			string sSql = "SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY = {0} AND CHILD_KEY = {1} AND ITEMREL_DELETED IS NULL";
 			if (!string.IsNullOrEmpty(sParentType))
-				sSql += " AND PARENT_TYPE = " + Enc(sParentType);
+				sSql += " AND PARENT_TYPE = {2}";
 			if (!string.IsNullOrEmpty(sChildType))
-				sSql += " AND CHILD_TYPE = " + Enc(sChildType);
+				sSql += " AND CHILD_TYPE = {3}";
 			if (!string.IsNullOrEmpty(sRelType))
-				sSql += " AND RELTYPE_KEY = " + Enc(sRelType);
-			return Conn.SqlFirstNum(sSql) > 0;
+				sSql += " AND RELTYPE_KEY = {4}";
+			return Conn.SqlFirstNum(m_App.SqlCommand(sSql, sParentKey, sChildKey, sParentType, sChildType, sRelType)) > 0;
 		}
 
 		/// <summary>The parent of a type that an item is linked below with a relation type; empty when none.</summary>
 		public string GetRelParentKey(string sChildKey, string sParentType, string sRelType)
 		{
-			return Conn.SqlFirstString("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = " + Enc(sChildKey) + " AND PARENT_TYPE = " + Enc(sParentType) +
-				" AND RELTYPE_KEY = " + Enc(sRelType) + " AND ITEMREL_DELETED IS NULL ORDER BY PARENT_KEY");
+			return Conn.SqlFirstString(m_App.SqlCommand("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {0} AND PARENT_TYPE = {1}" +
+				" AND RELTYPE_KEY = {2} AND ITEMREL_DELETED IS NULL ORDER BY PARENT_KEY", sChildKey, sParentType, sRelType));
 		}
 
 		public int CountChildren(string sParentKey, string sChildType)
@@ -1024,12 +1023,16 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public int CountChildren(string sParentKey, string sChildType, string sRelTypes, string sCharFilter)
 		{
-			StringBuilder sbSql = new StringBuilder("SELECT COUNT(*) FROM ITEMREL R, ITEM I WHERE I.ITEM_KEY = R.CHILD_KEY AND R.PARENT_KEY = ");
-			sbSql.Append(Enc(sParentKey)).Append(" AND R.CHILD_TYPE = ").Append(Enc(sChildType)).Append(" AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL");
+			StringBuilder sbSql = new StringBuilder("SELECT COUNT(*) FROM ITEMREL R, ITEM I WHERE I.ITEM_KEY = R.CHILD_KEY AND R.PARENT_KEY = {0}");
+			sbSql.Append(" AND R.CHILD_TYPE = {1} AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL");
 			AppendRelTypes(sbSql, sRelTypes);
+			string sLike = string.Empty;
 			if (!string.IsNullOrEmpty(sCharFilter) && string.Compare(sCharFilter, "all", true) != 0)
-				sbSql.Append(" AND ").Append(Conn.UpperWhenNeeded("I.TEXT1")).Append(" LIKE ").Append(Enc(sCharFilter.ToUpper() + Conn.SqlWildcard));
-			return Conn.SqlFirstNum(sbSql.ToString());
+			{
+				sbSql.Append(" AND ").Append(Conn.UpperWhenNeeded("I.TEXT1")).Append(" LIKE {2}");
+				sLike = sCharFilter.ToUpper() + Conn.SqlWildcard;
+			}
+			return Conn.SqlFirstNum(m_App.SqlCommand(sbSql.ToString(), sParentKey, sChildType, sLike));
 		}
 
 		/// <summary>
@@ -1040,8 +1043,8 @@ namespace Dorneno.DornenoApp
 		{
 			if (!bOwnChildrenOnly)
 				return CountChildren(sParentKey, sChildType, string.Empty, string.Empty);
-			return Conn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = " + Enc(sParentKey) + " AND ITEMTYPE_KEY = " + Enc(sChildType) +
-				" AND ITEM_DELETED IS NULL");
+			return Conn.SqlFirstNum(m_App.SqlCommand("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = {0} AND ITEMTYPE_KEY = {1}" +
+				" AND ITEM_DELETED IS NULL", sParentKey, sChildType));
 		}
 
 		public bool HasChildren(string sItemKey, string sChildType)
@@ -1062,17 +1065,17 @@ namespace Dorneno.DornenoApp
 		/// <summary>True when the item is linked below an item of the type (with one of the relation types).</summary>
 		public bool HasParents(string sItemKey, string sParentType, string sRelTypes)
 		{
-			StringBuilder sbSql = new StringBuilder("SELECT COUNT(*) FROM ITEMREL R WHERE R.CHILD_KEY = ");
-			sbSql.Append(Enc(sItemKey)).Append(" AND R.PARENT_TYPE = ").Append(Enc(sParentType)).Append(" AND R.ITEMREL_DELETED IS NULL");
+			StringBuilder sbSql = new StringBuilder("SELECT COUNT(*) FROM ITEMREL R WHERE R.CHILD_KEY = {0}");
+			sbSql.Append(" AND R.PARENT_TYPE = {1} AND R.ITEMREL_DELETED IS NULL");
 			AppendRelTypes(sbSql, sRelTypes);
-			return Conn.SqlFirstNum(sbSql.ToString()) > 0;
+			return Conn.SqlFirstNum(m_App.SqlCommand(sbSql.ToString(), sItemKey, sParentType)) > 0;
 		}
 
 		private void AppendRelTypes(StringBuilder sbSql, string sRelTypes)
 		{
 			string[] asRelTypes = (sRelTypes ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 			if (asRelTypes.Length > 0)
-				sbSql.Append(" AND R.RELTYPE_KEY IN (").Append(string.Join(", ", asRelTypes.Select(Enc))).Append(")");
+				sbSql.Append(" AND R.RELTYPE_KEY IN (").Append(string.Join(", ", asRelTypes.Select(Enc)).Replace("{", "{{").Replace("}", "}}")).Append(")");
 		}
 
 		/// <summary>
@@ -1109,8 +1112,8 @@ namespace Dorneno.DornenoApp
 		/// <summary>The books (containers) that hold items of a type, as an SQL list of keys ("'K1', 'K2'").</summary>
 		public string GetBookKeysForSql(string sItemType, string sTableAlias)
 		{
-			string[] asKeys = QueryKeys("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND ITEMTYPE_KEY2 = " + Enc(sItemType) +
-				" AND ITEM_DELETED IS NULL ORDER BY ITEM_KEY");
+			string[] asKeys = QueryKeys(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND ITEMTYPE_KEY2 = {0}" +
+				" AND ITEM_DELETED IS NULL ORDER BY ITEM_KEY", sItemType));
 			return asKeys.Length == 0 ? Enc(string.Empty) : string.Join(", ", asKeys.Select(Enc));
 		}
 
@@ -1130,8 +1133,8 @@ namespace Dorneno.DornenoApp
 				string sKey = qBooks.Dequeue();
 				if (!hsSeen.Add(sKey))
 					continue;
-				foreach (string sSubKey in QueryKeys("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND IT_PARENT_KEY = " + Enc(sKey) +
-					" AND ITEM_DELETED IS NULL" + (string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition + ")")))
+				foreach (string sSubKey in QueryKeys(m_App.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND IT_PARENT_KEY = {0}" +
+					" AND ITEM_DELETED IS NULL" + (string.IsNullOrEmpty(sCondition) ? string.Empty : " AND (" + sCondition.Replace("{", "{{").Replace("}", "}}") + ")"), sKey)))
 				{
 					if (string.Compare(sSubKey, sItemKey, true) != 0)
 						lstKeys.Add(sSubKey);
@@ -1147,10 +1150,10 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public void ShowRelatedCaseTypes(string sItemKey, string sRelTypes, ref string sItemKeys, ref string sCaseTypeKeys)
 		{
-			StringBuilder sbSql = new StringBuilder("SELECT R.CHILD_KEY FROM ITEMREL R WHERE R.PARENT_KEY = ");
-			sbSql.Append(Enc(sItemKey)).Append(" AND R.ITEMREL_DELETED IS NULL");
+			StringBuilder sbSql = new StringBuilder("SELECT R.CHILD_KEY FROM ITEMREL R WHERE R.PARENT_KEY = {0}");
+			sbSql.Append(" AND R.ITEMREL_DELETED IS NULL");
 			AppendRelTypes(sbSql, sRelTypes.Replace(',', '|'));
-			string[] asKeys = QueryKeys(sbSql.Append(" ORDER BY R.CHILD_KEY").ToString());
+			string[] asKeys = QueryKeys(m_App.SqlCommand(sbSql.Append(" ORDER BY R.CHILD_KEY").ToString(), sItemKey));
 			sItemKeys = string.Join(",", asKeys.Select(Enc));
 			sCaseTypeKeys = string.Join(",", asKeys);
 		}
@@ -1288,15 +1291,15 @@ namespace Dorneno.DornenoApp
 		/// <summary>The row of an external contact system (KCS_SYSTEM) by its code; null when there is none.</summary>
 		public DataRow GetSystemDataRowByCode(string sSystemCode)
 		{
-			return Conn.SqlFirstRow("SELECT * FROM KCS_SYSTEM WHERE SYSTEM_CODE = " + Enc(sSystemCode));
+			return Conn.SqlFirstRow(new SqlCommandParam { DbCommand = m_App.SqlCommand("SELECT * FROM KCS_SYSTEM WHERE SYSTEM_CODE = {0}", sSystemCode) });
 		}
 
 		/// <summary>The entity definitions of an external system for the type of an item.</summary>
 		public DataRow[] GetEntityDefinitionRows(IGaltaNia item, string sSystemKey)
 		{
 			DataSet ds = new DataSet();
-			Conn.SqlQuery("SELECT * FROM KCS_ENTITYDEFINITION WHERE SYSTEM_KEY = " + Enc(sSystemKey) + " AND ITEMTYPE_KEY = " + Enc(item.ItemType) +
-				" ORDER BY ENTITYTYPE_KEY", ds, "KCS_ENTITYDEFINITION");
+			Conn.SqlQuery(m_App.SqlCommand("SELECT * FROM KCS_ENTITYDEFINITION WHERE SYSTEM_KEY = {0} AND ITEMTYPE_KEY = {1}" +
+				" ORDER BY ENTITYTYPE_KEY", sSystemKey, item.ItemType), ds, "KCS_ENTITYDEFINITION");
 			return ds.Tables["KCS_ENTITYDEFINITION"].Rows.Cast<DataRow>().ToArray();
 		}
 
@@ -1325,8 +1328,8 @@ namespace Dorneno.DornenoApp
 		{
 			if (!bIncludeDeleted)
 				return GetRelParentKey(sChildKey, sParentType, sRelType);
-			return Conn.SqlFirstString("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = " + Enc(sChildKey) + " AND PARENT_TYPE = " + Enc(sParentType) +
-				" AND RELTYPE_KEY = " + Enc(sRelType) + " ORDER BY ITEMREL_DELETED, PARENT_KEY");
+			return Conn.SqlFirstString(m_App.SqlCommand("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY = {0} AND PARENT_TYPE = {1}" +
+				" AND RELTYPE_KEY = {2} ORDER BY ITEMREL_DELETED, PARENT_KEY", sChildKey, sParentType, sRelType));
 		}
 
 		/// <summary>The number of live items of a type linked below an item by the relation type.</summary>

@@ -53,28 +53,29 @@ namespace Dorneno.DornenoApp
 			string sParentKey = bMainIsParent ? sMainKey : sRelatedKey;
 			string sChildKey = bMainIsParent ? sRelatedKey : sMainKey;
 
-			string sRelWhere = " WHERE PARENT_KEY = " + db.SqlEncode(sParentKey) + " AND CHILD_KEY = " + db.SqlEncode(sChildKey) +
-				(sRelType.Length > 0 ? " AND RELTYPE_KEY = " + db.SqlEncode(sRelType) : string.Empty) + " AND ITEMREL_DELETED IS NULL";
-			string sItemRelKey = db.SqlFirstString("SELECT ITEMREL_KEY FROM ITEMREL" + sRelWhere);
+			string sRelWhere = " WHERE PARENT_KEY = {0} AND CHILD_KEY = {1}" +
+				(sRelType.Length > 0 ? " AND RELTYPE_KEY = {2}" : string.Empty) + " AND ITEMREL_DELETED IS NULL";
+			string sItemRelKey = db.SqlFirstString(app.SqlCommand("SELECT ITEMREL_KEY FROM ITEMREL" + sRelWhere, sParentKey, sChildKey, sRelType));
 			if (sItemRelKey.Length == 0)
 			{
 				sItemRelKey = NewKey();
-				db.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, CHILD_KEY, PARENT_TYPE, CHILD_TYPE, RELTYPE_KEY) VALUES (" +
-					db.SqlEncode(sItemRelKey) + ", " + db.SqlEncode(sParentKey) + ", " + db.SqlEncode(sChildKey) + ", " +
-					db.SqlEncode(app.Item.GetItemType(sParentKey)) + ", " + db.SqlEncode(app.Item.GetItemType(sChildKey)) + ", " + db.SqlEncode(sRelType) + ")");
+				string sParentType = app.Item.GetItemType(sParentKey);
+				string sChildType = app.Item.GetItemType(sChildKey);
+				db.SqlExec(app.SqlCommand("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, CHILD_KEY, PARENT_TYPE, CHILD_TYPE, RELTYPE_KEY) VALUES ({0}, {1}, {2}, {3}, {4}, {5})",
+					sItemRelKey, sParentKey, sChildKey, sParentType.Length > 0 ? sParentType : null, sChildType.Length > 0 ? sChildType : null, sRelType.Length > 0 ? sRelType : null));
 			}
 
-			string sExtKey = db.SqlFirstString("SELECT ITEMREL_EXTENSION_KEY FROM ITEMREL WHERE ITEMREL_KEY = " + db.SqlEncode(sItemRelKey));
+			string sExtKey = db.SqlFirstString(app.SqlCommand("SELECT ITEMREL_EXTENSION_KEY FROM ITEMREL WHERE ITEMREL_KEY = {0}", sItemRelKey));
 			if (sExtKey.Length == 0)
 			{
 				sExtKey = NewKey();
-				db.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, TEXT1, ITEM_CREATED) VALUES (" + db.SqlEncode(sExtKey) + ", " +
-					db.SqlEncode(ExtensionItemType) + ", " + db.SqlEncode(sRelatedKey) + ", " + db.SqlEncode(sRoleKey) + ", " + db.DateToSql(DateTime.Now, true) + ")");
-				db.SqlExec("UPDATE ITEMREL SET ITEMREL_EXTENSION_KEY = " + db.SqlEncode(sExtKey) + " WHERE ITEMREL_KEY = " + db.SqlEncode(sItemRelKey));
+				db.SqlExec(app.SqlCommand("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, TEXT1, ITEM_CREATED) VALUES ({0}, {1}, {2}, {3}, {4})",
+					sExtKey, ExtensionItemType, sRelatedKey, sRoleKey, DateTime.Now));
+				db.SqlExec(app.SqlCommand("UPDATE ITEMREL SET ITEMREL_EXTENSION_KEY = {0} WHERE ITEMREL_KEY = {1}", sExtKey, sItemRelKey));
 			}
 			else
 			{
-				db.SqlExec("UPDATE ITEM SET TEXT1 = " + db.SqlEncode(sRoleKey) + " WHERE ITEM_KEY = " + db.SqlEncode(sExtKey));
+				db.SqlExec(app.SqlCommand("UPDATE ITEM SET TEXT1 = {0} WHERE ITEM_KEY = {1}", sRoleKey, sExtKey));
 			}
 			app.Item.SetItemTimeStamp(sMainKey);
 			return true;
