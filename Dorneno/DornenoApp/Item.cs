@@ -564,12 +564,12 @@ namespace Dorneno.DornenoApp
 		}
 
 		/// <summary>
-		/// The full name of a user (TEXT1 of the user's item in DORNENO_USER); the user name
-		/// itself when the user has no item.
+		/// The full name of a user (of the user's USRINFO item, as DornenoUser reads it); the user
+		/// name itself when the user has no item.
 		/// </summary>
 		public string GetFullNameFromUserName(string sUserName)
 		{
-			string sFullName = Conn.SqlFirstString(m_App.SqlCommand("SELECT I.TEXT1 FROM DORNENO_USER U, ITEM I WHERE I.ITEM_KEY = U.ITEM_KEY AND U.USER_KEY = {0}", sUserName)).Trim();
+			string sFullName = new DornenoUser(m_App, sUserName).FullName;
 			return sFullName.Length > 0 ? sFullName : sUserName;
 		}
 

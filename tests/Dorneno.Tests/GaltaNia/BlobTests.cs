@@ -161,10 +161,17 @@ namespace Dorneno.Tests
 		[Fact]
 		public void LocksAndUnlocksAFile()
 		{
-			var blob = NewBlob(NewDocument("locks").ItemKey, m_Temp.File("memo.txt", "x"));
+			var document = NewDocument("locks");
+			var blob = NewBlob(document.ItemKey, m_Temp.File("memo.txt", "x"));
+			var anna = TestItems.New<IGaltaNiaUser>(m_App, "USERMENU", "USRINFO", "Anna");
+			anna.ItemDataRow["TEXT7"] = "anna";
+			anna.ItemDataRow["FIRSTNAME"] = "Anna";
+			anna.ItemDataRow["SURNAME"] = "Jansen";
+			anna.Commit();
 
 			Assert.True(blob.Lock("anna", DateTime.Now));
 			Assert.Equal("anna", Load(blob.ItemKey).LockedBy);
+			Assert.Equal("memo.txt is checked out by Anna Jansen", document.GetCheckOutAlert().Trim());
 			Assert.False(Load(blob.ItemKey).Lock("piet", DateTime.Now));
 			Assert.True(Load(blob.ItemKey).Unlock("piet"));
 			Assert.Equal("anna", Load(blob.ItemKey).LockedBy);
