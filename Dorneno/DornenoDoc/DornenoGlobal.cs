@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using System.Xml.Xsl;
+using DocumentFormat.OpenXml.Packaging;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.GaltaNia;
@@ -733,12 +734,23 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// True when a file holds Office content controls that item data can fill. Stand-in: Office
-		/// content controls are not handled here, so no file is one.
+		/// True when a file is a Word (Open XML) document (.docx, .docm, .dotx, .dotm) with named
+		/// content controls that item data can fill.
 		/// </summary>
 		public static bool IsValidContentControlFile(string sFileName, App app, IGaltaNiaBlob blob)
 		{
-			return false;
+			if (DornenoTemplateFile.GetInstance(Path.GetExtension(sFileName), true) == null || !File.Exists(sFileName))
+				return false;
+			try
+			{
+				using (WordprocessingDocument doc = WordprocessingDocument.Open(sFileName, false))
+					return DornenoOpenXmlContentControlTemplate.ContentControls(doc).Count > 0;
+			}
+			catch (Exception e) when (e is OpenXmlPackageException || e is IOException || e is FormatException)
+			{
+				Trace.WriteLine(sFileName + " is no Word document: " + e.Message);
+				return false;
+			}
 		}
 
 		/// <summary>A new attribute of xd with the value as text (dates as yyyy-MM-ddTHH:mm:ss).</summary>

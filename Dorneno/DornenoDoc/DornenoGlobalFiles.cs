@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -203,13 +204,22 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// Content controls through the blob: see the other IsValidContentControlFile (a stand-in;
-		/// no file is one, so blob is null).
+		/// The other IsValidContentControlFile, for the file of a live blob item (the BLOB whose
+		/// file sFileName is, found by its name, SUBJECT2); false and a null blob when no blob has it.
 		/// </summary>
 		public static bool IsValidContentControlFile(string sFileName, App app, out IGaltaNiaBlob blob)
 		{
 			blob = null;
-			return IsValidContentControlFile(sFileName, app, blob);
+			DataSet ds = new DataSet();
+			app.DataConn.SqlQuery(app.SqlCommand("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND ITEM_DELETED IS NULL AND "
+				+ app.DataConn.UpperWhenNeeded("SUBJECT2") + " = {0}", Path.GetFileName(sFileName).ToUpper()), ds, "ITEM");
+			foreach (DataRow dr in ds.Tables["ITEM"].Rows)
+			{
+				IGaltaNiaBlob candidate = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(dr["ITEM_KEY"].ToString(), app, "BLOB") as IGaltaNiaBlob;
+				if (candidate != null && string.Compare(Path.GetFullPath(candidate.FileName), Path.GetFullPath(sFileName), StringComparison.Ordinal) == 0)
+					blob = candidate;
+			}
+			return blob != null && IsValidContentControlFile(sFileName, app, blob);
 		}
 	}
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using DocumentFormat.OpenXml.CustomProperties;
+using DocumentFormat.OpenXml.Packaging;
 using Dorneno.DornenoApp;
 using Dorneno.GaltaNia;
 
@@ -7,8 +9,6 @@ namespace Dorneno.DornenoDoc
 {
 	/// <summary>
 	/// Merges item data into documents: the data of a merge row, with the fields of a profile.
-	/// The document side (Office content controls, custom document properties) is a stand-in:
-	/// it is not handled here.
 	/// </summary>
 	public partial class DornenoMerge
 	{
@@ -46,11 +46,24 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// Adds the custom document properties of the document to the merge row. Stand-in:
-		/// document properties are not read here, so the row stays as it is.
+		/// Adds the custom document properties of the Word document to the merge row, as columns
+		/// named after them (through RemoveMacroFromMergeField); a column that is there stays.
 		/// </summary>
 		public void AddCustomPropFieldsToMergeData(string sFileName, DataRow drMergeData, IGaltaNia item)
 		{
+			using (WordprocessingDocument doc = WordprocessingDocument.Open(sFileName, false))
+			{
+				if (doc.CustomFilePropertiesPart == null)
+					return;
+				foreach (CustomDocumentProperty prop in doc.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>())
+				{
+					string sField = RemoveMacroFromMergeField(prop.Name);
+					if (sField.Length == 0 || drMergeData.Table.Columns.Contains(sField))
+						continue;
+					drMergeData.Table.Columns.Add(sField, typeof(string));
+					drMergeData[sField] = prop.InnerText;
+				}
+			}
 		}
 	}
 }

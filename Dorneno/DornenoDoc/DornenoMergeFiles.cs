@@ -1,12 +1,13 @@
-using System.Collections;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
 using Dorneno.GaltaNia;
 
-// Stand-in of the mail merge of the word processor: merging copies the template file as it is
-// (its fields are not filled); the merge data is collected and written as XML for a merge on
-// the user's computer, and the fields of template blocks are filled from it.
+// The mail merge of the word processor is not here: merging fills the content controls of a Word
+// (Open XML) template and copies other template files as they are; the merge data is collected and
+// written as XML for a merge on the user's computer, and the fields of template blocks are filled from it.
 namespace Dorneno.DornenoDoc
 {
 	public partial class DornenoMerge
@@ -101,14 +102,27 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// Makes the file sTargetFile from the template. Stand-in: no word processor merges here,
-		/// so the template file is copied as it is.
+		/// Makes the file sTargetFile from the template: a Word (Open XML) template becomes a
+		/// document (.dotx a .docx, .dotm a .docm) whose content controls hold the merge data;
+		/// other template files are copied as they are (no word processor merges here).
 		/// </summary>
 		public void Merge(string sTargetFile)
 		{
 			GaltaNiaTemplate template = m_Template as GaltaNiaTemplate;
-			if (template != null && File.Exists(template.TemplateFilePath))
-				File.Copy(template.TemplateFilePath, sTargetFile, true);
+			if (template == null || !File.Exists(template.TemplateFilePath))
+				return;
+			File.Copy(template.TemplateFilePath, sTargetFile, true);
+			DornenoOpenXmlContentControlTemplate ccTemplate = DornenoTemplateFile.GetInstance(Path.GetExtension(template.TemplateFilePath), true) as DornenoOpenXmlContentControlTemplate;
+			if (ccTemplate == null)
+				return;
+			using (WordprocessingDocument doc = WordprocessingDocument.Open(sTargetFile, true))
+			{
+				if (doc.DocumentType == WordprocessingDocumentType.Template)
+					doc.ChangeDocumentType(WordprocessingDocumentType.Document);
+				else if (doc.DocumentType == WordprocessingDocumentType.MacroEnabledTemplate)
+					doc.ChangeDocumentType(WordprocessingDocumentType.MacroEnabledDocument);
+			}
+			ccTemplate.UpdateContentControlFields(sTargetFile, MergeRow);
 		}
 
 		/// <summary>The name of a merge field without its macro part: "SUBJECT1" of "SUBJECT1(UPPER)" or "=SUBJECT1".</summary>
@@ -117,18 +131,6 @@ namespace Dorneno.DornenoDoc
 			string s = (sField ?? string.Empty).Trim().TrimStart('=');
 			int i = s.IndexOf('(');
 			return (i > 0 ? s.Substring(0, i) : s).Trim().ToUpper();
-		}
-	}
-
-	public partial class DornenoOpenXmlContentControlTemplate
-	{
-		/// <summary>
-		/// The values of the content controls of a Word document by their names. Stand-in:
-		/// content controls are not read here, so there are none.
-		/// </summary>
-		public Hashtable GetContentControlFieldValues(string sFileName)
-		{
-			return new Hashtable();
 		}
 	}
 }

@@ -43,15 +43,15 @@ namespace Dorneno.GaltaNia
 		}
 
 		/// <summary>
-		/// True when the file is merged on the user's computer (Word): the template is copied to
-		/// the new file and the merge data is written beside it. False for other kinds, which the
-		/// program merges itself.
+		/// True when the file is merged on the user's computer (Word's mail merge: .doc, .dot, .rtf):
+		/// the template is copied to the new file and the merge data is written beside it. False
+		/// for other kinds, which the program merges itself (the content controls of Word Open XML).
 		/// </summary>
 		public bool CanUseClientMerge()
 		{
 			switch (Path.GetExtension(TemplateFileName).ToLower())
 			{
-				case ".doc": case ".dot": case ".docx": case ".dotx": case ".docm": case ".dotm": case ".rtf":
+				case ".doc": case ".dot": case ".rtf":
 					return true;
 				default:
 					return false;

@@ -220,7 +220,7 @@ namespace Dorneno.Tests
 		public void CreatesAFileFromATemplate()
 		{
 			var table = NewItem("ROOT", "CONTAINER", "Templates");
-			var template = NewBlob(table.ItemKey, m_Temp.File("letter.dotx", "template body"));
+			var template = NewBlob(table.ItemKey, m_Temp.File("letter.rtf", "template body"));
 			var document = NewDocument("fromtemplate");
 			OGaltaNiaBlob blob = (OGaltaNiaBlob)GaltaNia.GaltaNia.GetIGaltaNiaFromType("BLOB");
 			blob.Application = m_App;
@@ -231,7 +231,7 @@ namespace Dorneno.Tests
 			Assert.True(blob.CreateFileFromTemplate(template.ItemKey, out sFile, out sDataSource));
 
 			var made = Load(blob.ItemKey);
-			Assert.Equal(".DOCX", Path.GetExtension(made.GetFileName()).ToUpper());
+			Assert.Equal(".RTF", Path.GetExtension(made.GetFileName()).ToUpper());
 			Assert.Equal("template body", File.ReadAllText(made.GetFileName()));
 			Assert.Contains("Letter", File.ReadAllText(sDataSource));
 		}
