@@ -65,10 +65,11 @@ namespace Dorneno.Tests
 		/// <summary>A user (USRINFO item) with a user name and an address; its key.</summary>
 		private string NewUser(string sUserName, string sEmail)
 		{
-			string sKey = DornenoDoc.DornenoGlobal.DornenoGetUID();
-			m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, TEXT7, EMAIL1) VALUES (" + m_App.DataConn.SqlEncode(sKey) + ", 'USRINFO', " +
-				m_App.DataConn.SqlEncode(sUserName) + ", " + m_App.DataConn.SqlEncode(sEmail) + ")");
-			return sKey;
+			var user = TestItems.New<GaltaNia.IGaltaNiaUser>(m_App, "USERMENU", "USRINFO", sUserName);
+			user.ItemDataRow["TEXT7"] = sUserName;
+			user.ItemDataRow["EMAIL1"] = sEmail;
+			user.Commit();
+			return user.ItemKey;
 		}
 
 		[Fact]
