@@ -443,7 +443,7 @@ namespace Dorneno.DataConn
 
                 System.Diagnostics.Trace.WriteLine("ODBC DSN used in Admin.ini, usage of MySql assumed");
 
-                sDatabase = sConnectstring;
+                sDatabase = sConnectstringFromAdminIni;
 			}
 			else if(sConnectstring.IndexOf("DRIVER={MYSQL") >= 0)
 			{
@@ -1707,7 +1707,9 @@ namespace Dorneno.DataConn
 					m_dbInternalConnObject.UpdateDataSet(dsUpdate, sTable);
 					break;
 				case DbProvider.ODBC:
-					using(OdbcDataAdapter da = new OdbcDataAdapter())
+					using(OdbcConnection conn = GetOdbcConnection(false))
+					using(OdbcDataAdapter da = new OdbcDataAdapter("SELECT * FROM " + DornenoGlobal.GetSafeSqlSymbolList(sTable), conn))
+					using(new OdbcCommandBuilder(da))
 					{
 						da.Update(dsUpdate, sTable);
 					}
@@ -5052,9 +5054,9 @@ namespace Dorneno.DataConn
             {
                 DbContext dbContext = GetDbContext();
 
-                // This setter uses "dbsession_<context>" while GetDbSession uses the hashed key,
-                // so a value set here is not returned by the getter when a prefix exists.
-                string sCacheKeyDbContext = "dbsession_" + dbContext.ToString();
+                // This setter uses the same key as GetDbSession, so a value set here is
+                // returned by the getter.
+                string sCacheKeyDbContext = GetDbSessionCacheKey(dbContext);
 
                 m_dicDBSession.AddOrUpdate(sCacheKeyDbContext, value, (key, existingVal) => 
                 {                    
