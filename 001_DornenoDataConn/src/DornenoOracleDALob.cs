@@ -207,6 +207,7 @@ namespace Dorneno.DataConn
 
             using (OracleParameter opLobParam = new OracleParameter("lobvalue", oBlobData))
             {
+                opLobParam.OracleDbType = otBlobColumnType;
                 opLobParam.Value = oBlobData;
 
                 // The parameter is disposed when this using block ends, after the internal update

@@ -96,7 +96,6 @@ namespace Oracle.DataAccess.Client
 	public class OracleParameter : IDisposable
 	{
 		private readonly string m_sParameterName;
-		private readonly OracleDbType m_OracleDbType;
 
 		public OracleParameter(string parameterName, object obj)
 		{
@@ -107,8 +106,10 @@ namespace Oracle.DataAccess.Client
 		public OracleParameter(string parameterName, OracleDbType oraType)
 		{
 			m_sParameterName = parameterName;
-			m_OracleDbType = oraType;
+			OracleDbType = oraType;
 		}
+
+		public OracleDbType OracleDbType { get; set; }
 
 		public ParameterDirection Direction { get; set; }
 
