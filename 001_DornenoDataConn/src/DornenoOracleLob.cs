@@ -147,11 +147,22 @@ namespace Dorneno.DataConn
                             oReader.Read();
                             if (oReader.HasRows)
                             {
-                                OracleBinary oBinary = oReader.GetOracleBinary(1);
-
-                                if (oBinary.IsNull == false)
+                                if (oReader.GetProviderSpecificFieldType(1) == typeof(OracleBlob))
                                 {
-                                    return oBinary.Value;
+                                    OracleBlob oBlob = oReader.GetOracleBlob(1);
+                                    if (oBlob.IsNull == false)
+                                    {
+                                        return oBlob.Value;
+                                    }
+                                }
+                                else
+                                {
+                                    OracleBinary oBinary = oReader.GetOracleBinary(1);
+
+                                    if (oBinary.IsNull == false)
+                                    {
+                                        return oBinary.Value;
+                                    }
                                 }
                             }
                         } // using
@@ -193,6 +204,14 @@ namespace Dorneno.DataConn
             // overload.
             using (OracleParameter opLobParam = new OracleParameter("lobvalue", (object)oBlobData))
             {
+                if (otBlobColumnType == OracleType.Clob)
+                {
+                    opLobParam.OracleDbType = OracleDbType.Clob;
+                }
+                else if (otBlobColumnType == OracleType.NClob)
+                {
+                    opLobParam.OracleDbType = OracleDbType.NClob;
+                }
                 opLobParam.Value = oBlobData;
 
                 return UpdateOracleLobInternal(sTable, sKeyField, sKeyValue, opLobParam, sBlobColumnName, sSelectStatement, sInsertStatement);

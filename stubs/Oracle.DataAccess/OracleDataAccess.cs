@@ -141,6 +141,16 @@ namespace Oracle.DataAccess.Client
 			throw new NotSupportedException("No Oracle client is available here");
 		}
 
+		public Type GetProviderSpecificFieldType(int i)
+		{
+			throw new NotSupportedException("No Oracle client is available here");
+		}
+
+		public Types.OracleBlob GetOracleBlob(int i)
+		{
+			throw new NotSupportedException("No Oracle client is available here");
+		}
+
 		public Types.OracleBinary GetOracleBinary(int i)
 		{
 			throw new NotSupportedException("No Oracle client is available here");
@@ -180,6 +190,26 @@ namespace Oracle.DataAccess.Types
 		public string Value
 		{
 			get { return m_sValue; }
+		}
+	}
+
+	public class OracleBlob
+	{
+		private readonly byte[] m_btValue;
+
+		public OracleBlob(byte[] value)
+		{
+			m_btValue = value;
+		}
+
+		public bool IsNull
+		{
+			get { return m_btValue == null; }
+		}
+
+		public byte[] Value
+		{
+			get { return m_btValue; }
 		}
 	}
 
