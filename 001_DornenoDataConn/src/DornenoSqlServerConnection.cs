@@ -351,8 +351,8 @@ namespace Dorneno.DataConn
                                 case "System.Date": newType = SqlDbType.DateTime; break;
                                 case "System.DateTime": newType = SqlDbType.DateTime; break;
                                 case "System.Int32": newType = SqlDbType.Int; break;
-                                // Int64 and Int16 columns are both sent as Int.
-                                case "System.Int64": newType = SqlDbType.Int; break;
+                                // Int64 columns are sent as BigInt and Int16 columns as Int.
+                                case "System.Int64": newType = SqlDbType.BigInt; break;
                                 case "System.Int16": newType = SqlDbType.Int; break;
                                 case "System.Decimal": newType = SqlDbType.Decimal; break;
                                 // Unlisted types keep the VarChar default set above.
@@ -360,10 +360,10 @@ namespace Dorneno.DataConn
                                     Console.WriteLine("Unknown datatype " + col.DataType.ToString());
                                     break;
                             }
-                            // The size is fixed at 255. The last argument maps each parameter to
-                            // the DataColumn of the same name, so the value is taken from each row
-                            // at Update time.
-                            cmd.Parameters.Add("@" + col.ColumnName, newType, 255, col.ColumnName);
+                            // The size is left at 0, so it is taken from each value. The last
+                            // argument maps each parameter to the DataColumn of the same name, so
+                            // the value is taken from each row at Update time.
+                            cmd.Parameters.Add("@" + col.ColumnName, newType, 0, col.ColumnName);
                             if (sCommandText.Length > 0)
                             {
                                 sCommandText = sCommandText + ", ";
@@ -480,9 +480,15 @@ namespace Dorneno.DataConn
                 // FROM ... , <sTableAlias> , ...
                 //
                 pos = 0;                
-                // This overload has no special case for "PRIMARY", so that name is passed as the
-                // index name.
-                sIndexHint = " WITH(INDEX(" + sIndexHint + "), NOLOCK)";
+                // For "PRIMARY" only NOLOCK is added, as in the string overload.
+                if (sIndexHint == "PRIMARY")
+                {
+                    sIndexHint = " WITH(NOLOCK)";
+                }
+                else
+                {
+                    sIndexHint = " WITH(INDEX(" + sIndexHint + "), NOLOCK)";
+                }
                                 
                 if (DornenoGlobal.StringBuilderIndexOf(sbSql, " FROM " + sTableAlias + " WHERE ", 0, true) > 0)
                 {
@@ -572,7 +578,7 @@ namespace Dorneno.DataConn
             // The bitwise AND operator is a single ampersand &. For example, applying this operator to 105 and 39: decimal 105 = 0110 1001; decimal 39= 0010 0111; decimal 105 & 39 = 0010 0001
             string sReturn = string.Empty;
 			if (bInvert)
-				sReturn = "CASE WHEN (CAST(" + sFieldName + " AS BIGINT) & " + iBit.ToString() + ") = '1' Then '0' Else '1' End";
+				sReturn = "CASE WHEN (CAST(" + sFieldName + " AS BIGINT) & " + iBit.ToString() + ") <> 0 Then '0' Else '1' End";
 			else
 				sReturn = "(CAST(" + sFieldName + " AS BIGINT) & " + iBit.ToString() + ")";
 			return sReturn;
@@ -610,10 +616,10 @@ namespace Dorneno.DataConn
             if (sTableName.IndexOf('.') > 0)
             {
                 string[] lstTables = sTableName.Split('.');
-                sSchema = lstTables[0] + ".";
+                sSchema = " AND TABLE_SCHEMA = " + m_dbGlobal.SqlEncode(lstTables[lstTables.Length - 2]);
                 sTableName = lstTables[lstTables.Length - 1];
             }
-            string sSql = string.Format("IF (EXISTS (SELECT 1 FROM {0}INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = {1})) SELECT 1 AS res ELSE SELECT 0 AS res", sSchema, m_dbGlobal.SqlEncode(sTableName));
+            string sSql = string.Format("IF (EXISTS (SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = {1}{0})) SELECT 1 AS res ELSE SELECT 0 AS res", sSchema, m_dbGlobal.SqlEncode(sTableName));
             return m_dbGlobal.SqlFirstNum(sSql) == 1;
         }
 
