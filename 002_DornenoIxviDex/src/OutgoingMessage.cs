@@ -462,8 +462,11 @@ namespace Dorneno.IxviDex
                             }
                             stream.Seek(0, SeekOrigin.Begin);
                             text.Close();
-                            bResult = sender.Send((string[]) To.ToArray(Type.GetType("System.String")), m_sFromEmail,
-                                stream);
+                            var sAllRcpts = new string[objMimePayload.To.Length + objMimePayload.Cc.Length + objMimePayload.Bcc.Length];
+                            objMimePayload.To.CopyTo(sAllRcpts, 0);
+                            objMimePayload.Cc.CopyTo(sAllRcpts, objMimePayload.To.Length);
+                            objMimePayload.Bcc.CopyTo(sAllRcpts, objMimePayload.To.Length + objMimePayload.Cc.Length);
+                            bResult = sender.Send(sAllRcpts, m_sFromEmail, stream);
                         }
                     }
                 }
@@ -800,6 +803,8 @@ namespace Dorneno.IxviDex
                 {
                     sender.SmartHost = m_sServer;
                     sender.UseSmartHost = true;
+                    sender.SmtpUser = m_sSmtpUser;
+                    sender.SmtpPassword = m_sSmtpPassword;
                 }
                 else
                 {
@@ -871,6 +876,8 @@ namespace Dorneno.IxviDex
                 {
                     sender.SmartHost = m_sServer;
                     sender.UseSmartHost = true;
+                    sender.SmtpUser = m_sSmtpUser;
+                    sender.SmtpPassword = m_sSmtpPassword;
                 }
                 else
                 {
