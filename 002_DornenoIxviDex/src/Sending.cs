@@ -214,6 +214,7 @@ namespace Dorneno.IxviDex
 
 				for (int i = 0; i < sCurrentFiles.Length; i++)
 				{
+					lock (m_hCurrentProcFiles)
 					try
 					{
 						string sFile = sCurrentFiles[i];
@@ -851,6 +852,7 @@ namespace Dorneno.IxviDex
 						Trace.Write("Error while deleting files");
 						Trace.Write(ex);
 					}
+					return true;
 				}
 				else
 				{
@@ -1165,7 +1167,7 @@ namespace Dorneno.IxviDex
 									else
 									{
 										// With HTML-as-body, related files in the outbox become
-										// inline parts and are deleted once they are read.
+										// inline parts and are deleted once the mail is sent.
 										AddRelatedAttachments(ref o, arr[1], OutBoxPath, true);
 									}
 									break;
@@ -1447,10 +1449,10 @@ namespace Dorneno.IxviDex
 								a.CID = sCid;
 								oMessage.StationaryAttachments.Add(a);
 							}
-							// The file is deleted only after the stream is closed and the
-							// attachment has been created.
+							// The file is recorded so it is deleted only after the mail has
+							// been sent.
 							if (bDeleteOnSuccess == true)
-								Dorneno.DornenoDoc.DornenoFSO.DeleteFile(sRet);
+								oMessage.TempFiles.Add(sImage);
 						}
 					}
 				}
@@ -1608,10 +1610,10 @@ namespace Dorneno.IxviDex
 					try
 					{
 						string sLine = sr.ReadLine();
-						// The failreason line is added only when the first line is lowercase
-						// "ixvidex="; otherwise the rewritten file is left empty. The Replace
+						// The failreason line is added only when the first line starts with
+						// "ixvidex=" in any case; otherwise the rewritten file is left empty. The Replace
 						// removes repeats of the header line from the rest of the text.
-						if (sLine.StartsWith("ixvidex="))
+						if (sLine.StartsWith("ixvidex=", StringComparison.OrdinalIgnoreCase))
 						{
 							sw.WriteLine(sLine);
 							sw.WriteLine("failreason=" + sText);
@@ -1791,6 +1793,7 @@ namespace Dorneno.IxviDex
 					// We must make sure not to send also email files that are processed through Sending.SendTextFiles.
 					if (Dorneno.DornenoDoc.DornenoFSO.FileLength(e.FullPath) > 0)
 					{
+						lock (m_hCurrentProcFiles)
 						if (m_hCurrentProcFiles.ContainsKey(e.FullPath) == false)
 						{
 							// Clears the cached address table so that a new mail uses current
@@ -1806,7 +1809,7 @@ namespace Dorneno.IxviDex
 							m_App.Email.ProcessNotificationFile(e.FullPath);
 
 							// Process the send as soon as the file is created or changed.
-							if (ProcessTextFile(e.FullPath) == true)
+							if (ProcessTextFile(e.FullPath) == true || File.Exists(e.FullPath) == false)
 							{
 								m_hCurrentProcFiles.Remove(e.FullPath);
 							}
