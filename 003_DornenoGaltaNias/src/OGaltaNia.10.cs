@@ -363,9 +363,10 @@ namespace Dorneno.GaltaNias {
                     }
                 }
             } catch (Exception ex) {
-                // Every exception is traced and swallowed, so the caller sees no error. Statements
+                // Every exception is traced and passed on to the caller. Statements
                 // already executed before the failure stay executed.
                 Trace.WriteLine(ex);
+                throw;
             }
         }
 
@@ -713,6 +714,9 @@ namespace Dorneno.GaltaNias {
             }
             catch (Exception ex) {
                 Trace.WriteLine(ex);
+                if (sItemKeyToUnlink != null) {
+                    throw;
+                }
             }
         }
 
