@@ -310,7 +310,7 @@ namespace Dorneno.GaltaNias
                 if (ExternalSearchBookSearchResult != null && !string.IsNullOrEmpty(sFieldList))
                 {
                     // The caller must pass a non-null alias. An empty alias means plain ITEM.
-                    sbItemKeysSql.Append("SELECT " + sFieldList + " FROM " + ((sTableAlias.Length > 0) ? ("ITEM AS " + sTableAlias) : ("ITEM ")) + " WHERE ");
+                    sbItemKeysSql.Append("SELECT " + sFieldList + " FROM " + ((sTableAlias.Length > 0) ? ("ITEM " + sTableAlias) : ("ITEM ")) + " WHERE ");
                     AppendWhereClauseForBookSearchResult(sbItemKeysSql);
                     if (false == string.IsNullOrEmpty(OrderBy))
                         sbItemKeysSql.Append(" ORDER BY ");
@@ -385,7 +385,7 @@ namespace Dorneno.GaltaNias
                 }
                 if (!string.IsNullOrEmpty(Filter.NewItemKeyFilterClause))
                 {
-                    sItemKeyFilter = sItemKeyFilter + " OR " + Filter.NewItemKeyFilterClause;
+                    sItemKeyFilter = "( " + sItemKeyFilter + " OR " + Filter.NewItemKeyFilterClause + " )";
                 }
                 string deletedItemKeyFilterClause = Filter.DeletedItemKeyFilterClause;
                 if (!string.IsNullOrEmpty(deletedItemKeyFilterClause))
@@ -586,10 +586,6 @@ namespace Dorneno.GaltaNias
                 if ((0 < sFCon.Length) && (false == sFCon.StartsWith(" AND ")))
                 {
                     sFCon = " AND " + sFCon;
-                }
-                else
-                {
-                    sFCon = " AND 1=0";
                 }
                 sbSql.Append(sFCon);
 
