@@ -634,7 +634,7 @@ namespace Dorneno.GaltaNias
                 }
                 if (this is IGaltaNiaActionLinkInstance)
                 {
-                    galtaNia = ((IGaltaNiaWFLinkInstance)((object)this)).MainItem;
+                    galtaNia = ((IGaltaNiaActionLinkInstance)((object)this)).MainItem;
                 }
                 if (galtaNia != null)
                 {
@@ -874,6 +874,7 @@ namespace Dorneno.GaltaNias
                         if (list.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
                         {
                             DataRow dataRow2 = null;
+                            list.Reverse();
                             foreach (string sRowIndex in list)
                             {
                                 if (sRowIndex.Length > 0)
