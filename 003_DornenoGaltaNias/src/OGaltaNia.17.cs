@@ -80,6 +80,11 @@ namespace Dorneno.GaltaNias
                                 dornenoMerge.LoadProfile(this.FormFields);
                                 foreach (string blobKey in relItemKeys)
                                 {
+                                    if (!string.IsNullOrEmpty(strImagePath) && File.Exists(strImagePath))
+                                    {
+                                        File.Delete(strImagePath);
+                                    }
+                                    strImagePath = string.Empty;
                                     // continue if it is already updated, that is sent in idc[iBlob]
                                     if (string.Compare(blobKey, strBlobKeyForContentControl, true) != 0)
                                     {
@@ -93,8 +98,7 @@ namespace Dorneno.GaltaNias
                                             {
                                                 // With database file storage, the document is edited
                                                 // in a temp copy on disk. If the blob has no binary,
-                                                // strImagePath keeps the value from an earlier loop
-                                                // pass, or stays empty, and the later calls receive
+                                                // strImagePath stays empty, and the later calls receive
                                                 // that path.
                                                 strImagePath = Path.GetTempFileName();
                                                 idiBlob.DatabaseBlob.WriteDefaultToDisk(strImagePath);                                            }
@@ -112,10 +116,8 @@ namespace Dorneno.GaltaNias
                                                 if (m_App.Config.DatabaseFileStorageEnabled)
                                                 {
                                                     // Write the edited temp copy back into the database
-                                                    // blob, then delete it. The temp file is only
-                                                    // deleted on this path. If the content-control check
-                                                    // fails, or an exception is thrown, the file from
-                                                    // GetTempFileName stays on disk.
+                                                    // blob, then delete it. Otherwise the temp file is
+                                                    // deleted at the next blob or when the method ends.
                                                     idiBlob.DatabaseBlob.CurrentFileVersion.DefaultFileRepresentation.DBinary.ReadFromDisk(strImagePath);
                                                     File.Delete(strImagePath);
                                                 }
@@ -132,6 +134,20 @@ namespace Dorneno.GaltaNias
             catch (Exception ex)
             {
                 Trace.Write(ex);
+            }
+            finally
+            {
+                try
+                {
+                    if (!string.IsNullOrEmpty(strImagePath) && File.Exists(strImagePath))
+                    {
+                        File.Delete(strImagePath);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Trace.Write(ex);
+                }
             }
         }
 
@@ -301,6 +317,7 @@ namespace Dorneno.GaltaNias
                         if (sUrl.Length > 0 && this.Container.ZTCSharedCaseType)
                         {
                             sUrl = this.Container.GetParnerCustomerKey(sUrl.Replace(";", ","));
+                            sValue = sUrl;
                         }
 
                         this.ItemDataRow["URL"] = sUrl;
