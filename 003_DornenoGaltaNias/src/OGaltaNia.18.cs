@@ -188,13 +188,13 @@ namespace Dorneno.GaltaNias
                                             if (string.Compare(ItemType, "DOCUMENT") == 0)
                                             {
                                                 // A document is archived if it is processed or if
-                                                // its form has a PROCESSED field at all. With
-                                                // neither, the ARCHIVED value is dropped.
+                                                // its form has no PROCESSED field. Otherwise, the
+                                                // ARCHIVED value is dropped.
                                                 if (IsProcessed == true)
                                                 {
                                                     bArchive = true;
                                                 }
-                                                if (FormFields["PROCESSED", true] != null)
+                                                if (FormFields["PROCESSED", true] == null)
                                                 {
                                                     bArchive = true;
                                                 }
@@ -1012,8 +1012,8 @@ namespace Dorneno.GaltaNias
 						GaltaNiaTable ditFindTableKey = new GaltaNiaTable();
 						ditFindTableKey.Application = Application;
 						string sParentFieldKey = string.Empty;
-						// Starts at 1, so the first row of the level info view is never mapped.
-						for (int i = 1; i < dv.Count; i++)
+						// Starts at 0, so every row of the level info view is visited.
+						for (int i = 0; i < dv.Count; i++)
 						{
 							sFieldName = DornenoGlobal.ConvertNullAndTrim(dv[i]["FIELD"]);
                             FunctionDFunction(ref sFieldName);
