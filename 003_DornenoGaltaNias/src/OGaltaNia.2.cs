@@ -452,7 +452,10 @@ namespace Dorneno.GaltaNias
                 // row loaded with a narrower field list is replaced on first access.
                 int fieldsCount = m_App.Item.ItemFieldsCount - (m_App.Config.FeatureEnabled(Feature.Orm, (string)null) ? 1 : 0);
                 if (m_drItem == null || m_drItem.Table.Columns.Count < fieldsCount)
+                {
+                    m_drItem = (DataRow)null;
                     FetchItemData();
+                }
                 return m_drItem;
             }
         }
