@@ -877,6 +877,10 @@ namespace Dorneno.GaltaNias
 										// Subjects are not taken over from the source blob.
 										diDestinationItem.CopyFieldsFromSource(srcBlob, "|SUBJECT1|SUBJECT2|");
 									}
+									else
+									{
+										continue;
+									}
 								}
 								diDestinationItem.Memo = srcBlob.Memo;
 								continue;
