@@ -589,8 +589,9 @@ namespace Dorneno.GaltaNias
                         UpdateDornenoLockAutonumRecords();
                     }
                     // After this the original and current versions are equal, so every later step
-                    // that compares versions must come before it; the IT_SEQUENCE check below
-                    // therefore compares two equal values.
+                    // that compares versions must come before it; the original IT_SEQUENCE is
+                    // therefore read first.
+                    int iOrigSequence = ItemDataRow.Table.Columns.Contains("IT_SEQUENCE") ? DornenoGlobal.ConvertNullToInt32(ItemDataRow["IT_SEQUENCE", DataRowVersion.Original]) : 0;
                     ItemDataRow.AcceptChanges();
                     if (ShouldAudit)
                     {
@@ -613,7 +614,6 @@ namespace Dorneno.GaltaNias
 
                     if (ItemDataRow.Table.Columns.Contains("IT_SEQUENCE"))
                     {
-                        int iOrigSequence = DornenoGlobal.ConvertNullToInt32(ItemDataRow["IT_SEQUENCE", DataRowVersion.Original]);
                         int iIt_Sequence = DornenoGlobal.ConvertNullToInt32(ItemDataRow["IT_SEQUENCE"]);
                         if (iOrigSequence != iIt_Sequence && string.Compare(ItemType, "WORKFLOWLINKINSTANCE") != 0)
                         {
