@@ -234,7 +234,7 @@ namespace Dorneno.GaltaNias
                     if (oParameters.IncludeItemParent || oParameters.ApplyStandardFilterConditions)
                     {
                         sqlQuery += Application.Item.ItemAppliesToCond(sRelItemType, "I");
-                        if (oParameters.ItemFilterCondition.IndexOf("ARCHIVED") < 0)
+                        if (oParameters.ItemFilterCondition == null || oParameters.ItemFilterCondition.IndexOf("ARCHIVED") < 0)
                         {
                             sqlQuery += Application.Item.ItemArchivedCond(sRelItemType, "I");
                         }
