@@ -164,9 +164,7 @@ namespace Dorneno.GaltaNias {
                                             if (string.Compare(m_App.User.GetUserVar("ISNEWLINK"), "TRUE", true) == 0 && MailAddressField("MAILADDRESS").Length == 0) {
                                                 sSourceFields = "COMPANY";
                                                 sTargetFields = sSourceFields;
-                                            }
-
-                                            if (FormFields.Contains("INITIALS")) {
+                                            } else if (FormFields.Contains("INITIALS")) {
                                                 sSourceFields = "COMPANY,MAILADDRESS,ZIPCODE,CITY,COUNTRY,PHONE1,FAX1,INITIALS,PREFIX,,,";
                                                 sTargetFields = "COMPANY,MAILADDRESS,ZIPCODE,CITY,COUNTRY,PHONE1,FAX1,INITIALS,PREFIX,SURNAME,FIRSTNAME,SALUTATION";
 
@@ -333,7 +331,7 @@ namespace Dorneno.GaltaNias {
 
                                                             if (oRelType.RelTypeKey.Length > 0 && oRelType.ChildType.Length > 0) {
                                                                 foreach (string sContKey in aContKeys) {
-                                                                    if (!m_App.Item.ItemRelExists(contKey, ItemKey)) {
+                                                                    if (!m_App.Item.ItemRelExists(sContKey, ItemKey)) {
                                                                         LinkItemByKey(sContKey, oRelType.RelTypeKey, string.Compare(ItemType, oRelType.ChildType) == 0, string.Empty, addrKey);
                                                                     }
                                                                 }
