@@ -205,12 +205,13 @@ namespace Dorneno.GaltaNias
 					if (dll.BitmapPageLock(0))
 					{
 						// First rotate 180 degrees counter clockwise for better rotation results in straighten
+						int iNativeRotation = iRotation;
 						if (iRotation == 90)
-							iRotation = -90;
+							iNativeRotation = -90;
 						else if (iRotation == 270)
-							iRotation = 90;
+							iNativeRotation = 90;
 
-						if (dll.BitmapPageRotate(iRotation))
+						if (dll.BitmapPageRotate(iNativeRotation))
 						{
 							rotationOk = (ColorType.Undefined != dll.BitmapSavePage(tempFile, (ct == ColorType.Signed_Scanned)));
 						}
@@ -220,8 +221,8 @@ namespace Dorneno.GaltaNias
 					dll.BitmapClose();
 				}
 
-				// The fallback switches on iRotation after the remap above. A requested 90 that
-				// reaches it as -90 matches no case and is saved without rotation.
+				// The fallback switches on the requested iRotation. The remap above applies only
+				// to the native rotation.
 				if (!rotationOk)
 				{
 					// Alternative approach for images without compression
@@ -449,6 +450,7 @@ namespace Dorneno.GaltaNias
 					ItemKey = sNewItemKey;
 				m_lFileSize = -1;
 				m_iFileExists = -1;
+				m_sCachedFileName = null;
 			}
 		}
 
@@ -927,11 +929,11 @@ namespace Dorneno.GaltaNias
 
 							if (Application.Config.DatabaseFileStorageEnabled)
 							{
-								tifsNotAdded[i] = StoreScanRecordUsingDbFileStorage(sPages[i], i, sParentItemType);
+								tifsNotAdded[i] = StoreScanRecordUsingDbFileStorage(sPages[i], totalScanPages + i, sParentItemType);
 								// Source pages are deleted after storing unless the display
 								// context asks for a scan copy. The copy/move functions need the
 								// source to survive.
-								if (!bCreateScanCopy)
+								if (!bCreateScanCopy && !string.IsNullOrEmpty(tifsNotAdded[i]))
 								{
 									File.Delete(sPages[i]);
 								}
@@ -952,7 +954,7 @@ namespace Dorneno.GaltaNias
 									sDSCFile = sDSCFile2;
 								}
 
-								if (!bCreateScanCopy)
+								if (!bCreateScanCopy && !string.IsNullOrEmpty(tifsNotAdded[i]))
 								{
 									File.Delete(sPages[i]);
 								}
