@@ -395,7 +395,7 @@ namespace Dorneno.GaltaNias
                     ItemDataRow["SUBJECT2"] = CorrectFileNameForDBStorage(sTargetFile);
 
                     // If the source cannot be read, a blank file is created only when the caller
-                    // asked for one; otherwise the row is still committed below.
+                    // asked for one; otherwise false is returned without a commit.
                     if (DatabaseBlob.ReadFromDiskToDefault(sSourceFilePath))
                     {
                         fileSize = DatabaseBlob.CurrentFileVersion.DefaultFileRepresentation.DBinary.FileSize;
@@ -410,6 +410,7 @@ namespace Dorneno.GaltaNias
                     else
                     {
                         Trace.WriteLine("File could not be read from disk or written into database. Blobkey: " + ItemKey);
+                        return false;
                     }
                 }
                 else
