@@ -938,6 +938,13 @@ namespace Dorneno.GaltaNias {
                             }
                             // A scan item is deleted only after its page was written out.
                             if ( bSucceeded ) {
+                                // move tiff file to target folder
+                                try {
+                                    DornenoFso.MoveFile( sTempTiff, sOutFile );
+                                } catch {
+                                    DornenoFso.DeleteFile( sTempTiff );
+                                    throw;
+                                }
                                 if ( !bSaveScan )
                                     diScan.DeleteItem( dtCurrentDate );
                             } else {
@@ -946,9 +953,6 @@ namespace Dorneno.GaltaNias {
                                 // entries stay processed.
                                 return false;
                             }
-
-                            // move tiff file to target folder
-                            DornenoFso.MoveFile( sTempTiff, sOutFile );
 
                             //
                             // Determine whether the blob item is needed anymore
