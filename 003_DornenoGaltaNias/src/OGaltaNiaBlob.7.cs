@@ -302,16 +302,15 @@ namespace Dorneno.GaltaNias
 
                         if (m_dibTargetBlob != null)
                         {
-                            // The referenced blob must itself be symbolic with a resolvable
-                            // target; any other blob is dropped, so only the target one level down
-                            // is kept.
+                            // An existing non-symbolic blob is kept; a symbolic one is followed to
+                            // its own target; any other blob is dropped.
                             if (m_dibTargetBlob.ExistsOrDeleted &&
                                 m_dibTargetBlob.IsSymbolicBlob &&
                                 m_dibTargetBlob.TargetBlob != null)
                             {
                                 m_dibTargetBlob = m_dibTargetBlob.TargetBlob;
                             }
-                            else
+                            else if (!m_dibTargetBlob.ExistsOrDeleted || m_dibTargetBlob.IsSymbolicBlob)
                             {
                                 m_dibTargetBlob = null;
                             }
