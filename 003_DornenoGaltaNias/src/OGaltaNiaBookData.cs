@@ -46,9 +46,12 @@ namespace Dorneno.GaltaNias
             bool bReturn = false;
             try
             {
-                // The result of base.NewItem is ignored; only an exception makes this method
+                // A failed base.NewItem or an exception makes this method
                 // return false.
-                base.NewItem(sParentKey, sItemType);
+                if (!base.NewItem(sParentKey, sItemType))
+                {
+                    return bReturn;
+                }
                 if (MetaDataContainerItem != null)
                 {
                     // The link is made only when a container was assigned before the call, or is
