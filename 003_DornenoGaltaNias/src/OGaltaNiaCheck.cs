@@ -102,7 +102,7 @@ namespace Dorneno.GaltaNias
                     }
 
                     // Retrieve description with STRING.ITEMLANGUAGE_KEY = sLanguage
-                    sReturn = CheckString.ToString("TITLE", sLanguage);
+                    sReturn = CheckString.ToString("SINGULAR", sLanguage);
                 }
             }
             catch (Exception oE)

@@ -19,17 +19,13 @@ namespace Dorneno.DornenoDoc
 		}
 
 		/// <summary>
-		/// The text of the string type in sLanguage. A TITLE that is not stored is the SINGULAR
-		/// text. Empty when there is none.
+		/// The text of the string type in sLanguage. Empty when there is none.
 		/// </summary>
 		public string ToString(string sStringType, string sLanguage)
 		{
 			if (m_sStringKey.Length == 0)
 				return string.Empty;
-			string sText = m_App.GetDornenoString(m_sStringKey, sLanguage, sStringType);
-			if (sText.Length == 0 && string.Compare(sStringType, "TITLE", true) == 0)
-				sText = m_App.GetDornenoString(m_sStringKey, sLanguage, "SINGULAR");
-			return sText;
+			return m_App.GetDornenoString(m_sStringKey, sLanguage, sStringType);
 		}
 
 		/// <summary>
