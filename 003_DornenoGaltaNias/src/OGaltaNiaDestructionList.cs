@@ -22,7 +22,7 @@ namespace Dorneno.GaltaNias
 {
     public class OGaltaNiaDestructionList : GaltaNia.GaltaNia, GaltaNia.IGaltaNiaDestructionList, GaltaNia.IGaltaNia
     {
-        public event GaltaNia.DestructionListProgressChange onDestructionListProgressChange;
+        public event GaltaNia.DestructionListProgressChange onDestructionListProgressChange = delegate { };
 
         private string m_sName;
         private string m_sSelectionType;
@@ -860,10 +860,10 @@ namespace Dorneno.GaltaNias
                     if (null != idiDocument)
                     {
                         // For lists whose second item type is not FOLDER, each collected document
-                        // is destroyed directly, whatever the flags are.
+                        // is destroyed directly when bDestroyItem is set.
                         if (0 != string.Compare(this.ItemType2, "FOLDER", true))
                         {
-                            idiDocument.DestroyItem();
+                            if (bDestroyItem) idiDocument.DestroyItem();
                         }
                         else
                         {
@@ -1089,6 +1089,7 @@ namespace Dorneno.GaltaNias
 
             XmlReaderSettings xrSetting = new XmlReaderSettings();
             xrSetting.IgnoreWhitespace = true;
+            xrSetting.CloseInput = true;
             // The reader starts at the first ITEM. Top-level rows get level 0 and the list's
             // SelectionType as their type.
             XmlReader xrData = XmlReader.Create(File.OpenRead(sXmlFile), xrSetting);
@@ -2183,7 +2184,7 @@ namespace Dorneno.GaltaNias
                         IGaltaNia idi = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(
                                               DornenoGlobal.ConvertNullAndTrim(dtData.Rows[iCol]["ITEM_KEY"])
                                             , Application
-                                            , DornenoGlobal.ConvertNullAndTrim(dtData.Rows[iCol]["ITEMTYPE_KEY"]));
+                                            , DornenoGlobal.ConvertNullAndTrim(dtData.Rows[iCol]["ITEMTYPE"]));
                        
                     }
                 }
