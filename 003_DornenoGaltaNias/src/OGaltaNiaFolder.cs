@@ -249,7 +249,7 @@ namespace Dorneno.GaltaNias
 					string sNewProcessed = base.ItemDataRow["PROCESSED", DataRowVersion.Current].ToString().TrimEnd().ToUpper();
 					// A task is queued only when PROCESSED changed to one of the handled values 1,
 					// J or Y.
-					if (base.ItemDataRow["PROCESSED", DataRowVersion.Original].ToString().TrimEnd().ToUpper() != sNewProcessed && "1JY".IndexOf(sNewProcessed) > -1)
+					if (base.ItemDataRow["PROCESSED", DataRowVersion.Original].ToString().TrimEnd().ToUpper() != sNewProcessed && sNewProcessed.Length > 0 && "1JY".IndexOf(sNewProcessed) > -1)
 					{
 						InsertProtosTask("HANDLEFOLDER", base.ItemKey, "");
 					}
@@ -737,7 +737,7 @@ namespace Dorneno.GaltaNias
 				alUnProcessedDocuments = new ArrayList();
 				// Documents still unprocessed are candidates. Those with their own workflow
 				// instance, or activity when workflow is off, are dropped first.
-				sSqlQuery = "SELECT PARENT_KEY AS ITEM_KEY FROM ITEMREL WHERE ITEMREL.PARENT_TYPE = 'DOCUMENT' AND ITEMREL.CHILD_TYPE = '" + (base.Application.Config.UseWorkflow ? "WORKFLOWINSTANCE" : "ACTIVITY") + "'";
+				sSqlQuery = "SELECT DISTINCT PARENT_KEY AS ITEM_KEY FROM ITEMREL WHERE ITEMREL.PARENT_TYPE = 'DOCUMENT' AND ITEMREL.CHILD_TYPE = '" + (base.Application.Config.UseWorkflow ? "WORKFLOWINSTANCE" : "ACTIVITY") + "'";
 				sSqlQuery = sSqlQuery + " AND ITEMREL.RELTYPE_KEY = 'DOCUMENT" + (base.Application.Config.UseWorkflow ? "WF" : "ACT") + "' AND ITEMREL.ITEMREL_DELETED IS NULL ";
 				if (arrRelDocumentKeys.Length == 1)
 				{
@@ -777,7 +777,7 @@ namespace Dorneno.GaltaNias
 				}
 				// Documents also linked to another unprocessed folder are dropped too, so only
 				// documents whose last open case is this one get processed.
-				sSqlQuery = "SELECT ITEMREL.CHILD_KEY AS ITEM_KEY FROM ITEM, ITEMREL WHERE ITEM.ITEM_KEY = ITEMREL.PARENT_KEY AND ITEM.ITEM_DELETED IS NULL AND ITEMREL.ITEMREL_DELETED IS NULL ";
+				sSqlQuery = "SELECT DISTINCT ITEMREL.CHILD_KEY AS ITEM_KEY FROM ITEM, ITEMREL WHERE ITEM.ITEM_KEY = ITEMREL.PARENT_KEY AND ITEM.ITEM_DELETED IS NULL AND ITEMREL.ITEMREL_DELETED IS NULL ";
 				sSqlQuery = sSqlQuery + " AND ITEMREL.CHILD_TYPE = 'DOCUMENT' AND ITEMREL.PARENT_TYPE = 'FOLDER' AND ITEMREL.RELTYPE_KEY = 'FOLDERDOC1' AND ITEMREL.PARENT_KEY <> " + base.Application.DataConn.SqlEncode(ItemKey);
 				sSqlQuery += " AND (ITEM.PROCESSED NOT IN ('J','Y','1') OR ITEM.PROCESSED IS NULL) ";
 				if (alUnProcessedDocuments.Count == 1)
