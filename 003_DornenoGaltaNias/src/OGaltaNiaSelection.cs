@@ -80,6 +80,8 @@ namespace Dorneno.GaltaNias
                 // Setting ItemKey points this object at the found or new selection, so every later
                 // call works on that record.
                 ItemKey = sTemp;
+                m_sSelectionType = "";
+                m_sSelRelType = "";
                 return ItemKey;
             }
 
