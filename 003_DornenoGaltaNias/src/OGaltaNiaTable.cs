@@ -49,8 +49,8 @@ namespace Dorneno.GaltaNias
 			get
 			{
 				// The level names are loaded once from TEXT1 upward, stopping at the first empty
-				// one. A gap therefore hides every level after it. The list is cached until the
-				// object is discarded.
+				// one. A gap therefore hides every level after it. The list is cached until a
+				// sublevel is added.
 				if (m_alSubLevels == null)
 				{
 					m_alSubLevels = new ArrayList();
@@ -221,6 +221,7 @@ namespace Dorneno.GaltaNias
 				Commit();
 				bRet = true;
 				CacheReset(ItemKey,ItemType);
+				m_alSubLevels = null;
 			}
 			return bRet;
 		}
@@ -558,6 +559,7 @@ namespace Dorneno.GaltaNias
           return;
         }
         int iLevelToUpdate = GetLevel(sTableName);
+        if (iLevelToUpdate < 1) return;
         UpdateSubItem(string.Empty, iLevelToUpdate);
       }
 
