@@ -77,8 +77,9 @@ namespace Dorneno.GaltaNias
                         lSequence = 0;
                     }
                     sSql = "UPDATE ITEM SET ITEM_DELETED = NULL " + ",IT_SEQUENCE=" + lSequence.ToString() + " WHERE ITEM_KEY = " + m_App.DataConn.SqlEncode(sItemKey);
-                    // The external search index is refreshed before the ITEM update is executed,
-                    // so the index is built from the record as it stands at that moment.
+                    int iUpdated = m_App.DataConn.SqlExec(sSql);
+                    // The external search index is refreshed after the ITEM update is executed,
+                    // so the index is built from the restored record.
                     if (m_App.Config.UseExternalSearchEngine)
                     {
                         IGaltaNia item = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sItemKey, m_App);
@@ -87,7 +88,7 @@ namespace Dorneno.GaltaNias
                     }
                     // The UNDELETE event is raised only in the admin application and only when the
                     // update actually changed a row.
-                    if (m_App.DataConn.SqlExec(sSql) > 0 && m_App.IsAdminApp)
+                    if (iUpdated > 0 && m_App.IsAdminApp)
                     {
                         m_App.ItemEvent("UNDELETE", this);
                     }
@@ -108,8 +109,9 @@ namespace Dorneno.GaltaNias
                         sSql += " AND ITEMREL_DELETED > " + m_App.DataConn.DateToSql(dtItemDeleted.AddSeconds(-5), true) + " AND ITEMREL_DELETED < " + m_App.DataConn.DateToSql(dtItemDeleted.AddSeconds(10), true);
                         // The same update is reused with the item on the child side, so links
                         // where this item is parent and links where it is child are both restored
-                        // with the same window and sequence.
+                        // with the same window; only links where it is child get its sequence.
                         string sSql2 = sSql.Replace("PARENT_KEY = ", "CHILD_KEY = ");
+                        sSql = sSql.Replace(",SEQUENCE=" + lSequence.ToString(), "");
                         m_App.DataConn.SqlExec(sSql);
                         m_App.DataConn.SqlExec(sSql2);
                         string sRelated = PrimaryRelatedItems();
@@ -288,7 +290,7 @@ namespace Dorneno.GaltaNias
                                 if (!bRes)
                                 {
                                     //get latest from parent
-                                    Application.WorkFlow.GetLatestWorkflowFromArchived(sLatestParent);
+                                    sLatestParent = Application.WorkFlow.GetLatestWorkflowFromArchived(sLatestParent);
                                     bRes = String.Compare(sLatestParent, diWf.ItemKey, true) == 0;
                                 }
                             }
