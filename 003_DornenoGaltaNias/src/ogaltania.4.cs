@@ -475,7 +475,7 @@ namespace Dorneno.GaltaNias
                     case "CONTAINER":
                         // A 32-character parent key is treated as a container key; the SYSTEMMENU
                         // and ONDERHOUDMENU names and placeholder books also qualify.
-                        result = (m_sParentItem.Length == 32) && !m_sParentItem.Substring(0, 3).Equals("AB_") && !m_sParentItem.Substring(0, 3).Equals("EMAIL");
+                        result = (m_sParentItem.Length == 32) && !m_sParentItem.Substring(0, 3).Equals("AB_") && !m_sParentItem.Substring(0, 5).Equals("EMAIL");
                         result = result || (String.Compare(m_sParentItem, "ONDERHOUDMENU", true) == 0);
                         if (!result)
                         {
