@@ -827,7 +827,7 @@ namespace Dorneno.GaltaNias
                 // user, compared without regard to case. No second row is inserted.
                 if (sLockedByName.Length > 0)
                 {
-                    return string.Compare(sUserName, sLockedByName, true) == 0;
+                    return string.Compare(sUserName, DornenoUser.ToUserKey18(sLockedByName), true) == 0;
                 }
                 else
                 {
@@ -966,7 +966,7 @@ namespace Dorneno.GaltaNias
                         }
                     }
                     // The user key read from the lock row is converted back to a user name, which
-                    // Lock then compares against its 18-character key.
+                    // Lock turns into an 18-character key again before comparing.
                     sResult = Application.User.FromUserKey18(sResult);
                 }
                 catch (Exception e)
