@@ -177,6 +177,27 @@ namespace Dorneno.Tests
 			Assert.Equal("anna", Load(blob.ItemKey).LockedBy);
 			Assert.True(Load(blob.ItemKey).Unlock("anna"));
 			Assert.Equal(string.Empty, Load(blob.ItemKey).LockedBy);
+
+			// A lock keeps 18 characters of a longer user name; its user may still lock again.
+			var annemarie = TestItems.New<IGaltaNiaUser>(m_App, "USERMENU", "USRINFO", "Annemarie");
+			annemarie.ItemDataRow["TEXT7"] = "annemarie.vandenberg";
+			annemarie.Commit();
+			Assert.True(blob.Lock("annemarie.vandenberg", DateTime.Now));
+			Assert.True(Load(blob.ItemKey).Lock("annemarie.vandenberg", DateTime.Now));
+		}
+
+		[Fact]
+		public void AFileThatNamesAnotherIsCheckedOutWithIt()
+		{
+			App app = TestItems.AppWithUser(m_App);
+			var document = NewDocument("target");
+			var target = NewBlob(document.ItemKey, m_Temp.File("target.txt", "target"));
+			var symbolic = NewBlob(NewDocument("symbolic").ItemKey, m_Temp.File("link.txt", "link"));
+			symbolic.ItemDataRow["ITEMTYPE_KEY2"] = target.ItemKey;
+			symbolic.Commit();
+
+			Assert.Equal(string.Empty, ((GaltaNia.GaltaNia)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(document.ItemKey, app)).UpdateCheckInOutStatus(true));
+			Assert.Equal(app.User.UserName, GaltaNia.GaltaNia.GetIGaltaNiaFromKey(symbolic.ItemKey, app).CheckedOutBy);
 		}
 
 		[Fact]

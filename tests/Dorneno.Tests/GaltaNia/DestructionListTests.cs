@@ -31,9 +31,7 @@ namespace Dorneno.Tests
 
 		private OGaltaNiaDestructionList Load(string sKey)
 		{
-			var list = (OGaltaNiaDestructionList)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sKey, m_App);
-			list.onDestructionListProgressChange += (iProgress, sStatus) => { };
-			return list;
+			return (OGaltaNiaDestructionList)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sKey, m_App);
 		}
 
 		private bool Exists(string sKey)

@@ -386,6 +386,9 @@ namespace Dorneno.Tests
 			book(regions.ItemKey, "South", "Southern region");
 
 			var search = Load(regions.ItemKey);
+			search.SearchSubBooks(0, 10, string.Empty);
+			Assert.Equal("Regions", Assert.Single(search.ItemDataSet.Tables[0].Rows.Cast<DataRow>())["BOOKNAME"]);
+			search = Load(regions.ItemKey);
 			search.Filter.AddFilter("TEXT1", "Northern*");
 			search.SearchSubBooks(0, 10, string.Empty);
 			Assert.Equal("North", Assert.Single(search.ItemDataSet.Tables[0].Rows.Cast<DataRow>())["BOOKNAME"]);

@@ -56,9 +56,8 @@ namespace Dorneno.Tests
 		public void FindsTheValuesOfEachLevelOfAMultiLevelTable()
 		{
 			var table = NewTable("Places");
-			// Each level is added on its own (the object keeps the levels it read).
 			Assert.True(table.NewSubItem("Country"));
-			Assert.True(Load(table.ItemKey).NewSubItem("City"));
+			Assert.True(table.NewSubItem("City"));
 			Assert.Equal(new[] { "Places", "Country", "City" }, Load(table.ItemKey).SubLevels.Cast<string>().ToArray());
 			table.AddMultiLevelTableValue("NL", new[] { "Netherlands" });
 			table.AddMultiLevelTableValue("NL-DFT", new[] { "Netherlands", "Delft" });

@@ -168,9 +168,25 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
-		public void AFileThatCannotBeSentGoesToFailedWithItsReasonAndTheSenderGetsAReport()
+		public void AMailThatWaitsForTheServerKeepsTheImagesOfItsHtmlBody()
 		{
-			Drop("mail0005.txt", "ixvidex=mail0005", "to=nobody-known", "from=Jan Jansen <jan@example.org>", "subject=Lost", "body=", "Text");
+			m_Sending.SendHTMLAttachmentAsBody = true;
+			string sImage = Path.Combine(m_sOutbox, "logo.png");
+			File.WriteAllBytes(sImage, new byte[] { 1, 2, 3 });
+			Drop("mail0008.txt", "ixvidex=mail0008", "to=alice@example.org", "from=jan@example.org", "subject=Later", "relattachment=logo.png", "body=", "Text");
+
+			m_Sending.SendEmail();
+
+			Assert.Contains("resendafter=", File.ReadAllText(Path.Combine(m_sOutbox, "mail0008.txt")));
+			Assert.True(File.Exists(sImage));
+		}
+
+		[Theory]
+		[InlineData("ixvidex")]
+		[InlineData("IXVIDEX")]
+		public void AFileThatCannotBeSentGoesToFailedWithItsReasonAndTheSenderGetsAReport(string sHeader)
+		{
+			Drop("mail0005.txt", sHeader + "=mail0005", "to=nobody-known", "from=Jan Jansen <jan@example.org>", "subject=Lost", "body=", "Text");
 			using (SmtpSink smtp = StartSmtpServer())
 			{
 				m_Sending.SendEmail();
@@ -178,7 +194,7 @@ namespace Dorneno.Tests
 				Assert.Empty(Directory.GetFiles(m_sOutbox));
 				string sFailed = Assert.Single(Directory.GetFiles(Path.Combine(m_sEmail, "failed")));
 				string[] asLines = File.ReadAllLines(sFailed);
-				Assert.Equal("ixvidex=mail0005", asLines[0]);
+				Assert.Equal(sHeader + "=mail0005", asLines[0]);
 				Assert.Equal("failreason=The message has no receivers", asLines[1]);
 				MimeMessage report = Assert.Single(smtp.Messages);
 				Assert.Equal(new[] { "jan@example.org" }, SmtpSink.Receivers(report));
