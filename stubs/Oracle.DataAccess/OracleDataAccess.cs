@@ -96,7 +96,6 @@ namespace Oracle.DataAccess.Client
 	public class OracleParameter : IDisposable
 	{
 		private readonly string m_sParameterName;
-		private readonly OracleDbType m_OracleDbType;
 
 		public OracleParameter(string parameterName, object obj)
 		{
@@ -107,8 +106,10 @@ namespace Oracle.DataAccess.Client
 		public OracleParameter(string parameterName, OracleDbType oraType)
 		{
 			m_sParameterName = parameterName;
-			m_OracleDbType = oraType;
+			OracleDbType = oraType;
 		}
+
+		public OracleDbType OracleDbType { get; set; }
 
 		public ParameterDirection Direction { get; set; }
 
@@ -136,6 +137,16 @@ namespace Oracle.DataAccess.Client
 		}
 
 		public Types.OracleClob GetOracleClob(int i)
+		{
+			throw new NotSupportedException("No Oracle client is available here");
+		}
+
+		public Type GetProviderSpecificFieldType(int i)
+		{
+			throw new NotSupportedException("No Oracle client is available here");
+		}
+
+		public Types.OracleBlob GetOracleBlob(int i)
 		{
 			throw new NotSupportedException("No Oracle client is available here");
 		}
@@ -179,6 +190,26 @@ namespace Oracle.DataAccess.Types
 		public string Value
 		{
 			get { return m_sValue; }
+		}
+	}
+
+	public class OracleBlob
+	{
+		private readonly byte[] m_btValue;
+
+		public OracleBlob(byte[] value)
+		{
+			m_btValue = value;
+		}
+
+		public bool IsNull
+		{
+			get { return m_btValue == null; }
+		}
+
+		public byte[] Value
+		{
+			get { return m_btValue; }
 		}
 	}
 
