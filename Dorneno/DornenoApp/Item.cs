@@ -1311,7 +1311,7 @@ namespace Dorneno.DornenoApp
 
 		#endregion
 
-		#region Items of part 003's item classes
+		#region Items of the item classes
 
 		/// <summary>A new item of the type below sParentKey, stored at once, as an object of its class.</summary>
 		public IGaltaNia CreateItem(string sParentKey, string sItemType)

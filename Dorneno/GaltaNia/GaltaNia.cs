@@ -59,7 +59,7 @@ namespace Dorneno.GaltaNia
 			public IGaltaNiaDocument DocumentItem { get; set; }
 		}
 
-		/// <summary>Makes the item objects by item type (ItemFactory of part 003).</summary>
+		/// <summary>Makes the item objects by item type (ItemFactory).</summary>
 		private static readonly IDornenoObjectFactory s_ItemFactory = new ItemFactory();
 
 		/// <summary>

@@ -1,4 +1,4 @@
--- Schema 5.2.130: the item classes of part 003 (folder, disposal list, admin container).
+-- Schema 5.2.130: the item classes (folder, disposal list, admin container).
 -- Statements end with ';' at the end of a line; indexes are declared inside CREATE TABLE.
 
 -- The admin container a row of another table stands in, and that table.

@@ -1,4 +1,4 @@
--- E-mail (part 002): the mail sender keeps a sent mail as a document, its receivers in EMAIL2 (to) and EMAIL3 (cc).
+-- E-mail: the mail sender keeps a sent mail as a document, its receivers in EMAIL2 (to) and EMAIL3 (cc).
 -- Statements end with ';' at the end of a line; indexes are declared inside CREATE TABLE.
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS EMAIL2 VARCHAR(255);
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS EMAIL3 VARCHAR(255);

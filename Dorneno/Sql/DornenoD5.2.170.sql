@@ -1,4 +1,4 @@
--- Schema 5.2.170: strings the item classes of part 003 name things by (selections).
+-- Schema 5.2.170: strings the item classes name things by (selections).
 -- Statements end with ';' at the end of a line.
 
 -- The plural names of the item types (ITEMTYPE_<type>, PLURAL): a user's selection of items of a type is named by them.

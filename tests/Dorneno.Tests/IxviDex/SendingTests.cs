@@ -11,7 +11,7 @@ using Xunit;
 namespace Dorneno.Tests
 {
 	/// <summary>
-	/// The e-mail outbox (part 002) as the background service runs it: mail files in
+	/// The e-mail outbox as the background service runs it: mail files in
 	/// DocRoot/email/outbox, Sending.SendEmail, and the local SMTP server of the SMTPSERVER setting.
 	/// </summary>
 	[Collection("Database")]
