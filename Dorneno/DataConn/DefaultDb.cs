@@ -433,7 +433,7 @@ namespace Dorneno.DataConn
 			string sPort = "";
 
 			// In Admin.ini mag ook ODBC DSN optie zijn opgenomen. In dat geval gaan we er van uit dat het om MYSQL
-			// gaat: zie #11135
+			// gaat.
 			DbProvider dbServerType = DbProvider.MsSql;
 			// A DSN in the admin file is taken to be MySQL; the full string becomes the ODBC
 			// connection string.

@@ -259,7 +259,7 @@ namespace Dorneno.GaltaNias
 			if(FileTypeIsAllowed(sFilePath) == false)
 				return false;
 
-			// Mantis#33127 Based on the AllowEmptyFile setting we are going to decide whether we check for an empty file 
+			// Based on the AllowEmptyFile setting we are going to decide whether we check for an empty file 
 			if (IsEmptyFile(sFilePath) || NoFileExtension(sFilePath))
 			{
 				return false;
@@ -668,7 +668,7 @@ namespace Dorneno.GaltaNias
 			}
 			else
 			{
-				//Mantis 0026084 requesting a PDF convertion and waiting until a PDF is available.
+				// Requesting a PDF convertion and waiting until a PDF is available.
 				string value = Dorneno.DornenoDoc.DornenoGlobal.SendCallToConvertToPdf(Application, ItemKey, string.Empty, Application.User.UserName, false, false, false);
 
 				if (string.IsNullOrEmpty(value))
