@@ -57,7 +57,7 @@ namespace Dorneno.GaltaNias
                                 }
                             }
                             if (cacheKey != null)
-                                Application.Cache.ExpiringCache.Insert(cacheKey, (object)checkedOutBy, (CacheDependency)null, Cache.NoAbsoluteExpiration, new TimeSpan(0, 0, 15));
+                                Application.Cache.ExpiringCache.Insert(cacheKey, checkedOutBy, null, Cache.NoAbsoluteExpiration, new TimeSpan(0, 0, 15));
                         }
                         // The first folder found checked out wins, and the remaining related
                         // folders are not examined.
@@ -82,7 +82,7 @@ namespace Dorneno.GaltaNias
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             // Returns an empty string when there are no related folders or when an exception
             // occurred before the loop. An exception inside the loop returns whatever value was
@@ -91,13 +91,13 @@ namespace Dorneno.GaltaNias
         }
         public Dorneno.DornenoApp.App.CheckInOutStatus MayCheckInOutItem()
         {
-            Dorneno.DornenoApp.App.CheckInOutStatus checkInOutStatus = (Dorneno.DornenoApp.App.CheckInOutStatus)0;
+            App.CheckInOutStatus checkInOutStatus = App.CheckInOutStatus.Uninitialized;
             try
             {
                 // The cached status is reused only while the display context is flagged "cached"
                 // and the field is not -1. Setting it to -1, as UpdateCheckInOutStatus does,
                 // forces the next call to recompute.
-                if (m_MayCheckInOutItem != (Dorneno.DornenoApp.App.CheckInOutStatus)(-1) && DisplayContext[(object)"cached"] != null)
+                if (m_MayCheckInOutItem != (App.CheckInOutStatus)(-1) && DisplayContext["cached"] != null)
                 {
                     checkInOutStatus = m_MayCheckInOutItem;
                 }
@@ -109,18 +109,18 @@ namespace Dorneno.GaltaNias
                         // 1 means free, 2 means checked out by this user, and 3 means checked out
                         // by someone else. A user without check-in/out or admin rights gets 0.
                         if (checkedOutBy.Length == 0)
-                            checkInOutStatus = (Dorneno.DornenoApp.App.CheckInOutStatus)1;
+                            checkInOutStatus = App.CheckInOutStatus.Allowed;
                         else if (checkedOutBy == Application.User.UserName)
-                            checkInOutStatus = (Dorneno.DornenoApp.App.CheckInOutStatus)2;
+                            checkInOutStatus = App.CheckInOutStatus.UserCheckedOut;
                         else
-                            checkInOutStatus = (Dorneno.DornenoApp.App.CheckInOutStatus)3;
+                            checkInOutStatus = App.CheckInOutStatus.CheckedOutByOther;
                     }
                     m_MayCheckInOutItem = checkInOutStatus;
                 }
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             return checkInOutStatus;
         }
@@ -226,7 +226,7 @@ namespace Dorneno.GaltaNias
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             return allowed;
         }
@@ -238,7 +238,7 @@ namespace Dorneno.GaltaNias
                 // Files are only copied back when the current user is the one holding the checkout
                 // (status 2). For an admin or delegate checking in for someone else, this returns
                 // without copying.
-                if (dsFiles.Tables.Count == 0 || dsFiles.Tables[0].Rows.Count == 0 || MayCheckInOutItem() != (Dorneno.DornenoApp.App.CheckInOutStatus)2)
+                if (dsFiles.Tables.Count == 0 || dsFiles.Tables[0].Rows.Count == 0 || MayCheckInOutItem() != App.CheckInOutStatus.UserCheckedOut)
                     return;
                 foreach (DataRow fileRow in dsFiles.Tables[0].Rows)
                 {
@@ -258,7 +258,7 @@ namespace Dorneno.GaltaNias
                     string checkedOutFile = DornenoGlobal.AssemblePath(userFolder, fileName);
                     if (!DornenoFSO.FileExists(checkedOutFile))
                         continue;
-                    IGaltaNia blobItem = (IGaltaNia)blob;
+                    IGaltaNia blobItem = blob;
                     if (!DornenoFso.FileExists(targetFile))
                     {
                         if (!DornenoFSO.DirectoryExists(folder))
@@ -294,7 +294,7 @@ namespace Dorneno.GaltaNias
                         // at most one conversion for that flag.
                         if (DornenoGlobal.ConvertNullToBool(blobItem.ItemDataRow["BOL8"]))
                         {
-                            blobItem.ItemDataRow["BOL8"] = (object)"0";
+                            blobItem.ItemDataRow["BOL8"] = "0";
                             blobItem.DisableMathMacros = true;
                             blobItem.DisableUpdateLinkedMathMacros = true;
                             blobItem.Commit();
@@ -305,7 +305,7 @@ namespace Dorneno.GaltaNias
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
         }
 
@@ -326,9 +326,9 @@ namespace Dorneno.GaltaNias
                         object primaryKey = ((Dorneno.DornenoDBFileStorage.Interfaces.IDbFileStorageFileStorage)blob.DatabaseBlob).PrimaryKey;
                         // Status 6 is logged as "already checked out" and 5 as failure. Every
                         // other value is logged as unexpected, including what may be success.
-                        if (status == (Dorneno.DornenoDBFileStorage.Interfaces.CheckInOutStatus)6)
+                        if (status == Dorneno.DornenoDBFileStorage.Interfaces.CheckInOutStatus.AlreadyCheckedOut)
                             Trace.WriteLine("Checking out file " + primaryKey?.ToString() + " was skipped. File was already checked out.");
-                        else if (status == (Dorneno.DornenoDBFileStorage.Interfaces.CheckInOutStatus)5)
+                        else if (status == Dorneno.DornenoDBFileStorage.Interfaces.CheckInOutStatus.Failed)
                             Trace.WriteLine("Checking out file " + primaryKey?.ToString() + " has failed for an unknown reason. Please look into the log files of DornenoDBFileStorage.");
                         else
                             Trace.WriteLine("Checking out file " + primaryKey?.ToString() + " returned an unexpected value: " + status.ToString());
@@ -345,13 +345,13 @@ namespace Dorneno.GaltaNias
                         if (DornenoFso.FileExists(sourceFile))
                             DornenoFso.CopyFile(sourceFile, DornenoGlobal.AssemblePath(userFolder, fileName));
                         else
-                            Trace.WriteLine(string.Format("Could not check out file [{0}] - file not found", (object)sourceFile));
+                            Trace.WriteLine(string.Format("Could not check out file [{0}] - file not found", sourceFile));
                     }
                 }
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
         }
 
@@ -365,7 +365,7 @@ namespace Dorneno.GaltaNias
                 {
                     if (hasDateField)
                     {
-                        ItemDataRow[dateField] = (object)DBNull.Value;
+                        ItemDataRow[dateField] = DBNull.Value;
                         Commit();
                     }
                     if (string.Compare(ItemType, "FOLDER") == 0)
@@ -387,7 +387,7 @@ namespace Dorneno.GaltaNias
                             days = Application.Config.DocumentCheckOutDays;
                         if (days > 0)
                         {
-                            DateTime returnDate = DateTime.Today.AddDays((double)days);
+                            DateTime returnDate = DateTime.Today.AddDays(days);
                             ItemDataRow[dateField] = DornenoGlobal.Parse(dateField, returnDate);
                             Commit();
                         }
@@ -398,7 +398,7 @@ namespace Dorneno.GaltaNias
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             return hasDateField;
         }
@@ -408,11 +408,11 @@ namespace Dorneno.GaltaNias
             string dateField = string.Empty;
             try
             {
-                foreach (DornenoField field in (CollectionBase)FormFields)
+                foreach (DornenoField field in FormFields)
                 {
                     // Only a date-typed field (type 3) whose default is the %DATE_CHECKIN% macro
                     // qualifies, and the first such field is used.
-                    if (field.DefaultIsMacro && string.Compare(field.DefaultValue.ToUpper().Trim(), "%DATE_CHECKIN%") == 0 && field.FieldType == (Dorneno.DornenoApp.App.FieldType)3)
+                    if (field.DefaultIsMacro && string.Compare(field.DefaultValue.ToUpper().Trim(), "%DATE_CHECKIN%") == 0 && field.FieldType == App.FieldType.FIELD_TYPE_DATE)
                     {
                         dateField = field.Field;
                         break;
@@ -421,7 +421,7 @@ namespace Dorneno.GaltaNias
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             return dateField;
         }
@@ -437,7 +437,7 @@ namespace Dorneno.GaltaNias
                     if (m_dsItem == null)
                         FetchItemData();
                     StringWriter stringWriter = new StringWriter();
-                    m_dsItem.WriteXml((TextWriter)stringWriter);
+                    m_dsItem.WriteXml(stringWriter);
                     m_sItemXml = stringWriter.ToString();
                 }
                 return m_sItemXml;
@@ -450,10 +450,10 @@ namespace Dorneno.GaltaNias
                 // When the ORM feature is on, the expected column count is one lower than
                 // ItemFieldsCount. A cached row with fewer columns than this is refetched, so a
                 // row loaded with a narrower field list is replaced on first access.
-                int fieldsCount = m_App.Item.ItemFieldsCount - (m_App.Config.FeatureEnabled(Feature.Orm, (string)null) ? 1 : 0);
+                int fieldsCount = m_App.Item.ItemFieldsCount - (m_App.Config.FeatureEnabled(Feature.Orm, null) ? 1 : 0);
                 if (m_drItem == null || m_drItem.Table.Columns.Count < fieldsCount)
                 {
-                    m_drItem = (DataRow)null;
+                    m_drItem = null;
                     FetchItemData();
                 }
                 return m_drItem;
@@ -466,7 +466,7 @@ namespace Dorneno.GaltaNias
                 if (m_Xml == null)
                     m_Xml = (IGaltaNiaXml)DornenoObjectManager.InstantiatePluggableObject(typeof(IGaltaNiaXml), "Init", new object[1]
                     {
-            (object)this
+            this
                     });
                 return m_Xml;
             }
@@ -480,7 +480,7 @@ namespace Dorneno.GaltaNias
             get
             {
                 if (!Exists)
-                    return (DornenoProfile)null;
+                    return null;
                 // The profile is reloaded when the item's profile key changes. Notification
                 // parents and WORKFLOWLINKINSTANCE items use a fixed or type-default profile
                 // instead, and the key comparison keeps failing for them, so they rebuild on every
@@ -496,12 +496,12 @@ namespace Dorneno.GaltaNias
                     else
                         sProfileKey = ItemProfileKey;
                     m_ListFields = new DornenoProfile(Application, sProfileKey, DornenoProfile.ProfileType.List);
-                    (m_ListFields).SetMainItem((IGaltaNia)this);
-                    (m_ListFields).AddBookFieldsInList = AddBookFields;
+                    m_ListFields.SetMainItem(this);
+                    m_ListFields.AddBookFieldsInList = AddBookFields;
                     m_ListFields.Load();
                 }
-                if (TableLevel != (m_ListFields).TableLevel)
-                    (m_ListFields).UpdateTableLevelFields(TableLevel, ItemDataRow);
+                if (TableLevel != m_ListFields.TableLevel)
+                    m_ListFields.UpdateTableLevelFields(TableLevel, ItemDataRow);
                 return m_ListFields;
             }
         }
@@ -521,7 +521,7 @@ namespace Dorneno.GaltaNias
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Trace.WriteLine((object)ex);
+                    Trace.WriteLine(ex);
                 }
                 // A row whose ITEM_DELETED is empty is rechecked on every access, because only a
                 // non-empty value is cached.
@@ -543,17 +543,17 @@ namespace Dorneno.GaltaNias
             {
                 if (ItemDataRow == null || !Exists)
                     return DornenoDate.DEFAULT_TIMESTAMP;
-                string str = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
-                if (str.Length == 0)
+                string sTimestamp = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_TIMESTAMP"]);
+                if (sTimestamp.Length == 0)
                 {
-                    str = DornenoGlobal.TimestampString();
+                    sTimestamp = DornenoGlobal.TimestampString();
                     // A missing timestamp is generated and stored on first read.
-                    SetTimestamp(str);
+                    SetTimestamp(sTimestamp);
                 }
                 // Pads with zeros and cuts to 14 characters, so a stored value shorter than 14
                 // digits comes back zero-filled and a longer one is truncated. For example
                 // "20240101" becomes "20240101000000".
-                return (str + "00000000000000").Substring(0, 14);
+                return (sTimestamp + "00000000000000").Substring(0, 14);
             }
         }
         protected virtual bool FetchItemData()
@@ -562,13 +562,13 @@ namespace Dorneno.GaltaNias
             {
                 if (ItemKey == null || ItemKey.Length == 0)
                 {
-                    m_dsItem = (DataSet)null;
-                    m_drItem = (DataRow)null;
+                    m_dsItem = null;
+                    m_drItem = null;
                 }
                 else if (m_drItem == null)
                 {
                     m_dsItem = new DataSet("ITEM");
-                    if (m_App.Config.FeatureEnabled(Feature.Orm, (string)null))
+                    if (m_App.Config.FeatureEnabled(Feature.Orm, null))
                         FetchItemDataUsingOrm(m_dsItem);
                     else
                         FetchItemDataUsingSql(m_dsItem);
@@ -578,15 +578,15 @@ namespace Dorneno.GaltaNias
                         m_App.Performance.IncrementPerformanceCounter(DornenoPerformanceCounterType.AmountSqlQueriesDatabase);
                         m_drItem = m_dsItem.Tables[0].Rows[0];
                         // A new row invalidates previously captured multi-level table values.
-                        m_htPreviousMultiLevelTableValues = (Hashtable)null;
+                        m_htPreviousMultiLevelTableValues = null;
                         return true;
                     }
-                    m_drItem = (DataRow)null;
+                    m_drItem = null;
                 }
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
             return false;
         }
@@ -659,7 +659,7 @@ namespace Dorneno.GaltaNias
 			{
 				Dorneno.DornenoApp.Db.CommandParameterCollection sqlCmdParams = new Dorneno.DornenoApp.Db.CommandParameterCollection();
 				string strSQL = "SELECT " + m_App.Item.ItemFields + " FROM ITEM WHERE";
-				m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, "ITEM_KEY", string.Empty, "ITEM", (object)ItemKey, (Dorneno.DornenoApp.Db.DbDataType)1);
+				m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, "ITEM_KEY", string.Empty, "ITEM", ItemKey, Dorneno.DornenoApp.Db.DbDataType.Unicode);
 				Dorneno.DornenoApp.Db.Index iIndexHint = Dorneno.DornenoApp.Db.Index.NONE;
 				string sTableAlias = string.Empty;
 
@@ -669,7 +669,7 @@ namespace Dorneno.GaltaNias
 				{
 					strSQL = strSQL.Replace("IT_SEQUENCE", "R.SEQUENCE AS IT_SEQUENCE");
 					strSQL = strSQL.Replace(" FROM ITEM WHERE ", " FROM ITEM, ITEMREL R WHERE ") + " AND R.CHILD_KEY=ITEM_KEY AND R.PARENT_TYPE='CONTAINER'";
-					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_KEY", "R", "ITEMREL", (object)m_sParentItem, (Dorneno.DornenoApp.Db.DbDataType)1);
+					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_KEY", "R", "ITEMREL", m_sParentItem, Dorneno.DornenoApp.Db.DbDataType.Unicode);
 					strSQL += " AND R.ITEMREL_DELETED IS NULL";
 					iIndexHint = Dorneno.DornenoApp.Db.Index.IX_I_CHILD_KEY_PARENT_KEY_RELTYPE_KEY;
 					sTableAlias = "R";
@@ -681,8 +681,8 @@ namespace Dorneno.GaltaNias
 					string itemType = Application.Item.GetItemType(key);
 					strSQL = strSQL.Replace("IT_SEQUENCE", "R.SEQUENCE AS IT_SEQUENCE");
 					strSQL = strSQL.Replace(" FROM ITEM WHERE ", " FROM ITEM, ITEMREL R WHERE ") + " AND R.CHILD_KEY=ITEM_KEY";
-					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_TYPE", "R", "ITEMREL", (object)itemType, (Dorneno.DornenoApp.Db.DbDataType)1);
-					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_KEY", "R", "ITEMREL", (object)key, (Dorneno.DornenoApp.Db.DbDataType)1);
+					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_TYPE", "R", "ITEMREL", itemType, Dorneno.DornenoApp.Db.DbDataType.Unicode);
+					m_App.DataConn.AddParamToSqlStatement(ref strSQL, ref sqlCmdParams, Dorneno.DornenoApp.Db.SqlOp.EqualsAnd, "PARENT_KEY", "R", "ITEMREL", key, Dorneno.DornenoApp.Db.DbDataType.Unicode);
 					strSQL += " AND R.ITEMREL_DELETED IS NULL";
 					iIndexHint = Dorneno.DornenoApp.Db.Index.IX_I_CHILD_KEY_PARENT_KEY_RELTYPE_KEY;
 					sTableAlias = "R";
@@ -708,7 +708,7 @@ namespace Dorneno.GaltaNias
             get
             {
                 if (m_Rights == null)
-                    m_Rights = new DornenoRights(m_App, (IGaltaNia)this, m_App.User);
+                    m_Rights = new DornenoRights(m_App, this, m_App.User);
                 return m_Rights;
             }
         }
@@ -729,8 +729,8 @@ namespace Dorneno.GaltaNias
             {
                 if (Application.MainItemTypes.IndexOf("|" + ItemType + "|") >= 0)
                 {
-                    object obj = this.Application.Item.QueryField("BOL4", ParentItem);
-                    if (DornenoGlobal.ConvertNullToBool(obj))
+                    object oStrictFilter = this.Application.Item.QueryField("BOL4", ParentItem);
+                    if (DornenoGlobal.ConvertNullToBool(oStrictFilter))
                         return true;
                 }
                 return false;
@@ -811,20 +811,20 @@ namespace Dorneno.GaltaNias
             {
                 if (ItemDataRow == null || !m_App.Config.ExternalIdColumnExists)
                     return;
-                string str = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_EXTID"]);
-                int num = str.IndexOf("_");
-                if (num <= -1)
+                string sExtId = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_EXTID"]);
+                int iUnderscore = sExtId.IndexOf("_");
+                if (iUnderscore <= -1)
                     return;
                 // The value is split at the first underscore: the part before is the type and the
                 // rest is the identifier. For example "DOI_10_1" gives type "DOI" and identifier
                 // "10_1". Without an underscore, both stay empty and the column is reread on every
                 // access.
-                ExternalIdentifier = str.Substring(num + 1);
-                ExternalIdentifierType = str.Substring(0, num);
+                ExternalIdentifier = sExtId.Substring(iUnderscore + 1);
+                ExternalIdentifierType = sExtId.Substring(0, iUnderscore);
             }
             catch (Exception ex)
             {
-                Trace.WriteLine((object)ex);
+                Trace.WriteLine(ex);
             }
         }
     }
