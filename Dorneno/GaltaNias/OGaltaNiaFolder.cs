@@ -146,8 +146,7 @@ namespace Dorneno.GaltaNias
 				{
 					Dorneno.GaltaNia.GaltaNia myItem = Dorneno.GaltaNia.GaltaNia.GetItemFromType("TABS");
 					myItem.Application = base.Application;
-					string[] array = sTabKeys;
-					foreach (string sKey in array)
+					foreach (string sKey in sTabKeys)
 					{
 						myItem.ItemKey = sKey;
 						myItem.DeleteItem();
@@ -222,7 +221,7 @@ namespace Dorneno.GaltaNias
 				sOldMark = DornenoGlobal.ConvertNullAndTrim(base.ItemDataRow["MARK", DataRowVersion.Original]);
 				// A POSTPONE entry in the display context skips shifting the workflow dates for
 				// this commit.
-				if (((IDictionary)base.DisplayContext)["POSTPONE"] == null)
+				if (base.DisplayContext["POSTPONE"] == null)
 				{
 					UpdateWorkflowDates();
 				}
@@ -324,8 +323,7 @@ namespace Dorneno.GaltaNias
 		{
 			CaseTypeResult[] crCaseTypeResults = CaseType.CaseTypeResults.Results;
 			CaseTypeResult retVal = null;
-			CaseTypeResult[] array = crCaseTypeResults;
-			foreach (CaseTypeResult crCaseTypeResult in array)
+			foreach (CaseTypeResult crCaseTypeResult in crCaseTypeResults)
 			{
 				if (string.Compare(crCaseTypeResult.Description, sResultId, true) == 0)
 				{
@@ -356,8 +354,7 @@ namespace Dorneno.GaltaNias
 						return sPropertyVersionId;
 					}
 					CaseTypeProperty propertyToSet = null;
-					CaseTypeProperty[] array = ctpProperties;
-					foreach (CaseTypeProperty ctProperty in array)
+					foreach (CaseTypeProperty ctProperty in ctpProperties)
 					{
 						if (string.Compare(ctProperty.PropertyId, sRetentionSource, true) == 0)
 						{
@@ -594,14 +591,13 @@ namespace Dorneno.GaltaNias
 			{
 				return;
 			}
-			string[] array = arrRelItemKeys;
-			foreach (string s in array)
+			foreach (string sDocKey in arrRelItemKeys)
 			{
 				bool bIsMarkChanged = false;
 				try
 				{
 					bUpdateItem = false;
-					IGaltaNiaDocument myDoc = (IGaltaNiaDocument)Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(s, base.Application, "DOCUMENT");
+					IGaltaNiaDocument myDoc = (IGaltaNiaDocument)Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(sDocKey, base.Application, "DOCUMENT");
 					if (myDoc == null)
 					{
 						continue;
@@ -669,7 +665,7 @@ namespace Dorneno.GaltaNias
 						// Keeps the document commit from updating linked macros or starting
 						// workflow again.
 						myDoc.DisableUpdateLinkedMathMacros = true;
-						((IDictionary)myDoc.DisplayContext)["DisableAutomaticWorkflow"] = true;
+						myDoc.DisplayContext["DisableAutomaticWorkflow"] = true;
 						myDoc.Commit();
 					}
 				}
@@ -680,11 +676,11 @@ namespace Dorneno.GaltaNias
 			}
 		}
 
-		private bool CheckItemContainsMathMacro(IGaltaNia galtaNia)
+		private bool CheckItemContainsMathMacro(IGaltaNia diItem)
 		{
-			foreach (DornenoField item in (CollectionBase)galtaNia.FormFields)
+			foreach (DornenoField field in diItem.FormFields)
 			{
-				if (item.HasMathMacro)
+				if (field.HasMathMacro)
 				{
 					return true;
 				}
@@ -756,8 +752,7 @@ namespace Dorneno.GaltaNias
 					// added when rows exist.
 					dsLinkedDocs.Tables["DOCUMENTS"].Constraints.Add("PK_ITEM_KEY", dsLinkedDocs.Tables["DOCUMENTS"].Columns["ITEM_KEY"], true);
 				}
-				string[] array = arrRelDocumentKeys;
-				foreach (string sFolderDocKey in array)
+				foreach (string sFolderDocKey in arrRelDocumentKeys)
 				{
 					if (dsLinkedDocs.Tables.Count > 0 && dsLinkedDocs.Tables["DOCUMENTS"].Rows.Count > 0)
 					{
@@ -794,25 +789,23 @@ namespace Dorneno.GaltaNias
 				if (dsLinkedDocs.Tables.Count > 0 && dsLinkedDocs.Tables["DOCUMENTS"].Rows.Count > 0)
 				{
 					dsLinkedDocs.Tables["DOCUMENTS"].Constraints.Add("PK_ITEM_KEY", dsLinkedDocs.Tables["DOCUMENTS"].Columns["ITEM_KEY"], true);
-					string[] array2 = arrRelDocumentKeys;
-					foreach (string sFolderDocKey2 in array2)
+					foreach (string sFolderDocKey in arrRelDocumentKeys)
 					{
-						if (dsLinkedDocs.Tables["DOCUMENTS"].Rows.Contains(sFolderDocKey2))
+						if (dsLinkedDocs.Tables["DOCUMENTS"].Rows.Contains(sFolderDocKey))
 						{
-							alUnProcessedDocuments.Remove(sFolderDocKey2);
+							alUnProcessedDocuments.Remove(sFolderDocKey);
 						}
 					}
 				}
 				// One document object is reused for every key; macro updates are disabled so
 				// processing a document does not push changes back into folders.
-				IGaltaNia item = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromType("DOCUMENT");
-				item.Application = base.Application;
-				item.DisableUpdateLinkedMathMacros = true;
-				string[] array3 = (string[])alUnProcessedDocuments.ToArray(typeof(string));
-				foreach (string sDocumentKey in array3)
+				IGaltaNia diDocument = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromType("DOCUMENT");
+				diDocument.Application = base.Application;
+				diDocument.DisableUpdateLinkedMathMacros = true;
+				foreach (string sDocumentKey in (string[])alUnProcessedDocuments.ToArray(typeof(string)))
 				{
-					item.ItemKey = sDocumentKey;
-					item.SetItemAsProcessed();
+					diDocument.ItemKey = sDocumentKey;
+					diDocument.SetItemAsProcessed();
 				}
 			}
 			catch (Exception exception)
@@ -1045,8 +1038,7 @@ namespace Dorneno.GaltaNias
 				if (caseType != null && caseType.CaseTypeProperties != null && caseType.CaseTypeProperties.Properties != null)
 				{
 					CaseTypeProperty[] arrProperties = caseType.CaseTypeProperties.Properties;
-					CaseTypeProperty[] array = arrProperties;
-					foreach (CaseTypeProperty ctPro in array)
+					foreach (CaseTypeProperty ctPro in arrProperties)
 					{
 						if (!ctPro.CopyFromMainCase)
 						{
