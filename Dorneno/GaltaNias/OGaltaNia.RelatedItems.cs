@@ -80,8 +80,8 @@ namespace Dorneno.GaltaNias
                         {
                             // The unlink is called on the child item with the final argument true.
                             // The other passes call it on the parent with false.
-                            IGaltaNia iGaltaNiaFromExpiringCache = GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), this.Application, null);
-                            iGaltaNiaFromExpiringCache.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["PARENT_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), true);
+                            IGaltaNia diChild = GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), this.Application, null);
+                            diChild.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["PARENT_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), true);
                         }
                     }
                     // Pass two finds links where two of the given keys are children of the same
@@ -107,22 +107,22 @@ namespace Dorneno.GaltaNias
                     this.m_App.DataConn.SqlQuery(sQuery, dataSet, "ITEMREL", Index.ITEMREL_Child_RelType_Parent, "A");
                     // This remembers the first row seen for each parent. Every later row for that
                     // parent is unlinked, so one link per parent stays.
-                    Hashtable hashtable = new Hashtable();
+                    Hashtable htSeenParents = new Hashtable();
                     if (dataSet.Tables["ITEMREL"].Rows.Count > 0)
                     {
                         foreach (DataRow dataRow in dataSet.Tables["ITEMREL"].Rows)
                         {
                             string sParentKey = DornenoGlobal.ConvertNullAndTrim(dataRow["PARENT_KEY"]);
-                            if (hashtable.ContainsKey(sParentKey))
+                            if (htSeenParents.ContainsKey(sParentKey))
                             {
-                                IGaltaNia iGaltaNiaFromExpiringCache = GaltaNia.GetIGaltaNiaFromExpiringCache(sParentKey, this.Application, null);
-                                iGaltaNiaFromExpiringCache.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), false);
+                                IGaltaNia diParent = GaltaNia.GetIGaltaNiaFromExpiringCache(sParentKey, this.Application, null);
+                                diParent.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), false);
                             }
                             else
                             {
                                 // The value stored is not used; only the presence of the key
                                 // matters.
-                                hashtable[sParentKey] = 0;
+                                htSeenParents[sParentKey] = 0;
                             }
                         }
                     }
@@ -149,8 +149,8 @@ namespace Dorneno.GaltaNias
                     {
                         foreach (DataRow dataRow in dataSet.Tables["ITEMREL"].Rows)
                         {
-                            IGaltaNia iGaltaNiaFromExpiringCache = GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dataRow["PARENT_KEY"]), this.Application, null);
-                            iGaltaNiaFromExpiringCache.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), false);
+                            IGaltaNia diParent = GaltaNia.GetIGaltaNiaFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dataRow["PARENT_KEY"]), this.Application, null);
+                            diParent.UnlinkItemByKey(DornenoGlobal.ConvertNullAndTrim(dataRow["CHILD_KEY"]), DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]), false);
                         }
                     }
                 }
@@ -190,12 +190,12 @@ namespace Dorneno.GaltaNias
                 this.Application.DataConn.SqlQuery(sQuery, dataSet, "ITEMREL", Index.ITEMREL_Parent_RelType_Child);
                 if (dataSet.Tables["ITEMREL"].Rows.Count > 0)
                 {
-                    lSequence = (long)1;
+                    lSequence = 1L;
                     foreach (DataRow dataRow in dataSet.Tables["ITEMREL"].Rows)
                     {
                         // Only rows whose stored sequence already differs are written, which keeps
                         // the undo log short.
-                        if ((long)DornenoGlobal.ConvertNullToInt32(dataRow["SEQUENCE"]) != lSequence)
+                        if (DornenoGlobal.ConvertNullToInt32(dataRow["SEQUENCE"]) != lSequence)
                         {
                             sItemRelKey = DornenoGlobal.ConvertNullAndTrim(dataRow["ITEMREL_KEY"]);
                             sQuery = string.Concat(new object[]
@@ -217,7 +217,7 @@ namespace Dorneno.GaltaNias
                         }
                         // The counter advances for every row, written or not, so the numbers stay
                         // gapless.
-                        lSequence += (long)1;
+                        lSequence += 1L;
                     }
                 }
             }
@@ -329,28 +329,28 @@ namespace Dorneno.GaltaNias
             double dValue = 0.0;
             try
             {
-                IGaltaNia galtaNia = null;
+                IGaltaNia diItem = null;
                 // A key equal to this item's own key skips the cache lookup and uses this object.
                 if (sDocItemKey.Length > 0 && string.Compare(sDocItemKey, this.ItemKey) != 0)
                 {
-                    galtaNia = GaltaNia.GetIGaltaNiaFromExpiringCache(sDocItemKey, this.Application, null);
+                    diItem = GaltaNia.GetIGaltaNiaFromExpiringCache(sDocItemKey, this.Application, null);
                 }
                 else
                 {
-                    galtaNia = this;
+                    diItem = this;
                 }
-                if (galtaNia != null && galtaNia.Exists)
+                if (diItem != null && diItem.Exists)
                 {
                     string itemProfileKey;
                     // An item inside an embedded-document book takes its profile from the
                     // container's ITEMPROFILE_KEY2 column, when that column exists.
-                    if (galtaNia.Container != null && galtaNia.Container.BookProperties == App.BookProperty.EmbeddedDocumentBook && ((IGaltaNia)galtaNia.Container).ItemDataRow.Table.Columns.Contains("ITEMPROFILE_KEY2"))
+                    if (diItem.Container != null && diItem.Container.BookProperties == App.BookProperty.EmbeddedDocumentBook && diItem.Container.ItemDataRow.Table.Columns.Contains("ITEMPROFILE_KEY2"))
                     {
-                        itemProfileKey = DornenoGlobal.ConvertNullAndTrim(((IGaltaNia)galtaNia.Container).ItemDataRow["ITEMPROFILE_KEY2"]);
+                        itemProfileKey = DornenoGlobal.ConvertNullAndTrim(diItem.Container.ItemDataRow["ITEMPROFILE_KEY2"]);
                     }
                     else
                     {
-                        itemProfileKey = galtaNia.ItemProfileKey;
+                        itemProfileKey = diItem.ItemProfileKey;
                     }
                     // Only the part after the last '|' is the profile key. For example, "A|B|C"
                     // becomes "C", and a key with no '|' is used whole.
@@ -368,12 +368,12 @@ namespace Dorneno.GaltaNias
                             sMacro = sMacro.Substring(1);
                         }
                         DornenoMacro dornenoMacro = new DornenoMacro(this.m_App);
-                        dornenoMacro.EvalFileNameMacro(sMacro, galtaNia, ref sFileName, ref dValue);
+                        dornenoMacro.EvalFileNameMacro(sMacro, diItem, ref sFileName, ref dValue);
                         if (sFileName.Trim().Length > 0)
                         {
                             // '*', '?' and '+' are passed to the stripping call as extra
                             // characters to remove. Unicode handling follows the config setting.
-                            sResult = DornenoGlobal.StripIlligalDirChars(sFileName, "", "*?+".ToCharArray(), galtaNia.Application.Config.EnableUnicodeFilenames);
+                            sResult = DornenoGlobal.StripIlligalDirChars(sFileName, "", "*?+".ToCharArray(), diItem.Application.Config.EnableUnicodeFilenames);
                             // The result is cut to 100 characters. For example, a 130-character
                             // name keeps its first 100.
                             if (sResult.Length > 100)
@@ -419,48 +419,48 @@ namespace Dorneno.GaltaNias
                 sToMerge,
                 " AND ITEMREL_DELETED IS NULL"
             });
-            DataSet dataSet = new DataSet();
+            DataSet dsMaxSeq = new DataSet();
             if (bResequenceNewLinks)
             {
-                this.Application.DataConn.SqlQuery(sMaxSeqQuery, dataSet, "ITEMREL", Index.ITEMREL_Parent_RelType_Child);
+                this.Application.DataConn.SqlQuery(sMaxSeqQuery, dsMaxSeq, "ITEMREL", Index.ITEMREL_Parent_RelType_Child);
             }
             // When resequencing and this item has no live links of this type yet, the maximum
             // query returns no rows and no links are moved. Without resequencing, the links are
             // always moved.
-            if ((dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0) || !bResequenceNewLinks)
+            if ((dsMaxSeq.Tables.Count > 0 && dsMaxSeq.Tables[0].Rows.Count > 0) || !bResequenceNewLinks)
             {
-                Hashtable hashtable = new Hashtable();
+                Hashtable htMaxSequence = new Hashtable();
                 if (bResequenceNewLinks)
                 {
-                    foreach (DataRow dataRow in dataSet.Tables[0].Rows)
+                    foreach (DataRow dataRow in dsMaxSeq.Tables[0].Rows)
                     {
                         string sRelType = DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]);
-                        hashtable[sRelType] = DornenoGlobal.ConvertNullToInt32(dataRow["MAXSEQ"]);
+                        htMaxSequence[sRelType] = DornenoGlobal.ConvertNullToInt32(dataRow["MAXSEQ"]);
                     }
                 }
-                DataSet dataSet2 = new DataSet();
-                this.Application.DataConn.SqlQuery(sQueryString, dataSet2, "ITEMREL", Index.ITEMREL_Parent_RelType_Child);
-                if (dataSet2.Tables.Count > 0 && dataSet2.Tables[0].Rows.Count > 0)
+                DataSet dsLinks = new DataSet();
+                this.Application.DataConn.SqlQuery(sQueryString, dsLinks, "ITEMREL", Index.ITEMREL_Parent_RelType_Child);
+                if (dsLinks.Tables.Count > 0 && dsLinks.Tables[0].Rows.Count > 0)
                 {
-                    foreach (DataRow dataRow in dataSet2.Tables[0].Rows)
+                    foreach (DataRow dataRow in dsLinks.Tables[0].Rows)
                     {
                         string sRelType = DornenoGlobal.ConvertNullAndTrim(dataRow["RELTYPE_KEY"]);
                         string sItemRelKey = this.Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(dataRow["ITEMREL_KEY"]));
-                        string sQueryString2 = string.Empty;
+                        string sUpdateQuery = string.Empty;
                         int iSequence = 0;
                         if (bResequenceNewLinks)
                         {
                             // A relation type this item does not hold yet starts at 1. For
                             // example, a maximum of 4 gives 5, 6, 7 to three moved links.
-                            if (hashtable[sRelType] == null)
+                            if (htMaxSequence[sRelType] == null)
                             {
                                 iSequence = 1;
                             }
                             else
                             {
-                                iSequence = (int)hashtable[sRelType] + 1;
+                                iSequence = (int)htMaxSequence[sRelType] + 1;
                             }
-                            sQueryString2 = string.Concat(new object[]
+                            sUpdateQuery = string.Concat(new object[]
                             {
                                 "UPDATE ITEMREL SET SEQUENCE = ",
                                 this.Application.DataConn.SqlEncode(iSequence),
@@ -472,7 +472,7 @@ namespace Dorneno.GaltaNias
                         }
                         else
                         {
-                            sQueryString2 = string.Concat(new string[]
+                            sUpdateQuery = string.Concat(new string[]
                             {
                                 "UPDATE ITEMREL SET PARENT_KEY = ",
                                 sItemKey,
@@ -509,12 +509,12 @@ namespace Dorneno.GaltaNias
                             }
                             this.Application.DataConn.AppendUndoTransaction(sUndoCommand);
                         }
-                        this.Application.DataConn.SqlExec(sQueryString2);
+                        this.Application.DataConn.SqlExec(sUpdateQuery);
                         if (bResequenceNewLinks)
                         {
                             // The running maximum is stored again so the next link of the same
                             // type gets the following number.
-                            hashtable[sRelType] = iSequence;
+                            htMaxSequence[sRelType] = iSequence;
                         }
                     }
                 }
@@ -627,19 +627,19 @@ namespace Dorneno.GaltaNias
             try
             {
                 string sRelDocOrder = (string)this.DisplayContext["RelDocOrder"];
-                IGaltaNia galtaNia = null;
+                IGaltaNia diMainItem = null;
                 if (this is IGaltaNiaWFLinkInstance)
                 {
-                    galtaNia = ((IGaltaNiaWFLinkInstance)((object)this)).MainItem;
+                    diMainItem = ((IGaltaNiaWFLinkInstance)this).MainItem;
                 }
                 if (this is IGaltaNiaActionLinkInstance)
                 {
-                    galtaNia = ((IGaltaNiaActionLinkInstance)((object)this)).MainItem;
+                    diMainItem = ((IGaltaNiaActionLinkInstance)this).MainItem;
                 }
-                if (galtaNia != null)
+                if (diMainItem != null)
                 {
-                    galtaNia.DisplayContext["RelDocOrder"] = sRelDocOrder;
-                    result = galtaNia.GetRelatedDocumentItems();
+                    diMainItem.DisplayContext["RelDocOrder"] = sRelDocOrder;
+                    result = diMainItem.GetRelatedDocumentItems();
                 }
                 else
                 {
@@ -693,13 +693,12 @@ namespace Dorneno.GaltaNias
                     if (relItemKeys != null && relItemKeys.Length != 0)
                     {
                         GaltaNia.RelatedDocument relatedDocument;
-                        ArrayList arrayList = new ArrayList();
+                        ArrayList alDocuments = new ArrayList();
                         // All user rights are cached once before the loop checks each document.
                         this.m_App.Cache.Rights.CacheAllUserRights();
-                        string[] asRelItemKeys = relItemKeys;
-                        for (int i = 0; i < asRelItemKeys.Length; i++)
+                        for (int i = 0; i < relItemKeys.Length; i++)
                         {
-                            string sRelItemKey = asRelItemKeys[i];
+                            string sRelItemKey = relItemKeys[i];
                             // Each entry is book name|sequence|item key. Entries with fewer than
                             // three parts are skipped.
                             string[] asParts = sRelItemKey.Split(new char[]
@@ -708,20 +707,20 @@ namespace Dorneno.GaltaNias
                             });
                             if (asParts.Length >= 3)
                             {
-                                IGaltaNiaDocument iGaltaNiaDocument = GaltaNia.GetIGaltaNiaFromKey(asParts[2], this.m_App, "DOCUMENT") as IGaltaNiaDocument;
-                                iGaltaNiaDocument.DisplayContext.CopyFrom(this.DisplayContext);
-                                if (iGaltaNiaDocument.Rights.MayView)
+                                IGaltaNiaDocument diDocument = GaltaNia.GetIGaltaNiaFromKey(asParts[2], this.m_App, "DOCUMENT") as IGaltaNiaDocument;
+                                diDocument.DisplayContext.CopyFrom(this.DisplayContext);
+                                if (diDocument.Rights.MayView)
                                 {
                                     relatedDocument = default(GaltaNia.RelatedDocument);
                                     relatedDocument.ItemKey = asParts[2];
                                     relatedDocument.BookName = asParts[0];
                                     relatedDocument.Sequence = asParts[1];
-                                    relatedDocument.DocumentItem = iGaltaNiaDocument;
+                                    relatedDocument.DocumentItem = diDocument;
                                     // Once the limit is reached, one more viewable document sets
                                     // the MaxRelatedDocumentItems flag and the loop stops.
-                                    if (arrayList.Count < maxRelatedDocumentItems)
+                                    if (alDocuments.Count < maxRelatedDocumentItems)
                                     {
-                                        arrayList.Add(relatedDocument);
+                                        alDocuments.Add(relatedDocument);
                                     }
                                     else
                                     {
@@ -731,9 +730,9 @@ namespace Dorneno.GaltaNias
                                 }
                             }
                         }
-                        if (arrayList.Count > 0)
+                        if (alDocuments.Count > 0)
                         {
-                            result = arrayList;
+                            result = alDocuments;
                         }
                     }
                 }
@@ -757,7 +756,7 @@ namespace Dorneno.GaltaNias
                 if (this.m_ItemRelExtension == null && this.m_App.Config.ItemRelExtensionExist)
                 {
                     this.m_ItemRelExtension = (IGaltaNiaRelExtension)GaltaNia.GetIGaltaNiaFromType("ITEMREL_EXTENSION");
-                    ((IGaltaNia)this.m_ItemRelExtension).Application = this.Application;
+                    this.m_ItemRelExtension.Application = this.Application;
                 }
                 return this.m_ItemRelExtension;
             }
@@ -813,7 +812,7 @@ namespace Dorneno.GaltaNias
                     this.m_App.DataConn.SqlQuery(sQuery, dataSet, "RELTYPE");
                     if (dataSet.Tables.Count > 0)
                     {
-                        List<string> list = new List<string>();
+                        List<string> lstParentRows = new List<string>();
                         DataColumn column = new DataColumn("ISPARENT", typeof(string))
                         {
                             DefaultValue = DBNull.Value
@@ -836,7 +835,7 @@ namespace Dorneno.GaltaNias
                             // marked ISPARENT "1".
                             if (string.Compare(sChildType, sParentType, true) == 0 && !DornenoGlobal.ItemRelShouldBeDuplicated(sRelType))
                             {
-                                list.Add(i.ToString());
+                                lstParentRows.Add(i.ToString());
                                 dataRow["ISPARENT"] = "1";
                             }
                             if (string.Compare(this.m_App.User.Language, "NL", true) != 0)
@@ -844,13 +843,13 @@ namespace Dorneno.GaltaNias
                                 // The description comes from the type on the other side of the
                                 // relation. A self-relation uses the parent type.
                                 string sItem = (string.Compare(sParentType, sItemType, true) != 0 || string.Compare(sChildType, sItemType, true) == 0) ? sParentType : sChildType;
-                                string dornenoStringFromTable = this.m_App.GetDornenoStringFromTable("ITEMTYPE", sItem, "PLURAL");
+                                string sDescription = this.m_App.GetDornenoStringFromTable("ITEMTYPE", sItem, "PLURAL");
                                 if (string.Compare(this.m_App.User.Language, "DE", true) == 0)
                                 {
                                     // German descriptions get PCase casing.
-                                    dornenoStringFromTable = DornenoGlobal.PCase(dornenoStringFromTable);
+                                    sDescription = DornenoGlobal.PCase(sDescription);
                                 }
-                                dataRow["ITEM_DESC"] = dornenoStringFromTable;
+                                dataRow["ITEM_DESC"] = sDescription;
                             }
                             if (string.Compare(this.ItemType, "CDECISION", true) != 0)
                             {
@@ -871,21 +870,21 @@ namespace Dorneno.GaltaNias
                                 }
                             }
                         }
-                        if (list.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
+                        if (lstParentRows.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
                         {
-                            DataRow dataRow2 = null;
-                            list.Reverse();
-                            foreach (string sRowIndex in list)
+                            DataRow drChildRow = null;
+                            lstParentRows.Reverse();
+                            foreach (string sRowIndex in lstParentRows)
                             {
                                 if (sRowIndex.Length > 0)
                                 {
                                     int iRowIndex = Convert.ToInt32(sRowIndex);
-                                    dataRow2 = dataSet.Tables[0].NewRow();
-                                    dataRow2.ItemArray = dataSet.Tables[0].Rows[iRowIndex].ItemArray;
+                                    drChildRow = dataSet.Tables[0].NewRow();
+                                    drChildRow.ItemArray = dataSet.Tables[0].Rows[iRowIndex].ItemArray;
                                     // The copy sits directly after the original and is marked as
                                     // the child side, "0".
-                                    dataRow2["ISPARENT"] = "0";
-                                    dataSet.Tables[0].Rows.InsertAt(dataRow2, iRowIndex + 1);
+                                    drChildRow["ISPARENT"] = "0";
+                                    dataSet.Tables[0].Rows.InsertAt(drChildRow, iRowIndex + 1);
                                 }
                             }
                             dataSet.Tables[0].AcceptChanges();
