@@ -490,9 +490,9 @@ namespace Dorneno.GaltaNias
         try
         {
           DornenoApp.Item dGaltaNia = Application.Item;
-          return (dGaltaNia.MappedInZtcDataSet("tables", "itemkey", ItemKey, (IGaltaNiaContainer)null, true)
-            || dGaltaNia.MappedInZtcDataSet("Statustable", "itemkey", ItemKey, (IGaltaNiaContainer)null, true)
-            || dGaltaNia.MappedInZtcDataSet("Resulttable", "itemkey", ItemKey, (IGaltaNiaContainer)null, true));
+          return (dGaltaNia.MappedInZtcDataSet("tables", "itemkey", ItemKey, null, true)
+            || dGaltaNia.MappedInZtcDataSet("Statustable", "itemkey", ItemKey, null, true)
+            || dGaltaNia.MappedInZtcDataSet("Resulttable", "itemkey", ItemKey, null, true));
         }
         catch (System.Exception e)
         {
@@ -966,7 +966,7 @@ namespace Dorneno.GaltaNias
           dsTableValues = new DataSet();
           DataTable hierDTOUcache = Application.Item.GetOrganizationalUnitTable(false);
           hierDTOUcache.TableName = "ITEM";
-          dsTableValues = (DataSet)hierDTOUcache.DataSet;
+          dsTableValues = hierDTOUcache.DataSet;
 
           if (dsTableValues != null && dsTableValues.Tables.Count > 0)
           {
@@ -2146,19 +2146,19 @@ namespace Dorneno.GaltaNias
           {
             foreach (DataRow drUser in dsUsers.Tables[0].Select())
             {
-              string item = DornenoUser.GetFullNameFromDataRow(Application, drUser, sOrderField);
+              string sFullName = DornenoUser.GetFullNameFromDataRow(Application, drUser, sOrderField);
               // PD 11677: use filter against database instead of this for-loop, but need to return sorting on nam
               // otherwise too may results would have to be processed
-              if (bUseForValidate || sFilterValue.Length == 0 || item.ToUpper().StartsWith(sFilterValue.ToUpper()))
+              if (bUseForValidate || sFilterValue.Length == 0 || sFullName.ToUpper().StartsWith(sFilterValue.ToUpper()))
               {
                 string value = DornenoGlobal.ConvertNullAndTrim(drUser["TEXT7"]).ToUpper();
                 dr = dt.NewRow();
                 if (CurrentTableValueStyle == GaltaNiaTable.TableValueStyle.TVS_DWL_WITH_ITKEY_AND_TV)
                 {
                   // also get full name, needed for documents column
-                  item = AppendDisplayMemberToTableValue(value, item);
+                  sFullName = AppendDisplayMemberToTableValue(value, sFullName);
                 }
-                dr["DISPLAYMEMBER"] = item;
+                dr["DISPLAYMEMBER"] = sFullName;
                 dr["VALUEMEMBER"] = value;
                 dt.Rows.Add(dr);
               }
