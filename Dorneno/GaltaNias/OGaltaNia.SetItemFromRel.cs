@@ -607,10 +607,10 @@ namespace Dorneno.GaltaNias
                 {
                     foreach (DataRow dr in m_dsDataSet.Tables[0].Rows)
                     {
-                        string text1 = DornenoGlobal.ConvertNullAndTrim(dr["TEXT1"]);
+                        string storedName = DornenoGlobal.ConvertNullAndTrim(dr["TEXT1"]);
                         string itemkey = DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]);
                         string bookName = DornenoGlobal.FirstUpper((m_App.Item.BookName(itemkey)));
-                        if (string.Compare(text1, bookName, true) != 0)
+                        if (string.Compare(storedName, bookName, true) != 0)
                         {
                             dr["TEXT1"] = bookName;
                             if (hierarchicalBook)
@@ -632,7 +632,7 @@ namespace Dorneno.GaltaNias
                     && !IsEmailItem)
                     sItemProfileKey = DornenoProfile.GetDefaultProfileByType(sItemRelType);
                 else
-                    sItemProfileKey = SetLinkedProfile(sRelItemType, (string)null);
+                    sItemProfileKey = SetLinkedProfile(sRelItemType, null);
                 if (DisplayContext["TabItemType"] != null)
                 {
                     string sItemType = DornenoGlobal.ConvertNullAndTrim(DisplayContext["TabItemType"]);
@@ -927,7 +927,7 @@ namespace Dorneno.GaltaNias
                 // With an address key set, rows whose relation extension points to another address
                 // are left out. Relations without an extension row are kept.
                 if (this.RelExtension.AddressItemKey.Length > 0)
-                    sbSql.Append(" AND ((E.IT_PARENT_KEY = " + this.Application.DataConn.SqlEncode((string)this.RelExtension.AddressItemKey) + @" AND E.ITEM_DELETED IS NULL)" + " OR E.ITEM_KEY IS NULL)");
+                    sbSql.Append(" AND ((E.IT_PARENT_KEY = " + this.Application.DataConn.SqlEncode(this.RelExtension.AddressItemKey) + @" AND E.ITEM_DELETED IS NULL)" + " OR E.ITEM_KEY IS NULL)");
 
                 if (isItemRelationRoleExtension && relRoleKey.Length > 0)
                 {
