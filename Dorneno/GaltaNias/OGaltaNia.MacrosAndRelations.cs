@@ -345,7 +345,7 @@ namespace Dorneno.GaltaNias
 			bool bIsZaak = false;
 			try
 			{
-				if ((!m_bDisableMathMacros) && ((object)FormFields != null))
+				if ((!m_bDisableMathMacros) && (FormFields != null))
 				{
 					DornenoMacro oMacro = null;
 					if (this is IGaltaNiaFolder)
