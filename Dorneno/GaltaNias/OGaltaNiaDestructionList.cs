@@ -780,7 +780,7 @@ namespace Dorneno.GaltaNias
                         iCount++;
                         // Progress runs 0 to 100 because FIELD_MINWIDTH is 100. For example, row 3
                         // of 12 reports 3 * 100 / 12 = 25.
-                        onDestructionListProgressChange(iCount * FIELD_MINWIDTH / iNumberOfRows, string.Format(sMessage, (object)iCount, (object)iNumberOfRows));
+                        onDestructionListProgressChange(iCount * FIELD_MINWIDTH / iNumberOfRows, string.Format(sMessage, iCount, iNumberOfRows));
 
                         string sItemType = DornenoGlobal.ConvertNullAndTrim(row["ITEMTYPE"]);
 
@@ -2229,7 +2229,7 @@ namespace Dorneno.GaltaNias
 
                         // Same 0 to 100 scaling as in ConfirmListItems, because FIELD_MINWIDTH is
                         // 100.
-                        onDestructionListProgressChange(iCount * FIELD_MINWIDTH / iNumberOfRows, string.Format(sMessage, (object)iCount, (object)iNumberOfRows));
+                        onDestructionListProgressChange(iCount * FIELD_MINWIDTH / iNumberOfRows, string.Format(sMessage, iCount, iNumberOfRows));
 
                         string itemKey = DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]);
                         string sItemType = DornenoGlobal.ConvertNullAndTrim(dr["ITEMTYPE"]);
