@@ -102,7 +102,7 @@ namespace Dorneno.GaltaNias
                     if (m_iCanBeSigned < 0)
                     {
                         m_iCanBeSigned = 0;
-                        IGaltaNiaBlob iGaltaNiaBlob = (object)this as IGaltaNiaBlob;
+                        IGaltaNiaBlob iGaltaNiaBlob = this as IGaltaNiaBlob;
                         if (iGaltaNiaBlob != null)
                         {
                             // A file qualifies only if it has no signed PDF yet and its extension
@@ -154,9 +154,9 @@ namespace Dorneno.GaltaNias
                             string[] linkedDocumentKeys = GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true);
                             if (linkedDocumentKeys != null)
                             {
-                                foreach (string str in linkedDocumentKeys)
+                                foreach (string documentKey in linkedDocumentKeys)
                                 {
-                                    if (((IGaltaNia)(Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(str, Application, "DOCUMENT") as IGaltaNiaDocument)).CanBeSigned)
+                                    if ((Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(documentKey, Application, "DOCUMENT") as IGaltaNiaDocument).CanBeSigned)
                                     {
                                         m_iCanBeSigned = 1;
                                         break;
@@ -168,8 +168,8 @@ namespace Dorneno.GaltaNias
                         {
                             // A workflow link instance takes its answer from its main item. A
                             // missing main item gives "cannot".
-                            IGaltaNia iGaltaNia = ((IGaltaNiaWFLinkInstance)this).MainItem;
-                            if (iGaltaNia != null && iGaltaNia.CanBeSigned)
+                            IGaltaNia mainItem = ((IGaltaNiaWFLinkInstance)this).MainItem;
+                            if (mainItem != null && mainItem.CanBeSigned)
                             {
                                 m_iCanBeSigned = 1;
                             }
@@ -245,33 +245,33 @@ namespace Dorneno.GaltaNias
                 }
                 // The result is a comma-separated list of keys, and each key may be quoted. An
                 // empty string means there are no exclusive children.
-                string item = ExclusiveChildren("DOCUMENT", relType);
-                if (item.Length > 0)
+                string sExclusiveChildKeys = ExclusiveChildren("DOCUMENT", relType);
+                if (sExclusiveChildKeys.Length > 0)
                 {
                     // One DOCUMENT instance is reused for every key. Application and ItemKey are
                     // set again on each pass so that CanArchive runs against the current key.
                     IGaltaNia itemFromType = Dorneno.GaltaNia.GaltaNia.GetItemFromType("DOCUMENT");
-                    bool flag = true;
-                    string[] array = item.Split(new char[]
+                    bool bNoneCanArchive = true;
+                    string[] asChildKeys = sExclusiveChildKeys.Split(new char[]
 					{
 						','
 					});
-                    for (int i = 0; i < array.Length; i++)
+                    for (int i = 0; i < asChildKeys.Length; i++)
                     {
-                        if (array[i].Length > 0)
+                        if (asChildKeys[i].Length > 0)
                         {
                             // Strips the quotes so the bare key can be assigned to ItemKey.
-                            array[i] = array[i].Replace("'", string.Empty);
+                            asChildKeys[i] = asChildKeys[i].Replace("'", string.Empty);
                             itemFromType.Application = Application;
-                            itemFromType.ItemKey = array[i];
+                            itemFromType.ItemKey = asChildKeys[i];
                             if (itemFromType.CanArchive() == CanArchiveStatusCode.Can)
                             {
-                                flag = false;
+                                bNoneCanArchive = false;
                                 break;
                             }
                         }
                     }
-                    if (flag)
+                    if (bNoneCanArchive)
                     {
                         canArchiveStatusCode = CanArchiveStatusCode.CanButLinkedDocuments;
                     }
@@ -334,9 +334,9 @@ namespace Dorneno.GaltaNias
 
         public virtual bool MoveItem(string sNewParentkey, string sParentType, string sChildType)
         {
-            bool flag = false;
+            bool bRenumber = false;
             // This overload never renumbers. The flag it passes is local and discarded.
-            return MoveItem(sNewParentkey, sParentType, sChildType, ref flag);
+            return MoveItem(sNewParentkey, sParentType, sChildType, ref bRenumber);
         }
 
         public virtual bool MoveItem(string sNewParentKey, ref bool bRenumber)
@@ -355,87 +355,87 @@ namespace Dorneno.GaltaNias
             bool result = false;
             try
             {
-                string text = string.Empty;
-                long num = ItemDataRow["IT_SEQUENCE"].ConvertNullToInt64();
+                string sSql = string.Empty;
+                long lSequence = ItemDataRow["IT_SEQUENCE"].ConvertNullToInt64();
 
 
-                bool flag3 = false;
+                bool bUpdateRelSequence = false;
 
                 // The key is trimmed before it is compared and stored, so padded keys count as the
                 // same parent.
                 sNewParentKey = sNewParentKey.Trim();
-                string parentItem = ParentItem;
+                string sOldParentKey = ParentItem;
                 bool disableItemEvents = m_App.Config.DisableItemEvents;
 
 
-                if (string.Compare(sNewParentKey, parentItem, true) != 0)
+                if (string.Compare(sNewParentKey, sOldParentKey, true) != 0)
                 {
-                    string itemProfileKey = ItemProfileKey;
-                    long oldValue = num;
+                    string sOldItemProfileKey = ItemProfileKey;
+                    long lOldSequence = lSequence;
 
                     // The old parent's sequence counter is released for this item's number before
                     // a number is taken in the new parent.
-                    m_App.Lock.DecrementLockValue(ParentItem, ItemType, "", oldValue);
+                    m_App.Lock.DecrementLockValue(ParentItem, ItemType, "", lOldSequence);
 
                     // With bRenumber set, the item gets the next free sequence in the new parent.
                     // Without it, the item keeps its number and the new parent's lock data is
                     // brought up to date to include that number.
                     if (bRenumber)
                     {
-                        num = m_App.Lock.GetNewSequence(sNewParentKey, sChildType, m_App.User.UserName);
+                        lSequence = m_App.Lock.GetNewSequence(sNewParentKey, sChildType, m_App.User.UserName);
                     }
                     else
                     {
-                        m_App.Lock.UpdateLockOnItemUndelete(sNewParentKey, sChildType, string.Empty, m_App.User.UserName, num);
+                        m_App.Lock.UpdateLockOnItemUndelete(sNewParentKey, sChildType, string.Empty, m_App.User.UserName, lSequence);
                     }
 
 
-                    IGaltaNiaContainer iGaltaNiaContainer = null;
+                    IGaltaNiaContainer newContainer = null;
                    
 
                     // The block about books and hierarchy runs only when the current parent is the
                     // item's CONTAINER.
                     if (Container != null &&
                             string.Compare(Container.ItemType, "CONTAINER", true) == 0 &&
-                            string.Compare(parentItem, Container.ItemKey) == 0)
+                            string.Compare(sOldParentKey, Container.ItemKey) == 0)
                     {
-                        string text2 = string.Empty;
-                        string text3 = string.Empty;
+                        string sOldRootBookKey = string.Empty;
+                        string sNewRootBookKey = string.Empty;
                         IGaltaNiaContainer container = Container;
                         // When a contact may belong to only one book, the target container is the
                         // current one. This means both hierarchy roots come from the same book.
                         if (!m_App.Config.AllowMultiConBook && string.Compare(ItemType, "CONTACT", true) == 0)
                         {
-                            iGaltaNiaContainer = container;
+                            newContainer = container;
                         }
                         else
                         {
-                            iGaltaNiaContainer =
+                            newContainer =
                                 Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sNewParentKey, m_App, "CONTAINER") as
                                     IGaltaNiaContainer;
                         }
                         if (container.IsHierarchicalBook)
                         {
-                            text2 = container.HierarchicalRootBookKey;
+                            sOldRootBookKey = container.HierarchicalRootBookKey;
                         }
-                        // iGaltaNiaContainer comes from an "as" cast. A key that does not resolve
+                        // newContainer comes from an "as" cast. A key that does not resolve
                         // to a container makes this line throw, and the method then returns false
                         // after the lock changes above have already been made.
-                        if (iGaltaNiaContainer.IsHierarchicalBook)
+                        if (newContainer.IsHierarchicalBook)
                         {
-                            text3 = iGaltaNiaContainer.HierarchicalRootBookKey;
+                            sNewRootBookKey = newContainer.HierarchicalRootBookKey;
                         }
                         // Moving into an exclusive document book needs edit rights on that book.
                         // Without them the move stops here, after the sequence locks have already
                         // changed.
-                        if (iGaltaNiaContainer.IsExclusiveDocumentBook && !iGaltaNiaContainer.Rights.MayEdit)
+                        if (newContainer.IsExclusiveDocumentBook && !newContainer.Rights.MayEdit)
                         {
                             Trace.WriteLine(string.Format("Insufficient rights to change ExclusiveDocumentBook, User: {0} container key: {1}", m_App.User.UserName, sNewParentKey), "WARNING");
                             return false;
                         }
                         // Both containers share the same hierarchical root, or neither belongs to
                         // a hierarchy. The item's own global number is left as it is.
-                        if (string.Compare(text2, text3, true) == 0)
+                        if (string.Compare(sOldRootBookKey, sNewRootBookKey, true) == 0)
                         {
                             if (this is IGaltaNiaFolder)
                             {
@@ -445,59 +445,57 @@ namespace Dorneno.GaltaNias
                                 // upper-case against TEXT1. A document is moved only when the name
                                 // does not match in the target, or when it lands on a different
                                 // book.
-                                string[] relItemKeys = container.GetRelItemKeys("CONTAINER", "FOLDEXCLDOCBOOK", true);
-                                if (relItemKeys != null && relItemKeys.Length != 0)
+                                string[] asOldExclusiveBookKeys = container.GetRelItemKeys("CONTAINER", "FOLDEXCLDOCBOOK", true);
+                                if (asOldExclusiveBookKeys != null && asOldExclusiveBookKeys.Length != 0)
                                 {
-                                    string[] relItemKeys2 = GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true);
-                                    if (relItemKeys2 != null && relItemKeys2.Length != 0)
+                                    string[] asDocumentKeys = GetRelItemKeys("DOCUMENT", "FOLDERDOC1", true);
+                                    if (asDocumentKeys != null && asDocumentKeys.Length != 0)
                                     {
                                         // The root exclusive document book of the current
                                         // container is the fallback target. Documents already in
                                         // it are never moved.
-                                        string text4 = (container.RootExclusiveDocumentBook == null) ? string.Empty : container.RootExclusiveDocumentBook.ItemKey;
-                                        string[] array3 = iGaltaNiaContainer.GetRelItemKeys("CONTAINER", "FOLDEXCLDOCBOOK", true);
+                                        string sRootExclusiveBookKey = (container.RootExclusiveDocumentBook == null) ? string.Empty : container.RootExclusiveDocumentBook.ItemKey;
+                                        string[] asNewExclusiveBookKeys = newContainer.GetRelItemKeys("CONTAINER", "FOLDEXCLDOCBOOK", true);
                                         // If the target has no exclusive document books of its
                                         // own, the query is limited to the fallback book.
-                                        if (array3 == null || array3.Length == 0)
+                                        if (asNewExclusiveBookKeys == null || asNewExclusiveBookKeys.Length == 0)
                                         {
-                                            array3 = new string[]
+                                            asNewExclusiveBookKeys = new string[]
 											{
-												text4
+												sRootExclusiveBookKey
 											};
                                         }
-                                        string text5 = "SELECT ITEM_KEY FROM ITEM WHERE " + ((IEnumerable<string>)array3).ToList().GetFilterQueryFromKeyBatch(m_App.DataConn.DbType, true, "ITEM_KEY", DornenoGlobal.FilterQueryOperator.And, string.Empty) + " AND " + m_App.DataConn.UpperWhenNeeded("TEXT1") + "=";
-                                        Dictionary<string, string> dictionary = new Dictionary<string, string>();
-                                        string[] array4 = relItemKeys2;
-                                        for (int i = 0; i < array4.Length; i++)
+                                        string sBookByNameSql = "SELECT ITEM_KEY FROM ITEM WHERE " + asNewExclusiveBookKeys.ToList().GetFilterQueryFromKeyBatch(m_App.DataConn.DbType, true, "ITEM_KEY", DornenoGlobal.FilterQueryOperator.And, string.Empty) + " AND " + m_App.DataConn.UpperWhenNeeded("TEXT1") + "=";
+                                        Dictionary<string, string> targetBookKeyByName = new Dictionary<string, string>();
+                                        foreach (string documentKey in asDocumentKeys)
                                         {
-                                            string key = array4[i];
-                                            IGaltaNiaDocument iGaltaNiaDocument = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(key, m_App, "DOCUMENT") as IGaltaNiaDocument;
-                                            int num2 = Array.IndexOf(relItemKeys, iGaltaNiaDocument.ContainerItemKey);
-                                            if (num2 >= 0)
+                                            IGaltaNiaDocument iGaltaNiaDocument = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromKey(documentKey, m_App, "DOCUMENT") as IGaltaNiaDocument;
+                                            int iBookIndex = Array.IndexOf(asOldExclusiveBookKeys, iGaltaNiaDocument.ContainerItemKey);
+                                            if (iBookIndex >= 0)
                                             {
-                                                string a = relItemKeys[num2];
-                                                if (a != text4)
+                                                string sCurrentBookKey = asOldExclusiveBookKeys[iBookIndex];
+                                                if (sCurrentBookKey != sRootExclusiveBookKey)
                                                 {
-                                                    string key2 = m_App.Item.BookName(a).ToUpper();
-                                                    string item;
+                                                    string sBookName = m_App.Item.BookName(sCurrentBookKey).ToUpper();
+                                                    string sTargetBookKey;
                                                     // Each book name is looked up only once per move.
                                                     // The dictionary caches the matching target key,
                                                     // which falls back to the root exclusive book.
-                                                    if (!dictionary.TryGetValue(key2, out item))
+                                                    if (!targetBookKeyByName.TryGetValue(sBookName, out sTargetBookKey))
                                                     {
-                                                        item = m_App.DataConn.SqlFirstString(text5 + m_App.DataConn.SqlEncode(key2));
-                                                        if (item.Length == 0)
+                                                        sTargetBookKey = m_App.DataConn.SqlFirstString(sBookByNameSql + m_App.DataConn.SqlEncode(sBookName));
+                                                        if (sTargetBookKey.Length == 0)
                                                         {
-                                                            item = text4;
+                                                            sTargetBookKey = sRootExclusiveBookKey;
                                                         }
-                                                        dictionary.Add(key2, item);
+                                                        targetBookKeyByName.Add(sBookName, sTargetBookKey);
                                                     }
-                                                    if (item.Length > 0 && item != a)
+                                                    if (sTargetBookKey.Length > 0 && sTargetBookKey != sCurrentBookKey)
                                                     {
                                                         bool renumber = false;
                                                         // Documents keep their sequence numbers when they
                                                         // follow a folder.
-                                                        iGaltaNiaDocument.MoveItem(item, "CONTAINER", "DOCUMENT", ref renumber);
+                                                        iGaltaNiaDocument.MoveItem(sTargetBookKey, "CONTAINER", "DOCUMENT", ref renumber);
                                                     }
                                                 }
                                             }
@@ -512,149 +510,149 @@ namespace Dorneno.GaltaNias
                             // GLOBALNUM counter and registered in the new root. With renumbering
                             // on, the item's sequence becomes the new root's global number and no
                             // longer the per-book number taken above.
-                            if (text2.Length > 0)
+                            if (sOldRootBookKey.Length > 0)
                             {
-                                m_App.Lock.DecrementLockValue(text2, "GLOBALNUM", string.Empty, oldValue);
+                                m_App.Lock.DecrementLockValue(sOldRootBookKey, "GLOBALNUM", string.Empty, lOldSequence);
                             }
-                            if (text3.Length > 0)
+                            if (sNewRootBookKey.Length > 0)
                             {
                                 if (bRenumber)
                                 {
-                                    num = m_App.Lock.GetNewSequence(text3, "GLOBALNUM", m_App.User.UserName);
+                                    lSequence = m_App.Lock.GetNewSequence(sNewRootBookKey, "GLOBALNUM", m_App.User.UserName);
                                 }
                                 else
                                 {
-                                    m_App.Lock.UpdateLockOnItemUndelete(text3, "GLOBALNUM", string.Empty, m_App.User.UserName, num);
+                                    m_App.Lock.UpdateLockOnItemUndelete(sNewRootBookKey, "GLOBALNUM", string.Empty, m_App.User.UserName, lSequence);
                                 }
                             }
                         }
                         // The new sequence is written to ITEMREL only when the move went through a
                         // container and renumbering was asked for.
-                        flag3 = bRenumber;
+                        bUpdateRelSequence = bRenumber;
                     }
                     // If the display context's ParentKey already differs from the current parent,
                     // ParentItem is switched before Commit. Otherwise it is switched after Commit.
                     // The order decides which parent Commit sees.
-                    bool flag5 = string.Compare(((IDictionary)DisplayContext)["ParentKey"].ConvertNullAndTrim(), ParentItem, true) != 0;
-                    if (flag5)
+                    bool bSwitchParentBeforeCommit = string.Compare(DisplayContext["ParentKey"].ConvertNullAndTrim(), ParentItem, true) != 0;
+                    if (bSwitchParentBeforeCommit)
                     {
                         ParentItem = sNewParentKey;
                     }
                     ItemDataRow["IT_PARENT_KEY"] = sNewParentKey;
-                    ItemDataRow["IT_SEQUENCE"] = num;
+                    ItemDataRow["IT_SEQUENCE"] = lSequence;
                     ItemDataRow["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
                     // Auditing and item events are turned off for this Commit, together with the
                     // MOVEITEM marker, so that only the single Moved audit record further down is
                     // written. Both settings are restored after Commit.
                     ShouldAudit = false;
                     m_App.Config.DisableItemEvents = true;
-                    ((IDictionary)DisplayContext)["MOVEITEM"] = true;
+                    DisplayContext["MOVEITEM"] = true;
                     DoNotUpdateItemCreatedNullValue = true;
                     if (m_App.Config.UnlinkOldWorkflowOnMoveItem)
                     {
                         m_App.WorkFlow.UnlinkWorkflowsFromMainItem(this);
                     }
                     Commit();
-                    if (!flag5)
+                    if (!bSwitchParentBeforeCommit)
                     {
                         ParentItem = sNewParentKey;
                     }
                     m_App.Config.DisableItemEvents = disableItemEvents;
-                    string key3 = ItemKey + ".ITEMPARENT";
-                    m_App.Cache.InMemoryCache[key3] = ParentItem;
+                    string sParentCacheKey = ItemKey + ".ITEMPARENT";
+                    m_App.Cache.InMemoryCache[sParentCacheKey] = ParentItem;
                     // Receives the old parent key so that only file children still pointing at the
                     // old book are updated.
-                    UpdateBlobScanBookReferences(parentItem);
+                    UpdateBlobScanBookReferences(sOldParentKey);
 
 
-                    text = "UPDATE ITEMREL SET PARENT_KEY=" + m_App.DataConn.SqlEncode(sNewParentKey);
-                    if (flag3)
+                    sSql = "UPDATE ITEMREL SET PARENT_KEY=" + m_App.DataConn.SqlEncode(sNewParentKey);
+                    if (bUpdateRelSequence)
                     {
-                        text = text + ",SEQUENCE=" + num.ToString();
+                        sSql = sSql + ",SEQUENCE=" + lSequence.ToString();
                     }
-                    text = string.Concat(
-                        text,
+                    sSql = string.Concat(
+                        sSql,
                         " WHERE PARENT_KEY=",
-                        m_App.DataConn.SqlEncode(parentItem),
+                        m_App.DataConn.SqlEncode(sOldParentKey),
                         " AND CHILD_KEY=",
                         m_App.DataConn.SqlEncode(ItemKey));
                     if (sParentType.Length > 0)
                     {
-                        text = text + " AND PARENT_TYPE=" + m_App.DataConn.SqlEncode(sParentType);
+                        sSql = sSql + " AND PARENT_TYPE=" + m_App.DataConn.SqlEncode(sParentType);
                     }
-                    text += " AND ITEMREL_DELETED IS NULL";
+                    sSql += " AND ITEMREL_DELETED IS NULL";
                     // result depends only on ITEMREL. The ITEM row may be committed even when no
                     // relation row matched.
-                    if (m_App.DataConn.SqlExec(text) > 0)
+                    if (m_App.DataConn.SqlExec(sSql) > 0)
                     {
                         result = true;
                     }
                     if (result)
                     {
-                        ((IDictionary)DisplayContext)["ITEMMOVEDFROMPARENTKEY"] = parentItem;
+                        DisplayContext["ITEMMOVEDFROMPARENTKEY"] = sOldParentKey;
                     }
                     Application.Item.DataCache.RemoveByKeyPart("GetParentContFromKey|");
-                    string key4 = "GetParentContFromKey|" + ItemKey + "|" + ItemType;
-                    Application.Item.DataCache.Add(key4, sNewParentKey);
+                    string sDataCacheKey = "GetParentContFromKey|" + ItemKey + "|" + ItemType;
+                    Application.Item.DataCache.Add(sDataCacheKey, sNewParentKey);
                     ShouldAudit = true;
-                    string text6 = (string)((IDictionary)DisplayContext)["MoveFrom"];
-                    if (text6 == null || text6.Length == 0)
+                    string sMoveFrom = (string)DisplayContext["MoveFrom"];
+                    if (sMoveFrom == null || sMoveFrom.Length == 0)
                     {
-                        text6 = Application.Item.BookName(parentItem);
+                        sMoveFrom = Application.Item.BookName(sOldParentKey);
                     }
-                    string text7 = (string)((IDictionary)DisplayContext)["MoveTo"];
-                    if (text7 == null || text7.Length == 0)
+                    string sMoveTo = (string)DisplayContext["MoveTo"];
+                    if (sMoveTo == null || sMoveTo.Length == 0)
                     {
-                        text7 = Application.Item.BookName(sNewParentKey);
+                        sMoveTo = Application.Item.BookName(sNewParentKey);
                     }
                     // Example: a move from book "Cases" number 12 to "Archive" number 3 records
                     // <FROM>Cases/12</FROM> and <TO>Archive/3</TO>. Names supplied through
                     // MoveFrom and MoveTo in the display context take precedence over the book
                     // names.
-                    string movedmsg = "<MOVE>" + Environment.NewLine + "<FROM>" + text6 + "/" + oldValue.ToString() + "</FROM>" + Environment.NewLine;
-                    movedmsg = movedmsg + "<TO>" + text7 + "/" + num.ToString() + "</TO>" + Environment.NewLine + "</MOVE>";
+                    string movedmsg = "<MOVE>" + Environment.NewLine + "<FROM>" + sMoveFrom + "/" + lOldSequence.ToString() + "</FROM>" + Environment.NewLine;
+                    movedmsg = movedmsg + "<TO>" + sMoveTo + "/" + lSequence.ToString() + "</TO>" + Environment.NewLine + "</MOVE>";
                     Application.AuditRecord("ITEM", ItemKey, App.AuditType.Moved, string.Empty, Db.Index.I_NONE, movedmsg);
-                    if (iGaltaNiaContainer != null)
+                    if (newContainer != null)
                     {
-                        m_diParent = iGaltaNiaContainer;
+                        m_diParent = newContainer;
                     }
                     // In a hierarchical book, the default values are applied again only for
                     // profile fields that the item's previous profile did not contain. The check
                     // is a substring test on the old profile key.
                     if (Container.IsHierarchicalBook && Container.ItemProfileKey.Length > 0)
                     {
-                        DornenoStringList dornenoStringList = new DornenoStringList(false, true, '|');
-                        DornenoStringList dornenoStringList2 = new DornenoStringList(false, true, '|');
-                        string[] array5 = Container.ItemProfileKey.Split(new char[]
+                        DornenoStringList slAddedProfileKeys = new DornenoStringList(false, true, '|');
+                        DornenoStringList slKeptProfileKeys = new DornenoStringList(false, true, '|');
+                        string[] asContainerProfileKeys = Container.ItemProfileKey.Split(new char[]
 						{
 							'|'
 						});
-                        for (int j = 0; j < array5.Length; j++)
+                        for (int j = 0; j < asContainerProfileKeys.Length; j++)
                         {
-                            string fieldKey = array5[j];
-                            if (itemProfileKey.IndexOf(fieldKey) < 0)
+                            string fieldKey = asContainerProfileKeys[j];
+                            if (sOldItemProfileKey.IndexOf(fieldKey) < 0)
                             {
-                                dornenoStringList.AddStringToList(fieldKey);
+                                slAddedProfileKeys.AddStringToList(fieldKey);
                             }
                             else
                             {
-                                dornenoStringList2.AddStringToList(fieldKey);
+                                slKeptProfileKeys.AddStringToList(fieldKey);
                             }
                         }
-                        if (dornenoStringList.HasValues)
+                        if (slAddedProfileKeys.HasValues)
                         {
-                            DornenoProfile dornenoProfile = new DornenoProfile(Application, dornenoStringList.ToString(), DornenoProfile.ProfileType.ItemView);
-                            dornenoProfile.Load();
-                            if (dornenoStringList2.HasValues)
+                            DornenoProfile addedProfile = new DornenoProfile(Application, slAddedProfileKeys.ToString(), DornenoProfile.ProfileType.ItemView);
+                            addedProfile.Load();
+                            if (slKeptProfileKeys.HasValues)
                             {
-                                DornenoProfile dornenoProfile2 = new DornenoProfile(Application, dornenoStringList2.ToString(), DornenoProfile.ProfileType.ItemView);
-                                dornenoProfile2.Load();
-                                foreach (DornenoField dornenoField2 in dornenoProfile2)
+                                DornenoProfile keptProfile = new DornenoProfile(Application, slKeptProfileKeys.ToString(), DornenoProfile.ProfileType.ItemView);
+                                keptProfile.Load();
+                                foreach (DornenoField keptField in keptProfile)
                                 {
-                                    int num4 = dornenoProfile.IndexOf(dornenoField2.Field);
-                                    if (num4 >= 0)
+                                    int iFieldIndex = addedProfile.IndexOf(keptField.Field);
+                                    if (iFieldIndex >= 0)
                                     {
-                                        dornenoProfile.RemoveAt(num4);
+                                        addedProfile.RemoveAt(iFieldIndex);
                                     }
                                 }
                             }
@@ -663,62 +661,62 @@ namespace Dorneno.GaltaNias
                                 // The loop runs backwards so that RemoveAt does not shift the
                                 // indexes still to be visited. Fields that have a default and
                                 // already hold a value are kept as they are.
-                                for (int k = dornenoProfile.Count - 1; k >= 0; k--)
+                                for (int k = addedProfile.Count - 1; k >= 0; k--)
                                 {
-                                    DornenoField dornenoField3 = dornenoProfile[k];
-                                    if (dornenoField3.DefaultValue.Length > 0 && ItemDataRow[dornenoField3.Field].ConvertNullAndTrim().Length > 0)
+                                    DornenoField addedField = addedProfile[k];
+                                    if (addedField.DefaultValue.Length > 0 && ItemDataRow[addedField.Field].ConvertNullAndTrim().Length > 0)
                                     {
-                                        dornenoProfile.RemoveAt(k);
+                                        addedProfile.RemoveAt(k);
                                     }
                                 }
                             }
                             string fieldsNotToBeCopied = "";
-                            UpdateDefaultFields(ref fieldsNotToBeCopied, sNewParentKey, false, dornenoProfile);
-                            ((IDictionary)DisplayContext)["UPDATEWFMACROS"] = true;
+                            UpdateDefaultFields(ref fieldsNotToBeCopied, sNewParentKey, false, addedProfile);
+                            DisplayContext["UPDATEWFMACROS"] = true;
                             Dorneno.GaltaNia.GaltaNia.RemoveIGaltaNiaFromExpiringCache(ItemKey, m_App);
                             UpdateLinkedWFMacros();
-                            string linkedItemKeyFromFieldValue = GetLinkedItemKeyFromFieldValue("ADDRESS");
-                            string linkedItemKeyFromFieldValue2 = GetLinkedItemKeyFromFieldValue("CONTACT");
-                            string linkedItemKeyFromFieldValue3 = GetLinkedItemKeyFromFieldValue("FOLDER");
-                            if (((IDictionary)DisplayContext)["IsNewSubCase"].ConvertNullToBool())
+                            string sAddressKey = GetLinkedItemKeyFromFieldValue("ADDRESS");
+                            string sContactKey = GetLinkedItemKeyFromFieldValue("CONTACT");
+                            string sFolderKey = GetLinkedItemKeyFromFieldValue("FOLDER");
+                            if (DisplayContext["IsNewSubCase"].ConvertNullToBool())
                             {
-                                string key5 = ((IDictionary)DisplayContext)["ParentMainCase"].ConvertNullAndTrim();
-                                if (!string.IsNullOrEmpty(key5))
+                                string sMainCaseKey = DisplayContext["ParentMainCase"].ConvertNullAndTrim();
+                                if (!string.IsNullOrEmpty(sMainCaseKey))
                                 {
-                                    IGaltaNiaFolder iGaltaNiaFolder = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(key5, Application, "FOLDER") as IGaltaNiaFolder;
-                                    if (iGaltaNiaFolder != null)
+                                    IGaltaNiaFolder mainCase = Dorneno.GaltaNia.GaltaNia.GetIGaltaNiaFromExpiringCache(sMainCaseKey, Application, "FOLDER") as IGaltaNiaFolder;
+                                    if (mainCase != null)
                                     {
-                                        iGaltaNiaFolder.CopyFieldsFromMainCase((IGaltaNiaFolder)this);
+                                        mainCase.CopyFieldsFromMainCase((IGaltaNiaFolder)this);
                                     }
                                 }
                             }
-                            bool flag6 = false;
+                            bool bFolderFromRelation = false;
                             // A document in an exclusive document book that has no folder field
                             // takes its folder from the relation, but only when exactly one folder
                             // is linked. That folder is then treated as the main item for the
                             // copy.
-                            if (linkedItemKeyFromFieldValue3.Length == 0 && string.Compare(ItemType, "DOCUMENT", true) == 0 && Container.IsExclusiveDocumentBook)
+                            if (sFolderKey.Length == 0 && string.Compare(ItemType, "DOCUMENT", true) == 0 && Container.IsExclusiveDocumentBook)
                             {
-                                string[] relItemKeys3 = GetRelItemKeys("FOLDER", "FOLDERDOC1", false);
-                                if (relItemKeys3 != null && relItemKeys3.Length == 1)
+                                string[] asFolderKeys = GetRelItemKeys("FOLDER", "FOLDERDOC1", false);
+                                if (asFolderKeys != null && asFolderKeys.Length == 1)
                                 {
-                                    linkedItemKeyFromFieldValue3 = relItemKeys3[0];
-                                    flag6 = true;
-                                    dornenoProfile.SetMainItem(this);
+                                    sFolderKey = asFolderKeys[0];
+                                    bFolderFromRelation = true;
+                                    addedProfile.SetMainItem(this);
                                 }
                             }
                             Dorneno.GaltaNia.GaltaNia.RelTypeInfo relTypeInfo = default(Dorneno.GaltaNia.GaltaNia.RelTypeInfo);
-                            if (linkedItemKeyFromFieldValue.Length > 0)
+                            if (sAddressKey.Length > 0)
                             {
-                                CopyLinkFields(linkedItemKeyFromFieldValue, false, false, relTypeInfo, dornenoProfile);
+                                CopyLinkFields(sAddressKey, false, false, relTypeInfo, addedProfile);
                             }
-                            if (linkedItemKeyFromFieldValue2.Length > 0)
+                            if (sContactKey.Length > 0)
                             {
-                                CopyLinkFields(linkedItemKeyFromFieldValue2, false, false, relTypeInfo, dornenoProfile);
+                                CopyLinkFields(sContactKey, false, false, relTypeInfo, addedProfile);
                             }
-                            if (linkedItemKeyFromFieldValue3.Length > 0)
+                            if (sFolderKey.Length > 0)
                             {
-                                CopyLinkFields(linkedItemKeyFromFieldValue3, false, flag6, relTypeInfo, dornenoProfile);
+                                CopyLinkFields(sFolderKey, false, bFolderFromRelation, relTypeInfo, addedProfile);
                             }
                         }
                     }
@@ -742,12 +740,12 @@ namespace Dorneno.GaltaNias
             {
                 if (m_App.FileMainItemTypes.IndexOf("|" + ItemType + "|") >= 0)
                 {
-                    string text = " WHERE IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(ItemKey) + " AND ITEMTYPE_KEY='BLOB' AND ITEM_DELETED IS NULL";
+                    string sWhere = " WHERE IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(ItemKey) + " AND ITEMTYPE_KEY='BLOB' AND ITEM_DELETED IS NULL";
                     m_App.DataConn.SqlExec(
-                        "UPDATE ITEM SET ITEMPROFILE_KEY2=" + m_App.DataConn.SqlEncode(ParentItem) + text +
+                        "UPDATE ITEM SET ITEMPROFILE_KEY2=" + m_App.DataConn.SqlEncode(ParentItem) + sWhere +
                         " AND BOL1='0' AND ITEMPROFILE_KEY2=" + m_App.DataConn.SqlEncode(sOldBookKey));
                     DataSet ds = new DataSet();
-                    m_App.DataConn.SqlQuery("SELECT ITEM_KEY FROM ITEM" + text + " AND BOL1='1'", ds, "ITEM", Db.Index.I_PARENTKEY);
+                    m_App.DataConn.SqlQuery("SELECT ITEM_KEY FROM ITEM" + sWhere + " AND BOL1='1'", ds, "ITEM", Db.Index.I_PARENTKEY);
                     if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                     {
                         var keysCollection = new StringCollection();
@@ -814,7 +812,7 @@ namespace Dorneno.GaltaNias
                 // moving anything. This applies to at most 100 keys.
                 bool skipMovedMain = this is IGaltaNiaBlob && sChildItemType == "SCAN" &&
                     sChildItemKeys.Length <= 100 &&
-                    ((IDictionary)DisplayContext)["MoveScanToScanKey"].ConvertNullToBool();
+                    DisplayContext["MoveScanToScanKey"].ConvertNullToBool();
 
                 var seqStringItem =
                     "UPDATE ITEM SET IT_SEQUENCE = IT_SEQUENCE + " + sChildItemKeys.Length.ConvertNumToStr() +
