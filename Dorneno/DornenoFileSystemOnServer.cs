@@ -115,7 +115,7 @@ namespace Dorneno
 		}
 
 		public void CopyFile(string sSource, string sTarget, bool bOverWrite) { Proxy.CopyFile(sSource, sTarget, bOverWrite); }
-		public void SetTimeStamp(string sPath, string sTimeStamp) { Proxy.SetTimeStamp(Relative(sPath), sTimeStamp); }
+		public void SetTimeStamp(string sPath, string sTimeStamp) { Proxy.SetTimeStamp(sPath, sTimeStamp); }
 		public string GetServerTempFileName() { return Proxy.GetServerTempFileName(); }
 		public void MoveDirectory(string sSource, string sTarget) { Proxy.MoveDirectory(sSource, sTarget); }
 		public string[] SplitTiff(string sTiffFile, string sTargetDir, int iPage) { return Remote(Proxy.SplitTiff(sTiffFile, sTargetDir, iPage)); }
@@ -123,15 +123,7 @@ namespace Dorneno
 		public bool RemoveTiff(string sDSCFilePath, long lStartPos) { return Proxy.RemoveTiff(sDSCFilePath, lStartPos); }
 		public string TiffColor(string sDSCFilePath, int iStartPos) { return Proxy.TiffColor(sDSCFilePath, iStartPos); }
 		public string[] GetEmailFiles(string sDirectory, string sSearchPattern, DateTime dtSendDate) { return Proxy.GetEmailFiles(sDirectory, sSearchPattern, dtSendDate); }
-		public int CountFiles(string sDirectory) { return Proxy.CountFiles(Relative(sDirectory)); }
-
-		/// <summary>
-		/// DornenoFso passes the paths of SetTimeStamp and CountFiles with their SOAP\\ prefix.
-		/// </summary>
-		private static string Relative(string sPath)
-		{
-			return DornenoFso.IsRemote(sPath) ? sPath.Substring(PREFIX.Length) : sPath;
-		}
+		public int CountFiles(string sDirectory) { return Proxy.CountFiles(sDirectory); }
 
 		/// <summary>
 		/// DornenoFso hands the pages of SplitTiff on as they come: they get the prefix here, so

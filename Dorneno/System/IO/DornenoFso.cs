@@ -400,7 +400,7 @@ namespace System.IO
 				}
 				else
 				{
-					File.Copy( sSourcePath, sTargetPath, true );
+					File.Copy( sSourcePath, sTargetPath, bOverWrite );
 				}
 			}
 		}
@@ -528,7 +528,7 @@ namespace System.IO
 			if( IsRemote( sPath ) )
 			{
 				string sTimeStamp = dtTimeStamp.ToString( "yyyyMMddHHmmss" );
-				Server.SetTimeStamp( sPath, sTimeStamp );
+				Server.SetTimeStamp( ConvertPath( sPath ), sTimeStamp );
 			}
 			else
 			{
@@ -627,6 +627,11 @@ namespace System.IO
 				if( bSourceIsRemote && bTargetIsRemote )
 				{
 					Server.MoveDirectory( sSourceDirectory, sTargetDirectory );
+				}
+				else if( bSourceIsRemote || bTargetIsRemote )
+				{
+					// A folder does not move between this machine and the server.
+					return false;
 				}
 				else
 				{
@@ -1107,12 +1112,11 @@ namespace System.IO
 				catch (Exception exErr)
 				{
 					Trace.Write(exErr);
+					return false;
 				}
 				if (bRemote)
 					MoveFile(sTemp, sFile);
                 
-				// A write error is only traced; the result reflects only whether the temp-file
-				// setup or the move threw.
 				return true;
 			}
 			catch (Exception exErr)
@@ -1135,7 +1139,7 @@ namespace System.IO
 					if (sSearchCriteria.Length == 0)
 					{
 						// no search criteria entered, count all files in the directory tree
-						nRet = Server.CountFiles(sDirectory);
+						nRet = IsRemote(sDirectory) ? Server.CountFiles(ConvertPath(sDirectory)) : Directory.GetFiles(sDirectory, "*", SearchOption.AllDirectories).Length;
 					}
 					else
 					{

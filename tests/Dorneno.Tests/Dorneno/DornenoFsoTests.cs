@@ -21,6 +21,7 @@ namespace Dorneno.Tests
 				Assert.Equal(5, DornenoFso.FileLength(sFile));
 				Assert.Equal(0, DornenoFso.FileLength(sCopy));
 				DornenoFso.CopyFile(sFile, sCopy);
+				Assert.Throws<IOException>(() => DornenoFso.CopyFile(sFile, sCopy, false));
 				Assert.True(DornenoFso.CreateDirectory(Path.Combine(tmp.Path, "sub")));
 				tmp.File("sub/c.txt", "old");
 				DornenoFso.MoveFile(sCopy, sMoved);
@@ -33,6 +34,7 @@ namespace Dorneno.Tests
 				Assert.True(DornenoFso.LocalDirectoryIsEmpty(Path.Combine(tmp.Path, "sub")));
 				Assert.False(DornenoFso.LocalDirectoryIsEmpty(tmp.Path));
 				Assert.False(DornenoFso.LocalDirectoryIsEmpty(Path.Combine(tmp.Path, "missing")));
+				Assert.False(DornenoFso.WriteText(Path.Combine(tmp.Path, "missing", "w.txt"), "text"));
 			}
 		}
 
@@ -44,6 +46,7 @@ namespace Dorneno.Tests
 				tmp.File("x1.tmp"); tmp.File("x2.tmp"); string sKeep = tmp.File("y.txt");
 				string sScan = tmp.File("2024/p.tif"); tmp.File("1999/q.tif"); tmp.File("2024/r.txt");
 				Assert.Equal(new[] { sScan }, DornenoFso.GetFiles(tmp.Path, "2*\\*.tif"));
+				Assert.Equal(6, DornenoFso.CountFiles(tmp.Path, ""));
 				Assert.True(DornenoFso.DeleteFile(Path.Combine(tmp.Path, "x*.tmp")));
 				Assert.Equal(new[] { sKeep }, DornenoFso.GetFiles(tmp.Path));
 			}

@@ -127,6 +127,12 @@ namespace Dorneno.Tests
 			Assert.True(DornenoFso.MoveDirectory(REMOTE + "folder/a", REMOTE + "folder/b"));
 			Assert.Equal("x", File.ReadAllText(Path.Combine(m_Root.Path, "folder/b/x.txt")));
 			Assert.False(DornenoFso.DirectoryExists(REMOTE + "folder/a"));
+			using (TempFolder tmp = new TempFolder())
+			{
+				string sLocal = Path.GetDirectoryName(tmp.File("c/y.txt"));
+				Assert.False(DornenoFso.MoveDirectory(sLocal, REMOTE + "c"));
+				Assert.True(Directory.Exists(sLocal));
+			}
 		}
 
 		[Fact]
