@@ -426,11 +426,14 @@ namespace Dorneno.GaltaNias
                             sNewRootBookKey = newContainer.HierarchicalRootBookKey;
                         }
                         // Moving into an exclusive document book needs edit rights on that book.
-                        // Without them the move stops here, after the sequence locks have already
-                        // changed.
+                        // Without them the move stops here, and the sequence locks changed above
+                        // are given back.
                         if (newContainer.IsExclusiveDocumentBook && !newContainer.Rights.MayEdit)
                         {
                             Trace.WriteLine(string.Format("Insufficient rights to change ExclusiveDocumentBook, User: {0} container key: {1}", m_App.User.UserName, sNewParentKey), "WARNING");
+                            m_App.Lock.UpdateLockOnItemUndelete(sOldParentKey, ItemType, "", m_App.User.UserName, lOldSequence);
+                            if (bRenumber)
+                                m_App.Lock.DecrementLockValue(sNewParentKey, sChildType, "", lSequence);
                             return false;
                         }
                         // Both containers share the same hierarchical root, or neither belongs to

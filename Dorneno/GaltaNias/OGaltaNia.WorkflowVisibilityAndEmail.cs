@@ -600,7 +600,7 @@ if (String.Compare(otherVal, sValue, true) == 0)
                                     sFriendlyUrl += "<BR>";
                                 
                                 sFriendlyUrl = sFriendlyUrl + "<a href='" + 
-                                    sItemData + "'>" + this.Application.Email.GetFriendlyUrlDisplayText(sFindFriendlyUrlKey) + "</a>"; 
+                                    sFriendlyUrlItem + "'>" + this.Application.Email.GetFriendlyUrlDisplayText(sFindFriendlyUrlKey) + "</a>"; 
                             }
                         }
                     }

@@ -93,7 +93,7 @@ namespace Dorneno.GaltaNias
 
         private IGaltaNiaContainer m_diParent;
         bool m_bShouldAudit = true;
-        private string m_sLastError = string.Empty;
+        protected string m_sLastError = string.Empty;
         bool m_bAddBookFields;
         Hashtable m_htRefCopySelectedRoleLinkedItems;
         DataSet m_dsRoleDataSet;

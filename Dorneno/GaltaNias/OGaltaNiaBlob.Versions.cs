@@ -119,7 +119,7 @@ namespace Dorneno.GaltaNias {
 							if (Application.Config.MeasureDiskUsage)
 							{
 								// Allowed to update (create new version)
-								bSucceeded = bSucceeded && Application.DailyUsage.IsUsageAllowed(DornenoDailyUsage.UsageAction.ChangeBlob, lOldFileSize, DornenoFSO.FileLength(tmpExtractFile));
+								bSucceeded = bSucceeded && Application.DailyUsage.IsUsageAllowed(DornenoDailyUsage.UsageAction.ChangeBlob, lOldFileSize, DornenoFSO.FileLength(sSourceFile));
 							}
 
 							if (bSucceeded)

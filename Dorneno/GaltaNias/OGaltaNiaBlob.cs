@@ -975,9 +975,11 @@ namespace Dorneno.GaltaNias
 							if(Application.Config.DatabaseFileStorageEnabled)
 							{
 								// In database storage the PDF was built in a temp file. It is read
-								// into the store with the item timestamp, then the temp file is
-								// removed.
+								// into the store with the item timestamp and copied to the target,
+								// then the temp file is removed.
 								DatabaseScan.ReadPDFFromDisk(sPdfFile, DornenoGlobal.TimestampToDate(sDbModified));
+								if (sLocalTargetFileName.Length > 0)
+									DornenoFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
 								DornenoFso.DeleteFile(sPdfFile);
 							}
 						}
@@ -999,6 +1001,9 @@ namespace Dorneno.GaltaNias
 						else
 							DornenoFso.CopyFile(sPdfFile, sLocalTargetFileName, true);
 					}
+					// In database storage the temp file returned gets the stored PDF.
+					else if (Application.Config.DatabaseFileStorageEnabled && sPdfFile.Length > 0)
+						DatabaseScan.WritePDFToDisk(sPdfFile);
 
 				}
 

@@ -256,6 +256,8 @@ namespace Dorneno.GaltaNias
 			}
 			catch (Exception exception)
 			{
+				// As in the base Commit: the caller reads the error in LastError.
+				m_sLastError = exception.Message;
 				Trace.WriteLine(exception);
 			}
 		}

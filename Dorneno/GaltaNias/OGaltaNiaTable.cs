@@ -1685,12 +1685,13 @@ namespace Dorneno.GaltaNias
           // ITEM_APPLIES_TO is built from user profiles and users, not from a table query.
           dsTableValues = AllUser_UserProfList(sValueStartsWith, bUseForValidate);
         }
-        if (sValueStartsWith.Length == 0)
+        if ((!bUseLargeTable) && sValueStartsWith.Length == 0 && iTableLevel == 0)
         {
           try
           {
-            // Results of 10000 rows or more are not written to disk. Results filtered by a prefix
-            // are never written, because the path does not include the prefix.
+            // Results of 10000 rows or more are not written to disk. Results filtered by a prefix,
+            // of a large table or of a level are never written, because the path does not include
+            // them: only what the cache check above reads is written.
             if (dsTableValues != null && dsTableValues.Tables != null && dsTableValues.Tables[0].Rows.Count < 10000)
             {
               dsTableValues.WriteXml(path, XmlWriteMode.IgnoreSchema);

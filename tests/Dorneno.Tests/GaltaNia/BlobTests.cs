@@ -1,9 +1,11 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BitMiracle.LibTiff.Classic;
 using Dorneno.DornenoApp;
 using Dorneno.GaltaNia;
@@ -145,6 +147,26 @@ namespace Dorneno.Tests
 			var loaded = Load(blob.ItemKey);
 			Assert.True(loaded.Exists);
 			Assert.Equal("kept", File.ReadAllText(loaded.GetFileName()));
+		}
+
+		[Fact]
+		public void RefusesAnUpdateOverTheDailyDiskUsage()
+		{
+			var blob = NewBlob(NewDocument("usage").ItemKey, m_Temp.File("small.txt", "May"));
+			// The settings of a site that measures disk usage, with at most 1 MB a day.
+			KeyValueConfigurationCollection settings = (KeyValueConfigurationCollection)typeof(Config).GetField("m_settings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			settings.Add("MEASUREDISKUSAGE", "1");
+			settings.Add("MAXDAILYUSAGEMB", "1");
+			try
+			{
+				Assert.False(Load(blob.ItemKey).Update(m_Temp.File("large.txt", new string('x', 1100000)), true));
+				Assert.True(Load(blob.ItemKey).Update(m_Temp.File("june.txt", "June"), true));
+			}
+			finally
+			{
+				settings.Remove("MEASUREDISKUSAGE");
+				settings.Remove("MAXDAILYUSAGEMB");
+			}
 		}
 
 		[Fact]

@@ -69,6 +69,23 @@ namespace Dorneno.Tests
 		}
 
 		[Fact]
+		public void AMoveRefusedByAnExclusiveDocumentBookLeavesTheNumbersOfBothBooks()
+		{
+			var from = NewItem("ROOT", "CONTAINER", "Incoming");
+			var to = NewItem("ROOT", "CONTAINER", "Case documents");
+			NewItem("ROOT", "CONTAINER", "Cases").LinkItemByKey(to.ItemKey, "FOLDEXCLDOCBOOK", false);
+			new DornenoDoc.DornenoRights(m_App).SetUserItemRights(m_App.User.UserName, to.ItemKey, DornenoDoc.DornenoRights.RIGHT_VIEW);
+			var document = NewItem(from.ItemKey, "DOCUMENT", "Request");
+
+			bool bRenumber = true;
+			Assert.False(document.MoveItem(to.ItemKey, ref bRenumber));
+			Assert.Equal(from.ItemKey, Load(document.ItemKey).ItemDataRow["IT_PARENT_KEY"]);
+			long lSequence = DornenoDoc.DornenoGlobal.ConvertNullToInt64(document.ItemDataRow["IT_SEQUENCE"]);
+			Assert.Equal(lSequence + 1, m_App.Lock.GetNewSequence(from.ItemKey, "DOCUMENT", m_App.User.UserName));
+			Assert.Equal(1, m_App.Lock.GetNewSequence(to.ItemKey, "DOCUMENT", m_App.User.UserName));
+		}
+
+		[Fact]
 		public void GivesTheChildrenOfAMovedCaseTheirNewBook()
 		{
 			var from = NewItem("ROOT", "CONTAINER", "Open cases");

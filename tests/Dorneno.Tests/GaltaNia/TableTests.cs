@@ -50,6 +50,14 @@ namespace Dorneno.Tests
 			Assert.Equal("Red", table.LookupTableValue("R"));
 			Assert.Equal("G", table.LookupTableValue("Green", "TEXT1", "SUBJECT1"));
 			Assert.Equal(string.Empty, table.LookupTableValue("X"));
+
+			// The values of the table, also after those of a first level (none: it has one level) were asked for.
+			Func<int, string[]> values = iLevel => Load(table.ItemKey).GetTableValues(table.ItemKey, "TABLECON", string.Empty, false, iLevel, null)
+				.Tables[0].Rows.Cast<System.Data.DataRow>().Select(dr => dr["DISPLAYMEMBER"] + "=" + dr["VALUEMEMBER"]).ToArray();
+			string[] asValues = { "G\u00a0Green=G", "R\u00a0Red=R", "X\u00a0Grey=X" };
+			Assert.Equal(asValues, values(0));
+			Assert.Empty(values(1));
+			Assert.Equal(asValues, values(0));
 		}
 
 		[Fact]
